@@ -1,0 +1,12 @@
+namespace UICommunication
+{
+    public interface INodePipeServer
+    {
+        bool Request(SendRequestType requestType, bool response);
+        /// <summary>
+        /// Each method returns false when the pipe is not connected or the write fails.
+        /// </summary>
+        bool Respond(SendMessageType type, object data);
+        bool UpdateStatus(SendMessageType type, object data);
+    }
+}

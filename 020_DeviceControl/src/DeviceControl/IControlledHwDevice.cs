@@ -1,0 +1,28 @@
+using ValreDex;
+
+namespace DeviceControl;
+
+/// <summary>
+/// Hardware-level device reached over a link and report id. It is set up with Initialize, unlike
+/// the Start and Stop lifecycle of IReadOnlyControlledDevice.
+/// </summary>
+public interface IControlledHwDevice
+{
+    StructDefinition.SytemexDeviceInformation DeviceInfo { get; }
+    string DeviceInstancePath { get; }
+    byte LinkNo { get; }
+    byte ReportId { get; }
+    int SupportedFwMajor { get; }
+    ulong TransmissionId { get; }
+    HwState State { get; }
+
+    event EventHandler DeviceStateUpdate;
+
+    bool Initialize();
+    bool Destroy();
+
+    bool Control( ControlProperty property, object? value = null );
+    object? Read( ReadProperty property, object? args = null );
+    bool Write( WriteProperty property, object? value = null );
+
+}
