@@ -73,8 +73,8 @@ namespace DeviceSettingReader
         private readonly IJsonReader jsonReader;
 
         /// <summary>
-        /// Soft always counts as present; any ReferenceSource.DeviceType value outside the listed
-        /// cases is rejected.
+        /// Soft always counts as present; Hid matches an entry whose agent lists any device, and
+        /// HardwareFeature one with a non-empty feature list; any other value is rejected.
         /// </summary>
         public static bool DeviceTypeIsSame(ReferenceSource.DeviceType type, ISharedSetting setting)
         {
@@ -84,6 +84,9 @@ namespace DeviceSettingReader
                 ReferenceSource.DeviceType.Keyboard => setting.agent.device.keyboard.Length != 0,
                 ReferenceSource.DeviceType.Consumer => setting.agent.device.consumer.Length != 0,
                 ReferenceSource.DeviceType.Soft => true,
+                ReferenceSource.DeviceType.Hid => setting.agent.device.mouse.Length != 0 || setting.agent.device.keyboard.Length != 0
+                                                  || setting.agent.device.consumer.Length != 0 || setting.agent.device.feature.Length != 0,
+                ReferenceSource.DeviceType.HardwareFeature => setting.agent.device.feature.Length != 0,
                 _ => false,
             };
         }
@@ -122,6 +125,6 @@ namespace DeviceSettingReader
 
     public interface IDeviceSettingLoader
     {
-        public (bool, DeviceSetting) GetSelectedDeviceSetting(int vid, int pid, int rev, ReferenceSource.DeviceType? deviceType = null);
+        public (bool isLoadSucceed, DeviceSetting deviceSetting) GetSelectedDeviceSetting(int vid, int pid, int rev, ReferenceSource.DeviceType? deviceType = null);
     }
 }

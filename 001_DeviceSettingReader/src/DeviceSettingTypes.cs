@@ -4,16 +4,6 @@
  */
 namespace DeviceSettingReader
 {
-    /// <summary>
-    /// Separate from ReferenceSource.DeviceType, which the loader names in full.
-    /// </summary>
-    public enum DeviceType
-    {
-        None,
-        Soft,
-        Hard,
-    }
-
     public enum HwControlType
     {
         None,         //未指定

@@ -6,6 +6,7 @@
  */
 using Sytemex.ErrorCollector;
 using ReferenceSource;
+using DeviceSettingReader;
 using JsonIO;
 
 namespace DongleSettingReader

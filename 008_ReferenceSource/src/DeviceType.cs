@@ -13,4 +13,6 @@ public enum DeviceType
     Consumer,
     HardwareFeature,
     Other,
+    Soft,
+    Hid,
 }

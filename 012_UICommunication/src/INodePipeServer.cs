@@ -2,7 +2,7 @@ namespace UICommunication
 {
     public interface INodePipeServer
     {
-        bool Request(SendRequestType requestType, bool response);
+        bool Request(SendRequestType requestType, bool response = false);
         /// <summary>
         /// Each method returns false when the pipe is not connected or the write fails.
         /// </summary>

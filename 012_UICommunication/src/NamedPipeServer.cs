@@ -80,10 +80,10 @@ namespace UICommunication
         {
             if (serverStarted)
             {
-                // Disposing the stream makes the pending wait callback throw; serverStarted is
-                // then used to tell a stop apart from a real failure.
-                Dispose();
+                // The flag is cleared first: disposing the stream makes the pending wait callback
+                // throw, and serverStarted then tells a stop apart from a real failure.
                 serverStarted = false;
+                Dispose();
             }
         }
         /// <summary>
@@ -116,6 +116,11 @@ namespace UICommunication
                 try
                 {
                     string recvice = ReceiveMessage(server);
+                    if (recvice == null)
+                    {
+                        // End of stream: the client has closed its end.
+                        break;
+                    }
                     if (!processCallback(recvice))
                     {
                         logger.LogWarning("[NamedPipeServer] 取得データが不正");
@@ -127,8 +132,12 @@ namespace UICommunication
                     logger.LogError($"受信：クライアント側が切断しました. {e}");
                 }
             }
-            // The client has gone, so a new pipe instance is made for the next connection.
-            Reconnect();
+            // The client has gone, so a new pipe instance is made for the next connection, unless
+            // the server has been stopped.
+            if (serverStarted)
+            {
+                Reconnect();
+            }
         }
 
         /// <summary>
@@ -219,6 +228,7 @@ namespace UICommunication
                 try
                 {
                     int read = -1;
+                    bool delimited = false;
                     // Reads byte by byte up to the delimiter or end of stream; the delimiter
                     // itself is dropped.
                     while((read = namedPipeServer.ReadByte()) != -1)
@@ -227,9 +237,15 @@ namespace UICommunication
                         // UTF-8 character, like '\f'.
                         if(Delimiter.Equals((char)read))
                         {
+                            delimited = true;
                             break;
                         }
                         memoryStream.WriteByte((byte)read);
+                    }
+                    if (!delimited && memoryStream.Length == 0)
+                    {
+                        // End of stream with nothing read: the client has closed the pipe.
+                        return null;
                     }
 
                 }
@@ -273,8 +289,11 @@ namespace UICommunication
                 writer.Write(sendData + Delimiter);
                 writer.Flush();
                 // Blocks until the client has read everything written, so SendMessage returns only
-                // after delivery or failure.
-                server.WaitForPipeDrain();
+                // after delivery or failure. Pipe drain is supported on Windows only.
+                if (OperatingSystem.IsWindows())
+                {
+                    server.WaitForPipeDrain();
+                }
             }
             catch (Exception e)
             {

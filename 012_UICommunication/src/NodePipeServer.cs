@@ -79,7 +79,7 @@ namespace UICommunication
         /// <param name="requestType">依頼通知</param>
         /// <param name="response">返答要求</param>
         /// <returns></returns>
-        public bool Request(SendRequestType requestType, bool response)
+        public bool Request(SendRequestType requestType, bool response = false)
         {
             // Sends an empty object as the payload because only the request type matters.
             return Send(requestType, new(), response);

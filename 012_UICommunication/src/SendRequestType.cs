@@ -7,7 +7,7 @@ namespace UICommunication
         /// spelling.
         /// </summary>
         none,
-        view,
-        close
+        ShowSettingApp,
+        CloseSettingApp
     }
 }

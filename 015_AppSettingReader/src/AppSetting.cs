@@ -6,8 +6,8 @@ namespace AppSettingReader {
     /// values while keeping settings immutable afterwards.
     /// </summary>
     public class AppSetting {
-        public AppTheme Theme { get; init; } = AppTheme.Auto;
-        public AppLanguage Language { get; init; } = AppLanguage.English;
+        public AppTheme Theme { get; init; } = AppTheme.system;
+        public AppLanguage Language { get; init; } = AppLanguage.en;
 
         /// <summary>
         /// Never null by default, so a file without this entry still yields an empty LastMouse with
