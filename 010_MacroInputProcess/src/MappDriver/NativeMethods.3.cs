@@ -6,7 +6,6 @@
  * MAPP_* structure and split into filter control and macro sending, which every driver interface
  * inherits.
  */
-using LogProvider;
 
 namespace MappDriver
 {
