@@ -1,0 +1,125 @@
+using System.IO.Pipes;
+using System.Text;
+using Sytemex.ErrorCollector;
+using UICommunication;
+
+namespace MouseAssistant.Tests;
+
+public class PipeTests
+{
+    private const string NodePipeName = "tmp-Sytemex.MouseAssistant6";
+
+    private static NamedPipeClientStream Connect(string name, int timeout = 5000)
+    {
+        var client = new NamedPipeClientStream(".", name, PipeDirection.InOut);
+        client.Connect(timeout);
+        return client;
+    }
+
+    private static void Write(Stream s, string frame)
+    {
+        var bytes = Encoding.UTF8.GetBytes(frame + "\f");
+        s.Write(bytes);
+        s.Flush();
+    }
+
+    private static string ReadFrame(Stream s)
+    {
+        var buffer = new List<byte>();
+        int b;
+        while ((b = s.ReadByte()) != -1 && b != '\f') buffer.Add((byte)b);
+        return Encoding.UTF8.GetString(buffer.ToArray());
+    }
+
+    private static T Wait<T>(TaskCompletionSource<T> tcs) =>
+        tcs.Task.Wait(5000) ? tcs.Task.Result : throw new TimeoutException("event not raised");
+
+    [Fact]
+    public void SettingsAppPipeServesRequestsAndNextClientUntilDisabled()
+    {
+        var server = new NodePipeServer(ErrorLogger.Instance);
+        var started = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var request = new TaskCompletionSource<RequestDataFormat<string>>(TaskCreationOptions.RunContinuationsAsynchronously);
+        server.PipeContent.UiStarted += (_, _) => started.TrySetResult(true);
+        server.PipeContent.RequestReceived += r => request.TrySetResult(r);
+        server.EnableIPC();
+        try
+        {
+            using (var client = Connect(NodePipeName))
+            {
+                Write(client, """{"type":"started","data":null}""");
+                Assert.True(Wait(started));
+                Write(client, """{"type":"request","data":{"type":"RequestBatteryLevel","data":{"vid":1},"response":true}}""");
+                var received = Wait(request);
+                Assert.Equal(("RequestBatteryLevel", """{"vid":1}""", true), (received.type, received.data, received.response));
+
+                Assert.True(server.Respond(SendMessageType.BatteryStatus, new { level = 80 }));
+                Assert.Equal("""{"type":"BatteryStatus","data":{"level":80}}""", ReadFrame(client));
+                Assert.True(server.Request(SendRequestType.ShowSettingApp));
+                Assert.Equal("""{"type":"request","data":{"type":"ShowSettingApp","data":{},"response":false}}""", ReadFrame(client));
+            }
+
+            // After the first client closes, the server listens again.
+            started = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            using (var second = Connect(NodePipeName))
+            {
+                Write(second, """{"type":"started","data":null}""");
+                Assert.True(Wait(started));
+            }
+        }
+        finally
+        {
+            server.DisableIPC();
+        }
+
+        started = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        Assert.ThrowsAny<Exception>(() =>
+        {
+            using var late = Connect(NodePipeName, 1500);
+            Write(late, """{"type":"started","data":null}""");
+            if (!started.Task.Wait(1500)) throw new TimeoutException();
+        });
+    }
+
+    [Fact]
+    public void MalformedFramesRaiseNoEvent()
+    {
+        var content = new NodePipeContent();
+        int events = 0;
+        content.UiStarted += (_, _) => events++;
+        content.RequestReceived += _ => events++;
+
+        Assert.False(content.ConvertToEvent("not json"));
+        Assert.False(content.ConvertToEvent("""{"type":"unknown","data":null}"""));
+        Assert.True(content.ConvertToEvent("""{"type":"none","data":null}"""));
+        Assert.Equal(0, events);
+    }
+
+    [Fact]
+    public void InternalPipeClientReachesServerHandler()
+    {
+        string name = "test-internal-" + Guid.NewGuid().ToString("N");
+        var server = new NamedPipeServer(name, 2, ErrorLogger.Instance);
+        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        server.Start(m => { received.TrySetResult(m); return true; });
+        try
+        {
+            Assert.True(NamedPipeClient.Send(name, "{26F003D2-CE00-4064-BE41-6C5EE18B54E7}"));
+            Assert.Equal("{26F003D2-CE00-4064-BE41-6C5EE18B54E7}", Wait(received));
+        }
+        finally
+        {
+            server.Stop();
+        }
+        Assert.False(NamedPipeClient.Send(name, "late"));
+    }
+
+    [Fact]
+    public void ErrorLoggerWritesALine()
+    {
+        string marker = "marker-" + Guid.NewGuid().ToString("N");
+        ErrorLogger.Instance.LogError(marker);
+        string log = TestFiles.LocalAppData(@"\Programs\SYTEMEX\MouseAssistant\Log\") + $"MouseAssistant.{DateTime.Now:yyyyMMdd}.log";
+        Assert.Contains(marker, File.ReadAllText(log));
+    }
+}
