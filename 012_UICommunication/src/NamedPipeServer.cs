@@ -18,6 +18,7 @@ namespace UICommunication
         private StreamWriter writer;
         private bool serverStarted;
         private bool disposedValue;
+        private readonly object stateLock = new();
 
         private readonly IErrorLogger logger;
 
@@ -82,8 +83,11 @@ namespace UICommunication
             {
                 // The flag is cleared first: disposing the stream makes the pending wait callback
                 // throw, and serverStarted then tells a stop apart from a real failure.
-                serverStarted = false;
-                Dispose();
+                lock (stateLock)
+                {
+                    serverStarted = false;
+                    Dispose();
+                }
             }
         }
         /// <summary>
@@ -96,7 +100,7 @@ namespace UICommunication
             {
                 server.EndWaitForConnection(ar);
             }
-            catch(Exception e) when(e is InvalidOperationException || e is IOException)
+            catch(Exception e) when(e is InvalidOperationException || e is IOException || e is System.Net.Sockets.SocketException)
             {
                 //disposeした後で呼ばれた場合。ここから後の処理は行わない
                 if (!serverStarted)
@@ -134,9 +138,12 @@ namespace UICommunication
             }
             // The client has gone, so a new pipe instance is made for the next connection, unless
             // the server has been stopped.
-            if (serverStarted)
+            lock (stateLock)
             {
-                Reconnect();
+                if (serverStarted)
+                {
+                    Reconnect();
+                }
             }
         }
 

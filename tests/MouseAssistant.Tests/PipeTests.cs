@@ -59,13 +59,23 @@ public class PipeTests
                 Assert.Equal("""{"type":"request","data":{"type":"ShowSettingApp","data":{},"response":false}}""", ReadFrame(client));
             }
 
-            // After the first client closes, the server listens again.
+            // After the first client closes, the server listens again. On Linux a client that connects
+            // while the old instance is being replaced is dropped, so it tries again.
             started = new(TaskCreationOptions.RunContinuationsAsynchronously);
-            using (var second = Connect(NodePipeName))
+            for (int attempt = 0; !started.Task.IsCompleted && attempt < 20; attempt++)
             {
-                Write(second, """{"type":"started","data":null}""");
-                Assert.True(Wait(started));
+                try
+                {
+                    using var second = Connect(NodePipeName);
+                    Write(second, """{"type":"started","data":null}""");
+                    started.Task.Wait(500);
+                }
+                catch (IOException)
+                {
+                    Thread.Sleep(100);
+                }
             }
+            Assert.True(started.Task.IsCompleted);
         }
         finally
         {
