@@ -237,7 +237,7 @@ namespace UiNotification
                         // One-shot timer: 3000 ms due time and Timeout.Infinite period, with the
                         // toast as state for DismissToast. It is stored on the head entry so
                         // AddToastStack and OnDismissedToast can fire it early.
-                        ToastManagementList[0].Timer = new Timer(timerDelegate, toast, 3000, Timeout.Infinite);
+                        ToastManagementList[0].Timer = new System.Threading.Timer(timerDelegate, toast, 3000, Timeout.Infinite);
                     }
                     );
                 }

@@ -38,7 +38,7 @@ namespace UiNotification
         /// Set only on the entry at the head of the queue while it is shown; it fires once to
         /// dismiss that toast and move the queue forward.
         /// </summary>
-        internal Timer Timer { get; set; }
+        internal System.Threading.Timer? Timer { get; set; }
         #endregion Property
     }
 }
