@@ -9,5 +9,9 @@ namespace DeviceDetection
         USB,
         Bluetooth,
         BluetoothLE,
+        /// <summary>
+        /// Through a wireless receiver; DeviceEnumeration never gives it (a receiver's child reads USB).
+        /// </summary>
+        Dongle,
     }
 }

@@ -12,7 +12,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using DeviceControlPropertyCollector;
-using DeviceDetection.Constants;
 using Sytemex.ErrorCollector;
 using PlusSeriesHardwareService;
 using PlusSeriesHardwareService.Models.Generic;
