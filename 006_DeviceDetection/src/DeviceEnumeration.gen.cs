@@ -402,7 +402,7 @@ namespace DeviceDetection
         /// Reads the number after the first MI_ in the instance id, so "...&amp;MI_02\..." gives 2.
         /// An id without MI_, or with lowercase mi_, gives 0, the same as MI_00.
         /// </summary>
-        private static byte GetMultiInterfaceNumber(string instanceId)
+        internal static byte GetMultiInterfaceNumber(string instanceId)
         {
             var match = MultiInterface().Match(instanceId);
             if (!match.Success)
