@@ -20,7 +20,7 @@ namespace DeviceControlPropertyCollector
         /// collection uses to drop duplicates.
         /// </summary>
         public ushort RevisionUi { get; internal set; }
-        public DeviceType DeviceType { get; internal set; } = DeviceType.NoRelationToDevice;
+        public DeviceType DeviceType { get; internal set; } = DeviceType.Other;
         public ConnectionType ConnectionType { get; internal set; } = ConnectionType.USB;
         public ulong BluetoothAddress { get; internal set; } = 0;
         public string BluetoothAepId { get; internal set; } = string.Empty;

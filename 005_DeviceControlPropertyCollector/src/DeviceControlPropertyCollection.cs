@@ -311,11 +311,11 @@ namespace DeviceControlPropertyCollector
         /// <summary>
         /// Reads the control type string from the mouse setting or the dongle setting, chosen by
         /// hardware type. Any other hardware type, or a string that TryParse rejects, leaves the
-        /// control type as Generic.
+        /// control type as None.
         /// </summary>
         private DeviceClassType GetDeviceControlType(DeviceType deviceType, HardwareConfig hwConfig)
         {
-            HwControlType control = HwControlType.Generic;
+            HwControlType control = HwControlType.None;
             switch (hwConfig.HardwareType)
             {
                 case HardwareType.Mouse:
@@ -332,30 +332,30 @@ namespace DeviceControlPropertyCollector
                     break;
             }
 
-            // BtStartupDevice, DongleForG1000 and LbGw5000Dongle map to Attached classes,
-            // BluetoothDeviceForG1000 maps to Feature classes, and any other control type in
-            // either group gives SwControl. Example: a DongleForG1000 device whose dongle setting
-            // says IstControl becomes IstProAttached.
+            // Mouse, Keyboard and Consumer interfaces map to Attached classes, the vendor
+            // (HardwareFeature) interface maps to Feature classes, and any other control type in
+            // either group gives SwControl. Example: a Keyboard interface whose dongle setting
+            // says ist_pro becomes IstProAttached.
             switch (deviceType)
             {
-                case DeviceType.BtStartupDevice:
-                case DeviceType.DongleForG1000:
-                case DeviceType.LbGw5000Dongle:
+                case DeviceType.Mouse:
+                case DeviceType.Keyboard:
+                case DeviceType.Consumer:
                     switch (control)
                     {
-                        case HwControlType.G1000Control: return DeviceClassType.G1000DongleAttached;
-                        case HwControlType.IstControl: return DeviceClassType.IstProAttached;
-                        case HwControlType.Er10Control: return DeviceClassType.ER10Attached;
-                        case HwControlType.IstPlusControl: return DeviceClassType.IstPlusAttached;
+                        case HwControlType.g1000: return DeviceClassType.G1000DongleAttached;
+                        case HwControlType.ist_pro: return DeviceClassType.IstProAttached;
+                        case HwControlType.bridgeE: return DeviceClassType.ER10Attached;
+                        case HwControlType.bridgeE_device: return DeviceClassType.IstPlusAttached;
                         default: return DeviceClassType.SwControl;
                     }
-                case DeviceType.BluetoothDeviceForG1000:
+                case DeviceType.HardwareFeature:
                     switch (control)
                     {
-                        case HwControlType.G1000Control: return DeviceClassType.G1000Feature;
-                        case HwControlType.IstControl: return DeviceClassType.IstProFeature;
-                        case HwControlType.Er10Control: return DeviceClassType.ER10Feature;
-                        case HwControlType.IstPlusControl: return DeviceClassType.IstPlusFeature;
+                        case HwControlType.g1000: return DeviceClassType.G1000Feature;
+                        case HwControlType.ist_pro: return DeviceClassType.IstProFeature;
+                        case HwControlType.bridgeE: return DeviceClassType.ER10Feature;
+                        case HwControlType.bridgeE_device: return DeviceClassType.IstPlusFeature;
                         default: return DeviceClassType.SwControl;
                     }
             }

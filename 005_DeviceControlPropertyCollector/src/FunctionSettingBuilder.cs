@@ -186,7 +186,7 @@ namespace DeviceControlPropertyCollector
         /// Maps each application path bound to profileId onto that id; if one path appears twice,
         /// the later entry overwrites the earlier.
         /// </summary>
-        internal Dictionary<string, string> CreateDependApplicationMap(Application[] applications, string profileId)
+        internal Dictionary<string, string> CreateDependApplicationMap(UserSettingReader.Application[] applications, string profileId)
         {
             var appList = new Dictionary<string, string>();
             foreach (var application in applications)
@@ -282,10 +282,10 @@ namespace DeviceControlPropertyCollector
                 // or pointer data.
                 switch(functionNumber)
                 {
-                    case SettingFunctionNumber.Primary:
-                        return new(SettingFunctionNumber.Secondary, buttonType);
-                    case SettingFunctionNumber.Secondary:
-                        return new(SettingFunctionNumber.Primary, buttonType);
+                    case SettingFunctionNumber.LeftClick:
+                        return new(SettingFunctionNumber.RightClick, buttonType);
+                    case SettingFunctionNumber.RightClick:
+                        return new(SettingFunctionNumber.LeftClick, buttonType);
                 }
             }
 
@@ -293,29 +293,29 @@ namespace DeviceControlPropertyCollector
             if (!Enum.IsDefined(typeof(SettingFunctionNumber), functionNumber))
             {
                 // 機能番号に対応する入力キーを検索して設定します。
-                return new(SettingFunctionNumber.INOPERATIVE, buttonType) { InputKey = inputKeyLoader.SearchFunctionInputKey(profileFunction.number) };
+                return new(SettingFunctionNumber.Macro, buttonType) { InputKey = inputKeyLoader.SearchFunctionInputKey(profileFunction.number) };
             }
 
             switch (functionNumber)
             {
-                // INOPERATIVE and BIND_KEY look up their keys by macro id; an id that has no match
+                // Macro and Multi look up their keys by macro id; an id that has no match
                 // gives an empty key array, not null.
-                case SettingFunctionNumber.INOPERATIVE:
-                    return new(SettingFunctionNumber.INOPERATIVE, buttonType) { InputKey = SearchOptionalKey(profileFunction.GetFunctionKeyID(), macroItems) };
-                case SettingFunctionNumber.BIND_KEY:
-                // Ctrl_Pressed and Shift_Pressed are sent out as BIND_KEY, so downstream code only
-                // ever sees BIND_KEY for them.
+                case SettingFunctionNumber.Macro:
+                    return new(SettingFunctionNumber.Macro, buttonType) { InputKey = SearchOptionalKey(profileFunction.GetFunctionKeyID(), macroItems) };
+                case SettingFunctionNumber.Multi:
+                // Ctrl_Pressed and Shift_Pressed are sent out as Multi, so downstream code only
+                // ever sees Multi for them.
                 case SettingFunctionNumber.Ctrl_Pressed:
                 case SettingFunctionNumber.Shift_Pressed:
-                    return new(SettingFunctionNumber.BIND_KEY, buttonType) { InputKey = SearchOptionalKey(profileFunction.GetFunctionKeyID(), macroItems) };
-                case SettingFunctionNumber.APP_SWITCH:
+                    return new(SettingFunctionNumber.Multi, buttonType) { InputKey = SearchOptionalKey(profileFunction.GetFunctionKeyID(), macroItems) };
+                case SettingFunctionNumber.AppSwitcher:
                     // These branches keep the raw number rather than the mapped enum value, so the
                     // original number reaches the Function.
                     return new(profileFunction.number, buttonType) { InputKey = AppSwitcher.InputKey };
-                case SettingFunctionNumber.POINTER_SWITCH:
+                case SettingFunctionNumber.CursorSwitch:
                     // ポインタ速度切替切替情報をセットします。
                     return new(profileFunction.number, buttonType) { PointerSwitch = profileFunction.pointer.switch_ };
-                case SettingFunctionNumber.POINTER_HOLD:
+                case SettingFunctionNumber.CursorHold:
                     // ポインタ速度切替長押し時の速度情報をセットします。
                     return new(profileFunction.number, buttonType) { PointerHold = profileFunction.pointer.hold };
                 default:

@@ -106,7 +106,7 @@ namespace DeviceControlPropertyCollector
             var collection = new Dictionary<ButtonType, Function>();
             foreach (ButtonType type in Enum.GetValues(typeof(ButtonType)))
             {
-                Function func = new Function(SettingFunctionNumber.NoAssignment, ButtonType.NoOperation);
+                Function func = new Function(SettingFunctionNumber.None, ButtonType.None);
                 collection.Add(type, func);
             }
             return collection;

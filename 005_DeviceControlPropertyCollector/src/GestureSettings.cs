@@ -29,7 +29,7 @@ namespace DeviceControlPropertyCollector
         /// <summary>
         /// Assigned function
         /// </summary>
-        public Function Function { get; internal set; } = new(SettingFunctionNumber.NoAssignment, ButtonType.NoOperation);
+        public Function Function { get; internal set; } = new(SettingFunctionNumber.None, ButtonType.None);
         /// <summary>
         /// Explanatory text
         /// </summary>

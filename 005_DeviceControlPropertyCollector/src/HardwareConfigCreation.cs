@@ -93,7 +93,7 @@ namespace DeviceControlPropertyCollector
                     config.Consumer     = ToConsumerList(settingInfo.agent.device.consumer);
                     config.IsMargeReport = settingInfo.agent.device.mouse.Length > 0 || settingInfo.agent.device.keyboard.Length > 0;
                     break;
-                case DeviceType.Feature:
+                case DeviceType.HardwareFeature:
                     // Only the first feature's report id is taken; the break exits after one pass.
                     foreach (var feature in settingInfo.agent.device.feature)
                     {

@@ -16,7 +16,11 @@ namespace DeviceControlPropertyCollector
         G1000DongleAttached,
         IstProFeature,
         IstProAttached,
-        SwControl
+        SwControl,
+        ER10Feature,
+        ER10Attached,
+        IstPlusFeature,
+        IstPlusAttached
     }
 
     /// <summary>
@@ -66,51 +70,13 @@ namespace DeviceControlPropertyCollector
         bool Remove(DeviceInformation deviceInformation);
 
         /// <summary>
-        /// USB-HubPort-usb composite or Bluetooth-GATT or Bluetooth-HIDの情報を元に、ボタン割り当て情報を更新します。
-        /// </summary>
-        /// <param name="usbCompositeOrBtHidInstancePath">USB Composite or Bluetooth-HIDのInstancePath</param>
-        /// <param name="multiInterfaceNumber">複合デバイス種別</param>
-        /// <param name="vid">サポートされているベンダーID</param>
-        /// <param name="pid">サポートされているプロダクトID</param>
-        /// <param name="rev">サポートされているリビジョン番号</param>
-        /// <param name="onUpdated">更新後のイベント</param>
-        void UpdateForPortDevice(
-            string usbCompositeOrBtHidInstancePath,
-            byte multiInterfaceNumber,
-            ushort vid,
-            ushort pid,
-            ushort rev,
-            DeviceControlPropertyCollection.FunctionSettingUpdate? onUpdated    = default);
-
-        /// <summary>
-        /// 各プロパティの機能設定を更新する
-        /// </summary>
-        /// <param name="onUpdated">更新後のイベント</param>
-        void UpdateFunctionSetting(int vid, int pid, int rev, DeviceControlPropertyCollection.FunctionSettingUpdate? onUpdated = default);
-
-
-        /// <summary>
-        /// 各プロパティの機能設定を更新する
-        /// </summary>
-        /// <param name="onUpdated">更新後のイベント</param>
-        void UpdateFunctionSetting(DeviceControlPropertyCollection.FunctionSettingUpdate? onUpdated = default);
-
-        /// <summary>
-        /// 各プロパティのハードウェア設定を取得する
+        /// Builds the identifier of a device known only by its numbers and type; nothing is stored.
         /// </summary>
         /// <param name="vid">ベンダID</param>
         /// <param name="pid">プロダクトID</param>
         /// <param name="rev">リビジョン</param>
-        /// <param name="deviceType">選択デバイスタイプ</param>
-        /// <returns>ハードウェア設定</returns>
-        HardwareConfig GetHardwareConfig(int vid, int pid, int rev, DeviceType deviceType);
-
-        /// <summary>
-        /// デバイス情報を取得します。
-        /// </summary>
         /// <param name="deviceType">デバイスの種別</param>
-        /// <param name="hwConfig">ハードウェア設定</param>
-        /// <returns>デバイス情報</returns>
-        DeviceClassType GetDeviceControlType(DeviceType deviceType, HardwareConfig hwConfig);
+        /// <returns>whether a hardware config was found, and the identifier</returns>
+        (bool, IDeviceIdentifier) CreateDeviceIdentifier(ushort vid, ushort pid, ushort rev, DeviceType deviceType);
     }
 }

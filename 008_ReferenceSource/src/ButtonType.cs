@@ -1,5 +1,6 @@
 /*
- * Mouse inputs numbered 0 to 13 from Button1 to TiltRight, with None at 255.
+ * Mouse inputs numbered 0 to 13 from Button1 to TiltRight, with None at 255. INEFFECTIVE_LIM_MAX,
+ * 14, is one past the last input: a sentinel that button lists leave out, never a button itself.
  */
 namespace ReferenceSource;
 
@@ -33,5 +34,7 @@ public enum ButtonType
 
     TiltRight,
 
-    None = 255
+    None = 255,
+
+    INEFFECTIVE_LIM_MAX = 14,
 }

@@ -1,7 +1,7 @@
 /*
  * Function codes are grouped by high byte: clicks and scrolls start at 0x101, tools at 0x201,
  * media at 0x301, and AppSwitcher sits at 0x412. Members count up, so RightClick is 0x102 and
- * ControlPanelOpen is 0x413.
+ * ControlPanelOpen is 0x413. Ctrl_Pressed and Shift_Pressed continue the tools group at 0x20B.
  */
 namespace ReferenceSource;
 
@@ -64,4 +64,8 @@ public enum SettingFunctionNumber
     AppSwitcher = 0x400 + 0x12,
 
     ControlPanelOpen,
+
+    Ctrl_Pressed = 0x200 + 0x0B,
+
+    Shift_Pressed,
 }

@@ -15,9 +15,9 @@ namespace MacroInputProcess
     {
         static MacroKeyStack keyStack = new MacroKeyStack();
 
-        public static NativeMethods.MAPP_FUNCTION_CONFIG CreateSingleConfig(FullFunctionDefinition.MappFunc func, FullFunctionDefinition.MappOperation operation)
+        public static MappDriver.NativeMethods.MAPP_FUNCTION_CONFIG CreateSingleConfig(FullFunctionDefinition.MappFunc func, FullFunctionDefinition.MappOperation operation)
         {
-            var keyConfig = new NativeMethods.MAPP_FUNCTION_CONFIG();
+            var keyConfig = new MappDriver.NativeMethods.MAPP_FUNCTION_CONFIG();
             keyConfig.Init();
             keyConfig.No = (ushort)func;
             keyConfig.Operation = (byte)operation;
