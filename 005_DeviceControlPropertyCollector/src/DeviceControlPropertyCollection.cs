@@ -233,7 +233,7 @@ namespace DeviceControlPropertyCollector
                 VendorId = vid,
                 ProductId = pid,
                 Revision = rev,
-                RevisionUi = GetRevisionUi(vid, pid, rev),
+                RevisionUi = GetRevisionUi(vid, pid, rev, deviceType),
                 DeviceType = deviceType
             };
 
@@ -292,15 +292,17 @@ namespace DeviceControlPropertyCollector
 
         private ushort GetRevisionUi(DeviceInformation deviceInformation)
         {
-            return GetRevisionUi(deviceInformation.VendorId, deviceInformation.ProductId, deviceInformation.Revision);
+            return GetRevisionUi(deviceInformation.VendorId, deviceInformation.ProductId, deviceInformation.Revision,
+                                 DeviceUsage.GetType(deviceInformation.Usage, deviceInformation.UsagePage));
         }
 
         /// <summary>
-        /// Gets UI revision
+        /// Gets UI revision from the device setting selected for the device's type (the loader
+        /// selects nothing without a type).
         /// </summary>
-        private ushort GetRevisionUi(ushort vid, ushort pid, ushort rev)
+        private ushort GetRevisionUi(ushort vid, ushort pid, ushort rev, DeviceType deviceType)
         {
-            (var ret, var cSetting) = _deviceSettingLoader.GetSelectedDeviceSetting(vid, pid, rev);
+            (var ret, var cSetting) = _deviceSettingLoader.GetSelectedDeviceSetting(vid, pid, rev, deviceType);
             // Uses the rev of the device setting the loader selects, not the device's own
             // revision. It gives 0 when no setting is selected or that rev is zero, and otherwise
             // casts the rev to ushort; so when the setting's rev is zero, every revision of the

@@ -202,6 +202,8 @@ namespace DeviceControlPropertyCollector
                         Y           = ToBitPosition(m.y),
                         Wheel       = ToBitPosition(m.wheel),
                         Tilt        = ToBitPosition(m.tilt),
+                        Identifier  = ToBitPosition(m.identifier),
+                        ChildButton = ToBitPosition(m.childButton),
                     });
             }
 
