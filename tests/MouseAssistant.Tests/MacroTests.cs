@@ -1,0 +1,40 @@
+using MacroInputProcess;
+using MappDriver;
+using static MappDriver.FullFunctionDefinition;
+
+namespace MouseAssistant.Tests;
+
+public class MacroTests
+{
+    // Operation 2 is BUTTON_DOWN. Stands in for the filter driver's macro channel (FunctionInstaller implements the same interface).
+    class RecordingDriver : ISoftwareDriverSendMacro
+    {
+        public readonly List<string> Sent = [];
+        public bool SendMacro(NativeMethods.MAPP_FUNCTION_CONFIG[] macro)
+        {
+            Sent.Add(string.Join(",", macro.Select(m => $"{(MappFunc)m.No}:{m.Operation}")));
+            return true;
+        }
+        public bool SendMacro(NativeMethods.MAPP_FUNCTION_CONFIG macro) => SendMacro([macro]);
+        public bool SendMacroReset()
+        {
+            Sent.Add("reset");
+            return true;
+        }
+    }
+
+    [Fact]
+    public void KeyLinesSendTheHeldKeySetThenReset()
+    {
+        var driver = new RecordingDriver();
+        Assert.True(MacroExecutor.Execute(["Down KB_LCtrl", "Down KB_C", "Wait 1", "Up KB_C", "Up KB_LCtrl"], driver, null!));
+        Assert.Equal(["KEY_LCONTROL:2", "KEY_LCONTROL:2,KEY_C:2", "KEY_LCONTROL:2", "reset"], driver.Sent);
+    }
+
+    [Fact]
+    public void MultiInputPacksModifiersFirst()
+    {
+        var data = MultiInputConverter.ToMappFunctionConfigData(["Down KB_A", "Down KB_LShift", "Up KB_A", "Down KB_LGUI", "Down KP_Enter", "Down KB_Foo"]);
+        Assert.Equal(new ushort[] { 0x20A0, 0x205B, 0, 0, 0, 0, 0, 0, 0x2041, 0x206C, 0, 0, 0, 0 }, data);
+    }
+}
