@@ -233,7 +233,7 @@ namespace DeviceControlPropertyCollector
                 VendorId = vid,
                 ProductId = pid,
                 Revision = rev,
-                RevisionUi = GetRevisionUi(vid, pid, rev),
+                RevisionUi = GetRevisionUi(vid, pid, rev, deviceType),
                 DeviceType = deviceType
             };
 
@@ -292,15 +292,17 @@ namespace DeviceControlPropertyCollector
 
         private ushort GetRevisionUi(DeviceInformation deviceInformation)
         {
-            return GetRevisionUi(deviceInformation.VendorId, deviceInformation.ProductId, deviceInformation.Revision);
+            return GetRevisionUi(deviceInformation.VendorId, deviceInformation.ProductId, deviceInformation.Revision,
+                                 DeviceUsage.GetType(deviceInformation.Usage, deviceInformation.UsagePage));
         }
 
         /// <summary>
-        /// Gets UI revision
+        /// Gets UI revision from the device setting selected for the device's type (the loader
+        /// selects nothing without a type).
         /// </summary>
-        private ushort GetRevisionUi(ushort vid, ushort pid, ushort rev)
+        private ushort GetRevisionUi(ushort vid, ushort pid, ushort rev, DeviceType deviceType)
         {
-            (var ret, var cSetting) = _deviceSettingLoader.GetSelectedDeviceSetting(vid, pid, rev);
+            (var ret, var cSetting) = _deviceSettingLoader.GetSelectedDeviceSetting(vid, pid, rev, deviceType);
             // Uses the rev of the device setting the loader selects, not the device's own
             // revision. It gives 0 when no setting is selected or that rev is zero, and otherwise
             // casts the rev to ushort; so when the setting's rev is zero, every revision of the
@@ -311,11 +313,11 @@ namespace DeviceControlPropertyCollector
         /// <summary>
         /// Reads the control type string from the mouse setting or the dongle setting, chosen by
         /// hardware type. Any other hardware type, or a string that TryParse rejects, leaves the
-        /// control type as Generic.
+        /// control type as None.
         /// </summary>
         private DeviceClassType GetDeviceControlType(DeviceType deviceType, HardwareConfig hwConfig)
         {
-            HwControlType control = HwControlType.Generic;
+            HwControlType control = HwControlType.None;
             switch (hwConfig.HardwareType)
             {
                 case HardwareType.Mouse:
@@ -332,30 +334,30 @@ namespace DeviceControlPropertyCollector
                     break;
             }
 
-            // BtStartupDevice, DongleForG1000 and LbGw5000Dongle map to Attached classes,
-            // BluetoothDeviceForG1000 maps to Feature classes, and any other control type in
-            // either group gives SwControl. Example: a DongleForG1000 device whose dongle setting
-            // says IstControl becomes IstProAttached.
+            // Mouse, Keyboard and Consumer interfaces map to Attached classes, the vendor
+            // (HardwareFeature) interface maps to Feature classes, and any other control type in
+            // either group gives SwControl. Example: a Keyboard interface whose dongle setting
+            // says ist_pro becomes IstProAttached.
             switch (deviceType)
             {
-                case DeviceType.BtStartupDevice:
-                case DeviceType.DongleForG1000:
-                case DeviceType.LbGw5000Dongle:
+                case DeviceType.Mouse:
+                case DeviceType.Keyboard:
+                case DeviceType.Consumer:
                     switch (control)
                     {
-                        case HwControlType.G1000Control: return DeviceClassType.G1000DongleAttached;
-                        case HwControlType.IstControl: return DeviceClassType.IstProAttached;
-                        case HwControlType.Er10Control: return DeviceClassType.ER10Attached;
-                        case HwControlType.IstPlusControl: return DeviceClassType.IstPlusAttached;
+                        case HwControlType.g1000: return DeviceClassType.G1000DongleAttached;
+                        case HwControlType.ist_pro: return DeviceClassType.IstProAttached;
+                        case HwControlType.bridgeE: return DeviceClassType.ER10Attached;
+                        case HwControlType.bridgeE_device: return DeviceClassType.IstPlusAttached;
                         default: return DeviceClassType.SwControl;
                     }
-                case DeviceType.BluetoothDeviceForG1000:
+                case DeviceType.HardwareFeature:
                     switch (control)
                     {
-                        case HwControlType.G1000Control: return DeviceClassType.G1000Feature;
-                        case HwControlType.IstControl: return DeviceClassType.IstProFeature;
-                        case HwControlType.Er10Control: return DeviceClassType.ER10Feature;
-                        case HwControlType.IstPlusControl: return DeviceClassType.IstPlusFeature;
+                        case HwControlType.g1000: return DeviceClassType.G1000Feature;
+                        case HwControlType.ist_pro: return DeviceClassType.IstProFeature;
+                        case HwControlType.bridgeE: return DeviceClassType.ER10Feature;
+                        case HwControlType.bridgeE_device: return DeviceClassType.IstPlusFeature;
                         default: return DeviceClassType.SwControl;
                     }
             }
