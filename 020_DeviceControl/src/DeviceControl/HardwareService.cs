@@ -16,8 +16,11 @@ using Sytemex.ErrorCollector;
 
 using ReferenceSource;
 
-using StructDefinition;
+using ValreDex;
 
+using static StructDefinition;
+
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace DeviceControl
@@ -82,7 +85,7 @@ namespace DeviceControl
                     // id to the caller.
                     transmissionId = info.transmissionId;
                     log.LogInformation(
-                        $"[{nameof(BridgeEDriver)}] " +
+                        $"[{nameof(HardwareService)}] " +
                         $"{nameof(Initialize)} Success." +
                         $" Device:{deviceInstancePath} Id:{transmissionId}");
                     return true;
@@ -409,7 +412,7 @@ namespace DeviceControl
                 {
                     // Same unit rule as the step setter: 800 is sent as 8, and any remainder below
                     // 100 is dropped before the current CPI is written.
-                    isSuccess = ApiFunction.set_device_temp_config(deviceInstancePath, transmissionId, (byte)HardwareConfigId.CurrentCpi, (ushort)(value / 100));
+                    isSuccess = ApiFunction.set_device_temp_config(deviceInstancePath, transmissionId, (byte)HardwareConfigId.SensorCpiStep, (ushort)(value / 100));
                 }
                 catch (Exception e)
                 {
@@ -444,10 +447,10 @@ namespace DeviceControl
                     {
                         switch (category)
                         {
-                            case FactoryResetCategory.UserProfile:
+                            case FactoryResetCategory.setting:
                                 isSuccess |= ApiFunction.clear_user_profiles(deviceInstancePath, transmissionId);
                                 break;
-                            case FactoryResetCategory.Pairing:
+                            case FactoryResetCategory.pairing:
                                 isSuccess |= ApiFunction.clear_user_pairings(deviceInstancePath, transmissionId);
                                 break;
                         }
@@ -1326,12 +1329,12 @@ namespace DeviceControl
                     editValue.macro.macroId = macroFunc.macroId;
 
                     //コマンド設定の場合は "1"項目固定
-                    if (macroFunc.functionNo is >= MacroFunction.CommandMacro1 and <= MacroFunction.CommandMacro12)
+                    if (macroFunc.functionNo is >= MacroFunction.ProfileButton1 and <= MacroFunction.ProfileTiltRight)
                     {
                         // Command macros 1 to 12 are always bound with the Press action regardless
                         // of their stored action; any other function keeps the action stored in
                         // its macro.
-                        editValue.macro.macroActionId = (byte)MacroBehavior.Press;
+                        editValue.macro.macroActionId = (byte)MacroBehavior.ContinuousOnPressing;
                     }
                     else
                     {

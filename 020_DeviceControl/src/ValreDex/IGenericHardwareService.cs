@@ -1,8 +1,7 @@
 using ReferenceSource;
-using Logging.LogFileWriter;
-using StructDefinition;
+using static StructDefinition;
 
-namespace ValreDex
+namespace DeviceControl
 {
     /// <summary>
     /// 汎用ハードウェアサービスのインタフェース

@@ -1,7 +1,7 @@
 /*
  * Holds a dongle port's name, state, device type and serial, all as strings.
  */
-using static DeviceControl.SW.ReferenceSource;
+using ReferenceSource;
 
 namespace DeviceControl.HW
 {

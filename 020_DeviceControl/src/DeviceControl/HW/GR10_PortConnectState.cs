@@ -2,7 +2,7 @@
  * Turns one pairing record reported by the bridge master into a port state plus the paired
  * device's address.
  */
-using static DeviceControl.SW.ReferenceSource;
+using ReferenceSource;
 using static StructDefinition;
 
 namespace DeviceControl.HW
@@ -19,20 +19,20 @@ namespace DeviceControl.HW
         }
 
         /// <summary>
-        /// NONE gives NoConnect and the five paired types give Connected. Any other value,
-        /// including one outside the declared enum, gives Unknown.
+        /// NONE gives free and the five paired types give paired. Any other value, including one
+        /// outside the declared enum, gives unknown.
         /// </summary>
         private static DonglePortStateType ToDonglePortStateType(PairingDeviceType deviceType)
         {
             DonglePortStateType result = deviceType switch
             {
-                PairingDeviceType.NONE => DonglePortStateType.NoConnect,
+                PairingDeviceType.NONE => DonglePortStateType.free,
                 PairingDeviceType.DOUBLE or
                 PairingDeviceType.SINGLE_24GHZTC or
                 PairingDeviceType.SINGLE_BLE or
                 PairingDeviceType.SINGLE_BLE_CS or
-                PairingDeviceType.MULTI_BLE => DonglePortStateType.Connected,
-                _ => DonglePortStateType.Unknown,
+                PairingDeviceType.MULTI_BLE => DonglePortStateType.paired,
+                _ => DonglePortStateType.unknown,
             };
 
             return result;

@@ -1,10 +1,8 @@
-using DeviceControl.Drivers;
-using ValreDex.V1.InformationTransfer;
 using ReferenceSource;
 using System;
-using static ValreDex.ISTProSeries.StructDefinition;
+using static StructDefinition;
 
-namespace ValreDex.ISTProSeries
+namespace DeviceControl.G1000
 {
     /// <summary>G1000ハードウェアＡＰＩ</summary>
     public interface IG1000HardwareService

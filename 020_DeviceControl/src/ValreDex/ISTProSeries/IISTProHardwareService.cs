@@ -1,10 +1,9 @@
-using MappCommon;
-using ValreDex.V1;
+using DeviceControl.V1;
 using ReferenceSource;
 using System;
-using static ValreDex.ISTProSeries.StructDefinition;
+using static StructDefinition;
 
-namespace ValreDex.ISTProSeries
+namespace DeviceControl.ISTPro
 {
     /// <summary>ISTProHardwareＡＰＩ</summary>
     public interface IISTProHardwareService
@@ -64,9 +63,9 @@ namespace ValreDex.ISTProSeries
         /// <summary>OS/2.4GHz 無線方式切り替え</summary>
         /// <param name="deviceInstancePath">インスタンスパス</param>
         /// <param name="transmissionId">通信識別ID</param>
-        /// <param name="mode">OS/2.4GHz 無線方式切り替えモード</param>
+        /// <param name="isEnableMaMode">OS/2.4GHz 無線方式切り替えモード</param>
         /// <returns> 0x0:Success</returns>
-        bool SetMouseMode(String deviceInstancePath, UInt64 transmissionId, MouseMode mode);
+        bool SetMouseMode(String deviceInstancePath, UInt64 transmissionId, bool isEnableMaMode);
 
         /// <summary>Cpi Stepの一時的な変更を行う　（クラッチボタンで変更される仕様は実装されていない）</summary>
         /// <param name="deviceInstancePath">インスタンスパス</param>

@@ -1,4 +1,4 @@
-namespace ValreDex.V1
+namespace DeviceControl.V1
 {
     /// <summary>ユーザー空間のプロパティ</summary>
     public enum UserPropertyFlags : byte
