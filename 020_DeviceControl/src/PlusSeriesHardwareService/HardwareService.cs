@@ -8,7 +8,6 @@
  * Firmware updates go to the HID or BLE updater created in the constructor, and every EahpApi
  * shares the injected ReaderWriterLockSlim.
  */
-using NativeApiFunction;
 using PlusSeriesHardwareService.Eahp.v1;
 using PlusSeriesHardwareService.Models.Generic;
 using PlusSeriesHardwareService.Models.M_ER10;
@@ -16,7 +15,7 @@ using PlusSeriesHardwareService.Update;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using static NativeApiFunction.NativeApiUpdate;
+using static PlusSeriesHardwareService.NativeApiFunction;
 
 namespace PlusSeriesHardwareService;
 
@@ -275,12 +274,12 @@ public sealed class HardwareService : IUnknownPlusHardwareService, IHidPlusHardw
             // Call InitializeLink via unmanaged wrapper (Device-independent)
             var result = NativeFunctionApi.InitializeLink(devicePtr, saveIndex, (ushort)productCode);
             var type = result.transmissionType;
-            // Only Error and UnknownDevice count as failure. Every other transmission type is
-            // accepted, logged and returned.
+            // Only Invalid and Unknown (no such device) count as failure. Every other transmission
+            // type is accepted, logged and returned.
             switch (type)
             {
-                case TransmissionType.Error:
-                case TransmissionType.UnknownDevice:
+                case TransmissionType.Invalid:
+                case TransmissionType.Unknown:
                     log.LogError($"Failed to initialize link: {result.transmissionType}");
                     bindInfo = default;
                     return false;
@@ -335,27 +334,27 @@ public sealed class HardwareService : IUnknownPlusHardwareService, IHidPlusHardw
                 return false;
             }
 
-            var sytemexDevInfo = new SytemexDeviceInformation
+            var sytemexDevInfo = new NativeApiUpdate.SytemexDeviceInformation
             {
                 name = new byte[30]
             };
 
             // The buffer size equals the marshalled structure size, which is also the length
             // handed to the command.
-            IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf<SytemexDeviceInformation>());
+            IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf<NativeApiUpdate.SytemexDeviceInformation>());
             try
             {
                 Marshal.StructureToPtr(sytemexDevInfo, buffer, false);
                 // Command 0x2000 fills the buffer in place, and any nonzero return is failure. The
                 // finally block still frees the buffer and destroys the link.
-                var cmdResult = nativeApi.OperateCmd(devicePtr, bindInfo.transmissionId, 0x2000, buffer, (uint)Marshal.SizeOf<SytemexDeviceInformation>());
+                var cmdResult = nativeApi.OperateCmd(devicePtr, bindInfo.transmissionId, 0x2000, buffer, (uint)Marshal.SizeOf<NativeApiUpdate.SytemexDeviceInformation>());
                 if (cmdResult != 0)
                 {
                     result = default;
                     return false;
                 }
 
-                sytemexDevInfo = Marshal.PtrToStructure<SytemexDeviceInformation>(buffer);
+                sytemexDevInfo = Marshal.PtrToStructure<NativeApiUpdate.SytemexDeviceInformation>(buffer);
                 // The version is parsed from the returned name field as UTF-8 text after trailing
                 // NULs are stripped. For example, "V1.2.3" gives 1.2.3 and "v2" gives 2.0.0, while
                 // a blank name leaves firmware at its default.

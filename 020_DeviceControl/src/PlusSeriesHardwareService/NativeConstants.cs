@@ -2,7 +2,6 @@
  * Maps ElApiErrorCode values returned by the native layer to fixed English descriptions, with one
  * text per known code and a single fallback.
  */
-using NativeApiFunction;
 
 namespace PlusSeriesHardwareService;
 

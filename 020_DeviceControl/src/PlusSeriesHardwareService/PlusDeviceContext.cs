@@ -3,7 +3,7 @@
  * driver adapters it builds. It keeps the identifiers from the bind result, the transport address
  * that applies, the save index and the lock used for I/O.
  */
-using NativeApiFunction;
+using static PlusSeriesHardwareService.NativeApiFunction;
 
 namespace PlusSeriesHardwareService;
 

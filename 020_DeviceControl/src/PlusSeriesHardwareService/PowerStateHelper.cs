@@ -4,7 +4,6 @@
  * fault bits are merged into a single flags value. HardwareService calls this when it reads the
  * power status during a device information query.
  */
-using NativeApiFunction;
 using PlusSeriesHardwareService.Models.Generic;
 
 namespace PlusSeriesHardwareService;

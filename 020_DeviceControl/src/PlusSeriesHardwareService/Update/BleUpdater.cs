@@ -6,6 +6,7 @@
  * calls on that link, then destroy the link and free the memory in a finally block. Failures are
  * logged through the injected logger and reported as false rather than thrown.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 using Sytemex.ErrorCollector;
 

@@ -7,6 +7,7 @@
  * and frees both unmanaged blocks. Reading a firmware file's version is handed to HidUpdater over
  * the plain device path instead.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 using Sytemex.ErrorCollector;
 

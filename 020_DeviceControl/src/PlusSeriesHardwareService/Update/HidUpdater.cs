@@ -6,6 +6,7 @@
  * path, and failures are logged and returned as false. BridgeEUpdater reuses GetFileVersion from
  * this class.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 using Sytemex.ErrorCollector;
 

@@ -7,6 +7,7 @@
  * than thrown. The Task results are already completed when returned, so the out parameters are set
  * by the time a caller sees the task.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace PlusSeriesHardwareService.Update;

@@ -24,7 +24,7 @@ namespace PlusSeriesHardwareService.Eahp.v1
     /// <summary>
     /// EAHP Public API class - provides all public EAHP functions
     /// </summary>
-    public sealed class EahpApi : EahpCommandExecutor, IEahpApi
+    public sealed class EahpApi : EahpCommandExecutor
     {
         /// <summary>
         /// Turns a caught exception into the same result type a failed command returns, so callers

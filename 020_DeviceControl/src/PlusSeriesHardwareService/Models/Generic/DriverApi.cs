@@ -11,12 +11,8 @@
 using System;
 using System.Threading.Tasks;
 using Sytemex.ErrorCollector;
-using PlusSeriesHardwareService.Models.Generic.Logger;
 using PlusSeriesHardwareService.Models.M_ER10;
-using PlusSeriesHardwareService.Update.BleUpdater;
-using PlusSeriesHardwareService.Update.BridgeEUpdater;
-using PlusSeriesHardwareService.Update.HidUpdater;
-using LogLevel = PlusSeriesHardwareService.Models.Generic.Logger.LogLevel;
+using static PlusSeriesHardwareService.Update.BleUpdater;
 using HidUpdateParameters = PlusSeriesHardwareService.Update.HidUpdater.UpdateParameters;
 using BridgeEUpdateParameters = PlusSeriesHardwareService.Update.BridgeEUpdater.UpdateParameters;
 using PlusSeriesHardwareService.Eahp.v1;

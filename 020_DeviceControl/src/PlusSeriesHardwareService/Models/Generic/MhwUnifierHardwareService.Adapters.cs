@@ -7,8 +7,8 @@
  */
 using System;
 using System.Threading.Tasks;
-using PlusSeriesHardwareService.Update.BleUpdater;
-using PlusSeriesHardwareService.Update.HidUpdater;
+using static PlusSeriesHardwareService.Update.BleUpdater;
+using static PlusSeriesHardwareService.Update.HidUpdater;
 
 namespace PlusSeriesHardwareService.Models.Generic
 {

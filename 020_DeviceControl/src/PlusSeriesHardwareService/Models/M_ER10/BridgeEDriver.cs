@@ -17,9 +17,8 @@ using Sytemex.ErrorCollector;
 using PlusSeriesHardwareService.Eahp.v1;
 using PlusSeriesHardwareService.Models.Generic;
 using PlusSeriesHardwareService.Models.M_ER10.Pairing;
-using PlusSeriesHardwareService.Update.BridgeEUpdater;
-using PlusSeriesHardwareService.Update.HidUpdater;
-using static PlusSeriesHardwareService.Models.NativeApiFunction;
+using PlusSeriesHardwareService.Update;
+using static PlusSeriesHardwareService.NativeApiFunction;
 
 namespace PlusSeriesHardwareService.Models.M_ER10;
 

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using LogProvider;
 
 #pragma warning disable SYSLIB1054
 
@@ -22,7 +21,7 @@ namespace PlusSeriesHardwareService.Models.M_ER10.Pairing
     /// <summary>
     /// Pairing control wrapper class
     /// </summary>
-    public class PairingController : IPairingController, IDisposable
+    public class PairingController : IDisposable
     {
         #region Constants
 
