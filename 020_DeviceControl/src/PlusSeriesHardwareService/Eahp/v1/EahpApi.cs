@@ -2050,9 +2050,9 @@ namespace PlusSeriesHardwareService.Eahp.v1
         {
             try
             {
-                // Sends EahpCommand.CmAvailableDpiList with no buffer type and a size argument of
-                // 2, then reads the first two reply bytes as a 16-bit DPI value.
-                var result = Execute(EahpCommand.CmAvailableDpiList, new EahpCommandParameters
+                // Reads back the value SetDpiDram writes (CmDpiDram) with a size argument of 2, then
+                // reads the first two reply bytes as a 16-bit DPI value.
+                var result = Execute(EahpCommand.CmDpiDram, new EahpCommandParameters
                 {
                     AccessMode = EahpAccessMode.Read,
                     TgtPort = tgtPort

@@ -2,8 +2,8 @@
  * Two sealed adapters expose one HardwareService through the HID and BLE hardware-service
  * interfaces, forwarding every call unchanged to the owner given in the constructor. The HID
  * adapter addresses devices by instance path and report ID, the BLE adapter by a device-info
- * struct. Both share Destroy and two UpdateFw overloads, which C# picks at compile time by
- * parameter type. Neither keeps any state besides the owner.
+ * struct. Both share Destroy and the two UpdateFw overloads of IHidFwUpdatable and IBleFwUpdatable,
+ * which C# picks at compile time by parameter type. Neither keeps any state besides the owner.
  */
 using System;
 using System.Threading.Tasks;
@@ -13,7 +13,7 @@ using static PlusSeriesHardwareService.Update.HidUpdater;
 namespace PlusSeriesHardwareService.Models.Generic
 {
     /// <summary>Delegates <see cref="IHidPlusHardwareService"/> to <see cref="HardwareService"/>.</summary>
-    internal sealed class DriverHidHardwareServiceAdapter : IHidPlusHardwareService
+    internal sealed class DriverHidHardwareServiceAdapter : IHidPlusHardwareService, IHidFwUpdatable, IBleFwUpdatable
     {
         /// <summary>
         /// Not null-checked; a null owner fails only when the first call is made.
@@ -57,7 +57,7 @@ namespace PlusSeriesHardwareService.Models.Generic
     }
 
     /// <summary>Delegates <see cref="IBlePlusHardwareService"/> to <see cref="HardwareService"/>.</summary>
-    internal sealed class DriverBleHardwareServiceAdapter : IBlePlusHardwareService
+    internal sealed class DriverBleHardwareServiceAdapter : IBlePlusHardwareService, IHidFwUpdatable, IBleFwUpdatable
     {
         private readonly HardwareService owner;
 

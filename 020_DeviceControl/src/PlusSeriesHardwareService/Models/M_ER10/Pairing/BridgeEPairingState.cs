@@ -210,6 +210,11 @@ namespace PlusSeriesHardwareService.Models.M_ER10.Pairing
                         _state.PairingFail = true;  // Also set PairingFail to ensure WaitForPairingResult returns false
                         PairingUpdate?.Invoke(PairingEventType.Completed, false);  // Send failed completion event
                         Monitor.PulseAll(_stateLock);
+                        // WaitForKeypressCompletionAsync waits on the semaphore, so it is signaled too.
+                        if (_keypressSemaphore.CurrentCount == 0)
+                        {
+                            _keypressSemaphore.Release();
+                        }
                         break;
 
                     case (byte)BleToHostReportKind.SMPKeypressCompleted:
@@ -217,6 +222,10 @@ namespace PlusSeriesHardwareService.Models.M_ER10.Pairing
                         _state.KeypressCompleted = true;
                         PairingUpdate?.Invoke(PairingEventType.Completed, true);  // Send successful completion event
                         Monitor.PulseAll(_stateLock);
+                        if (_keypressSemaphore.CurrentCount == 0)
+                        {
+                            _keypressSemaphore.Release();
+                        }
                         break;
 
                     case (byte)BleToHostReportKind.SMPKeypressTimeout:
@@ -771,7 +780,8 @@ namespace PlusSeriesHardwareService.Models.M_ER10.Pairing
                 try
                 {
                     // Waits on the same semaphore as the other keypress waits, so each wake-up
-                    // comes from a press report, and the flags are read again on the next pass.
+                    // comes from a press or completion report, and the flags are read again on the
+                    // next pass.
                     if (!await _keypressSemaphore.WaitAsync(remaining))
                     {
                         lock (_stateLock)
