@@ -24,7 +24,7 @@ namespace PlusSeriesHardwareService.Eahp.v1
     /// <summary>
     /// EAHP Public API class - provides all public EAHP functions
     /// </summary>
-    public sealed class EahpApi : EahpCommandExecutor, IEahpApi
+    public sealed class EahpApi : EahpCommandExecutor
     {
         /// <summary>
         /// Turns a caught exception into the same result type a failed command returns, so callers
@@ -2050,9 +2050,9 @@ namespace PlusSeriesHardwareService.Eahp.v1
         {
             try
             {
-                // Sends EahpCommand.CmAvailableDpiList with no buffer type and a size argument of
-                // 2, then reads the first two reply bytes as a 16-bit DPI value.
-                var result = Execute(EahpCommand.CmAvailableDpiList, new EahpCommandParameters
+                // Reads back the value SetDpiDram writes (CmDpiDram) with a size argument of 2, then
+                // reads the first two reply bytes as a 16-bit DPI value.
+                var result = Execute(EahpCommand.CmDpiDram, new EahpCommandParameters
                 {
                     AccessMode = EahpAccessMode.Read,
                     TgtPort = tgtPort
