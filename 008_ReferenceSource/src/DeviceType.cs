@@ -15,4 +15,5 @@ public enum DeviceType
     Other,
     Soft,
     Hid,
+    HapticRazer,
 }

@@ -42,6 +42,14 @@ namespace MappDriver
             MOUSE_TILT = 0x1010,
             MOUSE_MOVE = 0x1011,
             /// <summary>
+            /// Mouse codes without a driver name of their own: the double click and the browser
+            /// back/forward click that the program sends, auto scroll and pin.
+            /// </summary>
+            SW_LL_UP = 0x1012,
+            SW_BS = 0x1013,
+            MOUSE_AUTOSCROLL = 0x1014,
+            MOUSE_PIN = 0x1015,
+            /// <summary>
             /// The reset code sits at offset 0x200 inside the mouse group, the same offset
             /// KEY_RESET_ALL uses inside the keyboard group.
             /// </summary>
@@ -239,6 +247,7 @@ namespace MappDriver
             CON_MEDIA_PLAY_PAUSE,
             CON_LAUNCH_MAIL,
             CON_LAUNCH_MEDIA_SELECT,
+            CON_LAUNCH_ONSCREEN_KEYBOARD,
 
             // CONSUMER END
             // APP START
@@ -252,6 +261,10 @@ namespace MappDriver
             APP_MODE_SELECT = 0x4004,
             APP_CURSOR_SPEED_SELECT = 0x4005,
             APP_SPECIFIC_FOREGROUND_APP_OPERATION = 0x4006,
+            /// <summary>
+            /// Reported when a button with an app function is released, whichever the function.
+            /// </summary>
+            SETUP = 0x4007,
             // APP END
             // DRIVER START
             DRIVER_UNDEFINED = 0x5000,
@@ -260,6 +273,7 @@ namespace MappDriver
             /// never reaches the config array.
             /// </summary>
             DRIVER_HWINPUT_OFF = 0x5001,
+            DRIVER_HWINPUT_CPI_SWITCH = 0x5002,
             /// <summary>
             /// Codes 0x51xx form a separate sub-range of the driver group, apart from 0x5001.
             /// </summary>
@@ -284,6 +298,11 @@ namespace MappDriver
             /// </summary>
             BUTTON_UP = 0x01,//MACRO_BUTTON_UP
             BUTTON_DOWN = 0x02,//MACRO_BUTTON_DOWN
+            /// <summary>
+            /// Direction of SW_BS: browser back or forward.
+            /// </summary>
+            BACK = 0x03,
+            FOR = 0x04,
 
             // MOUSE
             MOUSE_UP = 0x01,//MOUSE_BUTTON_UP

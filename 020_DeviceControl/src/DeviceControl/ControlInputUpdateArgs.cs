@@ -1,4 +1,4 @@
-using MappDriver.FullFunctionDefinition;
+using static MappDriver.FullFunctionDefinition;
 using ReferenceSource;
 
 namespace DeviceControl

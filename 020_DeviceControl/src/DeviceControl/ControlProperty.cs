@@ -33,6 +33,18 @@ public enum ControlProperty
     Hw_UpdatePortDevice,
     Hw_SetMaModeCpi,
     Hw_SetMaModeCpiTempVal,
+    ConnectedChildDevice,
+    DisconnectedChildDevice,
+    RequestKeepAlive,
+    ReapplyFilterConfig,
+    Hw_ConnectScannedDevice,
+    Hw_HwControlModeEnabled,
+    Hw_HwControlModeDisabled,
+    Hw_StartChildDeviceMonitoring,
+    System_MaControlModeEnabled,
+    System_MaControlModeDisabled,
+    Hw_Control,
+    Hw_SwControl,
 }
 
 /// <summary>
@@ -54,6 +66,11 @@ public enum ReadProperty
     Hw_IsPortConnect,
     Hw_IsPairing,
     Hw_ConnectId,
+    Sw_ControlledChildDeviceList,
+    PlusSeries_UserSetting,
+    GR10_PortPairedState,
+    ER10_PortPairedState,
+    Hw_AvailableCommands,
 }
 
 /// <summary>
@@ -72,5 +89,6 @@ public enum WriteProperty
     Hw_EditMacroCmd,
     Hw_EditMacroAction,
     Hw_EditProfileName,
-    Hw_RemoveProfile
+    Hw_RemoveProfile,
+    PlusSeries_UserSetting
 }

@@ -9,6 +9,12 @@ namespace DeviceControl
 
         public FunctionSettingItem FunctionSetting { get; private set; }
 
+        /// <summary>
+        /// Id of the selected profile's content; the controllers compare it to tell a new
+        /// assignment from a repeat of the current one.
+        /// </summary>
+        public string AssignmentContentId { get; private set; }
+
         public bool IsEnabled { get; private set; }
 
         /// <summary>
@@ -18,7 +24,7 @@ namespace DeviceControl
         public ControlledDeviceArgs(FunctionSettingSelector selector, string foregroundAppPath)
         {
             CurrentForegroundAppFileName = Path.GetFileName(foregroundAppPath);
-            FunctionSetting = selector.GetForegroundAppFunctionSetting(foregroundAppPath);
+            (AssignmentContentId, FunctionSetting) = selector.GetForegroundAppFunctionSetting(foregroundAppPath);
             IsEnabled = selector.IsSettingEnable;
         }
         /// <summary>
@@ -28,7 +34,7 @@ namespace DeviceControl
         public ControlledDeviceArgs(FunctionSettingSelector selector)
         {
             CurrentForegroundAppFileName = string.Empty;
-            FunctionSetting = selector.GetDefaultSelectedFunctionSetting();
+            (AssignmentContentId, FunctionSetting) = selector.GetForegroundAppFunctionSetting(string.Empty);
             IsEnabled = selector.IsSettingEnable;
         }
 

@@ -11,6 +11,7 @@
 using Sytemex.ErrorCollector;
 using ReferenceSource;
 using System.Runtime.CompilerServices;
+using Timer = System.Threading.Timer;
 
 namespace DeviceControl
 {
@@ -372,7 +373,7 @@ namespace DeviceControl
         /// event data by VendorId, ProductId and RevisionUi on a different composite or Bluetooth
         /// HID path than the caller. For each match, the whole event goes to the parent device
         /// through Control. Returns false when the data has the wrong shape or the list is not a
-        /// non-empty IFilterDriverHwDeviceInfo array.
+        /// non-empty IFilterDriverDeviceInfo array.
         /// </summary>
         private bool BroadcastToMatchingChildDevices(IReadOnlyControlledDevice device, IReadOnlyControlledDevice caller, DeviceStateBroadcastEventArgs broadcastEventArgs)
         {
@@ -382,7 +383,7 @@ namespace DeviceControl
             }
 
             var result = device.Read(ReadProperty.Sw_ControlledChildDeviceList, null);
-            if (result is not IFilterDriverHwDeviceInfo[] infos || infos.Length == 0)
+            if (result is not IFilterDriverDeviceInfo[] infos || infos.Length == 0)
             {
                 return false;
             }

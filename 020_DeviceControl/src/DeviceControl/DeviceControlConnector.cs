@@ -15,7 +15,6 @@ using DeviceControl.HW.Plus.M_ER10;
 using DeviceControl.HW.Pro.G1000Series;
 using DeviceControl.HW.Pro.ISTProSeries;
 using DeviceControl.SW.FilterDriver;
-using DeviceControl.Interface;
 using DeviceControlPropertyCollector;
 using DeviceDetection;
 using DeviceSettingReader;
@@ -209,7 +208,7 @@ namespace DeviceControl
                     {
                         // Only the identifier half of the pair is used. It is built as a dongle
                         // device type from the port device's own vendor, product and revision.
-                        IDeviceIdentifier key = deviceCollection.CreateDeviceIdentifier(info.VendorId, info.ProductId, info.Revision, ReferenceSource.DeviceType.DongleDevice).Item2;
+                        IDeviceIdentifier key = deviceCollection.CreateDeviceIdentifier(info.VendorId, info.ProductId, info.Revision, ReferenceSource.DeviceType.HardwareFeature).Item2;
                         FunctionSettingSelector setting = functionSettingBuilder.Create(info.VendorId, info.ProductId, info.Revision);
                         // The port serial and the identifier-plus-args pair travel together as the
                         // value of Hw_UpdatePortDevice, sent to the controller that raised the
@@ -836,7 +835,7 @@ namespace DeviceControl
                                     {
                                         if (serial.SequenceEqual(device.SerialNumber))
                                         {
-                                            var (hasKey, key) = deviceCollection.CreateDeviceIdentifier(device.VendorId, device.ProductId, device.Revision, ReferenceSource.DeviceType.DongleDevice);
+                                            var (hasKey, key) = deviceCollection.CreateDeviceIdentifier(device.VendorId, device.ProductId, device.Revision, ReferenceSource.DeviceType.HardwareFeature);
                                             // A missing key leaves the inner loop; result keeps
                                             // any earlier match, and the scan moves on to the next
                                             // property.

@@ -11,5 +11,10 @@ public enum DeviceStateNotificationType
     OnInitDonglePortDevice,
     OnPairingTimeout,
     DisplayToast,
-    FwUpdateState
+    FwUpdateState,
+    OnDonglePortDeviceConnectionChanged,
+    PairingCompleted,
+    PinCodeReceived,
+    PinPressProgress,
+    ScanDevicesDetected
 }

@@ -1,11 +1,10 @@
-using ValreDex;
-
 namespace DeviceControl;
 
 /// <summary>
 /// Exposes the hardware serial that connector calls use to pick a device.
 /// </summary>
-internal interface IFilterDriverHwDeviceInfo
+public interface IFilterDriverHwDeviceInfo : IFilterDriverDeviceInfo
 {
     byte[] Serial { get; }
+    ushort Revision { get; }
 }

@@ -4,7 +4,7 @@ namespace DeviceControl;
 
 /// <summary>
 /// Contract for a device driven by the tool, with a lifecycle plus untyped Read, Control and Write
-/// by property.
+/// by property. Devices the software sets also implement ISwControlledDevice.
 /// </summary>
 public interface IReadOnlyControlledDevice
 {
@@ -16,8 +16,6 @@ public interface IReadOnlyControlledDevice
     string DeviceInstancePath { get; }
     DeviceType DeviceType { get; }
 
-    ControlledDeviceArgs CurrentControlDevice { get; }
-
     event EventHandler DeviceStateUpdate;
 
     State CurrentState { get; }
@@ -26,9 +24,6 @@ public interface IReadOnlyControlledDevice
     /// Each lifecycle call reports success as bool, and CurrentState reflects the result.
     /// </summary>
     bool Initialize();
-    bool Start(ControlledDeviceArgs args);
-    bool Update( ControlledDeviceArgs args );
-    bool Stop();
     bool Destroy();
 
     /// <summary>

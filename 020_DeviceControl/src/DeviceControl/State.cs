@@ -8,7 +8,8 @@ public enum State
     Invalid,
     Initialized,
     Started,
-    Stopped
+    Stopped,
+    Initializing
 }
 
 /// <summary>
@@ -18,7 +19,9 @@ public enum HwState
 {
     Invalid,
     Initialized,
-    HwIoInitialized
+    HwIoInitialized,
+    None,
+    Unknown
 }
 
 /// <summary>

@@ -1,6 +1,6 @@
 using ReferenceSource;
 
-namespace DeviceControl.FunctionExecute;
+namespace DeviceControl.SW.FunctionExecute;
 
 /// <summary>
 /// Callback that reports a function trigger on a button position and returns whether it was

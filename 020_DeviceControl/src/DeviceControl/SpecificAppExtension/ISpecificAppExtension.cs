@@ -1,7 +1,7 @@
-using MappDriver.NativeMethods;
+using static MappDriver.NativeMethods;
 using ReferenceSource;
 
-namespace DeviceControl.SpecificAppExtension;
+namespace DeviceControl.SW.SpecificAppExtension;
 
 /// <summary>
 /// Per-application override. A function is first matched against the foreground executable name.
@@ -12,6 +12,6 @@ internal interface ISpecificAppExtension
     /// <summary>
     /// The bool tells whether the returned config is to be used.
     /// </summary>
-    internal ValueTuple<bool, MAPP_FUNCTION_CONFIG> CreateMappFunctionConfig( DeviceControlPropertyCollector.Function func, string foregroundAppFileName );
+    internal (bool isSuccess, MAPP_FUNCTION_CONFIG functionConfig) CreateMappFunctionConfig( DeviceControlPropertyCollector.Function func, string foregroundAppFileName );
     internal bool Execute( SettingFunctionNumber functionNumber, string foregroundAppFileName );
 }

@@ -115,7 +115,7 @@ namespace DeviceControl.SW.FilterDriver
             UsbCompositeOrBtHidInstancePath = setting.UsbCompositeOrBtHidInstancePath;
 
             FunctionRun = new MouseAssistantFeature();
-            CurrentSettingMode =  DeviceSetting.FunctionSettingMode.NormalMode;
+            CurrentSettingMode =  DeviceSetting.FunctionSettingMode.Main;
             CurrentCursorSpeed = CurrentControlDevice.FunctionSetting.SpeedSetting.PointerSpeed;
         }
 
@@ -195,28 +195,28 @@ namespace DeviceControl.SW.FilterDriver
             }
 
             // Every update resets the speed to the profile value, dropping any speed a
-            // CursorButton toggle had set.
+            // CursorSwitch toggle had set.
             CurrentCursorSpeed = args.FunctionSetting.SpeedSetting.PointerSpeed;
             // A new assignment content ends any running gesture and returns to normal mode, so the
             // new config is built from the normal button set.
             if (CurrentControlDevice.AssignmentContentId != args.AssignmentContentId)
             {
                 var notificationType = None;
-                if (CurrentSettingMode == DeviceSetting.FunctionSettingMode.GestureMode)
+                if (CurrentSettingMode == DeviceSetting.FunctionSettingMode.Sub)
                 {
-                    notificationType = GestureEnd;
-                    CurrentSettingMode = DeviceSetting.FunctionSettingMode.NormalMode;
+                    notificationType = ModeChange_Main;
+                    CurrentSettingMode = DeviceSetting.FunctionSettingMode.Main;
                 }
 
                 Gesture.EndGesture(DeviceInstancePath);
                 // For an enabled mouse with a foreground app name, the toast becomes
-                // SpecificAppSetting and replaces GestureEnd; otherwise a toast is shown only if
+                // ProfileChange and replaces ModeChange_Main; otherwise a toast is shown only if
                 // gesture mode was left.
                 if (args.CurrentForegroundAppFileName != string.Empty && args.IsEnabled && this.DeviceType == ReferenceSource.DeviceType.Mouse)
                 {
-                    notificationType = SpecificAppSetting;
+                    notificationType = ProfileChange;
                 }
-                if (notificationType is GestureEnd or SpecificAppSetting)
+                if (notificationType is ModeChange_Main or ProfileChange)
                 {
                     OnDeviceStateUpdate(DeviceStateNotificationType.DisplayToast, new ToastDisplay(notificationType,
                         HardwareConfig.DeviceName,new[] { args.FunctionSetting.ProfileName }));
@@ -390,7 +390,7 @@ namespace DeviceControl.SW.FilterDriver
                 case ReferenceSource.DeviceType.Keyboard:
                     var keyboardHardwareConfig = MappConverter.ToKeyboardHardwareConfig(VendorId, ProductId, Revision, HardwareConfig);
                     return Installer.UpdateHardwareConfig(DriverInstancePath, keyboardHardwareConfig);
-                case ReferenceSource.DeviceType.ConsumerControl:
+                case ReferenceSource.DeviceType.Consumer:
                     var consumerHardwareConfig = MappConverter.ToConsumerHardwareConfig(VendorId, ProductId, Revision, HardwareConfig);
                     return Installer.UpdateHardwareConfig(DriverInstancePath, consumerHardwareConfig);
                 case ReferenceSource.DeviceType.HapticRazer:
@@ -503,7 +503,7 @@ namespace DeviceControl.SW.FilterDriver
         }
 
         /// <summary>
-        /// Called back from a running function: GestureClick toggles the setting mode, CursorButton
+        /// Called back from a running function: Mode toggles the setting mode, CursorSwitch
         /// toggles the pointer speed, and any other number does nothing and returns false.
         /// </summary>
         protected virtual bool StateUpdateCallback(
@@ -511,8 +511,8 @@ namespace DeviceControl.SW.FilterDriver
             ReferenceSource.ButtonType pos)
             => no switch
             {
-                ReferenceSource.SettingFunctionNumber.GestureClick => ToggleSettingMode(pos),
-                ReferenceSource.SettingFunctionNumber.CursorButton => ToggleCursorSpeed(pos),
+                ReferenceSource.SettingFunctionNumber.Mode => ToggleSettingMode(pos),
+                ReferenceSource.SettingFunctionNumber.CursorSwitch => ToggleCursorSpeed(pos),
                 _ => false
             };
 
@@ -545,20 +545,20 @@ namespace DeviceControl.SW.FilterDriver
             Gesture.EndGesture(DeviceInstancePath);
 
             CurrentSettingMode =
-                (CurrentSettingMode == DeviceSetting.FunctionSettingMode.NormalMode)
-                    ? DeviceSetting.FunctionSettingMode.GestureMode
-                    : DeviceSetting.FunctionSettingMode.NormalMode;
+                (CurrentSettingMode == DeviceSetting.FunctionSettingMode.Main)
+                    ? DeviceSetting.FunctionSettingMode.Sub
+                    : DeviceSetting.FunctionSettingMode.Main;
             OnDeviceStateUpdate(ControlProperty.UpdateFunctionSettingMode,
                 (new FilterDriverDeviceInfo(this), CurrentSettingMode));
 
             switch (CurrentSettingMode)
             {
-                case DeviceSetting.FunctionSettingMode.NormalMode:
-                    OnDeviceStateUpdate(DeviceStateNotificationType.DisplayToast, new ToastDisplay(GestureEnd,
+                case DeviceSetting.FunctionSettingMode.Main:
+                    OnDeviceStateUpdate(DeviceStateNotificationType.DisplayToast, new ToastDisplay(ModeChange_Main,
                         HardwareConfig.DeviceName,new[]{CurrentControlDevice.FunctionSetting.ProfileName}));
                     break;
-                case DeviceSetting.FunctionSettingMode.GestureMode:
-                    OnDeviceStateUpdate(DeviceStateNotificationType.DisplayToast, new ToastDisplay(GestureActive,
+                case DeviceSetting.FunctionSettingMode.Sub:
+                    OnDeviceStateUpdate(DeviceStateNotificationType.DisplayToast, new ToastDisplay(ModeChange_Sub,
                         HardwareConfig.DeviceName,new[]{CurrentControlDevice.FunctionSetting.ProfileName}));
                     break;
             }

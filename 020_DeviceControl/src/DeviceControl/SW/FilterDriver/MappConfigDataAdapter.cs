@@ -10,7 +10,7 @@
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
-using static DeviceControl.SW.ReferenceSource;
+using ReferenceSource;
 using static MappDriver.FullFunctionDefinition;
 
 namespace DeviceControl.SW.FilterDriver
@@ -158,7 +158,7 @@ namespace DeviceControl.SW.FilterDriver
     /// </summary>
     internal class FunctionConfig
     {
-        internal FunctionConfig(MappFunc no, MappOperation op = MappOperation.No_Operation)
+        internal FunctionConfig(MappFunc no, MappOperation op = MappOperation.NONE)
         {
             No = (ushort)no;
             Operation = (byte)op;
@@ -180,48 +180,52 @@ namespace DeviceControl.SW.FilterDriver
         internal static readonly IReadOnlyDictionary<ButtonType, int> ButtonTypeToMAPP_CONFIG_BUTTON
             = new Dictionary<ButtonType, int>()
             {
-                { ButtonType.ProfileWheelUp,     8 },
-                { ButtonType.ProfileWheelDown,   9 },
-                { ButtonType.ProfileTiltLeft,   10 },
-                { ButtonType.ProfileTiltRight,  11 }
+                { ButtonType.WheelUp,     8 },
+                { ButtonType.WheelDown,   9 },
+                { ButtonType.TiltLeft,   10 },
+                { ButtonType.TiltRight,  11 }
             };
 
         /// <summary>
-        /// Gives the driver function and operation for each setting. Unassign, Nop, ClickDouble,
-        /// MouseMode and MacroCustomBuild all map to App_Nop. The four scroll directions share
-        /// Wheel_F or Wheel_B and differ only by operation. Settings missing from the table have no
-        /// entry here.
+        /// Gives the driver function and operation for each setting. None, Nop, DoubleClick, Mode
+        /// and Macro all map to APP_MACRO, which the app handles. The four scroll directions share
+        /// MOUSE_WHEEL or MOUSE_TILT and differ only by operation. Settings missing from the table
+        /// have no entry here. Gesture goes to the app's gesture code, whose press starts the
+        /// stroke, and CursorHold to the driver's temporary pointer speed, whose data MappConverter
+        /// fills.
         /// </summary>
         internal static readonly IReadOnlyDictionary<SettingFunctionNumber, FunctionConfig> ConvertToDriverFunction =
         new Dictionary<SettingFunctionNumber, FunctionConfig>()
         {
-            { SettingFunctionNumber.Cursor_No_Change,    new(MappFunc.Cursor_Move) },
-            { SettingFunctionNumber.ClickLeft,           new(MappFunc.Mouse_LeftClick) },
-            { SettingFunctionNumber.ClickRight,          new(MappFunc.Mouse_RightClick) },
-            { SettingFunctionNumber.ClickMiddle,         new(MappFunc.Mouse_MiddleClick) },
-            { SettingFunctionNumber.ScrollUp,            new(MappFunc.Wheel_F, MappOperation.Repeat) },
-            { SettingFunctionNumber.ScrollDown,          new(MappFunc.Wheel_F, MappOperation.Repeat_Wheel_B) },
-            { SettingFunctionNumber.ScrollLeft,          new(MappFunc.Wheel_B, MappOperation.Repeat_Tilt) },
-            { SettingFunctionNumber.ScrollRight,         new(MappFunc.Wheel_B, MappOperation.Repeat_Wheel_F) },
-            { SettingFunctionNumber.AcBack,              new(MappFunc.Cursor_Back) },
-            { SettingFunctionNumber.AcForward,           new(MappFunc.Cursor_Forward) },
-            { SettingFunctionNumber.AutoScroll,         new(MappFunc.Mouse_AutoScroll) },
-            { SettingFunctionNumber.Disable,            new(MappFunc.App_Keydown) },
-            { SettingFunctionNumber.Unassign,           new(MappFunc.App_Nop) },
-            { SettingFunctionNumber.Nop,                new(MappFunc.App_Nop) },
-            { SettingFunctionNumber.ClickDouble,        new(MappFunc.App_Nop) },
-            { SettingFunctionNumber.AcControlPanel,     new(MappFunc.Cursor_Control_Panel) },
-            { SettingFunctionNumber.AcPin,              new(MappFunc.Cursor_Pin) },
-            { SettingFunctionNumber.BindingA,            new(MappFunc.Cursor_Move) },
-            { SettingFunctionNumber.MouseMode,             new(MappFunc.App_Nop) },
-            { SettingFunctionNumber.Pause,          new(MappFunc.Keyboard_Function_Pause) },
-            { SettingFunctionNumber.PrintScreen,    new(MappFunc.Keyboard_Function_Insert) },
-            { SettingFunctionNumber.MacroCustomBuild,   new(MappFunc.App_Nop) },
-            { SettingFunctionNumber.MacroSearch,    new(MappFunc.Media_Function_Find) },
-            { SettingFunctionNumber.MacroBrowser,            new(MappFunc.Application_HomePage) },
-            { SettingFunctionNumber.MacroMultimediaPlayer,   new(MappFunc.Application_Media) },
-            { SettingFunctionNumber.MacroOnscreenKeyboard,   new(MappFunc.Application_OnScreenKeyboard) },
-            { SettingFunctionNumber.DpiCycle, new(MappFunc.Hw_CpiSwitch)},
+            { SettingFunctionNumber.Cursor_No_Change,    new(MappFunc.MOUSE_MOVE) },
+            { SettingFunctionNumber.LeftClick,           new(MappFunc.MOUSE_BUTTON1) },
+            { SettingFunctionNumber.RightClick,          new(MappFunc.MOUSE_BUTTON2) },
+            { SettingFunctionNumber.MiddleClick,         new(MappFunc.MOUSE_BUTTON3) },
+            { SettingFunctionNumber.UpScroll,            new(MappFunc.MOUSE_WHEEL, MappOperation.MOUSE_WHEEL_UP) },
+            { SettingFunctionNumber.DownScroll,          new(MappFunc.MOUSE_WHEEL, MappOperation.MOUSE_WHEEL_DOWN) },
+            { SettingFunctionNumber.LeftScroll,          new(MappFunc.MOUSE_TILT, MappOperation.MOUSE_TILT_LEFT) },
+            { SettingFunctionNumber.RightScroll,         new(MappFunc.MOUSE_TILT, MappOperation.MOUSE_TILT_RIGHT) },
+            { SettingFunctionNumber.BrowserBack,              new(MappFunc.MOUSE_BUTTON4) },
+            { SettingFunctionNumber.BrowserForward,           new(MappFunc.MOUSE_BUTTON5) },
+            { SettingFunctionNumber.QuickAutoScroll,         new(MappFunc.MOUSE_AUTOSCROLL) },
+            { SettingFunctionNumber.Off,            new(MappFunc.DRIVER_HWINPUT_OFF) },
+            { SettingFunctionNumber.None,           new(MappFunc.APP_MACRO) },
+            { SettingFunctionNumber.Nop,                new(MappFunc.APP_MACRO) },
+            { SettingFunctionNumber.DoubleClick,        new(MappFunc.APP_MACRO) },
+            { SettingFunctionNumber.ControlPanelOpen,     new(MappFunc.APP_LAUNCHER) },
+            { SettingFunctionNumber.AcPin,              new(MappFunc.MOUSE_PIN) },
+            { SettingFunctionNumber.BindingA,            new(MappFunc.MOUSE_MOVE) },
+            { SettingFunctionNumber.Mode,             new(MappFunc.APP_MACRO) },
+            { SettingFunctionNumber.Pause,          new(MappFunc.KEY_PAUSE) },
+            { SettingFunctionNumber.PrintScreen,    new(MappFunc.KEY_SNAPSHOT) },
+            { SettingFunctionNumber.Macro,   new(MappFunc.APP_MACRO) },
+            { SettingFunctionNumber.MacroSearch,    new(MappFunc.CON_BROWSER_SEARCH) },
+            { SettingFunctionNumber.MacroBrowser,            new(MappFunc.CON_BROWSER_HOME) },
+            { SettingFunctionNumber.MacroMultimediaPlayer,   new(MappFunc.CON_LAUNCH_MEDIA_SELECT) },
+            { SettingFunctionNumber.MacroOnscreenKeyboard,   new(MappFunc.CON_LAUNCH_ONSCREEN_KEYBOARD) },
+            { SettingFunctionNumber.DpiCycle, new(MappFunc.DRIVER_HWINPUT_CPI_SWITCH)},
+            { SettingFunctionNumber.Gesture,          new(MappFunc.APP_GESTURE) },
+            { SettingFunctionNumber.CursorHold,       new(MappFunc.DRIVER_MOUSE_TMPCURSORSPEED) },
         };
     }
 }

@@ -12,7 +12,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using static DeviceControl.SW.SpecificAppExtension.FunctionsHandler;
 using static MappDriver.NativeMethods;
-using MB = ReferenceSource.MouseButtonType;
+using MB = ReferenceSource.ButtonType;
 using SettingFunctionNumber = ReferenceSource.SettingFunctionNumber;
 using static MacroInputProcess.MultiInputConverter;
 using static MappDriver.FullFunctionDefinition;
@@ -221,10 +221,10 @@ namespace DeviceControl.SW.FilterDriver
         }
 
         /// <summary>
-        /// All 12 slots start empty. LeftSide, RightSide, ScrollToTop and ScrollToClickable go to
+        /// All 12 slots start empty. WheelUp, WheelDown, TiltLeft and TiltRight go to
         /// fixed slots from MappConverterMap and are skipped when they have no function. Every
-        /// other button takes the next free running slot, g. Example: list [A, LeftSide, B]: A
-        /// takes slot 0, LeftSide its mapped slot, B slot 1.
+        /// other button takes the next free running slot, g. Example: list [A, WheelUp, B]: A
+        /// takes slot 0, WheelUp its mapped slot, B slot 1.
         /// </summary>
         private static MAPP_FUNCTION_CONFIG[] CreateFunctionConfig(
             IReadOnlyDictionary<ReferenceSource.ButtonType, DeviceControlPropertyCollector.Function> mode,
@@ -243,10 +243,10 @@ namespace DeviceControl.SW.FilterDriver
             {
                 switch (buttonType)
                 {
-                    case MB.LeftSide:
-                    case MB.RightSide:
-                    case MB.ScrollToTop:
-                    case MB.ScrollToClickable:
+                    case MB.WheelUp:
+                    case MB.WheelDown:
+                    case MB.TiltLeft:
+                    case MB.TiltRight:
                         if (MappConverterMap.ButtonTypeToMAPP_CONFIG_BUTTON.TryGetValue(buttonType, out int APP_BUTTON_INDEX) && mode.ContainsKey(buttonType))
                             buttonConfig[APP_BUTTON_INDEX] = CreateFunctionConfig(mode[buttonType], foregroundAppName);
                         continue;
@@ -255,8 +255,8 @@ namespace DeviceControl.SW.FilterDriver
                 if (!mode.ContainsKey(buttonType))
                 {
                     // A button with no setting in this mode still takes a slot, filled with the
-                    // Default function, so later buttons keep their positions.
-                    buttonConfig[g] = CreateFunctionConfig(SettingFunctionNumber.Default, buttonType, foregroundAppName);
+                    // None function, so later buttons keep their positions.
+                    buttonConfig[g] = CreateFunctionConfig(SettingFunctionNumber.None, buttonType, foregroundAppName);
                 }
                 else
                 {
@@ -290,7 +290,7 @@ namespace DeviceControl.SW.FilterDriver
             var config = new MAPP_FUNCTION_CONFIG();
             config.Init();
             // デフォルト: キー割り当て
-            config.No = (ushort)MappFunc.KeyboardKeyNumber;
+            config.No = (ushort)MappFunc.KEY_MULTIINPUT;
             if (MappConverterMap.ConvertToDriverFunction.TryGetValue(func.Number, out var convertedFunction))
             {
                 config.No = convertedFunction.No;
@@ -298,14 +298,14 @@ namespace DeviceControl.SW.FilterDriver
             }
             switch ((MappFunc)config.No)
             {
-                case MappFunc.KeyboardKeyNumber:
+                case MappFunc.KEY_MULTIINPUT:
                     // キー割り当ての場合のデータ作成
                     config.Data = ToMappFunctionConfigData(func.InputKey);
                     break;
                 // For the app-launch range of driver functions, the first bytes of Data hold the
                 // encoded number, Guid and button, which UpdateInput later matches against the
                 // RandomId the driver returns.
-                case >= MappFunc.ExecuteProgram and <= MappFunc.PowershellExecute:
+                case >= MappFunc.APP_GESTURE and <= MappFunc.APP_SPECIFIC_FOREGROUND_APP_OPERATION:
                     if (config.Data is not null)
                     {
                         // アプリ機能の場合dataに識別子を設定
@@ -315,7 +315,7 @@ namespace DeviceControl.SW.FilterDriver
                             Marshal.SizeOf(asmConfigData));
                     }
                     break;
-                case MappFunc.NativePointerHold when config.Data is not null:
+                case MappFunc.DRIVER_MOUSE_TMPCURSORSPEED when config.Data is not null:
                     // The hold value is multiplied by 1000 before being stored; for example, 2
                     // becomes 2000.
                     config.Data[0] = (ushort)(func.PointerHold * 1000);

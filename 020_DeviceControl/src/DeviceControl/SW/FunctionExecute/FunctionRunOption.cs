@@ -3,8 +3,8 @@
  * MouseAssistantFeature.Execute, with every property fixed at construction. The constructor keeps
  * only the data that the chosen function uses and fills the rest with empty values. This lets
  * executors read the gesture lists, macro keys or launch path without null checks. The second
- * constructor adds the temporary CPI information used by the HwDpiSwitching and FUNCTION_CPI_TEMP
- * paths.
+ * constructor adds the temporary CPI information used by the HwDeviceCpiTemp and
+ * APP_CURSOR_SPEED_SELECT paths.
  */
 using Gesture;
 using System;
@@ -14,6 +14,7 @@ using DeviceControlPropertyCollector;
 using MappDriver;
 using ReferenceSource;
 using UserSettingReader;
+using GestureItem = DeviceControlPropertyCollector.GestureItem;
 
 namespace DeviceControl.SW.FunctionExecute
 {
@@ -55,10 +56,10 @@ namespace DeviceControl.SW.FunctionExecute
 			MacroSender = macroSender;
 			FeatureUpdate = updateFunction;
 
-			// Gesture data is kept only for GestureFunction, and here gestureArray must not be
+			// Gesture data is kept only for Gesture, and here gestureArray must not be
 			// null, because Select throws on null. Every other setting gets an empty list, stroke
 			// display off and an empty array, whatever was passed in.
-			if (setting == SettingFunctionNumber.GestureFunction)
+			if (setting == SettingFunctionNumber.Gesture)
 			{
 				GestureEntries = gestureArray
 					.Select(i => new RegistrationGesture(i.Direction, i.Explain))
@@ -74,15 +75,15 @@ namespace DeviceControl.SW.FunctionExecute
 			}
 
 			DeviceKey = deviceKey;
-			// Macro keys are kept only for MacroFunction and MacroReFunction. Any other setting
-			// gets an empty array, so a JUMP press for another function sends an empty macro.
-			MacroOperationArray = setting is SettingFunctionNumber.MacroFunction or SettingFunctionNumber.MacroReFunction
+			// Macro keys are kept only for Macro and MacroReFunction. Any other setting
+			// gets an empty array, so an APP_MACRO press for another function sends an empty macro.
+			MacroOperationArray = setting is SettingFunctionNumber.Macro or SettingFunctionNumber.MacroReFunction
 				? macroInputKey
 				: Array.Empty<string>();
-			// Only ControllApp gets a launch path, the Windows Control Panel launcher. Every other
-			// setting gets an empty string, which the MACRO branch passes to the launcher
+			// Only ControlPanelOpen gets a launch path, the Windows Control Panel launcher. Every other
+			// setting gets an empty string, which the APP_LAUNCHER branch passes to the launcher
 			// unchanged.
-			ApplicationLaunchPath = setting == SettingFunctionNumber.ControllApp ? "control.exe" : "";
+			ApplicationLaunchPath = setting == SettingFunctionNumber.ControlPanelOpen ? "control.exe" : "";
 
 			// FunctionsHandler uses this name to decide whether an app-specific extension handles
 			// the press.
@@ -124,9 +125,9 @@ namespace DeviceControl.SW.FunctionExecute
 			// property is set. An instance built with the first constructor keeps IsApplyHwCpiTemp
 			// false.
 			IsApplyHwCpiTemp = isApplyHwCpiTemp;
-			// The supplied CPI data is kept only for HwDpiSwitching. Every other setting gets a
+			// The supplied CPI data is kept only for HwDeviceCpiTemp. Every other setting gets a
 			// default-constructed HwDeviceCpiTemp instead.
-			HwHwDeviceCpiTemp = setting == SettingFunctionNumber.HwDpiSwitching ? hwHwDeviceCpiTemp : new HwDeviceCpiTemp(); // 不要なメモリを確保しない
+			HwHwDeviceCpiTemp = setting == SettingFunctionNumber.HwDeviceCpiTemp ? hwHwDeviceCpiTemp : new HwDeviceCpiTemp(); // 不要なメモリを確保しない
 		}
 
 		/// <summary>

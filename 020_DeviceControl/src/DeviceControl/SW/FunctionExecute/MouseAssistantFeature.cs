@@ -1,10 +1,11 @@
 /*
  * Runs the function assigned to a button according to the button state held in FunctionRunOption.
- * Execute branches on AppButtonState: a CLICK press starts capturing a gesture, and the SETUP
+ * Execute branches on AppButtonState: an APP_GESTURE press starts capturing a gesture, and the SETUP
  * state ends it and matches its directions. GestureExecute then runs the matched function. For
  * macros, the control panel and DPI display it builds a new option and calls back into Execute.
- * App-specific extensions get the first chance in GestureExecute and own the SPECIAL_FUNCTION
- * state. StartGesture and EndGesture are both given the option's DeviceKey.
+ * App-specific extensions get the first chance in GestureExecute and own the
+ * APP_SPECIFIC_FOREGROUND_APP_OPERATION state. StartGesture and EndGesture are both given the
+ * option's DeviceKey.
  */
 using System;
 using System.Collections.Generic;
@@ -39,7 +40,7 @@ namespace DeviceControl.SW.FunctionExecute
 			RegistryWatcher.ISwapMouseButtonsWatcher swapMouseButtonsWatcher)
 		{
 			// Extensions are asked first. For example, horizontal scrolling in the spreadsheet is
-			// posted as scroll-bar messages and returns here, so the driver's SW_HSCROLL below is
+			// posted as scroll-bar messages and returns here, so the driver's MOUSE_TILT below is
 			// skipped.
 			if (SpecificAppExtension.FunctionsHandler.Execute(settingFunction, option.ForegroundAppName))
 			{
@@ -49,53 +50,53 @@ namespace DeviceControl.SW.FunctionExecute
 			bool ret;
 			switch (settingFunction)
 			{
-				case SettingFunctionNumber.OriginalLeftClick:
-					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.SW_L_UP, 1);
+				case SettingFunctionNumber.LeftClick:
+					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.MOUSE_BUTTON1, 1);
 					break;
-				case SettingFunctionNumber.OriginalRightClick:
-					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.SW_R_UP, 1);
+				case SettingFunctionNumber.RightClick:
+					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.MOUSE_BUTTON2, 1);
 					break;
-				case SettingFunctionNumber.Invalid:
+				case SettingFunctionNumber.Off:
 					ret = true;
 					break;
 				case SettingFunctionNumber.ClickOneTimeFunction:
 					// ターボ機能（マクロ1回）
 					if (swapMouseButtonsWatcher != null && swapMouseButtonsWatcher.IsPrimaryClickRight)
 					{
-						ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.SW_R_UP, 2);
+						ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.MOUSE_BUTTON2, 2);
 					}
 					else
 					{
-						ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.SW_L_UP, 2);
+						ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.MOUSE_BUTTON1, 2);
 					}
 					break;
-				case SettingFunctionNumber.MouseMiddleClick:
+				case SettingFunctionNumber.MiddleClick:
 					// 中ボタンクリック1回
-					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.SW_M_UP, 1);
+					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.MOUSE_BUTTON3, 1);
 					break;
 				case SettingFunctionNumber.DoubleClick:
 					// ダブルクリック1回
 					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.SW_LL_UP, 1);
 					break;
-				case SettingFunctionNumber.HorizontalScrollLeft:
+				case SettingFunctionNumber.LeftScroll:
 					// 横スクロール左方向
-					ret = option.MacroSender.SendMacro(MacroExecutor.CreateSingleConfig(FullFunctionDefinition.MappFunc.SW_HSCROLL, FullFunctionDefinition.MappOperation.LEFT));
+					ret = option.MacroSender.SendMacro(MacroExecutor.CreateSingleConfig(FullFunctionDefinition.MappFunc.MOUSE_TILT, FullFunctionDefinition.MappOperation.MOUSE_TILT_LEFT));
 					break;
-				case SettingFunctionNumber.HorizontalScrollRight:
+				case SettingFunctionNumber.RightScroll:
 					// 横スクロール右方向
-					ret = option.MacroSender.SendMacro(MacroExecutor.CreateSingleConfig(FullFunctionDefinition.MappFunc.SW_HSCROLL, FullFunctionDefinition.MappOperation.RIGHT));
+					ret = option.MacroSender.SendMacro(MacroExecutor.CreateSingleConfig(FullFunctionDefinition.MappFunc.MOUSE_TILT, FullFunctionDefinition.MappOperation.MOUSE_TILT_RIGHT));
 					break;
 				case SettingFunctionNumber.BrowserForward:
 					// ブラウザ進む
 					ret = option.MacroSender.SendMacro(MacroExecutor.CreateSingleConfig(FullFunctionDefinition.MappFunc.SW_BS, FullFunctionDefinition.MappOperation.BACK));
 					break;
-				case SettingFunctionNumber.BrowserBackward:
+				case SettingFunctionNumber.BrowserBack:
 					// ブラウザ戻る
 					ret = option.MacroSender.SendMacro(MacroExecutor.CreateSingleConfig(FullFunctionDefinition.MappFunc.SW_BS, FullFunctionDefinition.MappOperation.FOR));
 					break;
-				case SettingFunctionNumber.MacroFunction:
+				case SettingFunctionNumber.Macro:
 				case SettingFunctionNumber.MacroReFunction:
-				case SettingFunctionNumber.ControllApp:
+				case SettingFunctionNumber.ControlPanelOpen:
 					// A new option is built whose button state comes from the
 					// ConvertToDriverFunction entry for this setting. The indexer throws
 					// KeyNotFoundException if the setting has no entry. The gesture's InputKey is
@@ -114,9 +115,9 @@ namespace DeviceControl.SW.FunctionExecute
 						option.FeatureUpdate)
 						, gesture, launcher, swapMouseButtonsWatcher);
 					break;
-				case SettingFunctionNumber.IsDisplayDpi:
+				case SettingFunctionNumber.Mode:
 					// The state is forced to SETUP so that Execute reaches the FeatureUpdate
-					// branch for IsDisplayDpi.
+					// branch for Mode.
 					ret = Execute(new FunctionRunOption(
 						FullFunctionDefinition.MappFunc.SETUP,
 						settingFunction,
@@ -130,34 +131,34 @@ namespace DeviceControl.SW.FunctionExecute
 						option.FeatureUpdate)
 						, gesture, launcher, swapMouseButtonsWatcher);
 					break;
-				// GestureFunction, Process, None and Invalid count as success without doing
+				// Gesture, Launch, None and Off count as success without doing
 				// anything. Settings not listed return false.
-				case SettingFunctionNumber.GestureFunction:
+				case SettingFunctionNumber.Gesture:
 					ret = true;
 					break;
-				case SettingFunctionNumber.KnownMacro:
+				case SettingFunctionNumber.Multi:
 					ret = MacroExecutor.Execute(inputKey, option.MacroSender, launcher);
 					break;
-				case SettingFunctionNumber.Process:
+				case SettingFunctionNumber.Launch:
 					ret = true;
 					break;
 				case SettingFunctionNumber.ShortcutAlphRightShift:
-					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.MACRO_RSHIFT, 1);
+					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.KEY_RSHIFT, 1);
 					break;
-				case SettingFunctionNumber.ShortcutAlphLeftShift:
-					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.MACRO_LSHIFT, 1);
+				case SettingFunctionNumber.Shift_Pressed:
+					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.KEY_LSHIFT, 1);
 					break;
-				case SettingFunctionNumber.ShortcutAlphCtr:
-					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.MACRO_CTRL, 1);
+				case SettingFunctionNumber.Ctrl_Pressed:
+					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.KEY_LCONTROL, 1);
 					break;
 				case SettingFunctionNumber.ShortcutAlphEnter:
-					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.MACRO_ENTER, 1);
+					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.KEY_RETURN, 1);
 					break;
 				case SettingFunctionNumber.ShortcutAlphEsc:
-					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.MACRO_ESC, 1);
+					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.KEY_ESCAPE, 1);
 					break;
 				case SettingFunctionNumber.ShortcutAlphDelete:
-					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.MACRO_DELETE, 1);
+					ret = MacroExecutor.Execute(option.MacroSender, FullFunctionDefinition.MappFunc.KEY_DELETE, 1);
 					break;
 				case SettingFunctionNumber.None:
 					ret = true;
@@ -183,32 +184,32 @@ namespace DeviceControl.SW.FunctionExecute
 		{
 			switch (option.AppButtonState)
 			{
-				case FullFunctionDefinition.MappFunc.CLICK:  // ファンクションボタンが押された時
+				case FullFunctionDefinition.MappFunc.APP_GESTURE:  // ファンクションボタンが押された時
 					// A press of the function button starts capturing a gesture with the
 					// registered entries.
 					return gesture.StartGesture(
 									option.GestureEntries,
 									option.GestureShowStroke,
 									option.DeviceKey);
-				case FullFunctionDefinition.MappFunc.MACRO:
-					// The path is "control.exe" only for ControllApp, and an empty string for
+				case FullFunctionDefinition.MappFunc.APP_LAUNCHER:
+					// The path is "control.exe" only for ControlPanelOpen, and an empty string for
 					// everything else.
 					return crossLauncher.Launch(option.ApplicationLaunchPath, false);
-				case FullFunctionDefinition.MappFunc.JUMP:
-					// The JUMP state sends a double click of the primary button for
+				case FullFunctionDefinition.MappFunc.APP_MACRO:
+					// The APP_MACRO state sends a double click of the primary button for
 					// ClickOneTimeFunction, and otherwise replays the macro array.
 					if (option.PressedFunction == SettingFunctionNumber.ClickOneTimeFunction)
 					{
 						// ターボ機能（マクロ1回）
-						FullFunctionDefinition.MappFunc macroFunc = FullFunctionDefinition.MappFunc.SW_L_UP;
+						FullFunctionDefinition.MappFunc macroFunc = FullFunctionDefinition.MappFunc.MOUSE_BUTTON1;
 						if (swapMouseButtonsWatcher != null && swapMouseButtonsWatcher.IsPrimaryClickRight)
 						{
-							macroFunc = FullFunctionDefinition.MappFunc.SW_R_UP;
+							macroFunc = FullFunctionDefinition.MappFunc.MOUSE_BUTTON2;
 						}
 						return MacroExecutor.Execute(option.MacroSender, macroFunc, 2);
 					}
 					return MacroExecutor.Execute(option.MacroOperationArray, option.MacroSender, crossLauncher);
-				case FullFunctionDefinition.MappFunc.FUNCTION_CPI_TEMP:
+				case FullFunctionDefinition.MappFunc.APP_CURSOR_SPEED_SELECT:
 					// This needs both a callback and a type that parses to OperationType.
 					// Enum.TryParse is case-sensitive here. Example: for a toggle that is already
 					// applied, 0 is sent to clear the temporary value; otherwise val is sent.
@@ -220,12 +221,12 @@ namespace DeviceControl.SW.FunctionExecute
 						return true;
 					}
 					return false;
-				case FullFunctionDefinition.MappFunc.SPECIAL_FUNCTION:
+				case FullFunctionDefinition.MappFunc.APP_SPECIFIC_FOREGROUND_APP_OPERATION:
 					return SpecificAppExtension.FunctionsHandler.Execute(option.PressedFunction, option.ForegroundAppName);
 				case FullFunctionDefinition.MappFunc.SETUP:
 					switch (option.PressedFunction)
 					{
-						case SettingFunctionNumber.GestureFunction:
+						case SettingFunctionNumber.Gesture:
 							{
 								// EndGesture returns the captured directions. The first
 								// GestureItem whose Direction matches them element by element, in
@@ -246,15 +247,15 @@ namespace DeviceControl.SW.FunctionExecute
 							break;
 						case SettingFunctionNumber.MacroReFunction:
 							return MacroExecutor.MacroReset(option.MacroSender);
-						case SettingFunctionNumber.IsDisplayDpi:
-							return option.FeatureUpdate(SettingFunctionNumber.IsDisplayDpi, option.TriggeredPosition);
+						case SettingFunctionNumber.Mode:
+							return option.FeatureUpdate(SettingFunctionNumber.Mode, option.TriggeredPosition);
 						// The value is reset to 0 only for the Hold type. The branch returns true
 						// even when nothing was sent.
-						case SettingFunctionNumber.HwDpiSwitching: // ドライバのCPIテンポラリ値を初期値に戻す
+						case SettingFunctionNumber.HwDeviceCpiTemp: // ドライバのCPIテンポラリ値を初期値に戻す
 							{
 								if (executeEventInvoke != null && Enum.TryParse<OperationType>(option.HwHwDeviceCpiTemp.type, out var resetOperationType))
 								{
-									if (resetOperationType == OperationType.Hold) // ボタン押下時のみ実行OK
+									if (resetOperationType == OperationType.hold) // ボタン押下時のみ実行OK
 									{
 										executeEventInvoke(ControlProperty.Hw_SetMaModeCpiTempVal, (ushort)0);
 									}

@@ -1,9 +1,9 @@
 /*
  * Sends horizontal scrolling to a spreadsheet process as WM_HSCROLL scroll-bar messages instead of
  * the driver's normal scroll, and rewrites driver function configs so that those buttons come back
- * here. CreateMappFunctionConfig marks the left and right scroll functions as SPECIAL_FUNCTION,
- * swapping the direction when the reverse-scroll watcher reports it. When such a button fires,
- * Execute gets a window from GetForegroundHwnd. ExecuteExcelHScroll then enumerates that window's
+ * here. CreateMappFunctionConfig marks the left and right scroll functions as
+ * APP_SPECIFIC_FOREGROUND_APP_OPERATION, swapping the direction when the reverse-scroll watcher
+ * reports it. When such a button fires, Execute gets a window from GetForegroundHwnd. ExecuteExcelHScroll then enumerates that window's
  * children through HScrollBarEnumChildProc into the static _xlData, chooses one scroll bar, and
  * AttachPostMessage posts the message to the bar's parent. _xlData is replaced at the start of
  * each scroll and filled only by the callback, so its counts are read after EnumChildWindows
@@ -96,7 +96,7 @@ namespace DeviceControl.SW.SpecificAppExtension
 
 			// Only the two horizontal scroll functions are rewritten. Every other function returns
 			// false, so another extension or the caller's existing config is used.
-			if (func.Number is ReferenceSource.SettingFunctionNumber.HorizontalScrollLeft or ReferenceSource.SettingFunctionNumber.HorizontalScrollRight)
+			if (func.Number is ReferenceSource.SettingFunctionNumber.LeftScroll or ReferenceSource.SettingFunctionNumber.RightScroll)
 			{
 				ReferenceSource.SettingFunctionNumber funcNo = func.Number;
 
@@ -106,14 +106,14 @@ namespace DeviceControl.SW.SpecificAppExtension
 					// Example: with reverse scrolling on and the button set to
 					// HorizontalScrollLeft, the id is encoded as HorizontalScrollRight, so the
 					// press later scrolls right. Execute itself never swaps the direction.
-					funcNo = func.Number == ReferenceSource.SettingFunctionNumber.HorizontalScrollLeft
-						? ReferenceSource.SettingFunctionNumber.HorizontalScrollRight
-						: ReferenceSource.SettingFunctionNumber.HorizontalScrollLeft;
+					funcNo = func.Number == ReferenceSource.SettingFunctionNumber.LeftScroll
+						? ReferenceSource.SettingFunctionNumber.RightScroll
+						: ReferenceSource.SettingFunctionNumber.LeftScroll;
 				}
 
-				// SPECIAL_FUNCTION makes MouseAssistantFeature.Execute send the press back to
-				// FunctionsHandler.Execute, and from there to this class.
-				conf.No = (int)FullFunctionDefinition.MappFunc.SPECIAL_FUNCTION;
+				// APP_SPECIFIC_FOREGROUND_APP_OPERATION makes MouseAssistantFeature.Execute send the
+				// press back to FunctionsHandler.Execute, and from there to this class.
+				conf.No = (int)FullFunctionDefinition.MappFunc.APP_SPECIFIC_FOREGROUND_APP_OPERATION;
 				FilterDriver.MappConfigDataAdapter.APP_FUNCTION_ID appFuncId = FilterDriver.MappConfigDataAdapter.Create(
 					funcNo, func.Guid, func.ButtonType);
 				// The encoded id goes to the start of conf.Data, copying as many bytes as the
@@ -140,15 +140,15 @@ namespace DeviceControl.SW.SpecificAppExtension
 			// The call is refused unless the app is a target and the function is one of the two
 			// horizontal scrolls. A false result lets the caller fall back to its normal handling.
 			if (!IsTargetApp(foregroundAppFileName) ||
-				functionNumber is not (ReferenceSource.SettingFunctionNumber.HorizontalScrollLeft or
-				ReferenceSource.SettingFunctionNumber.HorizontalScrollRight))
+				functionNumber is not (ReferenceSource.SettingFunctionNumber.LeftScroll or
+				ReferenceSource.SettingFunctionNumber.RightScroll))
 			{
 				return false;
 			}
 
 			return ExecuteExcelHScroll(
 				GetForegroundHwnd(),
-				functionNumber == ReferenceSource.SettingFunctionNumber.HorizontalScrollLeft);
+				functionNumber == ReferenceSource.SettingFunctionNumber.LeftScroll);
 		}
 
 		/// <summary>
