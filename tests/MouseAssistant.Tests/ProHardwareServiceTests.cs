@@ -9,6 +9,7 @@ using System.Text;
 using DeviceControl;
 using DeviceControl.G1000;
 using DeviceControl.HW;
+using DeviceControl.HW.Pro.ISTProSeries;
 using DeviceControl.ISTPro;
 using ReferenceSource;
 using ValreDex;
@@ -98,11 +99,52 @@ public class ProHardwareServiceTests : IDisposable
 
         IG1000HardwareService service = Service();
         Assert.True(service.GetDonglePairedState(Path, Id, out var paired, ports.Length));
-        var states = paired.Select(p => new GR10_PortConnectState(p)).ToArray();
+        var states = ProSeriesHwDefinitionConverter.ToPortConnectStateArray(paired);
         Assert.Equal([DonglePortStateType.paired, DonglePortStateType.free, DonglePortStateType.unknown], states.Select(s => s.type));
         Assert.Equal(0x11223344u, states[0].address);
 
         Assert.False(service.GetDonglePairedState(Path, Id, out paired, 2));
         Assert.Empty(paired);
+    }
+
+    [Fact]
+    public void ISTProControlReadsConnectorSlotsAndRewritesOnlyTheChangedOnes()
+    {
+        byte[] serial = [1, 2, 3, 4, 5, 6];
+        byte[] slots = [(byte)HardwareConnectorNameAlias.Usb, (byte)HardwareConnectorNameAlias.WirelessDongle2, (byte)HardwareConnectorNameAlias.Bluetooth1];
+        var written = new List<(byte, HardwareConnectorNameAlias)>();
+        ApiFunction.g_initialize_link = (path, reportId, linkNo) => new BindInformation { transmissionId = Id };
+        ApiFunction.get_device_information = (string path, byte reportId, byte linkNo, out SytemexDeviceInformation info) =>
+        {
+            info = new SytemexDeviceInformation { name = "M-PRO", vendorId = 0x0A1B, productId = 0x0C2D, serialNumber = serial,
+                physicalDeviceType = PhysicalDeviceType.TrackBallMouse };
+            info.firmware.firmVersion.major = 2;
+            info.connection.method = StructDefinition.ConnectionType.DongleRf;
+            return true;
+        };
+        ApiFunction.db_initialize = (path, id) => id == Id;
+        ApiFunction.db_get_hw_connector_rotary_size = id => slots.Length;
+        ApiFunction.db_get_hw_connector_rotary = (id, buffer, size) => { slots.CopyTo(buffer, 0); return true; };
+        ApiFunction.db_edit_hw_connector_rotary = (path, id, pos, alias) => { written.Add((pos, alias)); return true; };
+
+        var control = new ISTProDeviceControl(Path, LinkNo.OnBoardMouse, 1, "2.0", Service(), "", TestFiles.Log);
+        Assert.True(control.Initialize());
+        var info = (HwDeviceInformation)control.Read(ReadProperty.Hw_Information);
+        Assert.Equal(("M-PRO", ConnectType.wireless, PeripheralType.trackball), (info.Name, info.ConnectType, info.PeripheralType));
+
+        Assert.Equal([HwConnectionType.wired, HwConnectionType.wireless, HwConnectionType.bluetooth],
+            (HwConnectionType[])control.Read(ReadProperty.Hw_Connection, (serial, new object())));
+        var edit = new HwSetting("", "", new[] { HwConnectionType.wired, HwConnectionType.bluetooth, HwConnectionType.wireless });
+        Assert.True(control.Write(WriteProperty.Hw_EditConnection, (serial, edit)));
+        Assert.Equal([((byte)2, HardwareConnectorNameAlias.Bluetooth1), ((byte)3, HardwareConnectorNameAlias.WirelessDongle5)], written);
+    }
+
+    [Fact]
+    public void PlusDeviceNameIsDecodedFromItsUtf16Field()
+    {
+        var name = new byte[30];
+        Encoding.Unicode.GetBytes("M-ER10").CopyTo(name, 0);
+        var plus = new PlusSeriesHardwareService.SytemexPlusDeviceInformation { name = name, serialNumber = new byte[6] };
+        Assert.Equal("M-ER10", new HwDeviceInformation(plus, ConnectType.wired).Name);
     }
 }

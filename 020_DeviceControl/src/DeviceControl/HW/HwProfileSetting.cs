@@ -2,7 +2,7 @@
  * Holds one profile's settings: its name, its pointer-speed (CPI) steps, a temporary CPI value and
  * how that value is triggered, and per-button macro functions and custom command bytes.
  */
-using static DeviceControl.SW.ReferenceSource;
+using ReferenceSource;
 using DeviceControl.V1;
 using DeviceControl.SW;
 

@@ -12,12 +12,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using DeviceSettingReader;
 using Sytemex.ErrorCollector;
-using StructDefinition = DeviceControlPropertyCollector.StructDefinition;
-using Settings = DeviceControlPropertyCollector.GeneralSettings;
-using PointingPrecision = ReferenceSource.PointingPrecision;
-using RapidFire = ReferenceSource.RapidFire;
 using DeviceControlPropertyCollector;
-using static DeviceControlPropertyCollector.StructDefinition;
+using static StructDefinition;
 
 namespace DeviceControl.HW.Pro
 {

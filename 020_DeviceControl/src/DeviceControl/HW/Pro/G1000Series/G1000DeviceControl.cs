@@ -13,7 +13,7 @@ using ReferenceSource;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using static DeviceControl.HW.Pro.G1000Series.ProSeriesHwDefinitionConverter;
+using static DeviceControl.HW.ProSeriesHwDefinitionConverter;
 
 namespace DeviceControl.HW.Pro.G1000Series;
 

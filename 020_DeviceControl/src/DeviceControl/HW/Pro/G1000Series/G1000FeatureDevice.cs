@@ -11,7 +11,8 @@
 using Sytemex.ErrorCollector;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using static DeviceControl.DeviceControlPropertyCollector;
+using DeviceControlPropertyCollector;
+using static StructDefinition;
 
 namespace DeviceControl.HW.Pro.G1000Series
 {
@@ -37,7 +38,7 @@ namespace DeviceControl.HW.Pro.G1000Series
         public ushort RevisionUi { get; }
         public string UsbCompositeOrBtHidInstancePath { get; }
         public string DeviceInstancePath { get; }
-        public DeviceType DeviceType { get; }
+        public ReferenceSource.DeviceType DeviceType { get; }
         public event EventHandler? DeviceStateUpdate;
         /// <summary>
         /// Stays Invalid until Initialize succeeds; Read, Write and Control refuse to work while it
@@ -66,7 +67,7 @@ namespace DeviceControl.HW.Pro.G1000Series
         private uint PrePairingAddress { get; set; } = 0;
         private byte PairingPortIndex { get; set; } = DISABLE_DONGLE_PORT_INDEX;
         private readonly object _portConnectionCheckLockObj = new();
-        public Timer PortConnectionCheckTimer { get; }
+        public System.Threading.Timer PortConnectionCheckTimer { get; }
 
         /// <summary>
         /// Re-entry guard for UpdatePortStatus, read and written only under
@@ -526,7 +527,7 @@ namespace DeviceControl.HW.Pro.G1000Series
                             // other type keeps the existing control. If construction throws, the
                             // error is logged and the existing control is kept.
                             this.PairingDeviceMap[pairedLinkNo] 
-                                = hidDeviceInfomation.DeviceClassType == DeviceControlPropertyCollector.DeviceClassType.Dongle
+                                = hidDeviceInfomation.DeviceClassType == DeviceControlPropertyCollector.DeviceClassType.IstProFeature
                                     ? new DeviceControl.HW.Pro.ISTProSeries.ISTProRestrictedDeviceControl(
                                         DeviceInstancePath, pairedLinkNo, HardwareConfig.Feature.ReportID
                                         , hidDeviceInfomation.HardwareConfig.DeviceSettingSpecific.hw_device.min_supported_fw_ver

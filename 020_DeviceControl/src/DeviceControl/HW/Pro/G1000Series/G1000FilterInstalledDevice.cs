@@ -11,7 +11,6 @@
 using System;
 using System.Linq;
 using Sytemex.ErrorCollector;
-using DeviceControl.HW.Pro.G1000Series.Settings;
 using DeviceControl.SW.FilterDriver;
 using DeviceControl.SW.FunctionExecute;
 using ReferenceSource;
@@ -277,7 +276,7 @@ namespace DeviceControl.HW.Pro.G1000Series
         {
             // Switching the setting mode through this function number drops the temporary cpi
             // before the base handles the update.
-            if ((no == SettingFunctionNumber.FUNCTION_HW_DEVICE_ONLY_HW_SETTING_SWITCH_MOUSE_SETTING_MODE_EAHP_CPI))
+            if ((no == SettingFunctionNumber.Mode))
             {
                 ResetCpiTemp();
             }

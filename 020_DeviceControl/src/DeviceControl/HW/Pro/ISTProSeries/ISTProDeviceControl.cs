@@ -13,7 +13,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
-using Sytemex.MaControlSwitch;
 
 namespace DeviceControl.HW.Pro.ISTProSeries
 {
@@ -587,8 +586,8 @@ namespace DeviceControl.HW.Pro.ISTProSeries
                             {
                                 var result = true;
                                 // Only slots whose type changed are written, and each slot number
-                                // is the 1-based position i + 1. For example, old [Usb, BLE, BLE]
-                                // and new [Usb, BLE, WirelessDongle] writes only slot 3, as
+                                // is the 1-based position i + 1. For example, old [wired, bluetooth,
+                                // bluetooth] and new [wired, bluetooth, wireless] writes only slot 3, as
                                 // WirelessDongle5.
                                 for (int i = 0; i < oldTypes.Length; i++)
                                 {
@@ -630,7 +629,7 @@ namespace DeviceControl.HW.Pro.ISTProSeries
                 case WriteProperty.Hw_EditCpiTempAction:
                     {
                         byte profileId;
-                        Sytemex.MaControlSwitch.OperationType type;
+                        OperationType type;
                         // val is parsed through ToString as an OperationType, ignoring case, so
                         // both the enum value and a string such as "Toggle" are accepted.
                         if (hwSetting.tgt.Length >= 1
@@ -752,8 +751,8 @@ namespace DeviceControl.HW.Pro.ISTProSeries
                             var category = ProSeriesHwDefinitionConverter.ToMacroCategory(profileId);
                             var function = ProSeriesHwDefinitionConverter.GetCustomMacroDefinition(buttonType);
                             var behavior = ProSeriesHwDefinitionConverter.ToMacroBehavior(actionType);
-                            if (category != DeviceControl.V1.MacroCategory.Unset
-                                && behavior != DeviceControl.V1.MacroBehavior.Unset)
+                            if (category != DeviceControl.V1.MacroCategory.None
+                                && behavior != DeviceControl.V1.MacroBehavior.None)
                             {
                                 this.UpdateActiveProfile(profileId);
                                 return this.hardwareService.EditCustomMacroAction(
@@ -955,14 +954,14 @@ namespace DeviceControl.HW.Pro.ISTProSeries
         /// toggle layout is a single toggle-set step; the 1 after the config id is part of that
         /// step.
         /// </summary>
-        private byte[] CreateCpiTempCommand(uint cpiVal, Sytemex.MaControlSwitch.OperationType operationType)
+        private byte[] CreateCpiTempCommand(uint cpiVal, OperationType operationType)
         {
             byte[] cpiBytes = BitConverter.GetBytes((ushort)(cpiVal / 100));
             byte[] idBytes = BitConverter.GetBytes((ushort)HW_CONFIG_ID_CPI);
 
             switch (operationType)
             {
-                case Sytemex.MaControlSwitch.OperationType.hold:
+                case OperationType.hold:
                     byte[] macroBytes = BitConverter.GetBytes((ushort)MACRO_ID_BASIC_NONE);
                     return [
                             MACRO_COMMAND_ID_HW_CONFIG_SET_TMP_VALUE, idBytes[0], idBytes[1], cpiBytes[0], cpiBytes[1],
@@ -971,7 +970,7 @@ namespace DeviceControl.HW.Pro.ISTProSeries
                             MACRO_COMMAND_ID_END,
                         ];
 
-                case Sytemex.MaControlSwitch.OperationType.toggle:
+                case OperationType.toggle:
                     return [
                             MACRO_COMMAND_ID_HW_CONFIG_SET_TMP_VALUE_TOGGLE, idBytes[0], idBytes[1], 1, cpiBytes[0], cpiBytes[1],
                             MACRO_COMMAND_ID_END,
@@ -1055,10 +1054,10 @@ namespace DeviceControl.HW.Pro.ISTProSeries
         {
             switch (connectType)
             {
-                case ReferenceSource.HwConnectionType.Usb:
+                case ReferenceSource.HwConnectionType.wired:
                     return StructDefinition.HardwareConnectorNameAlias.Usb;
 
-                case ReferenceSource.HwConnectionType.WirelessDongle:
+                case ReferenceSource.HwConnectionType.wireless:
                     switch (switchPos)
                     {
                         case 1:
@@ -1074,7 +1073,7 @@ namespace DeviceControl.HW.Pro.ISTProSeries
                         default:
                             return StructDefinition.HardwareConnectorNameAlias.Invalid;
                     }
-                case ReferenceSource.HwConnectionType.BLE:
+                case ReferenceSource.HwConnectionType.bluetooth:
                     switch (switchPos)
                     {
                         case 1:

@@ -61,7 +61,7 @@ internal sealed class ISTProFeatureDevice
         HardwareService hardwareService = new(istProLockSlim, log);
         // Every non-USB connection type gets the restricted control. The constructor arguments are
         // identical in both branches, so only the class differs.
-        if (setting.ConnectionType != ConnectionType.Usb)
+        if (setting.ConnectionType != ConnectionType.USB)
         {
             IhwDeviceControl = new ISTProRestrictedDeviceControl(
                 setting.DeviceInstancePath,

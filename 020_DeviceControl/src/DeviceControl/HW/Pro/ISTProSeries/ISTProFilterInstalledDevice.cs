@@ -295,7 +295,7 @@ internal sealed class ISTProFilterInstalledDevice
     protected override bool StateUpdateCallback(SettingFunctionNumber no, ButtonType pos)
     {
         //ディスクリートCpiの場合はファンクション発火通知を受け取った時にCPI温度センサーを初期化する
-        if (no == SettingFunctionNumber.CPI_DISCRETE)
+        if (no == SettingFunctionNumber.DpiCycle)
         {
             // Only the discrete-CPI function clears the temporary CPI; other functions pass
             // straight to the base handling.

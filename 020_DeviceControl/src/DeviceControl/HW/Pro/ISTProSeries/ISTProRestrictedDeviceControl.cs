@@ -14,7 +14,7 @@ using ReferenceSource;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using static DeviceControl.HW.Pro.ISTProSeries.ProSeriesHwDefinitionConverter;
+using static DeviceControl.HW.ProSeriesHwDefinitionConverter;
 
 namespace DeviceControl.HW.Pro.ISTProSeries;
 
