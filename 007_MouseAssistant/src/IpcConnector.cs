@@ -443,7 +443,7 @@ namespace MouseAssistant
                     device.hw_device.func.eahp = null;
                     // Example: an HwDevice connected other than by USB gets reading = false, and
                     // the follow-up HwRead below is skipped.
-                    allowMultiConnect = hwDeviceInformation.ConnectType == ConnectType.Usb;
+                    allowMultiConnect = hwDeviceInformation.ConnectType == ConnectType.wired;
                     break;
                 case DeviceControlPropertyCollector.DeviceClassType.PnpHwDevice:
                     device.hw_device.func.eahp = new()

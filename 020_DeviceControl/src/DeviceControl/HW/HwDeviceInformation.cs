@@ -11,8 +11,8 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using static DeviceControl.SW.DeviceControlPropertyCollector;
-using static DeviceControl.SW.ReferenceSource;
+using DeviceControlPropertyCollector;
+using ReferenceSource;
 using static PlusSeriesHardwareService.NativeApiFunction;
 using static StructDefinition;
 
@@ -35,14 +35,14 @@ namespace DeviceControl.HW
 
         /// <summary>
         /// Leaves the IDs, revision and battery level at zero, the firmware at 0.0.0 and the
-        /// connection at None.
+        /// connection at unknown.
         /// </summary>
         public HwDeviceInformation()
         {
             Name = string.Empty;
             SerialNumber = Array.Empty<byte>();
             FwVersion = new Version(0, 0, 0);
-            ConnectType = ConnectType.None;
+            ConnectType = ConnectType.unknown;
             PeripheralType = PeripheralType.unknown;
         }
 

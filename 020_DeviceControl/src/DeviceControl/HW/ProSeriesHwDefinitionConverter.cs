@@ -9,7 +9,7 @@
  */
 using DeviceControl.SW;
 using DeviceControl.V1;
-using static DeviceControl.SW.ReferenceSource;
+using ReferenceSource;
 
 namespace DeviceControl.HW
 {
@@ -43,18 +43,18 @@ namespace DeviceControl.HW
         /// </summary>
         public static DeviceControl.V1.MacroFunction GetCustomMacroDefinition(ButtonType buttonType) => buttonType switch
         {
-            ButtonType.Button_1 => MacroFunction.ProfileButton1,
-            ButtonType.Button_2 => MacroFunction.ProfileButton2,
-            ButtonType.Button_3 => MacroFunction.ProfileButton3,
-            ButtonType.Button_4 => MacroFunction.ProfileButton4,
-            ButtonType.Button_5 => MacroFunction.ProfileButton5,
-            ButtonType.Button_6 => MacroFunction.ProfileButton6,
-            ButtonType.Button_7 => MacroFunction.ProfileButton7,
-            ButtonType.Button_8 => MacroFunction.ProfileButton8,
-            ButtonType.ProfileWheelUp => MacroFunction.ProfileWheelUp,
-            ButtonType.ProfileWheelDown => MacroFunction.ProfileWheelDown,
-            ButtonType.ProfileTiltLeft => MacroFunction.ProfileTiltLeft,
-            ButtonType.ProfileTiltRight => MacroFunction.ProfileTiltRight,
+            ButtonType.Button1 => MacroFunction.ProfileButton1,
+            ButtonType.Button2 => MacroFunction.ProfileButton2,
+            ButtonType.Button3 => MacroFunction.ProfileButton3,
+            ButtonType.Button4 => MacroFunction.ProfileButton4,
+            ButtonType.Button5 => MacroFunction.ProfileButton5,
+            ButtonType.Button6 => MacroFunction.ProfileButton6,
+            ButtonType.Button7 => MacroFunction.ProfileButton7,
+            ButtonType.Button8 => MacroFunction.ProfileButton8,
+            ButtonType.WheelUp => MacroFunction.ProfileWheelUp,
+            ButtonType.WheelDown => MacroFunction.ProfileWheelDown,
+            ButtonType.TiltLeft => MacroFunction.ProfileTiltLeft,
+            ButtonType.TiltRight => MacroFunction.ProfileTiltRight,
             _ => MacroFunction.Custom
         };
 
@@ -64,19 +64,19 @@ namespace DeviceControl.HW
         /// </summary>
         public static ButtonType ToHwButtonNameAlHardwareButtonNameAlias(StructDefinition.HardwareButtonNameAlias buttonNameAlias) => buttonNameAlias switch
         {
-            StructDefinition.HardwareButtonNameAlias.Button1 => ButtonType.Button_1,
-            StructDefinition.HardwareButtonNameAlias.Button2 => ButtonType.Button_2,
-            StructDefinition.HardwareButtonNameAlias.Button3 => ButtonType.Button_3,
-            StructDefinition.HardwareButtonNameAlias.Button4 => ButtonType.Button_4,
-            StructDefinition.HardwareButtonNameAlias.Button5 => ButtonType.Button_5,
-            StructDefinition.HardwareButtonNameAlias.Button6 => ButtonType.Button_6,
-            StructDefinition.HardwareButtonNameAlias.Button7 => ButtonType.Button_7,
-            StructDefinition.HardwareButtonNameAlias.Button8 => ButtonType.Button_8,
-            StructDefinition.HardwareButtonNameAlias.WheelUp => ButtonType.ProfileWheelUp,
-            StructDefinition.HardwareButtonNameAlias.WheelDown => ButtonType.ProfileWheelDown,
-            StructDefinition.HardwareButtonNameAlias.TiltLeft => ButtonType.ProfileTiltLeft,
-            StructDefinition.HardwareButtonNameAlias.TiltRight => ButtonType.ProfileTiltRight,
-            _ => ButtonType.Unknown
+            StructDefinition.HardwareButtonNameAlias.Button1 => ButtonType.Button1,
+            StructDefinition.HardwareButtonNameAlias.Button2 => ButtonType.Button2,
+            StructDefinition.HardwareButtonNameAlias.Button3 => ButtonType.Button3,
+            StructDefinition.HardwareButtonNameAlias.Button4 => ButtonType.Button4,
+            StructDefinition.HardwareButtonNameAlias.Button5 => ButtonType.Button5,
+            StructDefinition.HardwareButtonNameAlias.Button6 => ButtonType.Button6,
+            StructDefinition.HardwareButtonNameAlias.Button7 => ButtonType.Button7,
+            StructDefinition.HardwareButtonNameAlias.Button8 => ButtonType.Button8,
+            StructDefinition.HardwareButtonNameAlias.WheelUp => ButtonType.WheelUp,
+            StructDefinition.HardwareButtonNameAlias.WheelDown => ButtonType.WheelDown,
+            StructDefinition.HardwareButtonNameAlias.TiltLeft => ButtonType.TiltLeft,
+            StructDefinition.HardwareButtonNameAlias.TiltRight => ButtonType.TiltRight,
+            _ => ButtonType.None
         };
 
         /// <summary>
@@ -91,19 +91,19 @@ namespace DeviceControl.HW
             {
                 result[i] = connectorNames[i] switch
                 {
-                    StructDefinition.HardwareConnectorNameAlias.Usb => ReferenceSource.HwConnectionType.Wired,
-                    StructDefinition.HardwareConnectorNameAlias.WirelessDongle2 => ReferenceSource.HwConnectionType.DongleRf,
-                    StructDefinition.HardwareConnectorNameAlias.WirelessDongle3 => ReferenceSource.HwConnectionType.DongleRf,
-                    StructDefinition.HardwareConnectorNameAlias.WirelessDongle4 => ReferenceSource.HwConnectionType.DongleRf,
-                    StructDefinition.HardwareConnectorNameAlias.WirelessDongle5 => ReferenceSource.HwConnectionType.DongleRf,
-                    StructDefinition.HardwareConnectorNameAlias.WirelessDongle6 => ReferenceSource.HwConnectionType.DongleRf,
-                    StructDefinition.HardwareConnectorNameAlias.Bluetooth1 => ReferenceSource.HwConnectionType.Bluetooth,
-                    StructDefinition.HardwareConnectorNameAlias.Bluetooth2 => ReferenceSource.HwConnectionType.Bluetooth,
-                    StructDefinition.HardwareConnectorNameAlias.Bluetooth3 => ReferenceSource.HwConnectionType.Bluetooth,
-                    StructDefinition.HardwareConnectorNameAlias.Bluetooth4 => ReferenceSource.HwConnectionType.Bluetooth,
-                    StructDefinition.HardwareConnectorNameAlias.Bluetooth5 => ReferenceSource.HwConnectionType.Bluetooth,
-                    StructDefinition.HardwareConnectorNameAlias.Bluetooth6 => ReferenceSource.HwConnectionType.Bluetooth,
-                    _ => ReferenceSource.HwConnectionType.Invalid
+                    StructDefinition.HardwareConnectorNameAlias.Usb => ReferenceSource.HwConnectionType.wired,
+                    StructDefinition.HardwareConnectorNameAlias.WirelessDongle2 => ReferenceSource.HwConnectionType.wireless,
+                    StructDefinition.HardwareConnectorNameAlias.WirelessDongle3 => ReferenceSource.HwConnectionType.wireless,
+                    StructDefinition.HardwareConnectorNameAlias.WirelessDongle4 => ReferenceSource.HwConnectionType.wireless,
+                    StructDefinition.HardwareConnectorNameAlias.WirelessDongle5 => ReferenceSource.HwConnectionType.wireless,
+                    StructDefinition.HardwareConnectorNameAlias.WirelessDongle6 => ReferenceSource.HwConnectionType.wireless,
+                    StructDefinition.HardwareConnectorNameAlias.Bluetooth1 => ReferenceSource.HwConnectionType.bluetooth,
+                    StructDefinition.HardwareConnectorNameAlias.Bluetooth2 => ReferenceSource.HwConnectionType.bluetooth,
+                    StructDefinition.HardwareConnectorNameAlias.Bluetooth3 => ReferenceSource.HwConnectionType.bluetooth,
+                    StructDefinition.HardwareConnectorNameAlias.Bluetooth4 => ReferenceSource.HwConnectionType.bluetooth,
+                    StructDefinition.HardwareConnectorNameAlias.Bluetooth5 => ReferenceSource.HwConnectionType.bluetooth,
+                    StructDefinition.HardwareConnectorNameAlias.Bluetooth6 => ReferenceSource.HwConnectionType.bluetooth,
+                    _ => ReferenceSource.HwConnectionType.unknown
                 };
             }
             return result;
@@ -216,10 +216,10 @@ namespace DeviceControl.HW
         /// </summary>
         public static ReferenceSource.ConnectType ToConnectType(StructDefinition.ConnectionType connectionType) => connectionType switch
         {
-            StructDefinition.ConnectionType.Wired => ReferenceSource.ConnectType.Wired,
-            StructDefinition.ConnectionType.DongleRf => ReferenceSource.ConnectType.DongleRf,
-            StructDefinition.ConnectionType.Bluetooth => ReferenceSource.ConnectType.Bluetooth,
-            _ => ReferenceSource.ConnectType.None,
+            StructDefinition.ConnectionType.Wired => ReferenceSource.ConnectType.wired,
+            StructDefinition.ConnectionType.DongleRf => ReferenceSource.ConnectType.wireless,
+            StructDefinition.ConnectionType.Bluetooth => ReferenceSource.ConnectType.bluetooth,
+            _ => ReferenceSource.ConnectType.unknown,
         };
     }
 }

@@ -12,7 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PlusSeriesHardwareService.Eahp.v1;
-using PlusSeriesHardwareService.Eahp.v1.EahpDataParsers;
+using static PlusSeriesHardwareService.Eahp.v1.EahpDataParsers;
 using PlusSeriesHardwareService.Models.Generic;
 using ReferenceSource;
 
@@ -70,7 +70,7 @@ namespace DeviceControl.HW.Plus
             // Profile names are read for every profile the device reports, and the incoming tgt is
             // ignored. A profile whose read fails is skipped, so the result can be shorter than
             // the profile count and its targets can have gaps, e.g. "1","3".
-            if (command == EahpCommand.CsFpName)
+            if (command == EahpCommand.FPProfileName)
             {
                 byte profileCount = ReadProfileCount();
                 for (byte i = 0; i < profileCount; i++)
@@ -92,7 +92,7 @@ namespace DeviceControl.HW.Plus
             }
             // An empty tgt asks for the DPI lists of all profiles. A non-empty tgt falls through
             // to the switch, where ReadDpiList reads one profile.
-            if (command == EahpCommand.CmFpDoDpiSet && setting.tgt.Length == 0)
+            if (command == EahpCommand.CmDoDpiList && setting.tgt.Length == 0)
             {
                 byte profileCount = ReadProfileCount();
                 for (byte i = 0; i < profileCount; i++)
@@ -116,52 +116,52 @@ namespace DeviceControl.HW.Plus
             // Each reader returns either a wrapped value or a bare new object() on failure.
             switch (command)
             {
-                case EahpCommand.CsCPortListAvailableCommands:
+                case EahpCommand.GetAvailableCommands:
                     value = ReadAvailableCommands();
                     break;
-                case EahpCommand.CsCRecordTarget:
+                case EahpCommand.GetSetRecordTarget:
                     value = ReadRecordTarget();
                     break;
-                case EahpCommand.CsCListAvailableRecordIds:
+                case EahpCommand.GetAvailableRecordId:
                     value = ReadAvailableRecordIds();
                     break;
-                case EahpCommand.CsPListPairedState:
+                case EahpCommand.CsPortPairedState:
                     value = ReadPairedStateList();
                     break;
-                case EahpCommand.CsCPortDeviceName:
+                case EahpCommand.GetSetDeviceName:
                     value = ReadDeviceName();
                     break;
-                case EahpCommand.CsCSetRecordTarget:
+                case EahpCommand.GetSetRecordTargetReadWrite:
                     value = ReadRecordTargetReadWrite();
                     break;
-                case EahpCommand.CsCSetWiredPriority:
+                case EahpCommand.GetSetWiredPriority:
                     value = ReadWiredPriority();
                     break;
-                case EahpCommand.CsCSetDedicatedDonglePos:
+                case EahpCommand.GetSetDedicatedDonglePos:
                     value = ReadDedicatedDonglePos();
                     break;
-                case EahpCommand.CsHListPhysicalInput:
+                case EahpCommand.GetPhysicalInput:
                     value = ReadPhysicalInputList();
                     break;
-                case EahpCommand.CsFListIds:
+                case EahpCommand.FId:
                     value = ReadFunctionIdList();
                     break;
-                case EahpCommand.CsFIdInfo:
+                case EahpCommand.FIdInfo:
                     value = ReadFunctionIdInfo(setting);
                     break;
-                case EahpCommand.CsFCustomIdStorageInfo:
+                case EahpCommand.FCustomIdStorageInfo:
                     value = ReadCustomIdStorageInfo();
                     break;
-                case EahpCommand.CsFListMacroIds:
+                case EahpCommand.FMacroId:
                     value = ReadMacroIdList();
                     break;
-                case EahpCommand.CsFListExecuteMethodIds:
+                case EahpCommand.ExecuteMethodId:
                     value = ReadExecuteMethodIdList();
                     break;
-                case EahpCommand.CsFpListEventOperation:
+                case EahpCommand.FPEventOperation:
                     value = ReadAllEventOperationList();
                     break;
-                case EahpCommand.CsFpListMax:
+                case EahpCommand.FPEventOperationMax:
                     value = ReadEventOperationMax();
                     break;
                 case EahpCommand.CmButtonToGeneral:
@@ -170,19 +170,19 @@ namespace DeviceControl.HW.Plus
                 case EahpCommand.CmScrollByCursor:
                     value = ReadScrollByCursor();
                     break;
-                case EahpCommand.CmCReportRate:
+                case EahpCommand.CmReportRate:
                     value = ReadReportRate();
                     break;
-                case EahpCommand.CmCDpi:
+                case EahpCommand.CmAvailableDpiList:
                     value = ReadAvailableDpiList();
                     break;
-                case EahpCommand.CmCSetDpi:
+                case EahpCommand.CmDpiDram:
                     value = ReadDpiDram();
                     break;
                 case EahpCommand.CmProfileSelect:
                     value = ReadProfileSelect();
                     break;
-                case EahpCommand.CmFpDoDpiSet:
+                case EahpCommand.CmDoDpiList:
                     value = ReadDpiList(setting);
                     break;
                 // Unsupported commands give the same bare object that readers return on failure,
@@ -222,18 +222,18 @@ namespace DeviceControl.HW.Plus
             // Commands with no writer here return false and log nothing.
             return command switch
             {
-                EahpCommand.CsCSetWiredPriority => WriteWiredPriority(setting),
-                EahpCommand.CsCSetDedicatedDonglePos => WriteDedicatedDonglePos(setting),
-                EahpCommand.CsHResetData => WriteResetData(),
-                EahpCommand.CsFAddCustomId => WriteAddCustomId(setting),
-                EahpCommand.CsFEditCustomId => WriteEditCustomId(setting),
-                EahpCommand.CsFRemoveCustomId => WriteRemoveCustomId(setting),
-                EahpCommand.CsFpSetEventOperation => WriteSetEventOperation(setting),
-                EahpCommand.CsFpResetEventOperation => WriteResetEventOperation(setting),
-                EahpCommand.CsFpName => WriteProfileName(setting),
+                EahpCommand.GetSetWiredPriority => WriteWiredPriority(setting),
+                EahpCommand.GetSetDedicatedDonglePos => WriteDedicatedDonglePos(setting),
+                EahpCommand.ResetData => WriteResetData(),
+                EahpCommand.FCustomId => WriteAddCustomId(setting),
+                EahpCommand.FCustomIdChange => WriteEditCustomId(setting),
+                EahpCommand.FCustomIdDelete => WriteRemoveCustomId(setting),
+                EahpCommand.FPEventOperationChange => WriteSetEventOperation(setting),
+                EahpCommand.FPEventOperationReset => WriteResetEventOperation(setting),
+                EahpCommand.FPProfileName => WriteProfileName(setting),
                 EahpCommand.CmProfileSelect => WriteProfileSelect(setting),
-                EahpCommand.CmFpDoDpi => WriteDpiSettingIndex(setting),
-                EahpCommand.CmFpDoDpiSet => WriteDpiSettings(setting),
+                EahpCommand.CmDoDpi => WriteDpiSettingIndex(setting),
+                EahpCommand.CmDoDpiList => WriteDpiSettings(setting),
                 _ => false,
             };
         }
@@ -329,13 +329,13 @@ namespace DeviceControl.HW.Plus
         /// <returns>True if succeeded, otherwise false.</returns>
         public bool ResetSetting(FactoryResetCategory[] categories)
         {
-            // Only ResetDevice has an effect here, and every other category is ignored. An empty
-            // array returns true without contacting the device. A repeated ResetDevice resets the
+            // Only setting has an effect here, and every other category is ignored. An empty
+            // array returns true without contacting the device. A repeated setting resets the
             // data again each time.
             foreach (var category in categories)
             {
                 // Stops at the first failed reset, so later categories are not processed.
-                if (category == FactoryResetCategory.ResetDevice && !WriteResetData())
+                if (category == FactoryResetCategory.setting && !WriteResetData())
                 {
                     _logger.LogError("Failed to reset data", nameof(ResetSetting));
                     return false;

@@ -14,7 +14,7 @@ internal static class EahpHwSettingValExtensions
     /// <summary>
     /// 設定値からペイロードを安全に取得するメソッド
     /// </summary>
-    public static bool TryGetPayloadAs<T>(object settingVal, out T value)
+    public static bool TryGetPayloadAs<T>(this object settingVal, out T value)
     {
         // value stays default on every false return.
         value = default!;

@@ -1,6 +1,6 @@
 /*
  * Controls one device through Initialize, then Control, Read and Write, then Destroy, with State
- * gating every call. The first constructor binds through the hardware service (Wired or BtWired)
+ * gating every call. The first constructor binds through the hardware service (wired or bluetooth)
  * and gets an IDriverApi from it. The second sets up bridge-child mode: it receives an IDriverApi
  * directly and takes device details from a cached information block instead of querying the
  * device. Control, Read and Write take a (serial number, payload) tuple whose serial must match
@@ -15,14 +15,11 @@ using PlusSeriesHardwareService;
 using Sytemex.ErrorCollector;
 using PlusSeriesHardwareService.Eahp.v1;
 using PlusSeriesHardwareService.Models.Generic;
-using PlusSeriesHardwareService.Native.Apis;
-using PlusSeriesHardwareService.NativeApiFunction;
-using PlusSeriesHardwareService.NativeApiUpdate;
-using PlusSeriesHardwareService.Update.BridgeEUpdater;
-using PlusSeriesHardwareService.Utility;
-using PlusSeriesHardwareService.Update.BleUpdater;
+using static PlusSeriesHardwareService.NativeApiFunction;
+using static PlusSeriesHardwareService.NativeApiUpdate;
+using static PlusSeriesHardwareService.Update.BridgeEUpdater;
+using static PlusSeriesHardwareService.Update.BleUpdater;
 using ReferenceSource;
-using ReferenceSource.Hardwares;
 
 namespace DeviceControl.HW.Plus
 {
@@ -136,7 +133,7 @@ namespace DeviceControl.HW.Plus
 
         /// <summary>
         /// Selects the bind, information-query and firmware-update branches; the bridge-child
-        /// constructor always sets DongleE.
+        /// constructor always sets wireless.
         /// </summary>
         private ConnectType ConnectType { get; }
 
@@ -171,7 +168,7 @@ namespace DeviceControl.HW.Plus
         }
 
         /// <summary>
-        /// Bridge-child path: the report id is fixed at 6, the connect type at DongleE, and no
+        /// Bridge-child path: the report id is fixed at 6, the connect type at wireless, and no
         /// hardware service is held.
         /// </summary>
         public ISTPlusDeviceControl(
@@ -193,7 +190,7 @@ namespace DeviceControl.HW.Plus
             ReportId = 6;
             SupportedFwVer = supportedFwVer;
             UsbCompositeOrBtHidInstancePath = usbCompositeOrBtHidInstancePath;
-            ConnectType = ConnectType.DongleE;
+            ConnectType = ConnectType.wireless;
             _logger = logger;
             _isBridgeChildMode = true;
             _cachedDeviceInfoForBridgeE = cachedDeviceInfoForBridgeE;
@@ -241,19 +238,19 @@ namespace DeviceControl.HW.Plus
 
                 DeviceInfo = new HwDeviceInformation(
                     _cachedDeviceInfoForBridgeE.Value,
-                    ConnectType.DongleE);
+                    ConnectType.wireless);
                 _commandHandler = new EahpCommandHandler(_driverApi!, _logger, DeviceInstancePath);
                 State = HwState.Initialized;
                 return true;
             }
 
             ShortBindInformation info = default;
-            // Only Wired and BtWired can be bound; any other connect type given to the first
-            // constructor, DongleE included, fails here with result false.
+            // Only wired and bluetooth can be bound; any other connect type given to the first
+            // constructor, wireless included, fails here with result false.
             bool result = ConnectType switch
             {
-                ConnectType.Wired or
-                ConnectType.BtWired =>
+                ConnectType.wired or
+                ConnectType.bluetooth =>
                     _hardwareService!.Initialize(DeviceInstancePath, ReportId, _productCode, out info),
                 _ => false,
             };
@@ -279,8 +276,8 @@ namespace DeviceControl.HW.Plus
             SytemexPlusDeviceInformation deviceInfo = default;
             result = ConnectType switch
             {
-                ConnectType.Wired or
-                ConnectType.BtWired =>
+                ConnectType.wired or
+                ConnectType.bluetooth =>
                     _driverApi.GetDeviceInformation(DeviceInstancePath, ReportId, _productCode, out deviceInfo),
                 _ => false,
             };
@@ -362,7 +359,7 @@ namespace DeviceControl.HW.Plus
 
                 try
                 {
-                    // Only the DongleE branch uses these parameters; AddrType and MacAddress carry
+                    // Only the wireless branch uses these parameters; AddrType and MacAddress carry
                     // the bridge values set by the second constructor.
                     var updateParameters = new UpdateParameters
                     {
@@ -379,8 +376,8 @@ namespace DeviceControl.HW.Plus
                     // and logged below.
                     return ConnectType switch
                     {
-                        ConnectType.BtWired => UpdateFirmwareBleWithKeepAlive(updateInfo),
-                        ConnectType.DongleE => ExecuteWithPauseScope(
+                        ConnectType.bluetooth => UpdateFirmwareBleWithKeepAlive(updateInfo),
+                        ConnectType.wireless => ExecuteWithPauseScope(
                             () => ((IBridgeEChildFwUpdatable)_driverApi!)
                                 .UpdateFw(updateParameters, progress =>
                                 {
@@ -391,7 +388,7 @@ namespace DeviceControl.HW.Plus
                                     OnDeviceStateUpdate(DeviceStateNotificationType.FwUpdateState, (DeviceInfo, clamped));
                                 }).GetAwaiter().GetResult(),
                             property),
-                        ConnectType.Wired => UpdateFirmwareWiredWithKeepAlive(updateInfo),
+                        ConnectType.wired => UpdateFirmwareWiredWithKeepAlive(updateInfo),
                         _ => false,
                     };
                 }
@@ -616,7 +613,7 @@ namespace DeviceControl.HW.Plus
 
         /// <summary>
         /// Sends the same keep-alive request, then runs the update through the same interface as
-        /// the DongleE branch, but without bridge address fields and without a pause scope.
+        /// the wireless branch, but without bridge address fields and without a pause scope.
         /// </summary>
         private bool UpdateFirmwareWiredWithKeepAlive(FwUpdateInfo updateInfo)
         {

@@ -9,8 +9,8 @@
 using DeviceDetection;
 using Sytemex.ErrorCollector;
 using PlusSeriesHardwareService;
-using PlusSeriesHardwareService.NativeApiFunction;
-using PlusSeriesHardwareService.NativeApiUpdate;
+using static PlusSeriesHardwareService.NativeApiFunction;
+using static PlusSeriesHardwareService.NativeApiUpdate;
 using DeviceSettingReader;
 using ReferenceSource;
 
@@ -55,16 +55,16 @@ internal class ISTPlusFeatureDevice : IReadOnlyControlledDevice, IReadOnlyContro
         HardwareConfig = setting.HardwareConfig;
         _logger = logger;
 
-        var service = new HardwareService(lockSlim, logger);
+        var service = new PlusSeriesHardwareService.HardwareService(lockSlim, logger);
         var connectType = ToConnectType(setting.ConnectionType);
         var productCode = setting.HardwareConfig.DeviceSettingSpecific.hw_device.product_code;
-        // Only the update code depends on the connection: EndPointHid uses hid, Bluetooth uses
-        // bt_update, and Wired or any other type falls to 0.
+        // Only the update code depends on the connection: wired uses hid, bluetooth uses
+        // bt_update, and any other type falls to 0.
         PlusSeriesHardwareService.NativeApiUpdate.ProductCode updateProductCode = connectType switch
         {
-            ConnectType.EndPointHid => (PlusSeriesHardwareService.NativeApiUpdate.ProductCode)productCode.hid,
-            ConnectType.Eddystone => (PlusSeriesHardwareService.NativeApiUpdate.ProductCode)productCode.bridgeE_update,
-            ConnectType.Bluetooth => (PlusSeriesHardwareService.NativeApiUpdate.ProductCode)productCode.bt_update,
+            ConnectType.wired => (PlusSeriesHardwareService.NativeApiUpdate.ProductCode)productCode.hid,
+            ConnectType.wireless => (PlusSeriesHardwareService.NativeApiUpdate.ProductCode)productCode.bridgeE_update,
+            ConnectType.bluetooth => (PlusSeriesHardwareService.NativeApiUpdate.ProductCode)productCode.bt_update,
             _ => 0
         };
         // The function product code is always the hid code, whatever the connection type. new
@@ -165,15 +165,15 @@ internal class ISTPlusFeatureDevice : IReadOnlyControlledDevice, IReadOnlyContro
     }
     
     /// <summary>
-    /// Everything except EndPointHid and Bluetooth becomes Wired.
+    /// Everything except Bluetooth becomes wired.
     /// </summary>
-    private static ConnectType ToConnectType(ConnectionType connectionType)
+    private static ConnectType ToConnectType(DeviceDetection.ConnectionType connectionType)
     {
         return connectionType switch
         {
-            ConnectionType.EndPointHid => ConnectType.EndPointHid,
-            ConnectionType.Bluetooth => ConnectType.Bluetooth,
-            _ => ConnectType.Wired
+            DeviceDetection.ConnectionType.USB => ConnectType.wired,
+            DeviceDetection.ConnectionType.Bluetooth => ConnectType.bluetooth,
+            _ => ConnectType.wired
         };
     }
 }

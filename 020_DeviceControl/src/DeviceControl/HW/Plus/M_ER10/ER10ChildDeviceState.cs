@@ -27,7 +27,7 @@ namespace DeviceControl.HW.Plus.M_ER10 {
         internal ER10ChildDeviceState(PlusSeriesDongleChildDeviceInfo childDeviceInfo) : base(childDeviceInfo) {
             IsApplyHwCpiTemp = false;
             CurrentControlDevice = null;
-            CurrentSettingMode = FunctionSettingMode.Normal;
+            CurrentSettingMode = FunctionSettingMode.Main;
             CurrentState = State.Initialized;
         }
     }

@@ -16,14 +16,14 @@ using PlusSeriesHardwareService;
 using PlusSeriesHardwareService.Models.Generic;
 using PlusSeriesHardwareService.Models.M_ER10;
 using PlusSeriesHardwareService.Models.M_ER10.Pairing;
-using PlusSeriesHardwareService.NativeApiFunction;
+using static PlusSeriesHardwareService.NativeApiFunction;
 using ReferenceSource;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using PlusSeriesHardwareService.Update.HidUpdater;
+using static PlusSeriesHardwareService.Update.HidUpdater;
 
 namespace DeviceControl.HW.Plus.M_ER10
 {
@@ -119,7 +119,7 @@ namespace DeviceControl.HW.Plus.M_ER10
         /// <summary>
         /// HWデバイス情報
         /// </summary>
-        public HwDeviceInformation DeviceInfo { get; } = new(deviceControlProperty, ConnectType.USB);
+        public HwDeviceInformation DeviceInfo { get; } = new(deviceControlProperty, ConnectType.wired);
 
         /// <summary>
         /// 状態
@@ -658,9 +658,9 @@ namespace DeviceControl.HW.Plus.M_ER10
             }
 
             var pairedDeviceInfo = cacheItem.PairedDeviceInfo;
-            // Only the Keyboard class yields a driver API. Any other class returns false, even for
+            // Only the IstPlusFeature class yields a driver API. Any other class returns false, even for
             // a matching connected child.
-            if (deviceClassType == DeviceClassType.Keyboard)
+            if (deviceClassType == DeviceClassType.IstPlusFeature)
             {
                 driverApi = _bridgeEDriverApi.GetDriverApi(pairedDeviceInfo.addr_type, pairedDeviceInfo.mac_address);
                 cachedDeviceInformation = deviceInfo;
@@ -723,7 +723,7 @@ namespace DeviceControl.HW.Plus.M_ER10
 
                 // The returned item is built from the freshly fetched information, not re-read
                 // from the cache.
-                cacheItem = new PairedDeviceCacheItem(entry.PairedDeviceInfo, isConnected: true, ChildDeviceInfo: deviceInfo);
+                cacheItem = new PairedDeviceCacheItem(entry.PairedDeviceInfo, isConnected: true, childDeviceInfo: deviceInfo);
                 return true;
             }
 
@@ -1008,7 +1008,7 @@ namespace DeviceControl.HW.Plus.M_ER10
                     // Removal is reported twice: a broadcast carrying the child's identity and
                     // MAC, and a removal notification carrying its device information.
                     OnDeviceStateUpdate(ControlProperty.DisconnectedChildDevice, new PlusSeriesDongleChildDeviceInfo(deviceInfo.vendorId, deviceInfo.productId, deviceInfo.revision, deviceInfo.serialNumber, UsbCompositeOrBtHidInstancePath, pairedDeviceInfo.PairedDeviceInfo.mac_address));
-                    OnDeviceStateUpdate(DeviceStateNotificationType.OnRemovalDonglePortDevice, new HwDeviceInformation(deviceInfo, ConnectType.TelinkFw24G));
+                    OnDeviceStateUpdate(DeviceStateNotificationType.OnRemovalDonglePortDevice, new HwDeviceInformation(deviceInfo, ConnectType.wireless));
                 }
                 else
                 {
@@ -1132,7 +1132,7 @@ namespace DeviceControl.HW.Plus.M_ER10
                 }
                 else
                 {
-                    pairedDeviceInfoList.Add(new PairedDeviceCacheItem(pairedDeviceInfo, isConnected: false, ChildDeviceInfo: null));
+                    pairedDeviceInfoList.Add(new PairedDeviceCacheItem(pairedDeviceInfo, isConnected: false, childDeviceInfo: null));
                 }
             }
             return pairedDeviceInfoList;

@@ -15,8 +15,6 @@ using DeviceControlPropertyCollector;
 using Sytemex.ErrorCollector;
 using PlusSeriesHardwareService;
 using PlusSeriesHardwareService.Models.Generic;
-using static ReferenceSource.AssemblyInformation;
-using static ReferenceSource.DeviceConstants;
 using ProductCode = DeviceSettingReader.ProductCode;
 
 namespace DeviceControl.HW.Plus.M_ER10 {
@@ -40,7 +38,7 @@ namespace DeviceControl.HW.Plus.M_ER10 {
         public ushort RevisionUi { get; }
         public string UsbCompositeOrBtHidInstancePath { get; }
         public string DeviceInstancePath { get; }
-        public DeviceType DeviceType { get; }
+        public ReferenceSource.DeviceType DeviceType { get; }
         public HardwareConfig HardwareConfig { get; }
         /// <summary>
         /// Key is BitConverter.ToString of the serial number, for example bytes 0x01,0xAB give
@@ -125,7 +123,7 @@ namespace DeviceControl.HW.Plus.M_ER10 {
 
             BridgeEDeviceControl = new ER10DeviceControl(DeviceInstancePath,
                 setting,
-                new HardwareService(_dongleLockSlim, logger),
+                new PlusSeriesHardwareService.HardwareService(_dongleLockSlim, logger),
                 logger);
             log = logger;
         }
@@ -203,7 +201,7 @@ namespace DeviceControl.HW.Plus.M_ER10 {
 
                     // Only this device class gets a control; any other class leaves deviceControl
                     // null, so the check below returns false.
-                    if (childIdentifier.DeviceClassType == DeviceClassType.VendorSpecificBridgeEPlusChildDevice) {
+                    if (childIdentifier.DeviceClassType == DeviceClassType.IstPlusFeature) {
                         // The receiver supplies the driver API, its device information, the parent
                         // port and the driver instance id bytes for this child.
                         if (!BridgeEDeviceControl.ChildDeviceAccess.TryGetBridgeBaseHardwareService(
@@ -335,8 +333,8 @@ namespace DeviceControl.HW.Plus.M_ER10 {
                         // mutable dictionary, while the path without a serial returns a read-only
                         // wrapper.
                         byte portNumber = 1;
-                        foreach (IHwDeviceControl deviceControl in ConnectedDeviceControls.Values) {
-                            if (deviceControl.Read(ReadProperty.Hw_Information) is
+                        foreach (IHwDeviceControl childControl in ConnectedDeviceControls.Values) {
+                            if (childControl.Read(ReadProperty.Hw_Information) is
                                 HwDeviceInformation hwDeviceInformation) {
                                 hwDeviceInfoMap.Add(portNumber, hwDeviceInformation);
                                 portNumber++;

@@ -23,7 +23,6 @@ using DeviceControlPropertyCollector;
 using DeviceDetection;
 using DeviceSettingReader;
 using ReferenceSource;
-using ToastNotification;
 
 namespace DeviceControl.HW.Plus.M_ER10;
 
@@ -391,7 +390,7 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
                         // Reactivates every registered child whatever its own State; &= does not
                         // short-circuit, so one failure still lets the remaining children run but
                         // makes the result false.
-                        result &= SoftwareDriver.SetActiveFilterBridge(DriverInstancePath, new NativeMethods.MAPP_CONFIG_BRIDGE_ACTIVE { MacAddress = state.MacAddress, IsActive = 1 });
+                        result &= SoftwareDriver.SetActiveFilterBridge(DriverInstancePath, new MappDriver.NativeMethods.MAPP_CONFIG_BRIDGE_ACTIVE { MacAddress = state.MacAddress, IsActive = 1 });
                     }
                 }
 
@@ -407,7 +406,7 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
                     {
                         // Deactivates each child's bridge entry with IsActive 0, the reverse of
                         // RestoreState.
-                        result &= SoftwareDriver.SetActiveFilterBridge(DriverInstancePath, new NativeMethods.MAPP_CONFIG_BRIDGE_ACTIVE { MacAddress = state.MacAddress, IsActive = 0 });
+                        result &= SoftwareDriver.SetActiveFilterBridge(DriverInstancePath, new MappDriver.NativeMethods.MAPP_CONFIG_BRIDGE_ACTIVE { MacAddress = state.MacAddress, IsActive = 0 });
                     }
                 }
 
@@ -657,27 +656,27 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
 
             // if any updates exist
             var notificationType = UiNotification.NotificationType.None;
-            if (state.CurrentSettingMode == FunctionSettingMode.Double)
+            if (state.CurrentSettingMode == FunctionSettingMode.Sub)
             {
-                notificationType = UiNotification.NotificationType.ToSingle;
-                state.CurrentSettingMode = FunctionSettingMode.Single;
+                notificationType = UiNotification.NotificationType.ModeChange_Main;
+                state.CurrentSettingMode = FunctionSettingMode.Main;
             }
 
             // Ends any gesture keyed by the receiver's instance path before the new functions are
             // applied.
             Gesture.EndGesture(DeviceInstancePath);
 
-            // For an enabled mouse with a named foreground app, the ApplicationSetting notice
-            // replaces ToSingle, so the user sees one toast, not two.
+            // For an enabled mouse with a named foreground app, the ProfileChange notice
+            // replaces ModeChange_Main, so the user sees one toast, not two.
             if (args.CurrentForegroundAppFileName != string.Empty &&
                 args.IsEnabled 
                 && DeviceType == DeviceType.Mouse)
             {
-                notificationType = UiNotification.NotificationType.ApplicationSetting;
+                notificationType = UiNotification.NotificationType.ProfileChange;
             }
 
             // NotificationType.None means no toast; a toast carries the new profile name.
-            if (notificationType is UiNotification.NotificationType.ToSingle or UiNotification.NotificationType.ApplicationSetting)
+            if (notificationType is UiNotification.NotificationType.ModeChange_Main or UiNotification.NotificationType.ProfileChange)
             {
                 // Notify update to the user
                 OnDeviceStateUpdate(
@@ -815,7 +814,7 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
             HardwareConfig.ButtonList,
             targetDeviceState.CurrentSettingMode,
             targetDeviceState.CurrentControlDevice.FunctionSetting.SpeedSetting.PointerSpeed);
-        var macConfigBridge = new NativeMethods.MAPP_CONFIG_BRIDGE
+        var macConfigBridge = new MappDriver.NativeMethods.MAPP_CONFIG_BRIDGE
         {
             MacAddress = targetDeviceState.MacAddress,
             Config = config,
@@ -843,7 +842,7 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
         
         // Built as in UpdateFilterFunction, but with 0 for the pointer speed.
         var config = SW.FilterDriver.MappConverter.ToConfig(targetDeviceState.CurrentControlDevice, HardwareConfig.ButtonList, targetDeviceState.CurrentSettingMode, 0);
-        var macConfigBridge = new NativeMethods.MAPP_CONFIG_BRIDGE
+        var macConfigBridge = new MappDriver.NativeMethods.MAPP_CONFIG_BRIDGE
         {
             MacAddress = targetDeviceState.MacAddress,
             Config = config,
@@ -896,9 +895,9 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
     
     protected bool StateUpdateCallback(ER10ChildDeviceState targetDeviceState, SettingFunctionNumber no, ButtonType pos)
     {
-        // Only Switch2SingleOrDouble is handled, and the temporary CPI is reset before the mode
+        // Only Mode is handled, and the temporary CPI is reset before the mode
         // flips; any other number returns false.
-        if (no == SettingFunctionNumber.Switch2SingleOrDouble)
+        if (no == SettingFunctionNumber.Mode)
         {
             ResetCpiTemp(targetDeviceState);
             return ToggleSettingMode(targetDeviceState);
@@ -911,9 +910,9 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
     {
         this.Gesture.EndGesture(targetDeviceState.Serial.ToString() ?? string.Empty);
         // Single flips to Double; Double, or any other mode, becomes Single.
-        targetDeviceState.CurrentSettingMode = targetDeviceState.CurrentSettingMode == FunctionSettingMode.Single
-            ? FunctionSettingMode.Double
-            : FunctionSettingMode.Single;
+        targetDeviceState.CurrentSettingMode = targetDeviceState.CurrentSettingMode == FunctionSettingMode.Main
+            ? FunctionSettingMode.Sub
+            : FunctionSettingMode.Main;
 
         // Listeners receive the child state together with its new mode.
         OnDeviceStateUpdate(
@@ -924,16 +923,16 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
         var profileName = targetDeviceState.CurrentControlDevice.FunctionSetting.ProfileName;
         switch (targetDeviceState.CurrentSettingMode)
         {
-            case FunctionSettingMode.Single:
+            case FunctionSettingMode.Main:
                 OnDeviceStateUpdate(
                     DeviceStateNotificationType.DisplayToast,
-                    new ToastDisplay(UiNotification.NotificationType.ToSingle, HardwareConfig.DeviceName,
+                    new ToastDisplay(UiNotification.NotificationType.ModeChange_Main, HardwareConfig.DeviceName,
                     [profileName]));
                 break;
-            case FunctionSettingMode.Double:
+            case FunctionSettingMode.Sub:
                 OnDeviceStateUpdate(
                     DeviceStateNotificationType.DisplayToast,
-                    new ToastDisplay(UiNotification.NotificationType.ToDouble, HardwareConfig.DeviceName,
+                    new ToastDisplay(UiNotification.NotificationType.ModeChange_Sub, HardwareConfig.DeviceName,
                     [profileName]));
                 break;
         }

@@ -4,7 +4,7 @@
  */
 using System.Collections.Concurrent;
 using PlusSeriesHardwareService;
-using PlusSeriesHardwareService.NativeApiFunction;
+using static PlusSeriesHardwareService.NativeApiFunction;
 
 namespace DeviceControl.HW.Plus.M_ER10;
 

@@ -11,7 +11,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
 using PlusSeriesHardwareService;
-using PlusSeriesHardwareService.NativeApiFunction;
+using static PlusSeriesHardwareService.NativeApiFunction;
 
 namespace DeviceControl.HW.Plus.M_ER10;
 

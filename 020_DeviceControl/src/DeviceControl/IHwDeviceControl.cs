@@ -1,4 +1,4 @@
-using ValreDex;
+using DeviceControl.HW;
 
 namespace DeviceControl;
 
@@ -6,14 +6,9 @@ namespace DeviceControl;
 /// Hardware-level device reached over a link and report id. It is set up with Initialize, unlike
 /// the Start and Stop lifecycle of IReadOnlyControlledDevice.
 /// </summary>
-public interface IControlledHwDevice
+public interface IHwDeviceControl
 {
-    StructDefinition.SytemexDeviceInformation DeviceInfo { get; }
-    string DeviceInstancePath { get; }
-    byte LinkNo { get; }
-    byte ReportId { get; }
-    int SupportedFwMajor { get; }
-    ulong TransmissionId { get; }
+    HwDeviceInformation DeviceInfo { get; }
     HwState State { get; }
 
     event EventHandler DeviceStateUpdate;
