@@ -2,7 +2,9 @@
  * Plus series service layer: EahpApi's commands framed by EahpCommandExecutor and answered by a device
  * double behind INativeApi (the project's own INativeApi is the SytemexAgentService.dll binding), the
  * Bridge-E pairing flow from scan to PIN to paired on the dongle's protocol events, and a link that the
- * driver (the stubs/ stand-in) does not serve.
+ * driver (the stubs/ stand-in) does not serve. Plus device control: a user setting from the settings app
+ * through ISTPlusDeviceControl and EahpCommandHandler to the device and back, and the receiver's cache of
+ * paired children.
  */
 using System.Buffers.Binary;
 using System.Runtime.InteropServices;
@@ -11,6 +13,8 @@ using PlusSeriesHardwareService.Eahp.v1;
 using PlusSeriesHardwareService.Models.Generic;
 using PlusSeriesHardwareService.Models.M_ER10;
 using static PlusSeriesHardwareService.NativeApiFunction;
+using DeviceControl.HW.Plus;
+using DeviceControl.HW.Plus.M_ER10;
 
 namespace MouseAssistant.Tests;
 
@@ -26,6 +30,7 @@ public class PlusHardwareServiceTests
     {
         public readonly Dictionary<EahpCommand, byte[]> Values = new();
         public uint Session;
+        public byte ProfilePosition;
         public int Frames;
         public (string? Path, uint TransmissionId) Link;
 
@@ -42,6 +47,7 @@ public class PlusHardwareServiceTests
             Marshal.Copy(data, frame, 0, (int)length);
             var command = (EahpCommand)BinaryPrimitives.ReadUInt16LittleEndian(frame);
             uint session = BinaryPrimitives.ReadUInt32LittleEndian(frame.AsSpan(4));
+            ProfilePosition = frame[10];
             byte[] input = frame.AsSpan(33, BinaryPrimitives.ReadUInt16LittleEndian(frame.AsSpan(31))).ToArray();
             int status = 0;
             byte[] reply = [];
@@ -198,5 +204,70 @@ public class PlusHardwareServiceTests
         Assert.Equal(12, events.Count(e => e == PairingEventType.KeypressProgress));
         Assert.Equal(PairingEventType.Completed, events[^1]);
         Assert.Equal(Dongle.Mac, connected);
+    }
+
+    /// <summary>
+    /// The per-link service HardwareService hands a Plus device control: here only its EahpApi is used.
+    /// </summary>
+    private sealed class Driver(EahpApi api) : IDriverApi
+    {
+        public EahpApi GetEahpApi() => api;
+        public bool Initialize(string deviceInstancePath, byte reportId, ProductCode productCode, out ShortBindInformation bindInfo) => throw new NotSupportedException();
+        public bool GetDeviceInformation(string deviceInstancePath, byte reportId, ProductCode productCode, out SytemexPlusDeviceInformation result) => throw new NotSupportedException();
+        public bool Destroy(uint transmissionId) => true;
+    }
+
+    [Fact]
+    public void ISTPlusDeviceControl_UserSettingFromTheSettingsApp_GoesToTheDeviceAndComesBack()
+    {
+        var device = new EahpDevice();
+        byte[] serial = [1, 2, 3, 4, 5, 6];
+        var info = new SytemexPlusDeviceInformation { name = new byte[30], vendorId = 0x1234, productId = 0x2001, serialNumber = serial, firmware = new SemanticVersion { major = 1, minor = 2 } };
+        var control = new ISTPlusDeviceControl(DevicePath, new Driver(Api(device)), new Version(1, 0), "", ProductCode.Telink_M_ER_10, default, TestFiles.Log, info);
+        Assert.True(control.Initialize());
+
+        // Profile 2 of the settings app is the device's profile 1; act is the command id in hex.
+        var write = JsonIO.JsonParse.DeserializeJson<ReferenceSource.HwSetting>("{\"tgt\":[\"2\"],\"act\":\"2A04\",\"val\":{\"payload\":[800,1600]}}");
+        Assert.True(control.Write(DeviceControl.WriteProperty.PlusSeries_UserSetting, (serial, write)));
+        Assert.Equal(1, device.ProfilePosition);
+        Assert.Equal(new byte[] { 2, 0x20, 0x03, 0x40, 0x06 }, device.Values[EahpCommand.CmDoDpiList][..5]);
+
+        var read = control.Read(DeviceControl.ReadProperty.PlusSeries_UserSetting, (serial, new ReferenceSource.HwSetting { tgt = ["2"], act = "2A04" }));
+        Assert.Equal("{\"payload\":{\"index\":1,\"list\":[800,1600]}}",
+            Newtonsoft.Json.JsonConvert.SerializeObject(Assert.Single(Assert.IsType<ReferenceSource.HwSetting[]>(read)).val));
+
+        // Another device's serial, or an act that names no EAHP command, reaches no device.
+        int frames = device.Frames;
+        Assert.False(control.Write(DeviceControl.WriteProperty.PlusSeries_UserSetting, ((byte[])[9], write)));
+        write.act = "FFFF";
+        Assert.False(control.Write(DeviceControl.WriteProperty.PlusSeries_UserSetting, (serial, write)));
+        Assert.Equal(frames, device.Frames);
+    }
+
+    [Fact]
+    public void PairedDeviceCacheStore_KeepsChildrenUntilDisconnectedOrRemoved()
+    {
+        var store = new PairedDeviceCacheStore();
+        var mouse = new TelinkPairedDeviceInfo { vid = 0x1234, pid = 0x2001, mac_address = [0x0A, 0x1B, 0x2C, 0x3D, 0x4E, 0x5F] };
+        var keyboard = new TelinkPairedDeviceInfo { vid = 0x1234, pid = 0x2002, mac_address = [1, 2, 3, 4, 5, 6] };
+        store.Save(mouse, true, new SytemexPlusDeviceInformation { name = [(byte)'M', (byte)'1', 0, 0] });
+        store.Save(keyboard, false);
+
+        Assert.Equal(mouse.mac_address, Assert.Single(store.GetConnectedItemsWithChildDeviceInfo()).PairedDeviceInfo.mac_address);
+        var mouseState = store.GetPortPairedStateList().Single(s => s.isConnected);
+        Assert.Equal(("0A-1B-2C-3D-4E-5F", "M1"), (mouseState.macAddress, mouseState.name));
+
+        // Disconnecting keeps the child's information for the next connect; a later Save without it drops it.
+        Assert.True(store.UpdateConnectionState("0A-1B-2C-3D-4E-5F", false));
+        Assert.Empty(store.GetConnectedItems());
+        Assert.True(store.TryGet("0A-1B-2C-3D-4E-5F", out var kept) && kept.ChildDeviceInfo.HasValue);
+        store.Save(mouse, true);
+        Assert.Empty(store.GetConnectedItemsWithChildDeviceInfo());
+
+        Assert.False(store.UpdateConnectionState("0a-1b-2c-3d-4e-5f", false));
+        Assert.True(store.Remove("0A-1B-2C-3D-4E-5F"));
+        Assert.Equal(keyboard.pid, Assert.Single(store.GetPortPairedStateList()).pid);
+        store.ReplaceAll([]);
+        Assert.Empty(store.GetPairedDevices());
     }
 }
