@@ -634,9 +634,9 @@ namespace DeviceControl.HW.Plus
                 }).GetAwaiter().GetResult();
         }
         /// <summary>
-        /// Listeners are notified only after the mode change succeeds; the notification type shows
-        /// the new mode, and the payload describes the device with its composite or HID path and
-        /// bridge MAC address.
+        /// Listeners are notified only after the mode change succeeds: MA mode on starts and off
+        /// stops the filter driver of the software-side device on the same composite or HID path,
+        /// and the payload describes the device with that path and its bridge MAC address.
         /// </summary>
         private bool ChangeHwControlMode(bool isEnableMaMode)
         {
@@ -646,8 +646,8 @@ namespace DeviceControl.HW.Plus
             }
 
             var notificationType = isEnableMaMode
-                ? ControlProperty.Hw_HwControlModeEnabled
-                : ControlProperty.Hw_HwControlModeDisabled;
+                ? ControlProperty.StartFilterDriver
+                : ControlProperty.StopFilterDriver;
             OnDeviceStateUpdate(
                 notificationType,
                 new PlusSeriesDongleChildDeviceInfo(
