@@ -93,9 +93,9 @@ namespace DeviceControl.HW
 
         public HwDeviceInformation(PlusSeriesHardwareService.SytemexPlusDeviceInformation deviceInformation, ConnectType connectType)
         {
-            // The name field is turned into text with ToString, falling back to an empty string if
-            // that returns null.
-            Name = deviceInformation.name.ToString() ?? string.Empty;
+            // The name field is UTF-16 text in 30 bytes, padded with NULs: the text ends at the
+            // first NUL, and a missing field gives an empty string.
+            Name = System.Text.Encoding.Unicode.GetString(deviceInformation.name ?? Array.Empty<byte>()).Split('\0')[0];
             VendorId = deviceInformation.vendorId;
             ProductId = deviceInformation.productId;
             Revision = deviceInformation.revision;

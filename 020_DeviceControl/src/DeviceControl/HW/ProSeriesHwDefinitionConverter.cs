@@ -39,7 +39,7 @@ namespace DeviceControl.HW
 
         /// <summary>
         /// Buttons 1 to 8 and the wheel and tilt buttons map to their profile macro functions. Any
-        /// other button, such as Unknown, gives Custom.
+        /// other button, such as None, gives Custom.
         /// </summary>
         public static DeviceControl.V1.MacroFunction GetCustomMacroDefinition(ButtonType buttonType) => buttonType switch
         {
@@ -60,7 +60,7 @@ namespace DeviceControl.HW
 
         /// <summary>
         /// Converts a hardware button alias to the ButtonType that GetCustomMacroDefinition
-        /// accepts. Unlisted aliases give Unknown.
+        /// accepts. Unlisted aliases give None.
         /// </summary>
         public static ButtonType ToHwButtonNameAlHardwareButtonNameAlias(StructDefinition.HardwareButtonNameAlias buttonNameAlias) => buttonNameAlias switch
         {
@@ -80,9 +80,9 @@ namespace DeviceControl.HW
         };
 
         /// <summary>
-        /// Result entry i describes connector i, so positions carry over. USB is Wired, dongle
-        /// connectors 2 to 6 are DongleRf, Bluetooth 1 to 6 are Bluetooth and anything else is
-        /// Invalid. An empty input gives an empty array.
+        /// Result entry i describes connector i, so positions carry over. USB is wired, dongle
+        /// connectors 2 to 6 are wireless, Bluetooth 1 to 6 are bluetooth and anything else is
+        /// unknown. An empty input gives an empty array.
         /// </summary>
         public static ReferenceSource.HwConnectionType[] ToHwConnectionTypeArray(StructDefinition.HardwareConnectorNameAlias[] connectorNames)
         {
@@ -212,7 +212,7 @@ namespace DeviceControl.HW
         }
 
         /// <summary>
-        /// Unlisted connection types give None.
+        /// Unlisted connection types give unknown.
         /// </summary>
         public static ReferenceSource.ConnectType ToConnectType(StructDefinition.ConnectionType connectionType) => connectionType switch
         {
