@@ -98,7 +98,7 @@ namespace DeviceControl
                     ControlledDeviceArgs args = new(functionSettingBuilder.Create(property.VendorId, property.ProductId, property.Revision));
                     switch (property.DeviceClassType)
                     {
-                        case DeviceClassType.FeatureDevice:
+                        case DeviceClassType.IstProFeature:
                             {
                                 // A thrown exception is logged with the class name and leaves
                                 // controlledDevice null, which the check below turns into a
@@ -115,10 +115,10 @@ namespace DeviceControl
                                 }
                                 break;
                             }
-                        case DeviceClassType.FilterInstalledDevice:
+                        case DeviceClassType.IstProAttached:
                             controlledDevice = new ISTProFilterInstalledDevice(property, args, infrastructure, log);
                             break;
-                        case DeviceClassType.GR10RootDevice:
+                        case DeviceClassType.G1000Feature:
                             {
                                 try
                                 {
@@ -130,25 +130,25 @@ namespace DeviceControl
                                 }
                                 break;
                             }
-                        case DeviceClassType.G1000LightRootDevice:
+                        case DeviceClassType.G1000DongleAttached:
                             controlledDevice = new G1000FilterInstalledDevice(property, args, infrastructure, log);
                             break;
-                        case DeviceClassType.ER10RootDevice:
+                        case DeviceClassType.ER10Feature:
                             controlledDevice = new ER10FeatureDevice(property, new System.Threading.ReaderWriterLockSlim(), log);
                             break;
-                        case DeviceClassType.M_ER10Device:
+                        case DeviceClassType.ER10Attached:
                             // The M_ER10 controller is the only filter-installed one built without
                             // args; its settings arrive later through the child-specific Replace
                             // in UpdateDeviceSettings.
                             controlledDevice = new ER10FilterInstalledDevice(property, infrastructure, log);
                             break;
-                        case DeviceClassType.IST_Plus_RootDevice:
+                        case DeviceClassType.IstPlusFeature:
                             controlledDevice = new ISTPlusFeatureDevice(property, new System.Threading.ReaderWriterLockSlim(), log);
                             break;
-                        case DeviceClassType.IST_Plus_Device:
+                        case DeviceClassType.IstPlusAttached:
                             controlledDevice = new ISTPlusFilterInstalledDevice(property, args, infrastructure, log);
                             break;
-                        case DeviceClassType.SGB_006C:
+                        case DeviceClassType.SwControl:
                             controlledDevice = new FilterInstalledDevice(property, args, infrastructure, log);
                             break;
                         // An unlisted class leaves controlledDevice null and ends up in
@@ -167,15 +167,15 @@ namespace DeviceControl
                     }
                     switch (property.DeviceClassType)
                     {
-                        case DeviceClassType.FeatureDevice:
-                        case DeviceClassType.IST_Plus_RootDevice:
-                        case DeviceClassType.SGB_006C:
+                        case DeviceClassType.IstProFeature:
+                        case DeviceClassType.IstPlusFeature:
+                        case DeviceClassType.SwControl:
                             // The toast fires only when the created controller is a
                             // FilterInstalledDevice reporting a mouse device type. The first
                             // argument comes from the controller's own hardware config and the
                             // text argument from the property's.
                             if (controlledDevice is FilterInstalledDevice filterInstalledDevice && controlledDevice.DeviceType == ReferenceSource.DeviceType.Mouse)
-                                Toast.AddToastStack(filterInstalledDevice.HardwareConfig.DeviceName, UiNotification.NotificationType.AddDeviceName, property.HardwareConfig.DeviceName);
+                                Toast.AddToastStack(filterInstalledDevice.HardwareConfig.DeviceName, UiNotification.NotificationType.DeviceAdded, property.HardwareConfig.DeviceName);
                             break;
                         default:
                             break;
@@ -287,7 +287,7 @@ namespace DeviceControl
             // added, both switches need the new case.
             switch (result.Item2.DeviceClassType)
             {
-                case DeviceClassType.FeatureDevice:
+                case DeviceClassType.IstProFeature:
                     {
                         try
                         {
@@ -299,10 +299,10 @@ namespace DeviceControl
                         }
                         break;
                     }
-                case DeviceClassType.FilterInstalledDevice:
+                case DeviceClassType.IstProAttached:
                     controlledDevice = new ISTProFilterInstalledDevice(result.Item2, args, infrastructure, log);
                     break;
-                case DeviceClassType.GR10RootDevice:
+                case DeviceClassType.G1000Feature:
                     {
                         try
                         {
@@ -314,22 +314,22 @@ namespace DeviceControl
                         }
                         break;
                     }
-                case DeviceClassType.G1000LightRootDevice:
+                case DeviceClassType.G1000DongleAttached:
                     controlledDevice = new G1000FilterInstalledDevice(result.Item2, args, infrastructure, log);
                     break;
-                case DeviceClassType.ER10RootDevice:
+                case DeviceClassType.ER10Feature:
                     controlledDevice = new ER10FeatureDevice(result.Item2, new System.Threading.ReaderWriterLockSlim(), log);
                     break;
-                case DeviceClassType.M_ER10Device:
+                case DeviceClassType.ER10Attached:
                     controlledDevice = new ER10FilterInstalledDevice(result.Item2, infrastructure, log);
                     break;
-                case DeviceClassType.IST_Plus_RootDevice:
+                case DeviceClassType.IstPlusFeature:
                     controlledDevice = new ISTPlusFeatureDevice(result.Item2, new System.Threading.ReaderWriterLockSlim(), log);
                     break;
-                case DeviceClassType.IST_Plus_Device:
+                case DeviceClassType.IstPlusAttached:
                     controlledDevice = new ISTPlusFilterInstalledDevice(result.Item2, args, infrastructure, log);
                     break;
-                case DeviceClassType.SGB_006C:
+                case DeviceClassType.SwControl:
                     controlledDevice = new FilterInstalledDevice(result.Item2, args, infrastructure, log);
                     break;
                 default:
@@ -345,13 +345,13 @@ namespace DeviceControl
                 return (false, result.Item2);
             }
 
-            // Unlike construction, an arrival toasts only for the SGB_006C class, and again only
+            // Unlike construction, an arrival toasts only for the SwControl class, and again only
             // when the controller is a FilterInstalledDevice reporting a mouse.
-            if (result.Item2.DeviceClassType == DeviceClassType.SGB_006C
+            if (result.Item2.DeviceClassType == DeviceClassType.SwControl
                 && controlledDevice is FilterInstalledDevice filterInstalledDevice
                 && controlledDevice.DeviceType == ReferenceSource.DeviceType.Mouse)
             {
-                Toast.AddToastStack(filterInstalledDevice.HardwareConfig.DeviceName, UiNotification.NotificationType.AddDeviceName, result.Item2.HardwareConfig.DeviceName);
+                Toast.AddToastStack(filterInstalledDevice.HardwareConfig.DeviceName, UiNotification.NotificationType.DeviceAdded, result.Item2.HardwareConfig.DeviceName);
             }
 
             return (result.Item1, result.Item2);
@@ -383,7 +383,7 @@ namespace DeviceControl
             {
                 foreach (var property in collection)
                 {
-                    if (property.ConnectionType == ConnectionType.Dongle
+                    if (property.ConnectionType == DeviceDetection.ConnectionType.Dongle
                     && property.DeviceType == ReferenceSource.DeviceType.Mouse)
                     {
                         object? value = controlledDevices.GetProperty(property.DeviceInstancePath, ReadProperty.BatteryLevel);
@@ -545,11 +545,11 @@ namespace DeviceControl
             {
                 return hwSettings;
             }
-            // Only hw_only maps to an editable target; every other control type returns the empty
+            // Only ist_pro maps to an editable target; every other control type returns the empty
             // list below.
             TargetDeviceType targetDeviceType = targetDevice switch
             {
-                HwControlType.hw_only => TargetDeviceType.ISTPro_edit,
+                HwControlType.ist_pro => TargetDeviceType.ISTPro_edit,
                 _ => TargetDeviceType.None,
             };
             if (targetDeviceType == TargetDeviceType.None)
@@ -590,15 +590,15 @@ namespace DeviceControl
             (var instanceKey, var identifier) = GetSelectDeviceProperty(serial);
             switch (identifier.DeviceClassType)
             {
-                case DeviceClassType.FeatureDevice:
-                case DeviceClassType.GR10RootDevice:
+                case DeviceClassType.IstProFeature:
+                case DeviceClassType.G1000Feature:
                     foreach (var setting in settings)
                     {
                         result &= EditProSeriesHwSetting(instanceKey, serial, setting);
                     }
                     break;
-                case DeviceClassType.ER10RootDevice:
-                case DeviceClassType.IST_Plus_RootDevice:
+                case DeviceClassType.ER10Feature:
+                case DeviceClassType.IstPlusFeature:
                     foreach (var setting in settings)
                     {
                         // The act code 0x2001 formatted as four uppercase hex digits gives "2001".
@@ -634,7 +634,7 @@ namespace DeviceControl
             HwDevice dev = new(BitConverter.ToString(serial), identifier.VendorId, identifier.ProductId, identifier.RevisionUi);
             switch (identifier.DeviceClassType)
             {
-                case DeviceClassType.GR10RootDevice:
+                case DeviceClassType.G1000Feature:
                     {
                         // The paired-state query uses the serial reported by the controller rather
                         // than the one passed in, which can match a port device on this receiver.
@@ -654,10 +654,10 @@ namespace DeviceControl
                             string name = string.Empty;
                             HW.PeripheralType peripheralType = HW.PeripheralType.unknown;
                             string serialString = string.Empty;
-                            // Name, peripheral type and serial are filled only for undefined or
-                            // register states that have an entry in the port map. Every other port
+                            // Name, peripheral type and serial are filled only for unknown or
+                            // paired states that have an entry in the port map. Every other port
                             // keeps empty strings and the unknown type.
-                            if (states[port].type is DonglePortStateType.undefined or DonglePortStateType.register)
+                            if (states[port].type is DonglePortStateType.unknown or DonglePortStateType.paired)
                             {
                                 if (map.TryGetValue(port, out HwDeviceInformation? information))
                                 {
@@ -670,7 +670,7 @@ namespace DeviceControl
                         }
                         return (identifier.DeviceClassType, new(dev, [.. portStates]));
                     }
-                case DeviceClassType.ER10RootDevice:
+                case DeviceClassType.ER10Feature:
                     {
                         if (controlledDevices.GetProperty(instanceKey, ReadProperty.ER10_PortPairedState, (info.SerialNumber, new object())) is not ER10_PortConnectState[] states)
                         {
@@ -741,17 +741,17 @@ namespace DeviceControl
                     // For a child, the builder gets RevisionUi, unlike the own-device path above.
                     FunctionSettingSelector setting = functionSettingBuilder.Create(child.VendorId, child.ProductId, child.RevisionUi);
                     ControlledDeviceArgs args = applicationPath == null ? new(setting) : new(setting, applicationPath);
-                    // For G1000LightRootDevice, each matching child replaces the root's args, so
+                    // For G1000DongleAttached, each matching child replaces the root's args, so
                     // with several matching children the last one applied remains. For
-                    // M_ER10Device, args are replaced for that child alone. Other classes with
+                    // ER10Attached, args are replaced for that child alone. Other classes with
                     // children receive nothing.
                     switch (property.DeviceClassType)
                     {
-                        case DeviceClassType.G1000LightRootDevice:
+                        case DeviceClassType.G1000DongleAttached:
                             // Root機能（新型レシーバー）
                             controlledDevices.Replace(property.DeviceInstancePath, args);
                             break;
-                        case DeviceClassType.M_ER10Device:
+                        case DeviceClassType.ER10Attached:
                             // 子機能（旧型レシーバー）
                             controlledDevices.Replace(property.DeviceInstancePath, child, args);
                             break;
@@ -801,15 +801,15 @@ namespace DeviceControl
                 {
                     switch (property.DeviceClassType)
                     {
-                        case DeviceClassType.FeatureDevice:
-                        case DeviceClassType.IST_Plus_RootDevice:
+                        case DeviceClassType.IstProFeature:
+                        case DeviceClassType.IstPlusFeature:
                             // 選択情報が取得できないほうが原因の可能性が高いのでExceptionは出さない
                             if (controlledDevices.GetProperty(property.DeviceInstancePath, ReadProperty.Hw_Information) is HwDeviceInformation info && info.SerialNumber.SequenceEqual(serial))
                             {
                                 // A wired match ends the search at once. A wireless match is only
                                 // remembered, so a later match can replace it, and a wired
                                 // connection wins whenever the same device shows up both ways.
-                                if (property.ConnectionType == ConnectionType.Wired)
+                                if (property.ConnectionType == DeviceDetection.ConnectionType.USB)
                                 {
                                     return (property.DeviceInstancePath, property);
                                 }
@@ -819,13 +819,13 @@ namespace DeviceControl
                                 }
                             }
                             break;
-                        case DeviceClassType.GR10RootDevice:
-                        case DeviceClassType.ER10RootDevice:
+                        case DeviceClassType.G1000Feature:
+                        case DeviceClassType.ER10Feature:
                             {
                                 // A receiver can match through its own serial or through one of
                                 // its port devices. A port match keeps the receiver's path but
                                 // uses an identifier built for the port device.
-                                if (controlledDevices.GetProperty(property.DeviceInstancePath, ReadProperty.Hw_Information) is HwDeviceInformation info && serial.SequenceEqual(info.SerialNumber))
+                                if (controlledDevices.GetProperty(property.DeviceInstancePath, ReadProperty.Hw_Information) is HwDeviceInformation rootInfo && serial.SequenceEqual(rootInfo.SerialNumber))
                                 {
                                     result = (property.DeviceInstancePath, property);
                                 }
@@ -865,23 +865,23 @@ namespace DeviceControl
             // default value.
             OptionFuncType[] options = ToEnumArray<OptionFuncType>(hardwareConfig.DeviceSettingSpecific.hw_device.option_func);
             // ポーリングレート設定
-            if (options.Contains(OptionFuncType.set_rep_rate))
+            if (options.Contains(OptionFuncType.report_rate))
             {
                 // One report-rate read feeds both the wired and the wireless entry; for example, a
                 // rate of 1000 yields two settings of 1000.
                 if (controlledDevices.GetProperty(parentInstancePath, ReadProperty.Hw_ReportRate, (serial, new object())) is ushort reportRate)
                 {
-                    hwSettings.Add(HwSettingFactory.CreateHwSetting(targetDeviceType, ProHwDeviceAction.e_h_reptrate_wired, reportRate));
-                    hwSettings.Add(HwSettingFactory.CreateHwSetting(targetDeviceType, ProHwDeviceAction.e_h_reptrate_wireless, reportRate));
+                    hwSettings.Add(HwSettingFactory.CreateHwSetting(targetDeviceType, HwDeviceAction.e_h_reptrate_wired, reportRate));
+                    hwSettings.Add(HwSettingFactory.CreateHwSetting(targetDeviceType, HwDeviceAction.e_h_reptrate_wireless, reportRate));
                 }
             }
             // 機器接続設定
-            if (options.Contains(OptionFuncType.set_online_mode))
+            if (options.Contains(OptionFuncType.connection_type))
             {
                 if (controlledDevices.GetProperty(parentInstancePath, ReadProperty.Hw_Connection, (serial, new object())) is HwConnectionType[] modes)
                 {
                     // Connection modes are passed on as their enum names.
-                    hwSettings.Add(HwSettingFactory.CreateHwSetting(targetDeviceType, ProHwDeviceAction.s_h_connection, ToStringArray(modes)));
+                    hwSettings.Add(HwSettingFactory.CreateHwSetting(targetDeviceType, HwDeviceAction.s_h_connection, ToStringArray(modes)));
                 }
             }
             // プロファイル設定
@@ -889,25 +889,25 @@ namespace DeviceControl
             {
                 foreach (ushort profileNum in profiles.Keys)
                 {
-                    hwSettings.Add(HwSettingFactory.CreateHwSetting(profileNum, targetDeviceType, ProHwDeviceAction.e_p_name, profiles[profileNum].Name));
+                    hwSettings.Add(HwSettingFactory.CreateHwSetting(profileNum, targetDeviceType, HwDeviceAction.e_p_name, profiles[profileNum].Name));
                     foreach (ButtonType button in profiles[profileNum].BtnFuncDictionary.Keys)
                     {
-                        hwSettings.Add(HwSettingFactory.CreateHwSetting(profileNum, button, targetDeviceType, ProHwDeviceAction.e_func_num, profiles[profileNum].BtnFuncDictionary[button]));
+                        hwSettings.Add(HwSettingFactory.CreateHwSetting(profileNum, button, targetDeviceType, HwDeviceAction.e_func_num, profiles[profileNum].BtnFuncDictionary[button]));
                     }
                     foreach (ButtonType button in profiles[profileNum].CustomCommandDictionary.Keys)
                     {
                         // Custom command bytes are widened to ints before being stored in the
                         // setting.
-                        hwSettings.Add(HwSettingFactory.CreateHwSetting(profileNum, button, targetDeviceType, ProHwDeviceAction.e_func_cmd, ToIntArray(profiles[profileNum].CustomCommandDictionary[button])));
+                        hwSettings.Add(HwSettingFactory.CreateHwSetting(profileNum, button, targetDeviceType, HwDeviceAction.e_func_cmd, ToIntArray(profiles[profileNum].CustomCommandDictionary[button])));
                     }
-                    if (options.Contains(OptionFuncType.set_profile_cpi))
+                    if (options.Contains(OptionFuncType.cpi))
                     {
-                        hwSettings.Add(HwSettingFactory.CreateHwSetting(profileNum, targetDeviceType, ProHwDeviceAction.s_p_cpi, profiles[profileNum].Cpi));
+                        hwSettings.Add(HwSettingFactory.CreateHwSetting(profileNum, targetDeviceType, HwDeviceAction.s_p_cpi, profiles[profileNum].Cpi));
                     }
-                    if (options.Contains(OptionFuncType.set_temp_res))
+                    if (options.Contains(OptionFuncType.cpi_temp))
                     {
-                        hwSettings.Add(HwSettingFactory.CreateHwSetting(profileNum, targetDeviceType, ProHwDeviceAction.s_p_cpi_temp_type, profiles[profileNum].CpiTempType.ToString()));
-                        hwSettings.Add(HwSettingFactory.CreateHwSetting(profileNum, targetDeviceType, ProHwDeviceAction.s_p_cpi_temp_val, profiles[profileNum].CpiTempValue));
+                        hwSettings.Add(HwSettingFactory.CreateHwSetting(profileNum, targetDeviceType, HwDeviceAction.s_p_cpi_temp_type, profiles[profileNum].CpiTempType.ToString()));
+                        hwSettings.Add(HwSettingFactory.CreateHwSetting(profileNum, targetDeviceType, HwDeviceAction.s_p_cpi_temp_val, profiles[profileNum].CpiTempValue));
                     }
                 }
             }
@@ -923,9 +923,9 @@ namespace DeviceControl
         private bool EditProSeriesHwSetting(string deviceInstancePath, byte[] serial, HwSetting setting)
         {
             bool result = false;
-            // act is parsed case-insensitively into ProHwDeviceAction; an unknown act returns
+            // act is parsed case-insensitively into HwDeviceAction; an unknown act returns
             // false without any write.
-            if (!Enum.TryParse(setting.act, true, out ProHwDeviceAction action))
+            if (!Enum.TryParse(setting.act, true, out HwDeviceAction action))
             {
                 return result;
             }
@@ -933,12 +933,12 @@ namespace DeviceControl
             // write is made and false is returned; unlisted actions also return false.
             switch (action)
             {
-                case ProHwDeviceAction.e_p_name:
+                case HwDeviceAction.e_p_name:
                     // A null string from ToString falls back to "Profile".
                     setting.val = setting.val.ToString() ?? "Profile";
                     result = controlledDevices.SetProperty(deviceInstancePath, WriteProperty.Hw_EditProfileName, (serial, setting));
                     break;
-                case ProHwDeviceAction.e_m_ma_enable:
+                case HwDeviceAction.e_m_ma_enable:
                     // Accepts "true" or "false" in any casing. This action switches control mode
                     // instead of writing a property.
                     if (bool.TryParse(setting.val.ToString(), out var val))
@@ -946,8 +946,8 @@ namespace DeviceControl
                         result = controlledDevices.ChangeControlMode(serial, val);
                     }
                     break;
-                case ProHwDeviceAction.e_h_reptrate_wired:
-                case ProHwDeviceAction.e_h_reptrate_wireless:
+                case HwDeviceAction.e_h_reptrate_wired:
+                case HwDeviceAction.e_h_reptrate_wireless:
                     // For example, "500" becomes ushort 500, while "70000" or "-1" fail the parse
                     // and nothing is written.
                     if (ushort.TryParse(setting.val.ToString(), out var rate))
@@ -956,42 +956,42 @@ namespace DeviceControl
                         result = controlledDevices.SetProperty(deviceInstancePath, WriteProperty.Hw_EditReportRate, (serial, setting));
                     }
                     break;
-                case ProHwDeviceAction.s_h_connection:
+                case HwDeviceAction.s_h_connection:
                     // JSON that deserializes to null becomes an empty array, which is still
                     // written.
                     setting.val = JsonParse.DeserializeJson<HwConnectionType[]>((setting.val.ToString() ?? "")) ?? Array.Empty<HwConnectionType>();
                     result = controlledDevices.SetProperty(deviceInstancePath, WriteProperty.Hw_EditConnection, (serial, setting));
                     break;
-                case ProHwDeviceAction.s_p_cpi:
+                case HwDeviceAction.s_p_cpi:
                     setting.val = JsonParse.DeserializeJson<ushort[]>((setting.val.ToString() ?? "")) ?? Array.Empty<ushort>();
                     result = controlledDevices.SetProperty(deviceInstancePath, WriteProperty.Hw_EditCpi, (serial, setting));
                     break;
-                case ProHwDeviceAction.s_p_cpi_temp_type:
+                case HwDeviceAction.s_p_cpi_temp_type:
                     result = controlledDevices.SetProperty(deviceInstancePath, WriteProperty.Hw_EditCpiTempAction, (serial, setting));
                     break;
-                case ProHwDeviceAction.s_p_cpi_temp_val:
+                case HwDeviceAction.s_p_cpi_temp_val:
                     if (ushort.TryParse(setting.val.ToString(), out var tempVal))
                     {
                         setting.val = tempVal;
                         result = controlledDevices.SetProperty(deviceInstancePath, WriteProperty.Hw_EditCpiTempVal, (serial, setting));
                     }
                     break;
-                case ProHwDeviceAction.e_func_num:
+                case HwDeviceAction.e_func_num:
                     if (Enum.TryParse<V1.MacroFunction>(setting.val.ToString(), true, out var buttonFunc))
                     {
                         setting.val = buttonFunc;
                         result = controlledDevices.SetProperty(deviceInstancePath, WriteProperty.Hw_EditButtonFunc, (serial, setting));
                     }
                     break;
-                case ProHwDeviceAction.e_func_cmd:
+                case HwDeviceAction.e_func_cmd:
                     setting.val = JsonParse.DeserializeJson<byte[]>((setting.val.ToString() ?? "")) ?? Array.Empty<byte>();
                     result = controlledDevices.SetProperty(deviceInstancePath, WriteProperty.Hw_EditMacroCmd, (serial, setting));
                     break;
-                case ProHwDeviceAction.e_func_type:
+                case HwDeviceAction.e_func_type:
                     result = controlledDevices.SetProperty(deviceInstancePath, WriteProperty.Hw_EditMacroAction, (serial, setting));
                     break;
                 // プロファイル削除
-                case ProHwDeviceAction.rm_profile_item:
+                case HwDeviceAction.rm_profile_item:
                     // Profile numbers must fit in a byte: "3" gives 3, while "256" fails and
                     // nothing is removed.
                     if (byte.TryParse(setting.val.ToString(), out var profileNum))

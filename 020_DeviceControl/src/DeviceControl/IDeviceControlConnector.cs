@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using DeviceControl.HW;
 using DeviceControlPropertyCollector;
 using ReferenceSource;
 
@@ -17,16 +18,18 @@ public interface IDeviceControlConnector : IDisposable
 
     // デバイス選択
     DeviceControlProperty GetSelectDeviceProperty( string deviceInstancePath );
-    ValreDex.StructDefinition.SytemexDeviceInformation GetHwDeviceInfo( string deviceInstancePath );
+    HwDeviceInformation GetHwDeviceInfo( string deviceInstancePath );
     /// <summary>
     /// Returns the connection id for the device with the given serial.
     /// </summary>
     byte GetSelectionConnectId( byte[] serial );
 
     IReadOnlyList<HwSetting> GetHwUserSetting( byte[] serial );
+    IReadOnlyList<HwSetting> GetHwUserSetting( byte[] serial, HwSetting[] settings );
     bool EditHwUserSetting( byte[] serial, HwSetting[] setting );
-    DongleStatus GetDongleStatus( byte[] serial );
-    ReadOnlyDictionary<byte, ValreDex.StructDefinition.SytemexDeviceInformation> GetPortDeviceInfoMap( string deviceInstancePath );
+    (DeviceClassType, DongleStatus) GetDongleStatus( byte[] serial );
+    ReadOnlyDictionary<byte, HwDeviceInformation> GetPortDeviceInfoMap( string deviceInstancePath );
+    (DeviceClassType, ushort[]) GetAvailableCommands( byte[] serial );
     /// <summary>
     /// Only the listed categories are reset.
     /// </summary>
@@ -35,8 +38,11 @@ public interface IDeviceControlConnector : IDisposable
     /// Pairing and port removal are addressed by receiver serial plus port number.
     /// </summary>
     bool StartPairing( byte[] serial, byte portNum );
+    bool StartPairing( byte[] serial );
     bool StopPairing( byte[] serial );
     bool RemovePortSetting( byte[] serial, byte portNum );
+    bool RemovePortSetting( byte[] serial, string macAddress );
     bool UpdateFirmware( byte[] serial, FwUpdateInfo fwUpdateInfo );
     bool RebootDevice( byte[] serial );
+    bool ConnectScannedDevice( byte[] serial, string targetMacAddress, string deviceType );
 }
