@@ -373,8 +373,9 @@ namespace DeviceControl
         }
 
         /// <summary>
-        /// Only dongle-connected mice are asked for BatteryLevel. The value comes back as an object
-        /// and is converted with Convert.ToInt32.
+        /// Only Bluetooth LE mice are asked for BatteryLevel: their controller reads it over GATT
+        /// from the Bluetooth address, which detection gives those alone. The value comes back as
+        /// an object and is converted with Convert.ToInt32.
         /// </summary>
         public IReadOnlyList<Battery> GetBatteryStatusAll()
         {
@@ -383,7 +384,7 @@ namespace DeviceControl
             {
                 foreach (var property in collection)
                 {
-                    if (property.ConnectionType == DeviceDetection.ConnectionType.Dongle
+                    if (property.ConnectionType == DeviceDetection.ConnectionType.BluetoothLE
                     && property.DeviceType == ReferenceSource.DeviceType.Mouse)
                     {
                         object? value = controlledDevices.GetProperty(property.DeviceInstancePath, ReadProperty.BatteryLevel);

@@ -272,7 +272,7 @@ namespace DeviceControl.SW.FilterDriver
         }
 
         /// <summary>
-        /// Callers get -1, as a boxed int, when the device is not started, is not Bluetooth or the
+        /// Callers get -1, as a boxed int, when the device is not started, is not Bluetooth LE or the
         /// read fails, and the first byte of the battery read, as a boxed byte, on success.
         /// </summary>
         public virtual object Read(ReadProperty property, object value = null)
@@ -285,7 +285,7 @@ namespace DeviceControl.SW.FilterDriver
 
             if (property == ReadProperty.BatteryLevel)
             {
-                if (ConnectionType == DeviceDetection.ConnectionType.Bluetooth)
+                if (ConnectionType == DeviceDetection.ConnectionType.BluetoothLE)
                 {
                     // The GATT instance is disposed when this block ends, on every return path.
                     using var gatt = GattAccessProvider.CreateInstance();
