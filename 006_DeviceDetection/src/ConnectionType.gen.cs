@@ -9,9 +9,5 @@ namespace DeviceDetection
         USB,
         Bluetooth,
         BluetoothLE,
-        /// <summary>
-        /// Through a wireless receiver; DeviceEnumeration never gives it (a receiver's child reads USB).
-        /// </summary>
-        Dongle,
     }
 }
