@@ -129,7 +129,7 @@ internal static class DiContainerFactory
 
         return collection.BuildServiceProvider();
     }
-    private static void AddDeviceCoreServices(this IServiceCollection services)
+    internal static void AddDeviceCoreServices(this IServiceCollection services)
     {
         services.AddSingleton<BluetoothLE.IGattAccessProvider, BluetoothLE.GattAccessProvider>();
         services.AddSingleton<MappDriver.FunctionInstaller>();
@@ -141,23 +141,23 @@ internal static class DiContainerFactory
             p.GetRequiredService<MappDriver.FunctionInstaller>());
         services.AddSingleton<DeviceDetection.DeviceEnumeration>();
     }
-    private static void AddIpcCoreServices(this IServiceCollection services)
+    internal static void AddIpcCoreServices(this IServiceCollection services)
     {
         services.AddSingleton<NodePipeServer>();
         services.AddSingleton<INodePipeServer>(p => p.GetRequiredService<NodePipeServer>());
         services.AddSingleton<AppSearch.IAppInfoListCreation, AppSearch.AppInfoListCreation>();
     }
-    private static void AddNotifyIconServices(this IServiceCollection services)
+    internal static void AddNotifyIconServices(this IServiceCollection services)
     {
         services.AddSingleton<INotifyIconWrapper, NotifyIconWrapper>();
     }
-    private static void AddRegistryWatcherServices(this IServiceCollection services)
+    internal static void AddRegistryWatcherServices(this IServiceCollection services)
     {
         services.AddSingleton<RegistryWatcher.ISwapMouseButtonsWatcher, RegistryWatcher.SwapMouseButtonsWatcher>();
         services.AddSingleton<RegistryWatcher.IReverseMouseScrollWatcher, RegistryWatcher.ReverseMouseScrollWatcher>();
         services.AddSingleton<RegistryWatcher.ILeaveOnWithMouseWatcher, RegistryWatcher.LeaveOnWithMouseWatcher>();
     }
-    private static void AddWindowsEventServices(this IServiceCollection collection)
+    internal static void AddWindowsEventServices(this IServiceCollection collection)
     {
         // Transient, so every resolution gets a new instance.
         collection.AddTransient<WindowHandle.IMessageOnlyWindow, WindowHandle.MessageOnlyWindow>();
@@ -165,7 +165,7 @@ internal static class DiContainerFactory
         collection.AddSingleton<SessionNotification.SessionPowerEvent>();
         collection.AddSingleton<HidInput.VendorInputEvent>();
     }
-    private static void AddSettingLoadServices(this IServiceCollection collection)
+    internal static void AddSettingLoadServices(this IServiceCollection collection)
     {
         collection.AddSingleton<JsonIO.IJsonReader, JsonIO.JsonReader>();
         collection.AddSingleton<UserSettingReader.IUserSettingLoader, UserSettingReader.UserSettingLoader>();
@@ -175,7 +175,7 @@ internal static class DiContainerFactory
         collection.AddSingleton<InstallerSetting.IInstallerSettingIo, InstallerSetting.InstallerSettingIo>();
         collection.AddSingleton<AppSettingReader.IAppSettingLoader, AppSettingReader.AppSettingLoader>();
     }
-    private static void AddConfigurationServices(this IServiceCollection collection)
+    internal static void AddConfigurationServices(this IServiceCollection collection)
     {
         // Theme, language and the notification flag are read from the app setting when each
         // service is first resolved, not at registration.
@@ -208,14 +208,14 @@ internal static class DiContainerFactory
         collection.AddSingleton<DeviceControlPropertyCollector.IFunctionSettingBuilder, DeviceControlPropertyCollector.FunctionSettingBuilder>();
         collection.AddSingleton<DeviceControlPropertyCollector.IDeviceControlPropertyCollection, DeviceControlPropertyCollector.DeviceControlPropertyCollection>();
     }
-    private static void AddDeviceControlServices(this IServiceCollection collection)
+    internal static void AddDeviceControlServices(this IServiceCollection collection)
     {
         collection.AddSingleton<DeviceControl.SW.FilterDriver.DeviceControlInfrastructure>();
         collection.AddSingleton<DeviceControl.DeviceControlConnector>();
         collection.AddSingleton<DeviceControl.IDeviceControlConnector>(p =>
             p.GetRequiredService<DeviceControl.DeviceControlConnector>());
     }
-    private static void AddIpcServices(this IServiceCollection collection)
+    internal static void AddIpcServices(this IServiceCollection collection)
     {
         collection.AddSingleton<IpcConnector.AppSettingContext>();
         collection.AddSingleton<IpcConnector.JsonReadServices>();

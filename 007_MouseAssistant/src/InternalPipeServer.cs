@@ -5,6 +5,7 @@
  * EnableIPC and DisableIPC.
  */
 using System;
+using System.Runtime.CompilerServices;
 using Sytemex.ErrorCollector;
 using Microsoft.Win32;
 using UICommunication;
@@ -15,7 +16,7 @@ internal class InternalPipeServer
 {
     private const int MAX_THREADS = 2;
 
-    private readonly NamedPipeServer.ProcessMessage processMessage;
+    internal readonly NamedPipeServer.ProcessMessage processMessage;
     private readonly NamedPipeServer pipeServer;
 
     public InternalPipeServer(Action uiLaunch, Action uiClose)
@@ -27,7 +28,7 @@ internal class InternalPipeServer
             {
                 case "{31868E39-205A-4A25-8133-60746D2C2597}":
                     uiClose.Invoke();
-                    System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Application.Current.Shutdown);
+                    ShutdownApplication();
                     return true;
 
                 case "{26F003D2-CE00-4064-BE41-6C5EE18B54E7}":
@@ -39,6 +40,15 @@ internal class InternalPipeServer
             }
         };
     }
+    /// <summary>
+    /// Kept apart (not inlined) so that the command handler loads no WPF type before it shuts down.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void ShutdownApplication()
+    {
+        System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Application.Current.Shutdown);
+    }
+
     public void EnableIPC() => pipeServer.Start(processMessage);
     public void DisableIPC() => pipeServer.Stop();
 }

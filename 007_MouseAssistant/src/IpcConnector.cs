@@ -56,7 +56,7 @@ namespace MouseAssistant
         private readonly IToast toast;
         /// <summary>
         /// Set by a SetGestureInputForwarding request and read by RespondGestureResult, which
-        /// clears it after a GestureEnd result is sent. Each enable therefore yields at most one
+        /// clears it after a gesture-end (SETUP) result is sent. Each enable therefore yields at most one
         /// gesture result.
         /// </summary>
         private bool gestureInputForwarding;
@@ -98,7 +98,7 @@ namespace MouseAssistant
 
         /// <summary>
         /// Only senders that implement IReadOnlyControlledDevice are handled. Each case also needs
-        /// the sender's DeviceInstance to be HwDeviceInformation, except the firmware-progress
+        /// the sender's Hw_Information to be HwDeviceInformation, except the firmware-progress
         /// case, which uses only the tuple payload. Events that match no case, or that fail a
         /// pattern, are dropped without sending anything.
         /// </summary>
@@ -114,7 +114,7 @@ namespace MouseAssistant
                 // The when guard checks the sender's instance, but the reported device comes from
                 // e.Data, so both must be HwDeviceInformation. A non-matching sender falls through
                 // to default.
-                case DeviceStateNotificationType.Arrival when device.Read(ReadProperty.DeviceInstance) is HwDeviceInformation:
+                case DeviceStateNotificationType.OnInitDonglePortDevice when device.Read(ReadProperty.Hw_Information) is HwDeviceInformation:
                     if (e.Data is not HwDeviceInformation added)
                     {
                         return;
@@ -122,7 +122,7 @@ namespace MouseAssistant
                     SendDeviceArrived(added);
                     break;
 
-                case DeviceStateNotificationType.Removal when device.Read(ReadProperty.DeviceInstance) is HwDeviceInformation:
+                case DeviceStateNotificationType.OnRemovalDonglePortDevice when device.Read(ReadProperty.Hw_Information) is HwDeviceInformation:
                     if (e.Data is not HwDeviceInformation removed)
                     {
                         return;
@@ -132,8 +132,8 @@ namespace MouseAssistant
 
                 // A pairing start timeout is reported under the same message type as a pairing
                 // removal status, with result fixed to false and a fixed reason.
-                case DeviceStateNotificationType.StartPairingTimeOut:
-                    if (device.Read(ReadProperty.DeviceInstance) is not HwDeviceInformation instancePath)
+                case DeviceStateNotificationType.OnPairingTimeout:
+                    if (device.Read(ReadProperty.Hw_Information) is not HwDeviceInformation instancePath)
                     {
                         return;
                     }
@@ -151,7 +151,7 @@ namespace MouseAssistant
                 // matches both Tuple and ValueTuple, and any other shape or element type is
                 // ignored. This reports only in-progress percentages; the final 100 percent
                 // message comes from UpdateDeviceFw.
-                case DeviceStateNotificationType.FwUpdateStatus when e.Data is ITuple fwStatus:
+                case DeviceStateNotificationType.FwUpdateState when e.Data is ITuple fwStatus:
                     if (fwStatus.Length is not 2)
                     {
                         return;
@@ -170,14 +170,14 @@ namespace MouseAssistant
                         {
                             serial = BitConverter.ToString(hwDeviceInformation.SerialNumber),
                             percent = progress,
-                            status = FwUpdateStatus.Process.ToString()
+                            status = FwUpdateStatus.processing.ToString()
                         });
                     break;
 
                 // Forwards the MAC address, device type and PIN code from the pairing start
                 // result, keyed by the sender's own identity.
-                case DeviceStateNotificationType.StartPairing when e.Data is PairingStartResult pairingStartResult:
-                    if (device.Read(ReadProperty.DeviceInstance) is not HwDeviceInformation instance)
+                case DeviceStateNotificationType.PinCodeReceived when e.Data is PairingStartResult pairingStartResult:
+                    if (device.Read(ReadProperty.Hw_Information) is not HwDeviceInformation instance)
                     {
                         break;
                     }
@@ -193,8 +193,8 @@ namespace MouseAssistant
                     break;
 
                 // The integer payload is sent to the UI under the name count.
-                case DeviceStateNotificationType.NotifyPort when e.Data is int port:
-                    if (device.Read(ReadProperty.DeviceInstance) is not HwDeviceInformation portNotifier)
+                case DeviceStateNotificationType.PinPressProgress when e.Data is int port:
+                    if (device.Read(ReadProperty.Hw_Information) is not HwDeviceInformation portNotifier)
                     {
                         break;
                     }
@@ -210,8 +210,8 @@ namespace MouseAssistant
                 // The payload is (success flag, optional failure reason). When no reason is given,
                 // detail?.ToString() yields null, so the reason field is null. Success and failure
                 // both use the FailParing message type and are told apart by the result field.
-                case DeviceStateNotificationType.RemovePasingStatus when e.Data is ValueTuple<bool, PairingFailureReason?> removeStatus:
-                    if (device.Read(ReadProperty.DeviceInstance) is not HwDeviceInformation instancePath2)
+                case DeviceStateNotificationType.PairingCompleted when e.Data is ValueTuple<bool, PairingFailureReason?> removeStatus:
+                    if (device.Read(ReadProperty.Hw_Information) is not HwDeviceInformation instancePath2)
                     {
                         return;
                     }
@@ -229,8 +229,8 @@ namespace MouseAssistant
 
                 // The scanned devices are forwarded unchanged, keyed by the sender's serial in
                 // hyphenated hex.
-                case DeviceStateNotificationType.ScanModeResult when e.Data is ScanDeviceInfo[] scannedDevices:
-                    if (device.Read(ReadProperty.DeviceInstance) is not HwDeviceInformation instancePath3)
+                case DeviceStateNotificationType.ScanDevicesDetected when e.Data is ScanDeviceInfo[] scannedDevices:
+                    if (device.Read(ReadProperty.Hw_Information) is not HwDeviceInformation instancePath3)
                     {
                         return;
                     }
@@ -245,8 +245,8 @@ namespace MouseAssistant
 
                 // Sends nothing from the event itself. It re-reads the full dongle status through
                 // SendDongleRead, which turns the serial into text and back into bytes.
-                case DeviceStateNotificationType.DongleStatusChanged:
-                    if (device.Read(ReadProperty.DeviceInstance) is not HwDeviceInformation dongleInstance)
+                case DeviceStateNotificationType.OnDonglePortDeviceConnectionChanged:
+                    if (device.Read(ReadProperty.Hw_Information) is not HwDeviceInformation dongleInstance)
                     {
                         return;
                     }
@@ -316,6 +316,7 @@ namespace MouseAssistant
                 case ReceiveRequestType.SetFgWindowWatchinStatus:
                     // RespondForegroundApp consumes this flag on its next call.
                     isWatchForgroundWindow = e.response;
+                    isAccepted = true;
                     break;
 
                 case ReceiveRequestType.RequestBatteryLevel:
@@ -394,13 +395,13 @@ namespace MouseAssistant
         }
 
         /// <summary>
-        /// Used for devices that device control does not treat as hardware-controlled (the Monitor
+        /// Used for devices that device control does not treat as hardware-controlled (the SwControl
         /// class in RespondUiStarted). Only HID usages pass, and only models found in the device
         /// settings. The UI receives the stored setting object itself.
         /// </summary>
         public bool SendDeviceArrived(DeviceDetection.DeviceInformation added)
         {
-            if (DeviceUsage.GetType(added.Usage, added.UsagePage) != DeviceType.Hid)
+            if (DeviceUsage.GetType(added.Usage, added.UsagePage) == DeviceType.Other)
             {
                 return false;
             }
@@ -419,8 +420,8 @@ namespace MouseAssistant
         }
 
         /// <summary>
-        /// Looks up the model's settings, then adjusts them by device class. For HwDevice, eahp is
-        /// cleared and multi-connect is allowed only over USB. For PnpHwDevice, eahp gets the
+        /// Looks up the model's settings, then adjusts them by device class. For IstProFeature, eahp is
+        /// cleared and multi-connect is allowed only over USB. For IstPlusFeature, eahp gets the
         /// available command list. Other classes keep the loaded settings with reading true.
         /// Returns false for unknown models without sending anything.
         /// </summary>
@@ -439,13 +440,13 @@ namespace MouseAssistant
             bool allowMultiConnect = true;
             switch (type)
             {
-                case DeviceControlPropertyCollector.DeviceClassType.HwDevice:
+                case DeviceControlPropertyCollector.DeviceClassType.IstProFeature:
                     device.hw_device.func.eahp = null;
-                    // Example: an HwDevice connected other than by USB gets reading = false, and
+                    // Example: an IstProFeature device connected other than by USB gets reading = false, and
                     // the follow-up HwRead below is skipped.
                     allowMultiConnect = hwDeviceInformation.ConnectType == ConnectType.wired;
                     break;
-                case DeviceControlPropertyCollector.DeviceClassType.PnpHwDevice:
+                case DeviceControlPropertyCollector.DeviceClassType.IstPlusFeature:
                     device.hw_device.func.eahp = new()
                     {
                         command_list = commandList
@@ -468,9 +469,9 @@ namespace MouseAssistant
 
             bool isResponded = namedPipeServer.UpdateStatus(SendMessageType.HwDeviceArrived, data);
 
-            // Only a USB-connected HwDevice gets its current hardware settings pushed right after
+            // Only a USB-connected IstProFeature device gets its current hardware settings pushed right after
             // arrival. The &= makes the result true only if both sends succeed.
-            if (isKnownDevice && type == DeviceControlPropertyCollector.DeviceClassType.HwDevice && allowMultiConnect)
+            if (isKnownDevice && type == DeviceControlPropertyCollector.DeviceClassType.IstProFeature && allowMultiConnect)
             {
                 isResponded &= SendHwRead(hwDeviceInformation);
             }
@@ -509,7 +510,7 @@ namespace MouseAssistant
         /// </summary>
         public bool SendDeviceRemoved(DeviceDetection.DeviceInformation removed)
         {
-            if (DeviceUsage.GetType(removed.Usage, removed.UsagePage) != DeviceType.Hid)
+            if (DeviceUsage.GetType(removed.Usage, removed.UsagePage) == DeviceType.Other)
             {
                 return false;
             }
@@ -617,16 +618,16 @@ namespace MouseAssistant
                 var deviceType = deviceControl.GetSelectDeviceProperty(device.InstancePath).DeviceClassType;
                 switch (deviceType)
                 {
-                    case DeviceControlPropertyCollector.DeviceClassType.HwDevice:
-                    case DeviceControlPropertyCollector.DeviceClassType.PnpHwDevice:
+                    case DeviceControlPropertyCollector.DeviceClassType.IstProFeature:
+                    case DeviceControlPropertyCollector.DeviceClassType.IstPlusFeature:
                         var hwdevice = deviceControl.GetHwDeviceInfo(device.InstancePath);
                         SendDeviceArrived(hwdevice);
                         break;
 
-                    case DeviceControlPropertyCollector.DeviceClassType.MmpDongle:
+                    case DeviceControlPropertyCollector.DeviceClassType.G1000Feature:
                     // The dongle is announced before the devices on its ports, so the UI knows the
                     // dongle before any of its paired devices appear.
-                    case DeviceControlPropertyCollector.DeviceClassType.PlusDongle:
+                    case DeviceControlPropertyCollector.DeviceClassType.ER10Feature:
 
                         var dongle = deviceControl.GetHwDeviceInfo(device.InstancePath);
                         _ = SendDongleArrived(dongle);
@@ -637,7 +638,7 @@ namespace MouseAssistant
                         }
                         break;
 
-                    case DeviceControlPropertyCollector.DeviceClassType.Monitor:
+                    case DeviceControlPropertyCollector.DeviceClassType.SwControl:
                         // Goes through the overload that filters by HID usage and known model.
                         SendDeviceArrived(device);
                         break;
@@ -669,12 +670,12 @@ namespace MouseAssistant
 
             switch (e.Function)
             {
-                case (short)FullFunctionDefinition.MappFunc.GestureEnd:
+                case (ushort)FullFunctionDefinition.MappFunc.SETUP:
                     var result = gestureEntry.EndGesture(e.InstancePath);
                     gestureInputForwarding = false;
                     return namedPipeServer.Respond(SendMessageType.GestureResult, result);
 
-                case (short)FullFunctionDefinition.MappFunc.GestureStart:
+                case (ushort)FullFunctionDefinition.MappFunc.APP_GESTURE:
                     return gestureEntry.StartGesture(e.InstancePath);
             }
             return false;
@@ -689,7 +690,7 @@ namespace MouseAssistant
             {
                 return;
             }
-            _ = deviceControl.ReloadUserSetting(mouse.vid, mouse.pid, mouse.rev);
+            deviceControl.ReloadUserSetting(mouse.vid, mouse.pid, mouse.rev);
         }
 
         /// <summary>
@@ -859,8 +860,8 @@ namespace MouseAssistant
             var (type, status) = deviceControl.GetDongleStatus(bytes);
             return type switch
             {
-                DeviceControlPropertyCollector.DeviceClassType.MmpDongle => namedPipeServer.UpdateStatus(SendMessageType.DongleStatus, status),
-                DeviceControlPropertyCollector.DeviceClassType.PlusDongle => namedPipeServer.UpdateStatus(SendMessageType.PlusDongleStatus, status),
+                DeviceControlPropertyCollector.DeviceClassType.G1000Feature => namedPipeServer.UpdateStatus(SendMessageType.DongleStatus, status),
+                DeviceControlPropertyCollector.DeviceClassType.ER10Feature => namedPipeServer.UpdateStatus(SendMessageType.PlusDongleStatus, status),
                 _ => false,
             };
         }
@@ -928,7 +929,7 @@ namespace MouseAssistant
 
         /// <summary>
         /// Sends a final status of 100 percent whether the update succeeded or failed; the status
-        /// field carries Complete or Fail. A reboot is attempted only after a successful update,
+        /// field carries success or failure. A reboot is attempted only after a successful update,
         /// and the result is true only if both succeed.
         /// </summary>
         private bool UpdateDeviceFw(DeviceUpdateInfo deviceUpdateInfo)
@@ -947,7 +948,7 @@ namespace MouseAssistant
                 {
                     serial = deviceUpdateInfo.device.serial,
                     percent = 100,
-                    status = isSucceeded ? FwUpdateStatus.Complete.ToString() : FwUpdateStatus.Fail.ToString()
+                    status = isSucceeded ? FwUpdateStatus.success.ToString() : FwUpdateStatus.failure.ToString()
                 });
 
             if (isSucceeded)

@@ -152,9 +152,9 @@ namespace MouseAssistant
                 string url = appSettingLoader.GetAppSetting().Language switch
                 {
                     AppLanguage.ja => "https://help.example/r/ma6-h-jp",
-                    AppLanguage.enus => "https://help.example/r/ma6-h-enus",
-                    AppLanguage.zhtw => "https://help.example/r/ma6-h-zht",
-                    AppLanguage.zhcn => "https://help.example/r/ma6-h-zhs",
+                    AppLanguage.en => "https://help.example/r/ma6-h-enus",
+                    AppLanguage.zh_Hant => "https://help.example/r/ma6-h-zht",
+                    AppLanguage.zh_Hans => "https://help.example/r/ma6-h-zhs",
                     AppLanguage.ko => "https://help.example/r/ma6-h-ko",
                     _ => "https://help.example/r/ma6-h-gl",
                 };
@@ -520,21 +520,21 @@ namespace MouseAssistant
 
             virtualHidReadiness.Complete(instancePath);
 
-            // HID and composite devices are reported as devices with hardware info, Bluetooth and
-            // USB as receivers, and multifunction devices with the enumeration info; other classes
+            // Pro and Plus devices are reported as devices with hardware info, G1000 and ER10
+            // receivers as receivers, and SW-controlled devices with the enumeration info; other classes
             // are not reported.
             switch (property.DeviceClassType)
             {
-                case DeviceClassType.HumanInterfaceDevice:
-                case DeviceClassType.Composite:
+                case DeviceClassType.IstProFeature:
+                case DeviceClassType.IstPlusFeature:
                     var info_arrived = deviceControlConnector.GetHwDeviceInfo(info.InstancePath);
                     ipcConnector.SendDeviceArrived(info_arrived);
                     break;
-                case DeviceClassType.Bluetooth:
-                case DeviceClassType.Usb:
+                case DeviceClassType.G1000Feature:
+                case DeviceClassType.ER10Feature:
                     ipcConnector.SendDongleArrived(deviceControlConnector.GetHwDeviceInfo(info.InstancePath));
                     break;
-                case DeviceClassType.Multifunction:
+                case DeviceClassType.SwControl:
                     ipcConnector.SendDeviceArrived(info);
                     break;
                 default:
@@ -571,14 +571,14 @@ namespace MouseAssistant
 
             switch (prop.DeviceClassType)
             {
-                case DeviceClassType.HumanInterfaceDevice:
-                case DeviceClassType.Composite:
+                case DeviceClassType.IstProFeature:
+                case DeviceClassType.IstPlusFeature:
                     ipcConnector.SendDeviceRemoved(deviceControlConnector.GetHwDeviceInfo(e.InstancePath));
                     break;
                 // Removing a receiver first reports every device on its ports as removed, then the
                 // receiver itself.
-                case DeviceClassType.Bluetooth:
-                case DeviceClassType.Usb:
+                case DeviceClassType.G1000Feature:
+                case DeviceClassType.ER10Feature:
                     var dongle_info = deviceControlConnector.GetHwDeviceInfo(e.InstancePath);
                     foreach (var devinfo in deviceControlConnector.GetPortDeviceInfoMap(e.InstancePath).Values)
                     {
@@ -587,10 +587,10 @@ namespace MouseAssistant
                     ipcConnector.SendDongleRemoved(dongle_info);
 
                     break;
-                case DeviceClassType.Multifunction:
+                case DeviceClassType.SwControl:
                     if (prop.DeviceType == DeviceType.Mouse)
                     {
-                        // A multifunction mouse is reported removed only when it is the last of
+                        // A SW-controlled mouse is reported removed only when it is the last of
                         // its model (same vendor, product, UI revision and type). The count still
                         // includes this unit because DeviceRemoved runs later: with two identical
                         // units attached, removing one sends nothing, and removing the second

@@ -10,12 +10,12 @@ public class MacroTests
     class RecordingDriver : ISoftwareDriverSendMacro
     {
         public readonly List<string> Sent = [];
-        public bool SendMacro(NativeMethods.MAPP_FUNCTION_CONFIG[] macro)
+        public bool SendMacro(MappDriver.NativeMethods.MAPP_FUNCTION_CONFIG[] macro)
         {
             Sent.Add(string.Join(",", macro.Select(m => $"{(MappFunc)m.No}:{m.Operation}")));
             return true;
         }
-        public bool SendMacro(NativeMethods.MAPP_FUNCTION_CONFIG macro) => SendMacro([macro]);
+        public bool SendMacro(MappDriver.NativeMethods.MAPP_FUNCTION_CONFIG macro) => SendMacro([macro]);
         public bool SendMacroReset()
         {
             Sent.Add("reset");
