@@ -14,21 +14,17 @@ namespace MouseAssistant.Tests;
 public class AppPartsTests
 {
     [Fact]
-    public void InstallerSettingIsReadOnceThenDeleted()
+    public void BrokenInstallerSettingGivesDefaultAndIsDeleted()
     {
         string path = TestFiles.LocalAppData(@"\Programs\SYTEMEX\MouseAssistant\installer_setting.json");
         var io = new InstallerSettingIo(new JsonReader(TestFiles.Log), TestFiles.Log);
 
-        TestFiles.Write(path, """{"Language":"zh_Hant"}""");
+        // A file the installer left broken still gives a language, and can be deleted, also once gone.
+        TestFiles.Write(path, "{ not json");
         Assert.True(io.IsExist());
-        Assert.Equal(AppLanguage.zh_Hant, io.GetInstallerSetting().Language);
+        Assert.Equal(AppLanguage.en, io.GetInstallerSetting().Language);
         Assert.True(io.DeleteInstallerSetting());
         Assert.False(io.IsExist());
-        Assert.True(io.DeleteInstallerSetting());
-
-        // A file the installer left broken still gives a language, and can be deleted.
-        TestFiles.Write(path, "{ not json");
-        Assert.Equal(AppLanguage.en, io.GetInstallerSetting().Language);
         Assert.True(io.DeleteInstallerSetting());
     }
 

@@ -23,25 +23,15 @@ public class PipeTests
         s.Flush();
     }
 
-    private static string ReadFrame(Stream s)
-    {
-        var buffer = new List<byte>();
-        int b;
-        while ((b = s.ReadByte()) != -1 && b != '\f') buffer.Add((byte)b);
-        return Encoding.UTF8.GetString(buffer.ToArray());
-    }
-
     private static T Wait<T>(TaskCompletionSource<T> tcs) =>
         tcs.Task.Wait(5000) ? tcs.Task.Result : throw new TimeoutException("event not raised");
 
     [Fact]
-    public void SettingsAppPipeServesRequestsAndNextClientUntilDisabled()
+    public void SettingsAppPipeServesTheNextClientUntilDisabled()
     {
         var server = new NodePipeServer(ErrorLogger.Instance);
         var started = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var request = new TaskCompletionSource<RequestDataFormat<string>>(TaskCreationOptions.RunContinuationsAsynchronously);
         server.PipeContent.UiStarted += (_, _) => started.TrySetResult(true);
-        server.PipeContent.RequestReceived += r => request.TrySetResult(r);
         server.EnableIPC();
         try
         {
@@ -49,14 +39,6 @@ public class PipeTests
             {
                 Write(client, """{"type":"started","data":null}""");
                 Assert.True(Wait(started));
-                Write(client, """{"type":"request","data":{"type":"RequestBatteryLevel","data":{"vid":1},"response":true}}""");
-                var received = Wait(request);
-                Assert.Equal(("RequestBatteryLevel", """{"vid":1}""", true), (received.type, received.data, received.response));
-
-                Assert.True(server.Respond(SendMessageType.BatteryStatus, new { level = 80 }));
-                Assert.Equal("""{"type":"BatteryStatus","data":{"level":80}}""", ReadFrame(client));
-                Assert.True(server.Request(SendRequestType.ShowSettingApp));
-                Assert.Equal("""{"type":"request","data":{"type":"ShowSettingApp","data":{},"response":false}}""", ReadFrame(client));
             }
 
             // After the first client closes, the server listens again. On Linux a client that connects

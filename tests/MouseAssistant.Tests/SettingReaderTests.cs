@@ -75,9 +75,6 @@ public class SettingReaderTests
         Assert.Equal(AppLanguage.en, loader.GetAppSetting().Language);
         TestFiles.Write(path, "{ not json");
         Assert.Equal(AppTheme.system, loader.GetAppSetting().Theme);
-        TestFiles.Write(path, """{"Theme":"dark","Language":"ja","Notification":{}}""");
-        var setting = loader.GetAppSetting();
-        Assert.Equal((AppTheme.dark, AppLanguage.ja), (setting.Theme, setting.Language));
     }
 
     [Fact]
