@@ -1,6 +1,8 @@
-// Parts of the program's start that run off Windows: the installer's language hand-over file, and the
-// reading of device-change broadcasts and vendor input reports into event args. The message hooks
-// themselves need user32.
+/*
+ * Parts of the program's start that run off Windows: the installer's language hand-over file, and the
+ * reading of device-change broadcasts and vendor input reports into event args. The message hooks
+ * themselves need user32.
+ */
 using System.Buffers.Binary;
 using System.Text;
 using HidInput;

@@ -1,5 +1,7 @@
-// Device detection: the rules it applies to instance ids, HID attributes and property text. The
-// enumeration itself needs cfgmgr32/hid.dll, so only these run here.
+/*
+ * Device detection: the rules it applies to instance ids, HID attributes and property text. The
+ * enumeration itself needs cfgmgr32/hid.dll, so only these run here.
+ */
 using System.Text;
 using ConfigurationManager;
 using DeviceDetection;

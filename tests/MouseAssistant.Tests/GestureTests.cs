@@ -1,3 +1,6 @@
+/*
+ * Gesture: the rule that turns a cursor stroke into direction words, and an end with no gesture running.
+ */
 using Gesture;
 
 namespace MouseAssistant.Tests;

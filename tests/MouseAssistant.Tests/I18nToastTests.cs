@@ -1,3 +1,7 @@
+/*
+ * Language and toasts: LanguageSelector's change event and UI culture with the I18n texts, and Toast dropping
+ * the notification kinds the app setting disables.
+ */
 using System.Globalization;
 using I18n;
 using ReferenceSource;

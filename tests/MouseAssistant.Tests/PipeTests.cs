@@ -1,3 +1,7 @@
+/*
+ * The pipes: the settings app's pipe serving the next client after one leaves and none after it is disabled,
+ * frames it rejects, the internal pipe's client reaching its server, and the error log file.
+ */
 using System.IO.Pipes;
 using System.Text;
 using Sytemex.ErrorCollector;

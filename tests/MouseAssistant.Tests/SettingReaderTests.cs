@@ -1,3 +1,7 @@
+/*
+ * The setting readers on files written under the names they build: device and dongle settings by id, revision
+ * and kind, user settings with their fallbacks, the app setting's defaults, and shortcut keys by function and OS.
+ */
 using AppSettingReader;
 using DeviceSettingReader;
 using DongleSettingReader;

@@ -1,3 +1,6 @@
+/*
+ * Test helper: the paths the loaders build, a writer that makes their folders, and the program's logger.
+ */
 using Sytemex.ErrorCollector;
 
 namespace MouseAssistant.Tests;
