@@ -5,7 +5,7 @@
  * are then registered through Control(ConnectedChildDevice), and each child's filter is started or
  * stopped; the bridge itself starts on demand and stops once every child is Stopped. Input reports
  * return through Control(UpdateInput), which finds the function for the pressed button in the
- * child's current Single or Double mode and hands it to MouseAssistantFeature. Mode switches, CPI
+ * child's current Main or Sub mode and hands it to MouseAssistantFeature. Mode switches, CPI
  * resets and user notices leave this class only as DeviceStateUpdate events, and the child
  * dictionary shared by all paths is guarded by one lock object.
  */
@@ -644,7 +644,7 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
         }
 
         // A new assignment content id means new settings: the args are stored, the temporary CPI
-        // is reset, and a child in Double mode falls back to Single.
+        // is reset, and a child in Sub mode falls back to Main.
         if (state.CurrentControlDevice.AssignmentContentId != args.AssignmentContentId)
         {
             // Set temporary hw cpi  if has been changed hw-cpi on software.
@@ -807,8 +807,8 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
             return true;
         }
 
-        // The config combines the child's args, the receiver's button list, the current Single or
-        // Double mode and the pointer speed.
+        // The config combines the child's args, the receiver's button list, the current Main or
+        // Sub mode and the pointer speed.
         var config = SW.FilterDriver.MappConverter.ToConfig(
             targetDeviceState.CurrentControlDevice,
             HardwareConfig.ButtonList,
@@ -909,7 +909,7 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
     private bool ToggleSettingMode(ER10ChildDeviceState targetDeviceState)
     {
         this.Gesture.EndGesture(targetDeviceState.Serial.ToString() ?? string.Empty);
-        // Single flips to Double; Double, or any other mode, becomes Single.
+        // Main flips to Sub; Sub, or any other mode, becomes Main.
         targetDeviceState.CurrentSettingMode = targetDeviceState.CurrentSettingMode == FunctionSettingMode.Main
             ? FunctionSettingMode.Sub
             : FunctionSettingMode.Main;

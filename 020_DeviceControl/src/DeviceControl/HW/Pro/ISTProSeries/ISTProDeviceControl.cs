@@ -740,7 +740,7 @@ namespace DeviceControl.HW.Pro.ISTProSeries
                 case WriteProperty.Hw_EditMacroAction:
                     {
                         byte profileId;
-                        // The category and behavior are checked against Unset before the profile
+                        // The category and behavior are checked against None before the profile
                         // is activated, so an id or action that cannot be mapped changes nothing
                         // on the device.
                         if (hwSetting.tgt.Length >= 2
