@@ -31,8 +31,8 @@ public struct ShortBindInformation
 }
 
 /// <summary>
-/// The kind of link the driver opened. Invalid, Unknown and DeviceDriver carry MappDriver's values;
-/// every kind of a usable device link is positive.
+/// The kind of link the driver opened. Invalid and Unknown carry MappDriver's values; every kind
+/// of a usable device link is positive.
 /// </summary>
 public enum TransmissionType : int
 {
@@ -42,7 +42,6 @@ public enum TransmissionType : int
     BleDevice = 0x02,
     BridgeEHidDevice = 0x03,
     BridgeEBleDevice = 0x04,
-    DeviceDriver = 0xFF01,
 }
 
 /// <summary>
@@ -61,10 +60,4 @@ public enum ElApiErrorCode : int
     OtaDataUncomplete,
     OtaSaveFailed,
     InvalidParameter,
-    MacroSendFailed,
-    DestroyFailed,
-    OpenDevice,
-    CloseDevice,
-    CtlSendFailed,
-    InternalProcess,
 }

@@ -66,7 +66,6 @@ public enum PowerSourceConnectionState : byte
 {
     Unknown = 0,
     Connected = 1,
-    Disconnected = 2,
 }
 
 public enum ChargeState : byte
@@ -99,7 +98,4 @@ public enum ChargingFaultReason : byte
 public enum EahpConnectionType : byte
 {
     Unspecified = 0,
-    Bluetooth = 1,
-    Wireless = 2,
-    Wired = 3,
 }
