@@ -171,7 +171,6 @@ internal class ISTPlusFeatureDevice : IReadOnlyControlledDevice, IReadOnlyContro
     {
         return connectionType switch
         {
-            DeviceDetection.ConnectionType.USB => ConnectType.wired,
             DeviceDetection.ConnectionType.Bluetooth => ConnectType.bluetooth,
             _ => ConnectType.wired
         };
