@@ -222,9 +222,10 @@ public class PlusHardwareServiceTests
     {
         var device = new EahpDevice();
         byte[] serial = [1, 2, 3, 4, 5, 6];
-        var info = new SytemexPlusDeviceInformation { name = new byte[30], vendorId = 0x1234, productId = 0x2001, serialNumber = serial, firmware = new SemanticVersion { major = 1, minor = 2 } };
+        var info = new SytemexPlusDeviceInformation { name = [.. System.Text.Encoding.Unicode.GetBytes("M-ER10"), 0, 0], vendorId = 0x1234, productId = 0x2001, serialNumber = serial, firmware = new SemanticVersion { major = 1, minor = 2 } };
         var control = new ISTPlusDeviceControl(DevicePath, new Driver(Api(device)), new Version(1, 0), "", ProductCode.Telink_M_ER_10, default, TestFiles.Log, info);
         Assert.True(control.Initialize());
+        Assert.Equal("M-ER10", ((DeviceControl.HW.HwDeviceInformation)control.Read(DeviceControl.ReadProperty.Hw_Information)).Name);
 
         // Profile 2 of the settings app is the device's profile 1; act is the command id in hex.
         var write = JsonIO.JsonParse.DeserializeJson<ReferenceSource.HwSetting>("{\"tgt\":[\"2\"],\"act\":\"2A04\",\"val\":{\"payload\":[800,1600]}}");
@@ -250,7 +251,7 @@ public class PlusHardwareServiceTests
         var store = new PairedDeviceCacheStore();
         var mouse = new TelinkPairedDeviceInfo { vid = 0x1234, pid = 0x2001, mac_address = [0x0A, 0x1B, 0x2C, 0x3D, 0x4E, 0x5F] };
         var keyboard = new TelinkPairedDeviceInfo { vid = 0x1234, pid = 0x2002, mac_address = [1, 2, 3, 4, 5, 6] };
-        store.Save(mouse, true, new SytemexPlusDeviceInformation { name = [(byte)'M', (byte)'1', 0, 0] });
+        store.Save(mouse, true, new SytemexPlusDeviceInformation { name = [(byte)'M', 0, (byte)'1', 0, 0, 0] });
         store.Save(keyboard, false);
 
         Assert.Equal(mouse.mac_address, Assert.Single(store.GetConnectedItemsWithChildDeviceInfo()).PairedDeviceInfo.mac_address);

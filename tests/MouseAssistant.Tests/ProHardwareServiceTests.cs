@@ -138,13 +138,4 @@ public class ProHardwareServiceTests : IDisposable
         Assert.True(control.Write(WriteProperty.Hw_EditConnection, (serial, edit)));
         Assert.Equal([((byte)2, HardwareConnectorNameAlias.Bluetooth1), ((byte)3, HardwareConnectorNameAlias.WirelessDongle5)], written);
     }
-
-    [Fact]
-    public void PlusDeviceNameIsDecodedFromItsUtf16Field()
-    {
-        var name = new byte[30];
-        Encoding.Unicode.GetBytes("M-ER10").CopyTo(name, 0);
-        var plus = new PlusSeriesHardwareService.SytemexPlusDeviceInformation { name = name, serialNumber = new byte[6] };
-        Assert.Equal("M-ER10", new HwDeviceInformation(plus, ConnectType.wired).Name);
-    }
 }

@@ -212,9 +212,9 @@ internal sealed class PairedDeviceCacheStore
     private static string GetDeviceName(PairedDeviceCacheItem cacheItem)
     {
         var name = cacheItem.ChildDeviceInfo?.name;
-        // Trailing NULs are trimmed after UTF-8 decoding, so bytes 'A','B',0,0 give "AB"; a null
-        // or zero-length name gives an empty string.
-        return name is { Length: > 0 } ? Encoding.UTF8.GetString(name).TrimEnd('\0') : string.Empty;
+        // The name is UTF-16, as BridgeEDriver stores it: trailing NULs are trimmed after decoding,
+        // so bytes 'A',0,'B',0,0,0 give "AB"; a null or zero-length name gives an empty string.
+        return name is { Length: > 0 } ? Encoding.Unicode.GetString(name).TrimEnd('\0') : string.Empty;
     }
 
     private static string GetMacAddress(byte[] macAddress)
