@@ -60,4 +60,10 @@ public enum ElApiErrorCode : int
     OtaDataUncomplete,
     OtaSaveFailed,
     InvalidParameter,
+    MacroSendFailed,
+    DestroyFailed,
+    OpenDevice,
+    CloseDevice,
+    CtlSendFailed,
+    InternalProcess,
 }
