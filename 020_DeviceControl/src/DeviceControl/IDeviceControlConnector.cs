@@ -6,6 +6,16 @@ using ReferenceSource;
 namespace DeviceControl;
 
 /// <summary>
+/// Signature of the handler raised when a device's state changes.
+/// </summary>
+public delegate void DeviceStateChangeEventHandler( object? sender, DeviceStateChangedEventArgs e );
+
+/// <summary>
+/// Callback that receives the ControlProperty that ran together with its payload.
+/// </summary>
+public delegate void FuncExecuteEventState( ControlProperty property, Object data );
+
+/// <summary>
 /// Front end that callers use for batteries, settings and receiver operations. Hardware calls
 /// identify the device by serial bytes, lookups by device instance path.
 /// </summary>
