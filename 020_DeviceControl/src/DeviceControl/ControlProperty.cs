@@ -38,8 +38,6 @@ public enum ControlProperty
     RequestKeepAlive,
     ReapplyFilterConfig,
     Hw_ConnectScannedDevice,
-    Hw_HwControlModeEnabled,
-    Hw_HwControlModeDisabled,
     Hw_StartChildDeviceMonitoring,
     System_MaControlModeEnabled,
     System_MaControlModeDisabled,

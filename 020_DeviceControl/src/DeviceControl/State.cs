@@ -20,8 +20,7 @@ public enum HwState
     Invalid,
     Initialized,
     HwIoInitialized,
-    None,
-    Unknown
+    None
 }
 
 /// <summary>
