@@ -98,7 +98,7 @@ namespace DeviceControlPropertyCollector
         }
 
         /// <summary>
-        /// Builds a map with one entry per ButtonType value, each a new NoAssignment function, so a
+        /// Builds a map with one entry per ButtonType value, each a new None function, so a
         /// lookup by any button finds an entry.
         /// </summary>
         private static Dictionary<ButtonType, Function> InitializeButton()

@@ -206,7 +206,7 @@ namespace DeviceControl
                 case DeviceStateNotificationType.OnArrivalDonglePortDevice:
                     if (e.Data is IFilterDriverHwDeviceInfo info)
                     {
-                        // Only the identifier half of the pair is used. It is built as a dongle
+                        // Only the identifier half of the pair is used. It is built as a HardwareFeature
                         // device type from the port device's own vendor, product and revision.
                         IDeviceIdentifier key = deviceCollection.CreateDeviceIdentifier(info.VendorId, info.ProductId, info.Revision, ReferenceSource.DeviceType.HardwareFeature).Item2;
                         FunctionSettingSelector setting = functionSettingBuilder.Create(info.VendorId, info.ProductId, info.Revision);

@@ -1331,9 +1331,9 @@ namespace DeviceControl
                     //コマンド設定の場合は "1"項目固定
                     if (macroFunc.functionNo is >= MacroFunction.ProfileButton1 and <= MacroFunction.ProfileTiltRight)
                     {
-                        // Command macros 1 to 12 are always bound with the Press action regardless
-                        // of their stored action; any other function keeps the action stored in
-                        // its macro.
+                        // The twelve profile button functions (ProfileButton1 to ProfileTiltRight)
+                        // are always bound with ContinuousOnPressing regardless of their stored
+                        // action; any other function keeps the action stored in its macro.
                         editValue.macro.macroActionId = (byte)MacroBehavior.ContinuousOnPressing;
                     }
                     else

@@ -2,7 +2,7 @@
  * Runs the function assigned to a button according to the button state held in FunctionRunOption.
  * Execute branches on AppButtonState: an APP_GESTURE press starts capturing a gesture, and the SETUP
  * state ends it and matches its directions. GestureExecute then runs the matched function. For
- * macros, the control panel and DPI display it builds a new option and calls back into Execute.
+ * macros, the control panel and the mode switch it builds a new option and calls back into Execute.
  * App-specific extensions get the first chance in GestureExecute and own the
  * APP_SPECIFIC_FOREGROUND_APP_OPERATION state. StartGesture and EndGesture are both given the
  * option's DeviceKey.

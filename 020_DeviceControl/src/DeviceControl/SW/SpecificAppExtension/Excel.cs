@@ -104,7 +104,7 @@ namespace DeviceControl.SW.SpecificAppExtension
 				if (_reverseWatcher.IsReverseScrollEnabled)
 				{
 					// Example: with reverse scrolling on and the button set to
-					// HorizontalScrollLeft, the id is encoded as HorizontalScrollRight, so the
+					// LeftScroll, the id is encoded as RightScroll, so the
 					// press later scrolls right. Execute itself never swaps the direction.
 					funcNo = func.Number == ReferenceSource.SettingFunctionNumber.LeftScroll
 						? ReferenceSource.SettingFunctionNumber.RightScroll
