@@ -1,3 +1,7 @@
+/*
+ * The device-control property collection and the function-setting builder (005) over the setting readers, with
+ * the setting files written by the tests under exactly the names the loaders build.
+ */
 using DeviceControlPropertyCollector;
 using DeviceDetection;
 using DeviceSettingReader;
@@ -11,22 +15,13 @@ using UserSettingReader;
 
 namespace MouseAssistant.Tests;
 
-// The loaders read fixed names built from the special folders; the tests write exactly those names.
 public class DeviceControlPropertyCollectorTests : IDisposable
 {
-    static readonly string ProgramFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-    static readonly string DeviceFile = ProgramFiles + @"\SYTEMEX\MouseAssistant\DeviceSetting\device_setting.json";
-    static readonly string DongleFile = ProgramFiles + @"\SYTEMEX\MouseAssistant\DongleSetting\dongle_setting.json";
-    static readonly string ShortcutFile = ProgramFiles + @"\SYTEMEX\MouseAssistant\Shortcut\shortcut.json";
-    static readonly string UserFile = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
-        + @"\Programs\SYTEMEX\MouseAssistant\vid1234_pid5678_rev0000.json";
-    readonly IErrorLogger log = ErrorLogger.Instance;
-
-    static void Write(string path, string json)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
-        File.WriteAllText(path, json);
-    }
+    static readonly string DeviceFile = TestFiles.ProgramFiles(@"\SYTEMEX\MouseAssistant\DeviceSetting\device_setting.json");
+    static readonly string DongleFile = TestFiles.ProgramFiles(@"\SYTEMEX\MouseAssistant\DongleSetting\dongle_setting.json");
+    static readonly string ShortcutFile = TestFiles.ProgramFiles(@"\SYTEMEX\MouseAssistant\Shortcut\shortcut.json");
+    static readonly string UserFile = TestFiles.LocalAppData(@"\Programs\SYTEMEX\MouseAssistant\vid1234_pid5678_rev0000.json");
+    readonly IErrorLogger log = TestFiles.Log;
 
     public void Dispose()
     {
@@ -41,12 +36,12 @@ public class DeviceControlPropertyCollectorTests : IDisposable
     [Fact]
     public void CollectionDerivesClassAndReportLayoutFromSettings()
     {
-        Write(DeviceFile, """
+        TestFiles.Write(DeviceFile, """
             [{"vid":4660,"pid":22136,"rev":0,"agent":{"device":{"mouse":[{"id":1,"button":[8,5],"identifier":[48,4],"childButton":[52,4]}]}}},
              {"vid":4660,"pid":1,"rev":2,"hw_device":{"control_type":"ist_pro"},
               "agent":{"device":{"mouse":[{"id":1,"button":[8,5]}],"feature":[{"id":6,"usage_page":65280,"usage":2}]}}}]
             """);
-        Write(DongleFile, """
+        TestFiles.Write(DongleFile, """
             [{"vid":4660,"pid":39612,"rev":0,"control_type":"g1000",
               "agent":{"device":{"mouse":[{"id":2,"button":[8,5]}],"feature":[{"id":16,"usage_page":65312,"usage":1}]}}}]
             """);
@@ -79,10 +74,10 @@ public class DeviceControlPropertyCollectorTests : IDisposable
     [Fact]
     public void BuilderSelectsProfileByAppWithButtonsAndMacroKeys()
     {
-        Write(ShortcutFile, """
+        TestFiles.Write(ShortcutFile, """
             [{"high_order":14,"lower_item":[{"low_order":1,"os_version_range":[{"min":"null","index":0}],"input_key":[["Down KB_LGUI","Up KB_LGUI"]]}]}]
             """);
-        Write(UserFile, """
+        TestFiles.Write(UserFile, """
             {"mouse":{"ma_enable":true,"information":{"vid":4660,"pid":22136,"rev":0}},
              "profile":{"select_id":"p1","item":[
                {"name":"Default","id":"p1","button":{"item":[{"name":"Button1","function":{"number":257}},

@@ -1,3 +1,7 @@
+/*
+ * Macro input (010 MacroInputProcess): the key lines of a macro sent as held-key sets to the filter driver's macro
+ * channel, and the multi-input key data packed for the driver config.
+ */
 using MacroInputProcess;
 using MappDriver;
 using static MappDriver.FullFunctionDefinition;

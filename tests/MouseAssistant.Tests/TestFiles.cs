@@ -1,3 +1,7 @@
+/*
+ * Test helper: the names the setting loaders build (special folder + fixed relative name), writing a file under
+ * such a name, and the program's logger.
+ */
 using Sytemex.ErrorCollector;
 
 namespace MouseAssistant.Tests;
