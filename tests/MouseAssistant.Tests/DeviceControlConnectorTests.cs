@@ -103,6 +103,9 @@ public class DeviceControlConnectorTests : IDisposable
         var (mouse, filter) = Arrive("connector1");
         Assert.True(Started(filter));
         Assert.Equal(MappFunc.MOUSE_BUTTON1, Button1(filter));
+        var hardware = new byte[33]; // the mouse hardware config (usage 2): size, vendor id, product id, ...
+        Assert.Equal(33, SentData(filter, (uint)MappDriver.NativeMethods.Function.SetFilterHardwareConfig, 2, hardware, 33));
+        Assert.Equal(0x0042, BitConverter.ToUInt16(hardware, 6));
         Assert.Equal(1, connector!.GetSameModelCount(0x1234, 0x0042, 0, DeviceType.Mouse));
 
         connector.DeviceRemoved(mouse);
@@ -130,6 +133,9 @@ public class DeviceControlConnectorTests : IDisposable
         var (_, filter) = Arrive("connector3");
         connector!.PauseAllDevices();
         Assert.False(Started(filter));
+        var macro = new byte[31]; // the stop first resets the macro keys held
+        Assert.Equal(31, SentData("", (uint)MappDriver.NativeMethods.Function.SendMacro, 0, macro, 31));
+        Assert.Equal((ushort)MappFunc.KEY_RESET_ALL, BitConverter.ToUInt16(macro));
         connector.ResumeAllDevices();
         Assert.True(Started(filter));
     }

@@ -1,8 +1,7 @@
 /*
- * Software-controlled device jobs through MappDriver.FunctionInstaller, called in the order the SW filter device
- * uses it (handle, hardware config, StartFilterFunction; pause/SaveState = StopFilterFunction, resume/RestoreState =
- * StartFilterFunction again), against the SytemexAgentService stand-in (stubs/); its sent_data export reads back
- * what the driver was given.
+ * MappDriver.FunctionInstaller against the SytemexAgentService stand-in (stubs/), whose sent_data export reads back
+ * what the driver was given: macro frames and their reset, the dynamic-enumeration setting, and filter commands out
+ * of turn. A filter started, stopped and restarted with a device is in DeviceControlConnectorTests.
  */
 using System.Runtime.InteropServices;
 using MappDriver;
@@ -45,50 +44,6 @@ public class SoftwareDriverTests
         return config;
     }
 
-    private static string BindAndStart(FunctionInstaller driver, string device)
-    {
-        var path = FilterPath(device);
-        var hardware = new MAPP_MOUSE_HARDWARE_CONFIG();
-        hardware.Init();
-        (hardware.VendorId, hardware.ProductId, hardware.Report[0].ButtonSizeInBit) = (0x1234, 0x0042, 8);
-        Assert.True(driver.UpdateFilterHandle(path));
-        Assert.True(driver.UpdateHardwareConfig(path, hardware));
-        Assert.True(driver.StartFilterFunction(path, Config(MappFunc.KEY_C)));
-        return path;
-    }
-
-    [Fact]
-    public void MouseFilterIsBoundConfiguredAndStarted()
-    {
-        using var driver = new FunctionInstaller(ErrorLogger.Instance);
-        var path = BindAndStart(driver, "mouse1");
-
-        Assert.Equal(1, Sent(path, Function.StartFilterFunction)[0]);
-        Assert.Equal(0x0042, BitConverter.ToUInt16(Sent(path, Function.SetFilterHardwareConfig, 2, 33), 6));
-        var config = Sent(path, Function.SetFilterFunction, length: 384);
-        Assert.Equal((ushort)MappFunc.KEY_C, BitConverter.ToUInt16(config, 4 + MAPP_CONFIG_BUTTON_4 * 31));
-        Assert.Equal(3, BitConverter.ToUInt16(config, 4 + MAPP_CONFIG_BUTTON_MAX * 31));
-        Assert.Equal((ushort)0x1234, driver.GetFilterDeviceInfo(path).VendorId);
-    }
-
-    [Fact]
-    public void StopPauseAndResumeReachTheDriver()
-    {
-        using var driver = new FunctionInstaller(ErrorLogger.Instance);
-        var path = BindAndStart(driver, "mouse2");
-
-        Assert.True(driver.StopFilterFunction(path));
-        Assert.Equal(0, Sent(path, Function.StartFilterFunction)[0]);
-        Assert.Equal((ushort)MappFunc.KEY_RESET_ALL, BitConverter.ToUInt16(Sent("", Function.SendMacro, length: 31)));
-        // stopped already: the driver answers "not started" and no stop is sent
-        Assert.True(driver.StopFilterFunction(path));
-        Assert.Equal((int)ElApiErrorCode.InvalidStatus, driver.LastOperateResultCode);
-
-        Assert.True(driver.StartFilterFunction(path, Config(MappFunc.KEY_A)));
-        Assert.Equal(1, Sent(path, Function.StartFilterFunction)[0]);
-        Assert.Equal((ushort)MappFunc.KEY_A, BitConverter.ToUInt16(Sent(path, Function.SetFilterFunction, length: 384), 4 + MAPP_CONFIG_BUTTON_4 * 31));
-    }
-
     [Fact]
     public void MacroKeyFramesAndResetReachTheDriver()
     {
@@ -115,7 +70,7 @@ public class SoftwareDriverTests
     }
 
     [Fact]
-    public void StartBeforeTheHandleIsSetIsRefused()
+    public void StartBeforeTheHandleIsSetIsRefusedAndStopOfAStoppedFilterIsSkipped()
     {
         using var driver = new FunctionInstaller(ErrorLogger.Instance);
         var path = FilterPath("unbound");
@@ -123,5 +78,10 @@ public class SoftwareDriverTests
         Assert.False(driver.StartFilterFunction(path, Config(MappFunc.KEY_C)));
         Assert.Equal((int)ElApiErrorCode.InvalidStatus, driver.LastOperateResultCode);
         Assert.Equal(-1, SentData(path, (uint)Function.SetFilterFunction, 0, new byte[384], 384));
+
+        // stopped already: the driver answers "not started" and no stop is sent
+        Assert.True(driver.UpdateFilterHandle(path));
+        Assert.True(driver.StopFilterFunction(path));
+        Assert.Equal((int)ElApiErrorCode.InvalidStatus, driver.LastOperateResultCode);
     }
 }
