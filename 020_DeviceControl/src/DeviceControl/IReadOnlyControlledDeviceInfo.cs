@@ -8,8 +8,6 @@ public interface IReadOnlyControlledDeviceInfo
 {
     ushort VendorId { get; }
     ushort ProductId { get; }
-    ushort Revision { get; }
     ushort RevisionUi { get; }
     string UsbCompositeOrBtHidInstancePath { get; }
-    string DeviceInstancePath { get; }
 }
