@@ -1,8 +1,9 @@
 /*
  * Software device control: the registry of controlled devices (ControlledDeviceOperation) with devices that record
- * what they are asked (the filter-installed device itself needs cfgmgr32 to find its driver path); the SW
- * MappConverter turning a profile read from a real user-setting file through FunctionSettingBuilder into the
- * MAPP_CONFIG the filter driver gets; MappConfigDataAdapter decoding the app-function id the driver sends back.
+ * what they are asked (one that fails to initialize, some that take input; the real filter-installed device is
+ * in DeviceControlConnectorTests); the SW MappConverter turning a profile read from a real user-setting file
+ * through FunctionSettingBuilder into the MAPP_CONFIG the filter driver gets; MappConfigDataAdapter decoding the
+ * app-function id the driver sends back.
  */
 using DeviceControl;
 using DeviceControl.SW.FilterDriver;
