@@ -99,7 +99,7 @@ public class DeviceControlPropertyCollectorTests : IDisposable
         Assert.Equal("Default", other.ProfileName);
         Assert.NotEqual(appId, otherId);
 
-        var main = selector.GetDefaultSelectedFunctionSetting().GetButtonSetting(FunctionSettingMode.Main);
+        var main = other.GetButtonSetting(FunctionSettingMode.Main);
         Assert.Equal(SettingFunctionNumber.LeftClick, main[ButtonType.Button1].Number);
         Assert.Equal((SettingFunctionNumber.Macro, SettingFunctionNumber.Macro), (main[ButtonType.Button3].Number, main[ButtonType.Button4].Number));
         Assert.Equal(["Down KB_LGUI", "Up KB_LGUI"], main[ButtonType.Button3].InputKey);
