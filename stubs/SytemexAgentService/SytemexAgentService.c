@@ -4,7 +4,7 @@
  * g_initialize_link, g_destroy_link and operate_cmd. No filter driver exists here, so this library
  * keeps the driver's state itself: the open link, per filter path whether the handle is set and the
  * filter started, the last hardware config per usage, the last MAPP_CONFIG, the bridge configs per
- * MAC, the dynamic-enumeration flag and the macro entries sent. Each command
+ * MAC with their active flags, the dynamic-enumeration flag and the macro entries sent. Each command
  * is answered from that state with an ElApiErrorCode (NativeMethods.2.cs). Only the agent link
  * (product code 0xFF01, no device) is served; any other product code or device gets transmission
  * type Unknown and no link ("no such device"), and commands on an id not handed out get
@@ -27,6 +27,7 @@ enum { Success, InvalidStatus, BufferShortage, TransmissionIdNotAvailable, Profi
 #define MACRO_LOG 256
 #define CONFIG 384          /* MAPP_CONFIG */
 #define BRIDGE (6 + CONFIG) /* MAPP_CONFIG_BRIDGE */
+#define ACTIVE 7            /* MAPP_CONFIG_BRIDGE_ACTIVE */
 
 typedef struct { int32_t type; uint32_t id; } ShortBindInformation;
 typedef struct __attribute__((packed)) { uint16_t usage, usage_page; const uint8_t *config; } SytemexHardwareConfig;
@@ -35,10 +36,10 @@ typedef struct { int32_t refreshed; ShortBindInformation info; } SytemexRefresh;
 /* (usage, usage page) and CbSize of MAPP_MOUSE/KEYBOARD/CONSUMER_HARDWARE_CONFIG */
 static const struct { uint16_t usage, page; uint32_t size; } kinds[3] = { { 2, 1, 33 }, { 6, 1, 40 }, { 1, 12, 32 } };
 
-typedef struct { uint8_t mac[6]; int has_config; uint8_t config[CONFIG]; } bridge_t;
+typedef struct { uint8_t mac[6]; int has_config, active; uint8_t config[CONFIG]; } bridge_t;
 typedef struct {
     uint16_t path[PATH_CHARS];
-    int bound, started, has_config;
+    int bound, started, has_config, last_kind;
     uint32_t hw_size[3];
     uint8_t hw[3][64], config[CONFIG];
     bridge_t bridges[BRIDGES];
@@ -76,7 +77,7 @@ static bridge_t *bridge(device_t *d, const uint8_t *mac, int create)
     bridge_t *free_slot = NULL;
     for (int i = 0; i < BRIDGES; i++) {
         bridge_t *b = &d->bridges[i];
-        if (b->has_config) { if (memcmp(b->mac, mac, 6) == 0) return b; }
+        if (b->has_config || b->active) { if (memcmp(b->mac, mac, 6) == 0) return b; }
         else if (!free_slot) free_slot = b;
     }
     if (create && free_slot) memcpy(free_slot->mac, mac, 6);
@@ -110,6 +111,7 @@ static int32_t set_hardware_config(device_t *d, const uint8_t *data, uint32_t le
         if (size != kinds[k].size) return InvalidParameter;
         memcpy(d->hw[k], h.config, size);
         d->hw_size[k] = size;
+        d->last_kind = k + 1;
         return Success;
     }
     return InvalidParameter;
@@ -138,7 +140,7 @@ static int32_t operate(const uint16_t *path, uint32_t id, uint8_t *data, uint32_
     }
 
     /* every other command acts on a device whose filter handle is set */
-    if (id < 0xF002 || id > 0xF00D) return InvalidId;
+    if (id < 0xF002 || id > 0xF011 || id == 0xF012) return InvalidId;
     if (!(d = device(path, 0))) return InvalidStatus;
     switch (id) {
     case 0xF002: memset(d, 0, sizeof *d); return Success;
@@ -157,6 +159,13 @@ static int32_t operate(const uint16_t *path, uint32_t id, uint8_t *data, uint32_
         if (!d->started) return InvalidStatus;
         d->started = 0;
         return Success;
+    case 0xF00B: /* MappFilterDeviceInfo from the last hardware config */
+        if (!data || len < 10) return BufferShortage;
+        if (!d->last_kind) return InvalidStatus;
+        memcpy(data, d->hw[d->last_kind - 1] + 4, 6);
+        memcpy(data + 6, &kinds[d->last_kind - 1].usage, 2);
+        memcpy(data + 8, &kinds[d->last_kind - 1].page, 2);
+        return Success;
     case 0xF00C:
         if (!data || len != BRIDGE) return InvalidParameter;
         if (!(b = bridge(d, data, 1))) return BufferShortage;
@@ -167,6 +176,22 @@ static int32_t operate(const uint16_t *path, uint32_t id, uint8_t *data, uint32_
         if (!data || len != BRIDGE) return InvalidParameter;
         if (!(b = bridge(d, data, 0)) || !b->has_config) return InvalidParameter;
         b->has_config = 0;
+        return Success;
+    case 0xF00E:
+        for (int i = 0; i < BRIDGES; i++) d->bridges[i].has_config = 0;
+        return Success;
+    case 0xF00F:
+        if (!data || len != ACTIVE) return InvalidParameter;
+        if (!(b = bridge(d, data, 1))) return BufferShortage;
+        b->active = data[6] != 0;
+        return Success;
+    case 0xF010:
+        if (!data || len != ACTIVE) return InvalidParameter;
+        data[6] = (b = bridge(d, data, 0)) && b->active;
+        return Success;
+    case 0xF011:
+        memset(d->bridges, 0, sizeof d->bridges);
+        d->started = 0;
         return Success;
     }
     return InvalidId;
@@ -212,9 +237,10 @@ static int32_t give(uint8_t *out, uint32_t len, const void *src, uint32_t n)
 
 /*
  * Test read-back: copies what the driver holds for (path, command, key) into out and returns the
- * byte count, or -1 when it holds nothing. 0xF007 started (1 byte), 0xF005 the hardware config of
- * usage key, 0xF006 the MAPP_CONFIG, 0xF013 the dynamic-enumeration flag, 0xF001 the last len bytes
- * of macro entries.
+ * byte count, or -1 when it holds nothing. 0xF003 handle set, 0xF007 started (1 byte each), 0xF005
+ * the hardware config of usage key, 0xF006 the MAPP_CONFIG, 0xF00C the MAPP_CONFIG_BRIDGE of the
+ * key-th bridge entry, 0xF013 the dynamic-enumeration flag, 0xF001 the last len bytes of macro
+ * entries.
  */
 int32_t sent_data(const uint16_t *path, uint32_t id, uint32_t key, uint8_t *out, uint32_t len)
 {
@@ -229,6 +255,7 @@ int32_t sent_data(const uint16_t *path, uint32_t id, uint32_t key, uint8_t *out,
         size = len / ENTRY * ENTRY < macro_bytes ? len / ENTRY * ENTRY : macro_bytes;
         n = give(out, size, macros + macro_bytes - size, size);
         break;
+    case 0xF003: flag = d != NULL; n = give(out, len, &flag, 1); break;
     case 0xF007: flag = d && d->started; n = give(out, len, &flag, 1); break;
     case 0xF013: n = give(out, len, &dynamic_enumeration, 1); break;
     case 0xF005:
@@ -236,6 +263,12 @@ int32_t sent_data(const uint16_t *path, uint32_t id, uint32_t key, uint8_t *out,
             if (kinds[k].usage == key && d->hw_size[k]) n = give(out, len, d->hw[k], d->hw_size[k]);
         break;
     case 0xF006: if (d && d->has_config) n = give(out, len, d->config, CONFIG); break;
+    case 0xF00C:
+        if (d && key < BRIDGES && d->bridges[key].has_config) {
+            n = give(out, len, d->bridges[key].mac, 6);
+            if (n == 6) n += give(out + 6, len - 6, d->bridges[key].config, CONFIG);
+        }
+        break;
     }
     pthread_mutex_unlock(&lock);
     return n;
