@@ -110,10 +110,16 @@ public sealed class AppFixture : IDisposable
     public (bool accepted, string frames) Ask(string type, string data = "null", bool response = false) =>
         Send($$$"""{"type":"request","data":{"type":"{{{type}}}","data":{{{data}}},"response":{{{(response ? "true" : "false")}}}}}""");
 
+    /// <summary>The next frame, for what the server sends from another thread.</summary>
+    public string NextFrame() => frames.TryTake(out var frame, 5000) ? frame : "";
+
+    /// <summary>The frames sent so far: the server writes in order, so a marker sent now comes after all of them.</summary>
     public string Frames()
     {
+        const string marker = """{"type":"none","data":"marker"}""";
+        Assert.True(server.UpdateStatus(SendMessageType.none, "marker"));
         var list = new List<string>();
-        while (frames.TryTake(out var frame, 150)) list.Add(frame);
+        while (frames.TryTake(out var frame, 5000) && frame != marker) list.Add(frame);
         return string.Join("\n", list);
     }
 
@@ -346,7 +352,7 @@ public class AppTests(AppFixture fx) : IClassFixture<AppFixture>
         try
         {
             Assert.True(NamedPipeClient.Send(InternalPipeHelper.INTERNAL_PIPE_NAME, InternalPipeHelper.LAUNCH_SETTING_APP));
-            Assert.Equal("""{"type":"request","data":{"type":"ShowSettingApp","data":{},"response":false}}""", fx.Frames());
+            Assert.Equal("""{"type":"request","data":{"type":"ShowSettingApp","data":{},"response":false}}""", fx.NextFrame());
         }
         finally
         {
