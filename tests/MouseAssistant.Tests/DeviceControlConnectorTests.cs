@@ -157,12 +157,10 @@ public class DeviceControlConnectorTests : IDisposable
         Peer control = new("feature", "usb1"), filter = new("mouse", "usb1"), elsewhere = new("other", "usb2");
         Assert.True(devices.Add("feature", control) && devices.Add("mouse", filter) && devices.Add("other", elsewhere));
 
-        control.Raise(ControlProperty.System_MaControlModeEnabled);
-        control.Raise(ControlProperty.System_MaControlModeDisabled);
-        control.Raise(ControlProperty.Hw_Control);
-        control.Raise(ControlProperty.Hw_SwControl);
+        control.Raise(ControlProperty.StartFilterDriver);
+        control.Raise(ControlProperty.StopFilterDriver);
 
-        Assert.Equal([ControlProperty.StartFilterDriver, ControlProperty.StopFilterDriver, ControlProperty.StartFilterDriver, ControlProperty.StopFilterDriver], filter.Controls);
+        Assert.Equal([ControlProperty.StartFilterDriver, ControlProperty.StopFilterDriver], filter.Controls);
         Assert.Empty(elsewhere.Controls);
     }
 

@@ -39,10 +39,6 @@ public enum ControlProperty
     ReapplyFilterConfig,
     Hw_ConnectScannedDevice,
     Hw_StartChildDeviceMonitoring,
-    System_MaControlModeEnabled,
-    System_MaControlModeDisabled,
-    Hw_Control,
-    Hw_SwControl,
 }
 
 /// <summary>

@@ -216,14 +216,6 @@ namespace DeviceControl
             // コントロールプロパティの更新、受信した側は、不変であり通知の制御を行わない
             if (e is DeviceStateBroadcastEventArgs broadcastEventArgs)
             {
-                // A Pro control's MA-mode switch reaches the filter devices on its interface as
-                // the start or stop of their filter driver, the names they read.
-                broadcastEventArgs = broadcastEventArgs.ControlProperty switch
-                {
-                    ControlProperty.System_MaControlModeEnabled or ControlProperty.Hw_Control => new(ControlProperty.StartFilterDriver, broadcastEventArgs.Data),
-                    ControlProperty.System_MaControlModeDisabled or ControlProperty.Hw_SwControl => new(ControlProperty.StopFilterDriver, broadcastEventArgs.Data),
-                    _ => broadcastEventArgs,
-                };
                 // A broadcast that another device accepted needs nothing more. A false result
                 // covers both a lock timeout and no device taking the change, and only the kinds
                 // in PendingBroadcastProperties are then queued. RequestKeepAlive always returns

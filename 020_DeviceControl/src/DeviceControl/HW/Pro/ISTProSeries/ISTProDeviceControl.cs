@@ -296,12 +296,12 @@ namespace DeviceControl.HW.Pro.ISTProSeries
                         return false;
                     }
 
-                    // true announces System_MaControlModeEnabled and false announces
-                    // System_MaControlModeDisabled. The payload describes this device so receivers
-                    // can find its USB composite or Bluetooth HID interface.
+                    // true announces StartFilterDriver and false announces StopFilterDriver. The
+                    // payload describes this device so receivers can find its USB composite or
+                    // Bluetooth HID interface.
                     var updateProperty = enabled
-                        ? ControlProperty.System_MaControlModeEnabled
-                        : ControlProperty.System_MaControlModeDisabled;
+                        ? ControlProperty.StartFilterDriver
+                        : ControlProperty.StopFilterDriver;
                     var mouseNotification = new ProSeriesDongleChildDeviceInfo(DeviceInfo.VendorId, DeviceInfo.ProductId, DeviceInfo.Revision, DeviceInfo.SerialNumber, this.UsbCompositeOrBtHidInstancePath, this.DriverInterfaceNum);
                     this.OnDeviceStateUpdate(updateProperty, mouseNotification);
 

@@ -201,14 +201,14 @@ internal class ISTProRestrictedDeviceControl(
         {
             case ControlProperty.Hw_ChangeHwControlMode:
                 // The mode change is broadcast only after the hardware accepts it: true announces
-                // Hw_Control and false announces Hw_SwControl, together with this device's
+                // StartFilterDriver and false announces StopFilterDriver, together with this device's
                 // identity, the composite path and the interface number.
                 if (args is not bool isHwControl || !hardwareService.SetMouseMode(DeviceInstancePath, TransmissionId, isHwControl))
                 {
                     return false;
                 }
                 OnDeviceStateUpdate(
-                               isHwControl ? ControlProperty.Hw_Control : ControlProperty.Hw_SwControl,
+                               isHwControl ? ControlProperty.StartFilterDriver : ControlProperty.StopFilterDriver,
                                new ProSeriesDongleChildDeviceInfo(DeviceInfo.VendorId,
                                                 DeviceInfo.ProductId,
                                                 DeviceInfo.Revision,
