@@ -19,8 +19,7 @@ public enum HwState
 {
     Invalid,
     Initialized,
-    HwIoInitialized,
-    None
+    HwIoInitialized
 }
 
 /// <summary>

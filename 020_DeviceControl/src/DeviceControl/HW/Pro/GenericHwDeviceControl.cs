@@ -34,7 +34,7 @@ namespace DeviceControl.HW.Pro
         /// Set by Initialize and passed to both the firmware update and the reboot call.
         /// </summary>
         public UInt64 TransmissionId { get; private set; }
-        public HwState State { get; private set; } = HwState.None;
+        public HwState State { get; private set; } = HwState.Invalid;
 
         public event EventHandler DeviceStateUpdate;
         private void OnDeviceStateUpdate(DeviceStateNotificationType notificationType, object data)
@@ -89,7 +89,7 @@ namespace DeviceControl.HW.Pro
 
         public bool Control(ControlProperty property, object value = null)
         {
-            if (State == HwState.None)
+            if (State == HwState.Invalid)
             {
                 log.LogError(
                         $"[GenericHwDeviceControl] This instance is not initialized. " +
