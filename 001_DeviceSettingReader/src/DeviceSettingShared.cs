@@ -2,8 +2,8 @@
  * Describes the input reports an entry declares under agent.device, grouped into mouse, keyboard,
  * consumer and feature arrays. It also declares the ISharedSetting interface, which exposes
  * identity and agent. Constructors set every array to empty, so a default entry declares no
- * inputs. The loader only tests whether the mouse, keyboard and consumer arrays are non-empty; it
- * does not read their contents.
+ * inputs. The loader only tests whether the mouse, keyboard, consumer and feature arrays are
+ * non-empty; it does not read their contents.
  */
 namespace DeviceSettingReader
 {
@@ -16,8 +16,8 @@ namespace DeviceSettingReader
         }
     }
     /// <summary>
-    /// An empty mouse, keyboard or consumer array makes DeviceTypeIsSame reject a request for that
-    /// kind, while feature has no bearing on that check.
+    /// An empty mouse, keyboard, consumer or feature array makes DeviceTypeIsSame reject a request
+    /// for that kind; a Hid request needs any of the four.
     /// </summary>
     public class Device
     {
