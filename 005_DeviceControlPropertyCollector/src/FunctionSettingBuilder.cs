@@ -166,11 +166,11 @@ namespace DeviceControlPropertyCollector
                 {
                     funcSetting.Direction   = gesture.direction;
                     funcSetting.Explain     = gesture.explain;
-                    // Gestures are bound to no physical button, so INEFFECTIVE_LIM_MAX is passed
+                    // Gestures are bound to no physical button, so None is passed
                     // as the button type.
                     funcSetting.Function    = CreateFunction(
                         gesture.function,
-                        ButtonType.INEFFECTIVE_LIM_MAX,
+                        ButtonType.None,
                         profile.macro.item);
                     funcSettingList.Add(funcSetting);
                 }

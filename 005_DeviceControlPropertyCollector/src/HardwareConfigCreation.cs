@@ -118,10 +118,10 @@ namespace DeviceControlPropertyCollector
         /// <returns>ボタン一覧</returns>
         internal IReadOnlyList<ButtonType> CreateMouseButtonType(DeviceSettingReader.Device device)
         {
-            // Mouse buttons are all enum values except INEFFECTIVE_LIM_MAX and any button already
+            // Mouse buttons are all enum values except None and any button already
             // taken by a keyboard or consumer report.
             var allButtonType   = new List<ButtonType>((ButtonType[])Enum.GetValues(typeof(ButtonType)));
-            var ineffectiveType = new List<ButtonType> { ButtonType.INEFFECTIVE_LIM_MAX };
+            var ineffectiveType = new List<ButtonType> { ButtonType.None };
             ineffectiveType     = new (ineffectiveType.Union(CreateKeyboardButtonType(device.keyboard)));
             ineffectiveType     = new(ineffectiveType.Union(CreateConsumerButtonType(device.consumer)));
 

@@ -1,6 +1,5 @@
 /*
- * Mouse inputs numbered 0 to 13 from Button1 to TiltRight, with None at 255. INEFFECTIVE_LIM_MAX,
- * 14, is one past the last input: a sentinel that button lists leave out, never a button itself.
+ * Mouse inputs numbered 0 to 13 from Button1 to TiltRight, with None at 255.
  */
 namespace ReferenceSource;
 
@@ -34,7 +33,5 @@ public enum ButtonType
 
     TiltRight,
 
-    None = 255,
-
-    INEFFECTIVE_LIM_MAX = 14,
+    None = 255
 }

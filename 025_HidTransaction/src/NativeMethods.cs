@@ -27,7 +27,7 @@ namespace HidTransaction
             public char dbcc_name;
         }
 
-        [DllImport("user32.dll", SetLastError = true)]
+        [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         internal static extern IntPtr RegisterDeviceNotification(IntPtr hRecipient, ref DEV_BROADCAST_DEVICEINTERFACE notificationFilter, int flags);
 
         [DllImport("user32.dll", SetLastError = true)]

@@ -24,6 +24,7 @@ using UiNotification;
 using UserSettingReader;
 using ConnectionType = DeviceDetection.ConnectionType;
 using MappFunc = MappDriver.FullFunctionDefinition.MappFunc;
+using MappOperation = MappDriver.FullFunctionDefinition.MappOperation;
 
 namespace MouseAssistant.Tests;
 
@@ -50,7 +51,8 @@ public class DeviceControlConnectorTests : IDisposable
         TestFiles.Write(UserFile, $$$"""
             {"mouse":{"ma_enable":true,"information":{"vid":4660,"pid":66,"rev":0}},
              "profile":{"select_id":"p1","item":[
-               {"name":"Default","id":"p1","button":{"item":[{"name":"Button1","function":{"number":{{{selectedButton1}}}}}]}},
+               {"name":"Default","id":"p1","button":{"item":[{"name":"Button1","function":{"number":{{{selectedButton1}}}}},
+                  {"name":"TiltLeft","function":{"number":263}}]}},
                {"name":"Editor","id":"p2","assign_app":true,"button":{"item":[{"name":"Button1","function":{"number":259}}]}}]},
              "application":[{"profile_id":"p2","name":"ed","path":"C:\\ed.exe"}]}
             """);
@@ -90,12 +92,15 @@ public class DeviceControlConnectorTests : IDisposable
         return data[0] == 1;
     }
 
-    static MappFunc Button1(string filter)
+    /// <summary>The function and operation of one MAPP_CONFIG slot (CbSize, then 31-byte slots) the driver was given.</summary>
+    static (MappFunc, byte) Slot(string filter, int slot)
     {
         var config = new byte[384];
         Assert.Equal(384, SentData(filter, (uint)MappDriver.NativeMethods.Function.SetFilterFunction, 0, config, 384));
-        return (MappFunc)BitConverter.ToUInt16(config, 4);
+        return ((MappFunc)BitConverter.ToUInt16(config, 4 + slot * 31), config[6 + slot * 31]);
     }
+
+    static MappFunc Button1(string filter) => Slot(filter, 0).Item1;
 
     [Fact]
     public void ArrivingMouseIsFilteredWithItsProfileAndLeavingStopsIt()
@@ -111,6 +116,13 @@ public class DeviceControlConnectorTests : IDisposable
         connector.DeviceRemoved(mouse);
         Assert.False(Started(filter));
         Assert.Equal(0, connector.GetSameModelCount(0x1234, 0x0042, 0, DeviceType.Mouse));
+    }
+
+    [Fact]
+    public void TiltLeftSettingReachesItsFixedSlot()
+    {
+        var (_, filter) = Arrive("connector5");
+        Assert.Equal((MappFunc.MOUSE_TILT, (byte)MappOperation.MOUSE_TILT_LEFT), Slot(filter, MappDriver.NativeMethods.MAPP_CONFIG_BUTTON_TILT_LEFT));
     }
 
     [Fact]
