@@ -2,9 +2,10 @@
  * The program's start (007) as DiContainerFactory joins it, the test being the settings app on the UI pipe: each
  * request type IpcConnector handles, the `started` replay, the internal pipe's commands and the virtual-bus
  * readiness. Wired as ModuleRegister.Start wires them (ModuleRegister itself needs the tray icon, hid.dll and
- * message windows). Device control is a double of IDeviceControlConnector: the Pro and receiver devices answered
- * here need the vendor's HardwareService.dll behind the connector. Gestures are a double of IGestureEntryBase (the
- * cursor and the stroke overlay need user32 and WPF).
+ * message windows). Device control is a double of IDeviceControlConnector, answering each request for a Pro mouse
+ * and receiver at once (the connector's own jobs over the stand-ins are in DeviceControlConnectorTests and
+ * ProHardwareServiceTests). Gestures are a double of IGestureEntryBase (the cursor and the stroke overlay need user32
+ * and WPF).
  */
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;

@@ -58,13 +58,9 @@ public class DeviceControlConnectorTests : IDisposable
             """);
     }
 
-    /// <summary>A plain mouse (SwControl) arrives; returns the filter-driver path its interface is found under.</summary>
-    (DeviceInformation, string) Arrive(string name, ConnectionType connection = ConnectionType.USB, ulong address = 0)
+    /// <summary>The connector as the program joins it, over the loaders of the setting files the test wrote.</summary>
+    internal static DeviceControlConnector NewConnector(IGattAccessProvider gatt)
     {
-        string id = $@"HID\VID_1234&PID_0042\{name}", filter = $@"\\?\HID#{name}#{{d379b79f-4dd7-4c4a-b909-fc885d487438}}";
-        TestFiles.Write(DeviceTable, $"{id}\t\t\t\n{id}\\F\t{id}\td379b79f-4dd7-4c4a-b909-fc885d487438\t{filter}\n");
-        TestFiles.Write(DeviceFile, """[{"vid":4660,"pid":66,"rev":0,"name":"Plain","agent":{"device":{"mouse":[{"id":1,"button":[8,5]}]}}}]""");
-        WriteUserFile(257);
         var log = TestFiles.Log;
         var reader = new JsonReader(log);
         var deviceLoader = new DeviceSettingLoader(reader, log);
@@ -72,7 +68,17 @@ public class DeviceControlConnectorTests : IDisposable
         var builder = new FunctionSettingBuilder(new UserSettingLoader(reader, log), new InputKeyLoader(reader, log), new SwapMouseButtonsWatcher(log));
         var infrastructure = new DeviceControlInfrastructure(new FunctionInstaller(log), new GestureEntryBase(), gatt, new SwapMouseButtonsWatcher(log));
         SynchronizationContext.SetSynchronizationContext(null); // Toast then queues but shows nothing (showing needs Windows)
-        connector = new DeviceControlConnector(collection, builder, new Toast(new LanguageSelector(AppLanguage.en), log), infrastructure, log);
+        return new DeviceControlConnector(collection, builder, new Toast(new LanguageSelector(AppLanguage.en), log), infrastructure, log);
+    }
+
+    /// <summary>A plain mouse (SwControl) arrives; returns the filter-driver path its interface is found under.</summary>
+    (DeviceInformation, string) Arrive(string name, ConnectionType connection = ConnectionType.USB, ulong address = 0)
+    {
+        string id = $@"HID\VID_1234&PID_0042\{name}", filter = $@"\\?\HID#{name}#{{d379b79f-4dd7-4c4a-b909-fc885d487438}}";
+        TestFiles.Write(DeviceTable, $"{id}\t\t\t\n{id}\\F\t{id}\td379b79f-4dd7-4c4a-b909-fc885d487438\t{filter}\n");
+        TestFiles.Write(DeviceFile, """[{"vid":4660,"pid":66,"rev":0,"name":"Plain","agent":{"device":{"mouse":[{"id":1,"button":[8,5]}]}}}]""");
+        WriteUserFile(257);
+        connector = NewConnector(gatt);
 
         var mouse = new DeviceInformation
         {
@@ -85,7 +91,7 @@ public class DeviceControlConnectorTests : IDisposable
         return (mouse, filter);
     }
 
-    static bool Started(string filter)
+    internal static bool Started(string filter)
     {
         var data = new byte[1];
         Assert.Equal(1, SentData(filter, (uint)MappDriver.NativeMethods.Function.StartFilterFunction, 0, data, 1));
