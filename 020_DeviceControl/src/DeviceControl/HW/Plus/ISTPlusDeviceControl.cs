@@ -612,15 +612,15 @@ namespace DeviceControl.HW.Plus
         }
 
         /// <summary>
-        /// Sends the same keep-alive request, then runs the update through the same interface as
-        /// the wireless branch, but without bridge address fields and without a pause scope.
+        /// Sends the same keep-alive request, then runs the HID update the driver API of a wired
+        /// link holds, without a pause scope.
         /// </summary>
         private bool UpdateFirmwareWiredWithKeepAlive(FwUpdateInfo updateInfo)
         {
             OnDeviceStateUpdate(ControlProperty.RequestKeepAlive, (DeviceInfo, 30000));
 
-            return ((IBridgeEChildFwUpdatable)_driverApi!).UpdateFw(
-                parameters: new UpdateParameters
+            return ((IHidFwUpdatable)_driverApi!).UpdateFw(
+                parameters: new PlusSeriesHardwareService.Update.HidUpdater.UpdateParameters
                 {
                     DeviceId = DeviceInstancePath,
                     FirmwarePath = updateInfo.path,
