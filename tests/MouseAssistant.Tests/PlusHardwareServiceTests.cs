@@ -1,110 +1,205 @@
 /*
- * Plus series service layer: EahpApi's commands framed by EahpCommandExecutor and answered by a device
- * double behind INativeApi (the project's own INativeApi is the SytemexAgentService.dll binding), the
- * Bridge-E pairing flow from scan to PIN to paired on the dongle's protocol events, and a link that the
- * driver (the stubs/ stand-in) does not serve. Plus device control: a user setting from the settings app
- * through ISTPlusDeviceControl and EahpCommandHandler to the device and back, and the receiver's cache of
- * paired children.
+ * Plus series through the program's own classes over the SytemexAgentService stand-in (stubs/), which plays the
+ * devices listed in SytemexAgentService_devices.txt. A Plus mouse arrives at DeviceControlConnector as
+ * ModuleRegister.RegisterArrivedDevice passes it, built as DiContainerFactory builds it, and each job runs as
+ * IpcConnector calls the connector: arrival with device information and available commands, HW settings read and
+ * edited, the MA-mode switch reaching the mouse's filter device, factory reset, FW update with progress, and a write
+ * under a session another program took. Also: a link the stand-in does not serve, the Bridge-E pairing flow on a
+ * dongle double's protocol events, and the receiver's cache of paired children.
  */
-using System.Buffers.Binary;
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
+using DeviceDetection;
+using Microsoft.Extensions.DependencyInjection;
 using PlusSeriesHardwareService;
-using PlusSeriesHardwareService.Eahp.v1;
 using PlusSeriesHardwareService.Models.Generic;
 using PlusSeriesHardwareService.Models.M_ER10;
+using ReferenceSource;
 using static PlusSeriesHardwareService.NativeApiFunction;
-using DeviceControl.HW.Plus;
 using DeviceControl.HW.Plus.M_ER10;
+using Newtonsoft.Json;
+using DeviceClassType = DeviceControlPropertyCollector.DeviceClassType;
+using DeviceControlConnector = DeviceControl.DeviceControlConnector;
+using DeviceStateChangedEventArgs = DeviceControl.DeviceStateChangedEventArgs;
+using DeviceStateNotificationType = DeviceControl.DeviceStateNotificationType;
 
 namespace MouseAssistant.Tests;
 
-public class PlusHardwareServiceTests
+public class PlusHardwareServiceTests : IDisposable
 {
     private const string DevicePath = @"\\?\HID#VID_1234&PID_2001#plus";
+    private const string Table = "SytemexAgentService_devices.txt", FilterTable = "cfgmgr32_devices.txt", Firmware = "plus_fw.bin";
+    private const string Feature = @"\\?\HID#VID_1234&PID_2001&MI_01#7&plus#{4d1e55b2-f16f-11cf-88cb-001111000030}";
+    private const string Mouse = @"\\?\HID#VID_1234&PID_2001&MI_00#7&plus#{4d1e55b2-f16f-11cf-88cb-001111000030}";
+    private static readonly string DeviceFile = TestFiles.ProgramFiles(@"\SYTEMEX\MouseAssistant\DeviceSetting\device_setting.json");
+    private static readonly string UserFile = TestFiles.LocalAppData(@"\Programs\SYTEMEX\MouseAssistant\vid1234_pid2001_rev0000.json");
+    private static readonly byte[] Serial = [0xA1, 0xB2, 0xC3, 0xD4, 0xE5, 0xF6];
+
+    [DllImport("SytemexAgentService.dll", EntryPoint = "sent_data")]
+    private static extern int SentData([MarshalAs(UnmanagedType.LPWStr)] string path, uint id, uint key, byte[] data, int length);
+
+    private readonly List<ServiceProvider> programs = [];
+    private readonly ConcurrentQueue<DeviceStateChangedEventArgs> events = new();
 
     /// <summary>
-    /// An EAHP device: keeps the session it was given, answers a read with the value last written
-    /// (or preset) for that command, and refuses a write made under another session.
+    /// The Plus mouse (control type bridgeE_device, product code 2) in the device settings, and in the stand-in's table
+    /// with its settings: power (battery 80 %), record ids and the report rates of the wired one, two profiles with
+    /// their names and DPI lists, the selected profile, the MA mode on, the DPI held in DRAM.
     /// </summary>
-    private sealed class EahpDevice : INativeApi
+    public PlusHardwareServiceTests()
     {
-        public readonly Dictionary<EahpCommand, byte[]> Values = new();
-        public uint Session;
-        public byte ProfilePosition;
-        public int Frames;
-        public (string? Path, uint TransmissionId) Link;
+        TestFiles.Write(DeviceFile, """
+            [{"vid":4660,"pid":8193,"rev":0,"name":"Plus","hw_device":{"control_type":"bridgeE_device","min_supported_fw_ver":"1.0.0",
+              "product_code":{"hid":2,"bridgeE_update":2}},"agent":{"device":{"mouse":[{"id":1,"button":[8,5]}],"feature":[{"id":6}]}}}]
+            """);
+        TestFiles.Write(Table, string.Join("\t", "mouse", Feature, "2", "1234", "2001", "0", "1.1.0", "A1B2C3D4E5F6", "Plus M1",
+            "0105=010050", "0108=01", "2101.1=E803F401", "1102=02", "1105.0=500031000000", "1105.1=500032000000",
+            "2A04.0=0220034006", "2A04.1=01E803", "2903=00", "2001=01", "2104=2003") + "\n");
+    }
 
-        public ShortBindInformation InitializeLink(IntPtr device, byte reportId, ushort productCode) => default;
+    public void Dispose()
+    {
+        foreach (var program in programs) program.Dispose();
+        foreach (var path in new[] { DeviceFile, UserFile, Table, FilterTable, Firmware }) File.Delete(path);
+    }
 
-        public bool DestroyLink(uint transmissionId) => true;
+    /// <summary>The device control of one running program, as DiContainerFactory builds it.</summary>
+    private DeviceControlConnector Program()
+    {
+        SynchronizationContext.SetSynchronizationContext(null); // Toast then queues but shows nothing (showing needs Windows)
+        programs.Add(AppFixture.Program().BuildServiceProvider());
+        var connector = programs[^1].GetRequiredService<DeviceControlConnector>();
+        connector.DeviceStateChanged += (_, e) => events.Enqueue(e);
+        return connector;
+    }
 
-        public ElApiErrorCode OperateCmd(IntPtr device, uint transmissionId, ushort function, IntPtr data, uint length)
+    /// <summary>One interface of the Plus mouse arrives as ModuleRegister.RegisterArrivedDevice passes it.</summary>
+    private static DeviceClassType Arrive(DeviceControlConnector connector, string path = Feature, ushort usage = 1, ushort page = 0xFF20)
+    {
+        var (added, property) = connector.DeviceArrived(new DeviceInformation
         {
-            Assert.Equal((ushort)Function.Eahp, function);
-            Frames++;
-            Link = (Marshal.PtrToStringUni(device), transmissionId);
-            var frame = new byte[length];
-            Marshal.Copy(data, frame, 0, (int)length);
-            var command = (EahpCommand)BinaryPrimitives.ReadUInt16LittleEndian(frame);
-            uint session = BinaryPrimitives.ReadUInt32LittleEndian(frame.AsSpan(4));
-            ProfilePosition = frame[10];
-            byte[] input = frame.AsSpan(33, BinaryPrimitives.ReadUInt16LittleEndian(frame.AsSpan(31))).ToArray();
-            int status = 0;
-            byte[] reply = [];
-            if (frame[2] == (byte)EahpAccessMode.Write && command == EahpCommand.AcquireOrSetSession) Session = session;
-            else if (frame[2] == (byte)EahpAccessMode.Write && session == Session) Values[command] = input;
-            else if (frame[2] == (byte)EahpAccessMode.Write) status = 0x21;
-            else if (!Values.TryGetValue(command, out reply!)) (status, reply) = (0x11, []);
-            Array.Clear(frame);
-            BinaryPrimitives.WriteInt32LittleEndian(frame, status);
-            BinaryPrimitives.WriteUInt16LittleEndian(frame.AsSpan(4), (ushort)reply.Length);
-            reply.CopyTo(frame, 6);
-            Marshal.Copy(frame, 0, data, (int)length);
-            return ElApiErrorCode.Success;
-        }
+            InstanceId = path, InstancePath = path, VendorId = 0x1234, ProductId = 0x2001, Usage = usage, UsagePage = page,
+            ConnectionType = ConnectionType.USB, UsbCompositeOrBtHidInstancePath = @"USB\VID_1234&PID_2001\plus",
+        });
+        Assert.True(added);
+        return property.DeviceClassType;
     }
 
-    private static EahpApi Api(EahpDevice device) =>
-        new(DevicePath, 9, new ReaderWriterLockSlim(), TestFiles.Log, EahpConnectionMode.HidOrHogp) { NativeApi = device };
+    private static HwSetting Setting(string act, string tgt = "", string val = "null") =>
+        JsonIO.JsonParse.DeserializeJson<HwSetting>($$"""{"tgt":[{{(tgt == "" ? "" : $"\"{tgt}\"")}}],"act":"{{act}}","val":{{val}}}""")!;
+
+    /// <summary>The values read back for these settings, as the settings app receives them.</summary>
+    private static string Read(DeviceControlConnector connector, params HwSetting[] settings) =>
+        JsonConvert.SerializeObject(connector.GetHwUserSetting(Serial, settings).Select(s => s.val));
 
     [Fact]
-    public void EahpApi_ReadsIdentifierAndDpiList_AndWritesDpiUnderItsSession()
+    public void PlusMouseArrives_WithItsDeviceInformationAndCommands()
     {
-        var device = new EahpDevice();
-        device.Values[EahpCommand.GetDeviceIdentifier] = [0x34, 0x12, 0x78, 0x56, 0x02, 0x00, 1, 4, 7, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5, 0xA6, 3];
-        device.Values[EahpCommand.CmDpiList] = [2, 0x20, 0x03, 0x40, 0x06];
-        using var api = Api(device);
+        var connector = Program();
+        Assert.Equal(DeviceClassType.IstPlusFeature, Arrive(connector));
 
-        Assert.True(api.SetSession(0x12345678).IsSuccess);
-        var (idResult, id) = api.GetDeviceIdentifier();
-        Assert.True(idResult.IsSuccess);
-        Assert.Equal((0x1234, 0x5678, 2, 1, 4, 7, 3), (id!.Value.VendorId, id.Value.ProductId, id.Value.Revision,
-            id.Value.FwVersionMajor, id.Value.FwVersionMinor, id.Value.FwVersionPatch, id.Value.ConnectionNo));
-        Assert.Equal(new byte[] { 0xA1, 0xA2, 0xA3, 0xA4, 0xA5, 0xA6 }, id.Value.MacAddress);
-        Assert.Equal(new ushort[] { 800, 1600 }, api.GetDpiList().DpiList);
-
-        Assert.True(api.SetDpiDram(0, 1200).IsSuccess);
-        Assert.Equal((ushort)1200, api.GetDpiDram(0).Dpi);
-        Assert.Equal((DevicePath, 9u), device.Link);
+        // What ModuleRegister then hands IpcConnector.SendDeviceArrived, which asks for the command list.
+        var info = connector.GetHwDeviceInfo(Feature);
+        Assert.Equal(("Plus M1", 0x1234, 0x2001, new Version(1, 1, 0), 80, ConnectType.wired),
+            (info.Name, info.VendorId, info.ProductId, info.FwVersion, info.BatteryLevel, info.ConnectType));
+        Assert.Equal(Serial, info.SerialNumber);
+        var (type, commands) = connector.GetAvailableCommands(Serial);
+        Assert.Equal(DeviceClassType.IstPlusFeature, type);
+        Assert.Contains((ushort)0x2A04, commands);
+        Assert.DoesNotContain((ushort)0x2103, commands); // this mouse lists no selectable DPI ranges
     }
 
     [Fact]
-    public void EahpApi_FilteredCommandIsNotSent_AndDeviceRefusalsComeBackAsErrors()
+    public void RequestHwSetting_ReadsEachSettingFromTheMouse()
     {
-        var device = new EahpDevice { Session = 7 };
-        using var api = Api(device);
-        api.SetFilter([(ushort)EahpCommand.GetDeviceIdentifier, (ushort)EahpCommand.CmDpiDram]);
+        var connector = Program();
+        Arrive(connector);
 
-        var (listResult, list) = api.GetDpiList();
-        Assert.Equal(((int)ElApiErrorCode.InvalidId, 0, 0), (listResult.ErrorCode, list.Length, device.Frames));
+        Assert.Equal("""[{"payload":{"wired":[1000,500],"wireless":[],"bluetooth":[],"dedicated_dongle":[]}},{"payload":{"index":1,"list":[1000]}}]""",
+            Read(connector, Setting("2101"), Setting("2A04", "2")));
+    }
 
-        var (idResult, id) = api.GetDeviceIdentifier();
-        Assert.Equal((false, 0x11), (idResult.IsSuccess, idResult.ErrorCode));
-        Assert.Null(id);
+    [Fact]
+    public void EditHwSetting_IsWhatTheMouseThenAnswers()
+    {
+        var connector = Program();
+        Arrive(connector);
 
-        // No session was set on this EahpApi, so the device refuses the write.
-        Assert.Equal(0x21, api.SetDpiDram(0, 1200).ErrorCode);
-        Assert.False(device.Values.ContainsKey(EahpCommand.CmDpiDram));
+        Assert.True(connector.EditHwUserSetting(Serial, [Setting("2A04", "1", """{"payload":[400,800,1200]}"""), Setting("1105", "2", """{"payload":"Office"}""")]));
+        Assert.Equal("""[{"payload":{"index":0,"list":[400,800,1200]}},{"payload":"P1"},{"payload":"Office"}]""",
+            Read(connector, Setting("2A04", "1"), Setting("1105")));
+    }
+
+    [Fact]
+    public void MaModeSwitch_StartsAndStopsTheFilterOfTheMouseInterface()
+    {
+        string filter = @"\\?\HID#plus-filter#{d379b79f-4dd7-4c4a-b909-fc885d487438}";
+        TestFiles.Write(UserFile, """
+            {"mouse":{"ma_enable":true,"information":{"vid":4660,"pid":8193,"rev":0}},
+             "profile":{"select_id":"p1","item":[{"name":"Default","id":"p1","button":{"item":[]},"mode":{"hw_device":{"cpi":[1200]}}}]}}
+            """);
+        TestFiles.Write(FilterTable, $"{Mouse}\t\t\t\n{Mouse}\\F\t{Mouse}\td379b79f-4dd7-4c4a-b909-fc885d487438\t{filter}\n");
+        var connector = Program();
+        Arrive(connector);
+        Assert.Equal(DeviceClassType.IstPlusAttached, Arrive(connector, Mouse, 2, 1));
+        var started = new byte[1];
+
+        // On: the filter starts and sets the mouse's DRAM DPI to the profile's first CPI.
+        Assert.True(connector.EditHwUserSetting(Serial, [Setting("2001", val: "true")]));
+        Assert.Equal(1, SentData(filter, (uint)MappDriver.NativeMethods.Function.StartFilterFunction, 0, started, 1));
+        Assert.Equal(1, started[0]);
+        Assert.Equal("""[{"payload":true},{"payload":1200}]""", Read(connector, Setting("2001"), Setting("2104")));
+
+        Assert.True(connector.EditHwUserSetting(Serial, [Setting("2001", val: "false")]));
+        Assert.Equal(1, SentData(filter, (uint)MappDriver.NativeMethods.Function.StartFilterFunction, 0, started, 1));
+        Assert.Equal(0, started[0]);
+        Assert.Equal("""[{"payload":false}]""", Read(connector, Setting("2001")));
+    }
+
+    [Fact]
+    public void ResetHwSetting_RestoresTheMouseSettings()
+    {
+        var connector = Program();
+        Arrive(connector);
+        Assert.True(connector.EditHwUserSetting(Serial, [Setting("2A04", "1", """{"payload":[400]}"""), Setting("2903", val: """{"payload":2}""")]));
+
+        Assert.True(connector.RunFactoryReset(Serial, [FactoryResetCategory.setting]));
+        Assert.Equal("""[{"payload":{"index":0,"list":[800,1600]}},{"payload":1}]""", Read(connector, Setting("2A04", "1"), Setting("2903")));
+    }
+
+    [Fact]
+    public void UpdateDeviceFw_ReportsProgress_AndTheMouseThenRunsTheFileVersion()
+    {
+        File.WriteAllText(Firmware, "1.2.0\n" + new string('x', 250));
+        var connector = Program();
+        Arrive(connector);
+
+        Assert.True(connector.UpdateFirmware(Serial, new FwUpdateInfo { path = Path.GetFullPath(Firmware) }));
+        var progress = events.Where(e => e.NotificationType == DeviceStateNotificationType.FwUpdateState)
+            .Select(e => (byte)((System.Runtime.CompilerServices.ITuple)e.Data!)[1]!).ToArray();
+        Assert.True(progress.Length > 2);
+        Assert.Equal(progress.Order(), progress);
+        Assert.Equal((byte)100, progress[^1]);
+
+        // The next start of the program finds the mouse running the file's version.
+        programs[0].Dispose();
+        var restarted = Program();
+        Arrive(restarted);
+        Assert.Equal(new Version(1, 2, 0), restarted.GetHwDeviceInfo(Feature).FwVersion);
+    }
+
+    [Fact]
+    public void WriteUnderASessionAnotherProgramTook_IsRefused()
+    {
+        // Two programs reach the mouse (as two signed-in users' copies would); the later write takes the session.
+        DeviceControlConnector first = Program(), second = Program();
+        Arrive(first);
+        Arrive(second);
+        Assert.True(first.EditHwUserSetting(Serial, [Setting("2A04", "1", """{"payload":[500]}""")]));
+        Assert.True(second.EditHwUserSetting(Serial, [Setting("2A04", "1", """{"payload":[600]}""")]));
+
+        Assert.False(first.EditHwUserSetting(Serial, [Setting("2A04", "1", """{"payload":[700]}""")]));
+        Assert.Equal("""[{"payload":{"index":0,"list":[600]}}]""", Read(first, Setting("2A04", "1")));
     }
 
     [Fact]
@@ -204,45 +299,6 @@ public class PlusHardwareServiceTests
         Assert.Equal(12, events.Count(e => e == PairingEventType.KeypressProgress));
         Assert.Equal(PairingEventType.Completed, events[^1]);
         Assert.Equal(Dongle.Mac, connected);
-    }
-
-    /// <summary>
-    /// The per-link service HardwareService hands a Plus device control: here only its EahpApi is used.
-    /// </summary>
-    private sealed class Driver(EahpApi api) : IDriverApi
-    {
-        public EahpApi GetEahpApi() => api;
-        public bool Initialize(string deviceInstancePath, byte reportId, ProductCode productCode, out ShortBindInformation bindInfo) => throw new NotSupportedException();
-        public bool GetDeviceInformation(string deviceInstancePath, byte reportId, ProductCode productCode, out SytemexPlusDeviceInformation result) => throw new NotSupportedException();
-        public bool Destroy(uint transmissionId) => true;
-    }
-
-    [Fact]
-    public void ISTPlusDeviceControl_UserSettingFromTheSettingsApp_GoesToTheDeviceAndComesBack()
-    {
-        var device = new EahpDevice();
-        byte[] serial = [1, 2, 3, 4, 5, 6];
-        var info = new SytemexPlusDeviceInformation { name = [.. System.Text.Encoding.Unicode.GetBytes("M-ER10"), 0, 0], vendorId = 0x1234, productId = 0x2001, serialNumber = serial, firmware = new SemanticVersion { major = 1, minor = 2 } };
-        var control = new ISTPlusDeviceControl(DevicePath, new Driver(Api(device)), new Version(1, 0), "", ProductCode.Telink_M_ER_10, default, TestFiles.Log, info);
-        Assert.True(control.Initialize());
-        Assert.Equal("M-ER10", ((DeviceControl.HW.HwDeviceInformation)control.Read(DeviceControl.ReadProperty.Hw_Information)).Name);
-
-        // Profile 2 of the settings app is the device's profile 1; act is the command id in hex.
-        var write = JsonIO.JsonParse.DeserializeJson<ReferenceSource.HwSetting>("{\"tgt\":[\"2\"],\"act\":\"2A04\",\"val\":{\"payload\":[800,1600]}}");
-        Assert.True(control.Write(DeviceControl.WriteProperty.PlusSeries_UserSetting, (serial, write)));
-        Assert.Equal(1, device.ProfilePosition);
-        Assert.Equal(new byte[] { 2, 0x20, 0x03, 0x40, 0x06 }, device.Values[EahpCommand.CmDoDpiList][..5]);
-
-        var read = control.Read(DeviceControl.ReadProperty.PlusSeries_UserSetting, (serial, new ReferenceSource.HwSetting { tgt = ["2"], act = "2A04" }));
-        Assert.Equal("{\"payload\":{\"index\":1,\"list\":[800,1600]}}",
-            Newtonsoft.Json.JsonConvert.SerializeObject(Assert.Single(Assert.IsType<ReferenceSource.HwSetting[]>(read)).val));
-
-        // Another device's serial, or an act that names no EAHP command, reaches no device.
-        int frames = device.Frames;
-        Assert.False(control.Write(DeviceControl.WriteProperty.PlusSeries_UserSetting, ((byte[])[9], write)));
-        write.act = "FFFF";
-        Assert.False(control.Write(DeviceControl.WriteProperty.PlusSeries_UserSetting, (serial, write)));
-        Assert.Equal(frames, device.Frames);
     }
 
     [Fact]
