@@ -828,8 +828,9 @@ namespace DeviceControl.HW.Plus.M_ER10
                         // scan results.
                         var pinResult = new PairingStartResult(pinEvent.MacAddress,
                             pinEvent.DeviceType.ToString().ToLowerInvariant(),
-                            // キーボードであれば4桁、マウスであれば0+6桁の数値を指定する
-                            pinEvent.DeviceType == PairingDeviceType.Keyboard ? pinEvent.PinCode : pinEvent.PinCode6Digit);
+                            // A keyboard's PIN is its six digits, a mouse's the 12-bit code: the one field
+                            // BridgeEPairingState fills for that device type.
+                            pinEvent.DeviceType == PairingDeviceType.Keyboard ? pinEvent.PinCode6Digit : pinEvent.PinCode);
                         OnDeviceStateUpdate(DeviceStateNotificationType.PinCodeReceived, pinResult);
                     }
                     break;
