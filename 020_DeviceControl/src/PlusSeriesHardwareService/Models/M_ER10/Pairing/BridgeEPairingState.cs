@@ -220,7 +220,7 @@ namespace PlusSeriesHardwareService.Models.M_ER10.Pairing
                     case (byte)BleToHostReportKind.SMPKeypressCompleted:
                         Log("SMP: Keypress COMPLETED (correct input)");
                         _state.KeypressCompleted = true;
-                        PairingUpdate?.Invoke(PairingEventType.Completed, true);  // Send successful completion event
+                        // Completed comes with the SMP success or failure report that follows.
                         Monitor.PulseAll(_stateLock);
                         if (_keypressSemaphore.CurrentCount == 0)
                         {
