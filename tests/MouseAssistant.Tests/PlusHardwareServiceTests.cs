@@ -1,11 +1,13 @@
 /*
  * Plus series through the program's own classes over the SytemexAgentService stand-in (stubs/), which plays the
- * devices listed in SytemexAgentService_devices.txt. A Plus mouse arrives at DeviceControlConnector as
- * ModuleRegister.RegisterArrivedDevice passes it, built as DiContainerFactory builds it, and each job runs as
- * IpcConnector calls the connector: arrival with device information and available commands, HW settings read and
- * edited, the MA-mode switch reaching the mouse's filter device, factory reset, FW update with progress, and a write
- * under a session another program took. Also: a link the stand-in does not serve, the Bridge-E pairing flow on a
- * dongle double's protocol events, and the receiver's cache of paired children.
+ * devices listed in SytemexAgentService_devices.txt. Devices arrive at DeviceControlConnector as
+ * ModuleRegister.RegisterArrivedDevice passes them, the connector built as DiContainerFactory builds it, and each job
+ * runs as IpcConnector calls the connector. A Plus mouse: arrival with device information and available commands, HW
+ * settings read and edited, the MA-mode switch reaching the mouse's filter device, factory reset, FW update with
+ * progress, and a write under a session another program took. An ER10 receiver: arrival with its paired mouse, dongle
+ * status, a pairing from scan to the paired mouse, connecting a MAC the scan did not find, removing the paired mouse,
+ * the paired mouse's setting read over the receiver. Also: a link the stand-in does not serve, and the receiver's
+ * cache of paired children.
  */
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
@@ -13,9 +15,9 @@ using DeviceDetection;
 using Microsoft.Extensions.DependencyInjection;
 using PlusSeriesHardwareService;
 using PlusSeriesHardwareService.Models.Generic;
-using PlusSeriesHardwareService.Models.M_ER10;
 using ReferenceSource;
 using static PlusSeriesHardwareService.NativeApiFunction;
+using DeviceControl.HW;
 using DeviceControl.HW.Plus.M_ER10;
 using Newtonsoft.Json;
 using DeviceClassType = DeviceControlPropertyCollector.DeviceClassType;
@@ -30,8 +32,10 @@ public class PlusHardwareServiceTests : IDisposable
     private const string DevicePath = @"\\?\HID#VID_1234&PID_2001#plus";
     private const string Table = "SytemexAgentService_devices.txt", FilterTable = "cfgmgr32_devices.txt", Firmware = "plus_fw.bin";
     private const string Feature = @"\\?\HID#VID_1234&PID_2001&MI_01#7&plus#{4d1e55b2-f16f-11cf-88cb-001111000030}";
+    private const string Dongle = @"\\?\HID#VID_1234&PID_3001&MI_02#7&er10#{4d1e55b2-f16f-11cf-88cb-001111000030}";
     private const string Mouse = @"\\?\HID#VID_1234&PID_2001&MI_00#7&plus#{4d1e55b2-f16f-11cf-88cb-001111000030}";
     private static readonly string DeviceFile = TestFiles.ProgramFiles(@"\SYTEMEX\MouseAssistant\DeviceSetting\device_setting.json");
+    private static readonly string DongleFile = TestFiles.ProgramFiles(@"\SYTEMEX\MouseAssistant\DongleSetting\dongle_setting.json");
     private static readonly string UserFile = TestFiles.LocalAppData(@"\Programs\SYTEMEX\MouseAssistant\vid1234_pid2001_rev0000.json");
     private static readonly byte[] Serial = [0xA1, 0xB2, 0xC3, 0xD4, 0xE5, 0xF6];
 
@@ -60,7 +64,7 @@ public class PlusHardwareServiceTests : IDisposable
     public void Dispose()
     {
         foreach (var program in programs) program.Dispose();
-        foreach (var path in new[] { DeviceFile, UserFile, Table, FilterTable, Firmware }) File.Delete(path);
+        foreach (var path in new[] { DeviceFile, DongleFile, UserFile, Table, FilterTable, Firmware }) File.Delete(path);
     }
 
     /// <summary>The device control of one running program, as DiContainerFactory builds it.</summary>
@@ -202,6 +206,117 @@ public class PlusHardwareServiceTests : IDisposable
         Assert.Equal("""[{"payload":{"index":0,"list":[600]}}]""", Read(first, Setting("2A04", "1")));
     }
 
+    /// <summary>
+    /// An ER10 receiver (control type bridgeE, product code 1) in the dongle settings, and in the table with the Plus
+    /// mouse paired to it and another one advertising nearby; the receiver arrives at a program. Gives its serial.
+    /// </summary>
+    private (DeviceControlConnector, byte[]) Receiver()
+    {
+        TestFiles.Write(DongleFile, """
+            [{"vid":4660,"pid":12289,"rev":0,"name":"ER10","min_supported_fw_ver":"1.0.0","port_num":2,"control_type":"bridgeE",
+              "product_code":{"hid":1},"agent":{"device":{"feature":[{"id":6,"usage_page":65280,"usage":1}]}}}]
+            """);
+        string mouse = "2A04.0=0220034006\t2A04.1=01E803\t1102=02";
+        TestFiles.Write(Table, $"receiver\t{Dongle}\t1\t1234\t3001\t0\t1.0.2\t112233445566\tER10\n" +
+            $"paired\t\t\t1234\t2001\t0\t1.1.0\tA1B2C3D4E5F6\tPlus M1\t{mouse}\n" +
+            $"nearby\t\t\t1234\t2001\t0\t1.1.0\t0A1B2C3D4E5F\tPlus M2\t{mouse}\n");
+        var connector = Program();
+        var (added, property) = connector.DeviceArrived(new DeviceInformation
+        {
+            InstanceId = Dongle, InstancePath = Dongle, VendorId = 0x1234, ProductId = 0x3001, Usage = 1, UsagePage = 0xFF20,
+            ConnectionType = ConnectionType.USB, UsbCompositeOrBtHidInstancePath = @"USB\VID_1234&PID_3001\er10",
+        });
+        Assert.True(added);
+        Assert.Equal(DeviceClassType.ER10Feature, property.DeviceClassType);
+        return (connector, connector.GetHwDeviceInfo(Dongle).SerialNumber);
+    }
+
+    /// <summary>Waits for a notification the connector raises to the settings app.</summary>
+    private DeviceStateChangedEventArgs Next(DeviceStateNotificationType type)
+    {
+        for (var until = DateTime.Now.AddSeconds(10); DateTime.Now < until; Thread.Sleep(10))
+        {
+            var found = events.FirstOrDefault(e => e.NotificationType == type);
+            if (found != null) return found;
+        }
+        throw new TimeoutException(type.ToString());
+    }
+
+    [Fact]
+    public void ReceiverArrives_WithItsPairedMouse()
+    {
+        var (connector, _) = Receiver();
+
+        Assert.Equal(new Version(1, 0, 2), connector.GetHwDeviceInfo(Dongle).FwVersion);
+        var child = Assert.IsType<HwDeviceInformation>(Next(DeviceStateNotificationType.OnInitDonglePortDevice).Data);
+        Assert.Equal(("Plus M1", new Version(1, 1, 0)), (child.Name, child.FwVersion));
+        Assert.Equal(Serial, Assert.Single(connector.GetPortDeviceInfoMap(Dongle).Values).SerialNumber);
+    }
+
+    [Fact]
+    public void DongleStatus_ListsThePairedMouse()
+    {
+        var (connector, receiver) = Receiver();
+        var (type, status) = connector.GetDongleStatus(receiver);
+
+        Assert.Equal(DeviceClassType.ER10Feature, type);
+        var port = Assert.IsType<ER10_PortConnectState>(Assert.Single(status.port));
+        Assert.Equal(("A1-B2-C3-D4-E5-F6", "Plus M1", true), (port.macAddress, port.name, port.isConnected));
+    }
+
+    [Fact]
+    public void Pairing_FromScanToThePairedMouse()
+    {
+        var (connector, receiver) = Receiver();
+        Next(DeviceStateNotificationType.OnInitDonglePortDevice);
+        events.Clear();
+
+        Assert.True(connector.StartPairing(receiver));
+        var scanned = Assert.Single((ScanDeviceInfo[])Next(DeviceStateNotificationType.ScanDevicesDetected).Data!);
+        Assert.Equal(("0A-1B-2C-3D-4E-5F", "Plus M2", "mouse"), (scanned.macAddress, scanned.name, scanned.type));
+        Assert.True(connector.ConnectScannedDevice(receiver, scanned.macAddress, scanned.type));
+
+        Assert.NotEqual("00000000", ((PairingStartResult)Next(DeviceStateNotificationType.PinCodeReceived).Data!).pinCode);
+        Assert.Equal((true, (PairingFailureReason?)null), Next(DeviceStateNotificationType.PairingCompleted).Data);
+        var paired = Assert.IsType<HwDeviceInformation>(Next(DeviceStateNotificationType.OnInitDonglePortDevice).Data);
+        Assert.Equal("Plus M2", paired.Name);
+        Assert.Equal(12, events.Count(e => e.NotificationType == DeviceStateNotificationType.PinPressProgress));
+        Assert.Single(events, e => e.NotificationType == DeviceStateNotificationType.PairingCompleted);
+        Assert.Equal(2, connector.GetPortDeviceInfoMap(Dongle).Count);
+    }
+
+    [Fact]
+    public void ConnectingAMacTheScanDidNotFind_FailsThePairing()
+    {
+        var (connector, receiver) = Receiver();
+        Assert.True(connector.StartPairing(receiver));
+        Next(DeviceStateNotificationType.ScanDevicesDetected);
+
+        Assert.True(connector.ConnectScannedDevice(receiver, "01-02-03-04-05-06", "mouse"));
+        Assert.Equal((false, (PairingFailureReason?)PairingFailureReason.pin_generate), Next(DeviceStateNotificationType.PairingCompleted).Data);
+    }
+
+    [Fact]
+    public void RemovePairing_ForgetsThePairedMouse()
+    {
+        var (connector, receiver) = Receiver();
+        Next(DeviceStateNotificationType.OnInitDonglePortDevice);
+
+        Assert.True(connector.RemovePortSetting(receiver, "A1-B2-C3-D4-E5-F6"));
+        Assert.Equal(Serial, Assert.IsType<HwDeviceInformation>(Next(DeviceStateNotificationType.OnRemovalDonglePortDevice).Data).SerialNumber);
+        Assert.Empty(connector.GetPortDeviceInfoMap(Dongle));
+        Assert.Empty(connector.GetDongleStatus(receiver).Item2.port);
+    }
+
+    [Fact]
+    public void PairedMouseSetting_IsReadOverTheReceiver()
+    {
+        var (connector, _) = Receiver();
+        Next(DeviceStateNotificationType.OnInitDonglePortDevice);
+
+        Assert.Equal("""[{"payload":{"index":1,"list":[1000]}}]""", Read(connector, Setting("2A04", "2")));
+    }
+
     [Fact]
     public void HardwareService_DeviceTheDriverDoesNotServe_OpensNoLink()
     {
@@ -209,96 +324,6 @@ public class PlusHardwareServiceTests : IDisposable
 
         Assert.False(service.Initialize(DevicePath, 6, ProductCode.Bridge_E_Dongle, out var bind));
         Assert.False(service.TryGetPlusFunctionService<IDriverApi>(bind.transmissionId, out _));
-    }
-
-    /// <summary>
-    /// A Bridge-E dongle: calls the protocol-event callback BridgeEDriver registers (0x3006), reports
-    /// one advertiser when scanning starts, the SMP pairing begin when pairing starts, and writes its PIN
-    /// into the PIN request.
-    /// </summary>
-    private sealed class Dongle : INativeApi
-    {
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate void ProtocolEvent(byte opcode, byte dataLength, byte cmd, IntPtr data);
-
-        private System.Delegate? callback;
-        public static readonly byte[] Mac = [1, 2, 3, 4, 5, 6];
-        public byte[]? PairedMac;
-
-        public ShortBindInformation InitializeLink(IntPtr device, byte reportId, ushort productCode) => default;
-
-        public bool DestroyLink(uint transmissionId) => true;
-
-        public ElApiErrorCode OperateCmd(IntPtr device, uint transmissionId, ushort function, IntPtr data, uint length)
-        {
-            switch (function)
-            {
-                case 0x3006:
-                    callback = Marshal.GetDelegateForFunctionPointer(Marshal.ReadIntPtr(data), typeof(ProtocolEvent));
-                    break;
-                case (ushort)Function.DongleStartScan:
-                    Fire(BleToHostReportKind.AdvertiseReport, [.. Mac, 3, 0x09, (byte)'M', (byte)'1']);
-                    break;
-                case (ushort)Function.DonglePair:
-                    PairedMac = new byte[length];
-                    Marshal.Copy(data, PairedMac, 0, (int)length);
-                    Fire(BleToHostReportKind.SMPPairingBegin, 0);
-                    break;
-                case (ushort)Function.DongleGetPinCode:
-                    Marshal.WriteInt32(data, 7, 0x1ABC);
-                    break;
-            }
-            return ElApiErrorCode.Success;
-        }
-
-        public void Fire(BleToHostReportKind kind, params byte[] payload)
-        {
-            IntPtr data = Marshal.AllocHGlobal(payload.Length);
-            Marshal.Copy(payload, 0, data, payload.Length);
-            callback!.DynamicInvoke((byte)0, (byte)payload.Length, (byte)kind, data);
-            Marshal.FreeHGlobal(data);
-        }
-    }
-
-    [Fact]
-    public async Task BridgeEDriver_PairsAMouse_FromScanToPinToPaired_OnTheDongleEvents()
-    {
-        var dongle = new Dongle();
-        var context = new PlusDeviceContext(new IoLock(new ReaderWriterLockSlim())) { HidDeviceInstancePath = DevicePath, TransmissionId = 5 };
-        using var driver = new BridgeEDriver(TestFiles.Log, new BridgeEBaseHardwareServiceAdapter(new HardwareService(new(), TestFiles.Log)), context, dongle);
-        var events = new List<PairingEventType>();
-        object? pin = null;
-        byte[]? connected = null;
-        driver.DeviceConnected += mac => connected = mac;
-        driver.PairingUpdate += (kind, data) =>
-        {
-            events.Add(kind);
-            if (kind != PairingEventType.PinCodeReceived) return;
-            pin = data;
-            // The user enters the twelve presses the PIN asks for.
-            for (int i = 0; i < 12; i++) dongle.Fire(BleToHostReportKind.SMPKeypressEntered, 0);
-        };
-        driver.StatusChanged += status =>
-        {
-            if (!status.StartsWith("Waiting for confirmation")) return;
-            Task.Run(async () =>
-            {
-                await Task.Delay(100);
-                dongle.Fire(BleToHostReportKind.SMPKeypressCompleted, 0);
-                dongle.Fire(BleToHostReportKind.SMPPairingSuccess, 0);
-                dongle.Fire(BleToHostReportKind.SMPSecurityRequestProcessDone, [0, .. Dongle.Mac, 0]);
-            });
-        };
-
-        Assert.True(await driver.StartPairingAsync(DevicePath, ProductCode.Telink_M_ER_10));
-        Assert.Equal("M1", Assert.Single(driver.DetectedDevices).LocalName);
-        Assert.True(await driver.PairWithDeviceAsync("01:02:03:04:05:06", ProductCode.Telink_M_ER_10, PairingDeviceType.Mouse));
-
-        Assert.Equal(Dongle.Mac, dongle.PairedMac);
-        Assert.Equal((ushort)0xABC, Assert.IsType<PlusSeriesHardwareService.Models.M_ER10.Pairing.PinCodeEventData>(pin).PinCode);
-        Assert.Equal(12, events.Count(e => e == PairingEventType.KeypressProgress));
-        Assert.Equal(PairingEventType.Completed, events[^1]);
-        Assert.Equal(Dongle.Mac, connected);
     }
 
     [Fact]
