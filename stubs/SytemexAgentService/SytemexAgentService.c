@@ -312,7 +312,7 @@ static void parse_row(char *line)
     d->pid = (uint16_t)strtoul(field[4], NULL, 16);
     d->rev = (uint16_t)strtoul(field[5], NULL, 16);
     sscanf(field[6], "%hhu.%hhu.%hhu", &d->fw[0], &d->fw[1], &d->fw[2]);
-    for (int i = 0; i < 6; i++) sscanf(field[7] + (strlen(field[7]) >= 12 ? 2 * i : 0), "%2hhx", &d->mac[i]);
+    for (int i = 0; i < 6 && strlen(field[7]) == 12; i++) sscanf(field[7] + 2 * i, "%2hhx", &d->mac[i]);
     setting_t *s = setting(d->settings, &d->count, 0x0901, 0, 1);   /* the name, UTF-16 with its NUL */
     for (int i = 0; field[8][i] && s->len + 4 <= VALUE; i++) s->data[(s->len += 2) - 2] = (uint8_t)field[8][i];
     s->len += 2;
