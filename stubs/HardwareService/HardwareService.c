@@ -456,9 +456,10 @@ int32_t db_get_button_profile(uint64_t id, uint16_t profile, uint8_t *buffer, in
 LOCKED(int32_t, -1, do {
     device_t *d = mouse_db(NULL, id);
     int32_t count = BUTTONS;
+    uint16_t name[NAME];
     if (!d || profile < 1 || profile > PROFILES || size < 132 + BUTTONS * (int)sizeof(SytemexButtonFunction)) break;
-    memset(buffer, 0, 128);
-    for (int i = 0; button_profiles[profile - 1][i]; i++) buffer[2 * i] = (uint8_t)button_profiles[profile - 1][i];
+    widen(button_profiles[profile - 1], name);
+    memcpy(buffer, name, sizeof name);
     memcpy(buffer + 128, &count, 4);
     memcpy(buffer + 132, d->user.buttons[profile - 1], sizeof d->user.buttons[0]);
     result_ = 0;

@@ -234,12 +234,9 @@ public class PlusHardwareServiceTests : IDisposable
     /// <summary>Waits for a notification the connector raises to the settings app.</summary>
     private DeviceStateChangedEventArgs Next(DeviceStateNotificationType type)
     {
-        for (var until = DateTime.Now.AddSeconds(10); DateTime.Now < until; Thread.Sleep(10))
-        {
-            var found = events.FirstOrDefault(e => e.NotificationType == type);
-            if (found != null) return found;
-        }
-        throw new TimeoutException(type.ToString());
+        DeviceStateChangedEventArgs? found = null;
+        TestFiles.Until(() => (found = events.FirstOrDefault(e => e.NotificationType == type)) != null);
+        return found!;
     }
 
     [Fact]

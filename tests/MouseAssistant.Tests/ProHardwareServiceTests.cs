@@ -75,22 +75,13 @@ public class ProHardwareServiceTests : IDisposable
                                $"mouse\t{feature.InstancePath}\t1\t{string.Format(MouseRow, "060504030201")}\n");
         var (added, property) = connector.DeviceArrived(feature);
         Assert.Equal((true, DeviceClassType.G1000Feature), (added, property.DeviceClassType));
-        Until(() => Changed(DeviceStateNotificationType.OnInitDonglePortDevice));
+        TestFiles.Until(() => Changed(DeviceStateNotificationType.OnInitDonglePortDevice));
         return feature.InstancePath;
     }
 
     bool Changed(DeviceStateNotificationType type)
     {
         lock (changes) return changes.Any(e => e.NotificationType == type);
-    }
-
-    static void Until(Func<bool> condition)
-    {
-        for (var wait = 0; !condition(); wait += 100)
-        {
-            Assert.True(wait < 10000, "timed out");
-            Thread.Sleep(100);
-        }
     }
 
     IReadOnlyList<HwSetting> Read() => connector.GetHwUserSetting(Mouse);
@@ -208,11 +199,11 @@ public class ProHardwareServiceTests : IDisposable
 
         Assert.True(connector.RemovePortSetting(Receiver, 0));
         Assert.Equal("free", ((DonglePortState)connector.GetDongleStatus(Receiver).Item2.port[0]).state);
-        Until(() => connector.GetPortDeviceInfoMap(receiver).Count == 0);
+        TestFiles.Until(() => connector.GetPortDeviceInfoMap(receiver).Count == 0);
         Assert.True(Changed(DeviceStateNotificationType.OnRemovalDonglePortDevice));
 
         Assert.True(connector.StartPairing(Receiver, 0));
-        Until(() => connector.GetPortDeviceInfoMap(receiver).Count == 1);
+        TestFiles.Until(() => connector.GetPortDeviceInfoMap(receiver).Count == 1);
         Assert.Equal("paired", ((DonglePortState)connector.GetDongleStatus(Receiver).Item2.port[0]).state);
     }
 }

@@ -1,5 +1,6 @@
 /*
- * Test helper: the paths the loaders build, a writer that makes their folders, and the program's logger.
+ * Test helper: the paths the loaders build, a writer that makes their folders, the program's logger, and a wait for
+ * what a device's thread does.
  */
 using Sytemex.ErrorCollector;
 
@@ -20,4 +21,13 @@ internal static class TestFiles
     }
 
     public static IErrorLogger Log => ErrorLogger.Instance;
+
+    /// <summary>Waits until the condition holds, failing after ten seconds.</summary>
+    public static void Until(Func<bool> condition)
+    {
+        for (var until = DateTime.Now.AddSeconds(10); !condition(); Thread.Sleep(10))
+        {
+            if (DateTime.Now >= until) throw new TimeoutException();
+        }
+    }
 }
