@@ -26,6 +26,9 @@ namespace UiNotification
 
         private readonly SynchronizationContext? uiContext;
 
+        // The notice most recently handled by DismissToast, so a repeated timer callback for it is ignored.
+        private static object? lastDismissedToast;
+
         private readonly Dictionary<NotificationType, bool> notificationEnabledDictionary;
 
         public Toast(LanguageSelector languageSelector, IErrorLogger logger)
@@ -224,6 +227,10 @@ namespace UiNotification
             if (state is not Windows.UI.Notifications.ToastNotification toast)
             {
                 mLogger.LogError("[Toast]: state is not ToastNotification.", nameof(DismissToast));
+                return;
+            }
+            if (ReferenceEquals(Interlocked.Exchange(ref lastDismissedToast, toast), toast))
+            {
                 return;
             }
             // The notice is removed by the same tag and group it was shown with, and this handler
