@@ -68,6 +68,10 @@ namespace UiNotification
         /// throws LockRecursionException, which each caller catches and logs.
         /// </summary>
         static readonly ReaderWriterLockSlim ToastManagementListLockObj = new ReaderWriterLockSlim();  // Listロック用オブジェクト
+        /// <summary>
+        /// The toast currently shown for the head entry; guarded by the write lock.
+        /// </summary>
+        static ToastNotification ShownToast;
         #endregion Field
 
         #region Method
@@ -231,6 +235,7 @@ namespace UiNotification
 
                         toast.Group = ToastManagementList[0].Group;
                         toast.Tag = ToastManagementList[0].Tag;
+                        ShownToast = toast;
                         // After 5 seconds the toast expires from the notification history; the
                         // 3000 ms timer below normally removes it sooner.
                         toast.ExpirationTime = System.DateTime.Now.AddSeconds(5);
@@ -333,8 +338,9 @@ namespace UiNotification
 
             try
             {
-                if (ToastManagementList.Count > 0)
+                if (ToastManagementList.Count > 0 && ReferenceEquals(ShownToast, toast))
                 {
+                    ShownToast = null;
                     // 解放
                     ToastManagementList[0].Timer?.Dispose();
                     // The head is the entry that owns the fired timer, because only the head gets
@@ -374,20 +380,20 @@ namespace UiNotification
 
             switch (type)
             {
-                case NotificationType.DeviceAdded when args.Length <= 1:
+                case NotificationType.DeviceAdded when args.Length == 1:
                     return string.Format(I18nResources.notification_device_added, args[0]);
 
-                case NotificationType.ModeChange_Main when args.Length <= 1:
+                case NotificationType.ModeChange_Main when args.Length == 1:
                     return string.Format(I18nResources.notification_main_mode, args[0]);
 
-                case NotificationType.ModeChange_Sub when args.Length <= 1:
+                case NotificationType.ModeChange_Sub when args.Length == 1:
                     return string.Format(I18nResources.notification_sub_mode, args[0]);
 
-                case NotificationType.ProfileChange when args.Length <= 1:
+                case NotificationType.ProfileChange when args.Length == 1:
                     return string.Format(I18nResources.notification_main_mode, args[0]);
 
                 default:
-                    // Unknown types, including None, and calls with more than one argument get
+                    // Unknown types, including None, and calls without exactly one argument get
                     // empty text, which AddToastStack still queues.
                     return string.Empty;
             }
