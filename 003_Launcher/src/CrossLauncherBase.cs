@@ -50,6 +50,10 @@ namespace Launcher
                     // and a refused prompt.
                     return false;
                 }
+                finally
+                {
+                    process.Dispose();
+                }
 
                 return true;
             });
