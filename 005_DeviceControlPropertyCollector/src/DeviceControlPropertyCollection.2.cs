@@ -177,13 +177,9 @@ namespace DeviceControlPropertyCollector
 
             try
             {
-                foreach (DeviceControlProperty prop in PropertyList)
+                if (PropertyList.RemoveAll(prop => prop.DeviceInstancePath == deviceInstancePath) > 0)
                 {
-                    if (prop.DeviceInstancePath == deviceInstancePath)
-                    {
-                        PropertyList.Remove(prop);
-                        return true;
-                    }
+                    return true;
                 }
             }
             finally
