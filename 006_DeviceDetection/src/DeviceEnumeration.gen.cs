@@ -68,7 +68,7 @@ namespace DeviceDetection
         {
             var hid = Hid.GetHidElement(instancePath);
             // A zero VID or PID means the HID read gave nothing usable. When a filter-driver path
-            // is found, the stored InstancePath becomes that path rather than instancePath.
+            // is found, the HID data is read from that path, while the stored InstancePath stays instancePath.
             if (ShouldRetryHidWithFilterDriver(hid))
             {
                 hid = GetHidElementViaFilterDriver(hid);
@@ -89,7 +89,7 @@ namespace DeviceDetection
             var result = new DeviceInformation()
             {
                 InstanceId = hid.InstanceId,
-                InstancePath = hid.InstancePath,
+                InstancePath = instancePath,
                 VendorId = hid.VendorId,
                 ProductId = hid.ProductId,
                 Revision = hid.Revision,
@@ -261,8 +261,7 @@ namespace DeviceDetection
         {
             foreach (var device in GetDeviceInformation())
             {
-                // Matching uses exact, case-sensitive text, so an entry whose InstancePath was
-                // replaced by a filter-driver path will not match here.
+                // Matching uses exact, case-sensitive text against the original interface path.
                 if (device.InstancePath == instancePath)
                 {
                     log.LogWarning("[DeviceEnumeration] This Id has already added.", nameof(AddDevice));
@@ -283,6 +282,15 @@ namespace DeviceDetection
             }
             try
             {
+                foreach (var existing in CurrentDeviceList)
+                {
+                    if (existing.InstancePath == instancePath)
+                    {
+                        log.LogWarning("[DeviceEnumeration] This Id has already added.", nameof(AddDevice));
+                        return existing;
+                    }
+                }
+
                 CurrentDeviceList.Add(result);
             }
             finally
