@@ -2,6 +2,8 @@
  * Reports whether another process with the same name and the same main-module entry point address
  * is running; App treats true as an existing copy to hand off to.
  */
+using System;
+using System.ComponentModel;
 using System.Diagnostics;
 
 namespace MouseAssistant;
@@ -10,16 +12,36 @@ internal static class DoubleLaunch
 {
     public static bool IsTrue()
     {
-        var current = Process.GetCurrentProcess();
-        foreach (var process in Process.GetProcessesByName(current.ProcessName))
+        using var current = Process.GetCurrentProcess();
+        var processes = Process.GetProcessesByName(current.ProcessName);
+        try
         {
-            if (process.Id != current.Id)
+            foreach (var process in processes)
             {
-                if (process.MainModule?.EntryPointAddress ==
-                    current.MainModule?.EntryPointAddress)
+                if (process.Id != current.Id)
                 {
-                    return true;
+                    try
+                    {
+                        if (process.MainModule?.EntryPointAddress ==
+                            current.MainModule?.EntryPointAddress)
+                        {
+                            return true;
+                        }
+                    }
+                    catch (Win32Exception)
+                    {
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
                 }
+            }
+        }
+        finally
+        {
+            foreach (var process in processes)
+            {
+                process.Dispose();
             }
         }
 
