@@ -108,7 +108,11 @@ namespace MouseAssistant
         /// </summary>
         public void AddAction(string text, EventHandler onclick)
         {
-            _notifyIcon?.ContextMenuStrip?.Items.Add(text, null, onclick);
+            var item = _notifyIcon?.ContextMenuStrip?.Items.Add(text, null, onclick);
+            if (item != null)
+            {
+                item.Name = text;
+            }
         }
 
         public void RemoveAction(string text)
