@@ -25,7 +25,7 @@ namespace DummyFilterInstaller
                 logger.LogError(
                     "[DummySoftwareDriver] Failed to initialize.",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
             }
         }
@@ -34,7 +34,7 @@ namespace DummyFilterInstaller
             logger.LogInformation(
                 $"[DummySoftwareDriver] Initialized successfully.\n",
                 System.Reflection.MethodBase.GetCurrentMethod()!.Name,
-                new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
             );
             return true;
         }
@@ -44,7 +44,7 @@ namespace DummyFilterInstaller
             logger.LogInformation(
             $"[DummySoftwareDriver] {path}",
                 System.Reflection.MethodBase.GetCurrentMethod()!.Name,
-                new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
             );
             return true;
         }
@@ -58,7 +58,7 @@ namespace DummyFilterInstaller
             logger.LogInformation(
             $"[DummySoftwareDriver] {macro}",
                 System.Reflection.MethodBase.GetCurrentMethod()!.Name,
-                new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
             );
             return true;
         }
@@ -68,7 +68,7 @@ namespace DummyFilterInstaller
             logger.LogInformation(
             $"[DummySoftwareDriver] {macro}",
                 System.Reflection.MethodBase.GetCurrentMethod()!.Name,
-                new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
             );
             return true;
         }
@@ -81,7 +81,7 @@ namespace DummyFilterInstaller
             logger.LogInformation(
                 "[DummySoftwareDriver]",
                 System.Reflection.MethodBase.GetCurrentMethod()!.Name,
-                new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
             );
             return true;
         }
@@ -91,7 +91,7 @@ namespace DummyFilterInstaller
             logger.LogInformation(
             $"[DummySoftwareDriver] {path}, {config}",
                 System.Reflection.MethodBase.GetCurrentMethod()!.Name,
-                new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
             );
             return true;
         }
@@ -101,7 +101,7 @@ namespace DummyFilterInstaller
             logger.LogInformation(
             $"[DummySoftwareDriver] {path}",
                 System.Reflection.MethodBase.GetCurrentMethod()!.Name,
-                new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
             );
             return true;
         }
@@ -111,7 +111,7 @@ namespace DummyFilterInstaller
             logger.LogInformation(
             $"[DummySoftwareDriver] {path}",
                 System.Reflection.MethodBase.GetCurrentMethod()!.Name,
-                new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
             );
             return true;
         }
@@ -121,7 +121,7 @@ namespace DummyFilterInstaller
             logger.LogInformation(
             $"[DummySoftwareDriver] {path}, {config}",
                 System.Reflection.MethodBase.GetCurrentMethod()!.Name,
-                new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
             );
             return true;
         }
@@ -131,7 +131,7 @@ namespace DummyFilterInstaller
             logger.LogInformation(
             $"[DummySoftwareDriver] {path}, {config}",
                 System.Reflection.MethodBase.GetCurrentMethod()!.Name,
-                new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
             );
             return true;
         }
@@ -141,7 +141,7 @@ namespace DummyFilterInstaller
             logger.LogInformation(
             $"[DummySoftwareDriver] {path}, {config}",
                 System.Reflection.MethodBase.GetCurrentMethod()!.Name,
-                new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
             );
             return true;
         }
