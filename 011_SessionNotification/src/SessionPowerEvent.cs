@@ -35,7 +35,7 @@ namespace SessionNotification
 
         public void EnableSessionChangeWatch()
         {
-            if (message.Handle != IntPtr.Zero)
+            if (message.Handle == IntPtr.Zero)
             {
                 this.log.LogError($"[SystemLockEvent] Failed.", nameof(EnableSessionChangeWatch));
                 return;
