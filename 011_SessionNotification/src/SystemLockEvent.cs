@@ -33,7 +33,7 @@ public class SystemLockEvent
 
     public void EnableSessionChangeWatch()
     {
-        if (message.Handle != IntPtr.Zero)
+        if (message.Handle == IntPtr.Zero)
         {
             log.LogError("[SystemLockEvent] Failed.", nameof(EnableSessionChangeWatch), 69);
             return;
