@@ -57,8 +57,12 @@ namespace RegistryWatcher
                 return;
             }
 
-            cts = new CancellationTokenSource();
-            _ = Task.Run(() => WatchLoop(cts.Token));
+            var source = new CancellationTokenSource();
+            cts = source;
+            _ = Task.Run(() => WatchLoop(source.Token)).ContinueWith(t =>
+            {
+                if (source.IsCancellationRequested) source.Dispose();
+            });
         }
 
         public void Stop()
