@@ -18,7 +18,7 @@ namespace RegistryWatcher
 	{
 		private readonly IErrorLogger logger;
 		private readonly RegistryKey hive = Registry.Users;
-		private readonly string keyPath = WindowsIdentity.GetCurrent().User?.Value + @"\\Control Panel\\Mouse";
+		private readonly string keyPath = WindowsIdentity.GetCurrent().User?.Value + @"\Control Panel\Mouse";
 		private const string VALUE_NAME = "SwapMouseButtons";
 
 		private CancellationTokenSource? cts;
