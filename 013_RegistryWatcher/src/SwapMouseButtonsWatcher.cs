@@ -55,10 +55,14 @@ namespace RegistryWatcher
                 return;
             }
 
-            cts = new CancellationTokenSource();
+            var source = new CancellationTokenSource();
+            cts = source;
             // Task.Run puts the blocking loop on a thread-pool thread so Start returns at once;
-            // the returned task is discarded.
-            _ = Task.Run(() => WatchLoop(cts.Token));
+            // the source is disposed once a stopped loop has ended.
+            _ = Task.Run(() => WatchLoop(source.Token)).ContinueWith(t =>
+            {
+                if (source.IsCancellationRequested) source.Dispose();
+            });
         }
 
         public void Stop()
