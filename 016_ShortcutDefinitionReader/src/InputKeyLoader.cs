@@ -26,7 +26,7 @@ namespace ShortcutDefinitionReader
         private static ShortcutDefinition[] _assigningFunction = Array.Empty<ShortcutDefinition>();
         private readonly IErrorLogger log;
         /// <summary>
-        /// Static and never cleared, so results cached before a reload are still returned after it.
+        /// Static and cleared whenever the definition file is reloaded.
         /// An empty array from a failed lower-item search is cached too, so its warning is logged
         /// only once.
         /// </summary>
@@ -135,6 +135,7 @@ namespace ShortcutDefinitionReader
         /// </summary>
         private void ReloadFile()
         {
+            inputKeyCache.Clear();
             try
             {
                 var result = jsonReader.ReadJsonFile<ShortcutDefinition[]>(this.shortcutDefinitionFilePath);
