@@ -28,7 +28,7 @@ namespace JsonIO
             catch (Exception e)
             {
                 // Parse errors are logged and swallowed, so callers only see null.
-                Logger.LogError($"{e} Type:{nameof(T)}");
+                Logger.LogError($"{e} Type:{typeof(T).Name}");
             }
 
             return ret;
