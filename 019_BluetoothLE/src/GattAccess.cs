@@ -68,14 +68,15 @@ namespace BluetoothLE
         /// <summary>
         /// Returns true only if three things hold: the device object was obtained, its service
         /// query finished with Success within timeoutMs, and the device then reports Connected. The
-        /// timeout covers only the service query, not FromBluetoothAddressAsync. A timeout, a
-        /// failed status or an exception runs Disconnect, while a null device returns false without
-        /// running it.
+        /// timeout covers only the service query, not FromBluetoothAddressAsync. Any earlier
+        /// device is released first. A timeout, a failed status or an exception runs Disconnect,
+        /// while a null device returns false without running it again.
         /// </summary>
         public async Task<bool> Connect(ulong bluetoothAddress, int timeoutMs = 5000)
         {
             try
             {
+                Disconnect();
                 _leDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(bluetoothAddress);
 
                 if (_leDevice == null)
@@ -195,7 +196,10 @@ namespace BluetoothLE
                 _characteristic = null;
                 CanRead = false;
                 CanWrite = false;
+                _gattService?.Dispose();
+                _gattService = null;
 
+                var selected = false;
                 foreach (var service in services)
                 {
                     if (service.Uuid != serviceUuid)
@@ -206,12 +210,21 @@ namespace BluetoothLE
                     _gattService = service;
                     if (await StoreCharacteristics(service))
                     {
-                        return true;
+                        selected = true;
+                        break;
                     }
 
                 }
 
-                return false;
+                foreach (var service in services)
+                {
+                    if (service != _gattService)
+                    {
+                        service.Dispose();
+                    }
+                }
+
+                return selected;
             }
             catch (Exception)
             {
@@ -384,6 +397,7 @@ namespace BluetoothLE
                         Uuid = svc.Uuid,
                         Characteristics = characteristics
                     });
+                    svc.Dispose();
                 }
             }
             catch (Exception)
