@@ -52,9 +52,11 @@ namespace BluetoothLE
                 // swallows it, and the method reports false.
                 var t = BluetoothLEDevice.FromBluetoothAddressAsync(bluetoothAddress).AsTask();
                 if (!t.Wait(5000)) {
+                    t.ContinueWith(p => p.Result?.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
                     throw new TimeoutException();
                 }
 
+                leDevice?.Dispose();
                 leDevice = t.Result;
                 // Connected only if the device already reports Connected; obtaining the object
                 // alone does not count as a connection.
@@ -70,8 +72,8 @@ namespace BluetoothLE
 
         public bool Disconnect()
         {
-            // The characteristic field is not cleared here, so it still refers to the disposed
-            // service.
+            // The characteristic field is cleared along with the service it belongs to.
+            characteristic = null;
             gattService?.Dispose();
             gattService = null;
 
@@ -99,16 +101,25 @@ namespace BluetoothLE
             }
 
             bool status = false;
+            bool found = false;
 
             foreach (GattDeviceService service in result.Services)
             {
                 // Only the first service with a matching identifier is used; the others from the
-                // result are left undisposed.
-                if (service.Uuid == serviceUuid)
+                // result are disposed.
+                if (!found && service.Uuid == serviceUuid)
                 {
+                    found = true;
+                    gattService?.Dispose();
+                    characteristic = null;
+                    CanRead = false;
+                    CanWrite = false;
                     gattService = service;
                     status = await StoreCharacteristics(service);
-                    break;
+                }
+                else
+                {
+                    service.Dispose();
                 }
             }
 
@@ -147,9 +158,13 @@ namespace BluetoothLE
 
         public async Task<byte[]> Read()
         {
-            // With no characteristic selected, the null-conditional yields a null task, and
-            // awaiting it throws NullReferenceException.
-            var result = await characteristic?.ReadValueAsync();
+            // With no characteristic selected, an empty array is returned.
+            if (characteristic == null)
+            {
+                return Array.Empty<byte>();
+            }
+
+            var result = await characteristic.ReadValueAsync();
             if (result.Status != GattCommunicationStatus.Success)
             {
                 // A failed read and an empty value both come back as an empty array, so callers
@@ -165,9 +180,14 @@ namespace BluetoothLE
 
         public async Task<GattCommunicationStatus> Write(byte buffer)
         {
+            if (characteristic == null)
+            {
+                return GattCommunicationStatus.Unreachable;
+            }
+
             var writer = new DataWriter();
             writer.WriteByte(buffer);
-            return await characteristic?.WriteValueAsync(writer.DetachBuffer());
+            return await characteristic.WriteValueAsync(writer.DetachBuffer());
         }
 
         public void Dispose()
