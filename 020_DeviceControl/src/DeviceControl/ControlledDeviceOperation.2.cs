@@ -195,13 +195,13 @@ namespace DeviceControl
                 return false;
             }
             // The handler is hooked before Initialize and Start, so state updates raised during
-            // startup are already routed. On a failure below it stays attached while the device is
-            // not in the list.
+            // startup are already routed. On a failure below it is detached again.
             device.DeviceStateUpdate += OnDeviceStateUpdate;
 
             if (!device.Initialize())
             {
                 logger.LogError($"[{nameof(ControlledDeviceOperation)}] Initialize failed. Device:{deviceInstancePath}");
+                device.DeviceStateUpdate -= OnDeviceStateUpdate;
                 return false;
             }
 
@@ -210,6 +210,7 @@ namespace DeviceControl
             if (!device.Start(device.CurrentControlDevice))
             {
                 logger.LogError($"[{nameof(ControlledDeviceOperation)}] Start failed. Device:{deviceInstancePath}");
+                device.DeviceStateUpdate -= OnDeviceStateUpdate;
                 return false;
             }
 
@@ -223,11 +224,15 @@ namespace DeviceControl
                 return false;
             }
 
+            bool duplicate = false;
             try
             {
-                // Dictionary.Add throws on a duplicate key; the finally block still releases the
-                // lock, but the exception reaches the caller instead of a false return.
-                this.devices.Add(deviceInstancePath, device);
+                // A duplicate key is not added; the caller gets false instead of an exception.
+                duplicate = this.devices.ContainsKey(deviceInstancePath);
+                if (!duplicate)
+                {
+                    this.devices.Add(deviceInstancePath, device);
+                }
             }
             finally
             {
@@ -235,6 +240,15 @@ namespace DeviceControl
                 {
                     _devicesLock.ExitWriteLock();
                 }
+            }
+
+            if (duplicate)
+            {
+                logger.LogError($"[{nameof(ControlledDeviceOperation)}] Already registered. Device:{deviceInstancePath}");
+                device.DeviceStateUpdate -= OnDeviceStateUpdate;
+                device.Stop();
+                device.Destroy();
+                return false;
             }
 
             return true;
