@@ -123,8 +123,9 @@ namespace DeviceControl
                 lock (_pendingBroadcastLock)
                 {
                     // 切り離されたデバイスによるリクエストは削除
+                    var registeredDevices = GetDevices();
                     foreach (var key in _pendingBroadcastRequests
-                        .Where(kvp => !_devices.ContainsValue(kvp.Value.sender))
+                        .Where(kvp => !registeredDevices.Values.Contains(kvp.Value.sender))
                         .Select(kvp => kvp.Key)
                         .ToList())
                     {
@@ -330,7 +331,7 @@ namespace DeviceControl
 
                                     // Each device is also asked for its child device list, and it
                                     // receives the change when one of its children matches.
-                                    childDeviceMatched = BroadcastToMatchingChildDevices(masterRc, controlledDevice, broadcastEventArgs);
+                                    childDeviceMatched |= BroadcastToMatchingChildDevices(masterRc, controlledDevice, broadcastEventArgs);
                                 }
                             }
                         }
@@ -389,7 +390,7 @@ namespace DeviceControl
             }
 
             var anyMatchingChild = false;
-            var anyControlSucceeded = true;
+            var anyControlSucceeded = false;
             foreach (var childInfo in infos)
             {
                 if (childInfo.VendorId == info.VendorId &&
@@ -431,11 +432,13 @@ namespace DeviceControl
             }
 
             // Subscribed before Initialize, so events raised during initialization already reach
-            // OnDeviceStateUpdate, although the device is not yet in _devices.
+            // OnDeviceStateUpdate, although the device is not yet in _devices; a failure below
+            // detaches it again.
             device.DeviceStateUpdate += OnDeviceStateUpdate;
             if (!device.Initialize())
             {
                 _logger.LogError("[ControlledDeviceOperation] Initialize failed. Device:" + deviceInstancePath, nameof(Add));
+                device.DeviceStateUpdate -= OnDeviceStateUpdate;
                 return false;
             }
 
@@ -445,6 +448,7 @@ namespace DeviceControl
                 // Soft-controlled devices must also start with their current control device; if
                 // that start fails, the device is not registered.
                 _logger.LogError("[ControlledDeviceOperation] Start failed. Device:" + deviceInstancePath, nameof(Add));
+                device.DeviceStateUpdate -= OnDeviceStateUpdate;
                 return false;
             }
             
