@@ -695,6 +695,7 @@ namespace DeviceControl
                                 if (!ushort.TryParse(setting.val.ToString(), out ushort val))
                                 {
                                     result = false;
+                                    break;
                                 }
 
                                 setting.val = val;
