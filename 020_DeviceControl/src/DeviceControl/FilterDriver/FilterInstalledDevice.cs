@@ -181,9 +181,6 @@ internal class FilterInstalledDevice : IReadOnlyControlledDevice
             return false;
         }
 
-        // Every update resets the cursor speed to the profile value, dropping any speed toggled by
-        // CursorSwitching.
-        CurrentCursorSpeed = args.FunctionSetting.SpeedSetting.PointerSpeed;
         var isChangedProfile = CurrentControlDevice.FunctionSetting.FunctionSettingId != args.FunctionSetting.FunctionSettingId;
 
         if (isChangedProfile)
@@ -217,6 +214,9 @@ internal class FilterInstalledDevice : IReadOnlyControlledDevice
             return false;
         }
         
+        // Every update resets the cursor speed to the profile value, dropping any speed toggled by
+        // CursorSwitching.
+        CurrentCursorSpeed = args.FunctionSetting.SpeedSetting.PointerSpeed;
         return UpdateFilterFunction(args);
     }
 
@@ -274,10 +274,11 @@ internal class FilterInstalledDevice : IReadOnlyControlledDevice
                         {
                             // .Result blocks the caller until the GATT task completes. Faults from
                             // these tasks are caught below and logged.
-                            if (gattAccess.Connect(BluetoothAddress).Result
-                                && !gattAccess.SelectService(GattServiceUuids.Battery).Result)
+                            if (!gattAccess.Connect(BluetoothAddress).Result
+                                || !gattAccess.SelectService(GattServiceUuids.Battery).Result)
                             {
                                 log.LogError("[FilterInstalledDevice] Failed to get battery level.");
+                                return -1;
                             }
 
                             var readTask = gattAccess.Read();
