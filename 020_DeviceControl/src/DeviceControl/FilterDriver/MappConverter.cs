@@ -244,10 +244,10 @@ internal static class MappConverter
         // The driver expects exactly 12 entries. More than 12 sequential buttons, or a mapped
         // index of 12 or more, would throw IndexOutOfRangeException.
         var config = new MAPP_FUNCTION_CONFIG[12];//ドライバは配列一次元の構造体を12固定で作るので、それに基づく
-        foreach (var item in config)
+        for (int i = 0; i < config.Length; i++)
         {
-            item.Init();
-            item.Data[0] = 0xFF;//ファンクション変更不可をオフにする為、必要なデータ
+            config[i].Init();
+            config[i].Data[0] = 0xFF;//ファンクション変更不可をオフにする為、必要なデータ
         }
 
         foreach (var driverButton /*ドライバが予想しているボタンリスト*/ in buttonList)
