@@ -95,6 +95,10 @@ namespace DeviceControl.G1000Series
             CurrentState = State.Initialized;
             // 親機制御からのイベント発行をこのクラスで行うための登録メソッド
             ControlledHwDevice.DeviceStateUpdate += this.OnDeviceStateUpdate;
+            lock (_portConnectionCheckLockObj)
+            {
+                IsRunPortConnectionCheck = false;
+            }
 
             // The port poll starts only when the dongle firmware major version equals the
             // configured fw_major. The timer was created stopped, so for any other firmware no
@@ -123,7 +127,21 @@ namespace DeviceControl.G1000Series
         {
             // The timer is stopped first so that a tick cannot add devices to the map while they
             // are being destroyed.
-            PortConnectionCheckTimer.Change(-1, -1);
+            try
+            {
+                PortConnectionCheckTimer.Change(-1, -1);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+            lock (_portConnectionCheckLockObj)
+            {
+                while (IsRunPortConnectionCheck)
+                {
+                    Monitor.Wait(_portConnectionCheckLockObj);
+                }
+                IsRunPortConnectionCheck = true;
+            }
             Boolean result = ControlledHwDevice.Destroy();
             foreach (IControlledTargetG1000Device pairingHw in PairingDeviceMap.Values)
             {
@@ -258,6 +276,7 @@ namespace DeviceControl.G1000Series
                             // Only ISTProSeries gets a new instance. For other classes the same
                             // instance is kept, but it is still re-subscribed and initialised
                             // below.
+                            IControlledTargetG1000Device previousHw = this.PairingDeviceMap[linkno];
                             this.PairingDeviceMap[linkno] = (DeviceType)classType switch
                             {
                                 DeviceType.ISTProSeries =>
@@ -276,6 +295,11 @@ namespace DeviceControl.G1000Series
                                 // その他のクラスの場合はそのまま。
                                  this.PairingDeviceMap[linkno],
                             };
+                            if (previousHw != this.PairingDeviceMap[linkno])
+                            {
+                                previousHw.DeviceStateUpdate -= this.OnDeviceStateUpdate;
+                                previousHw.Destroy();
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -550,6 +574,7 @@ namespace DeviceControl.G1000Series
                 lock (_portConnectionCheckLockObj)
                 {
                     IsRunPortConnectionCheck = false;
+                    Monitor.PulseAll(_portConnectionCheckLockObj);
                 }
             }
 
