@@ -140,7 +140,7 @@ namespace DeviceControl.G1000Series
                     // A stop must name the same receiver serial that started the driver, so a
                     // different receiver disconnecting cannot stop this one.
                     if (value is not FilterDriverHwDongleInfo value2 ||
-                        Serial != value2.Serial ||
+                        !Serial.AsSpan().SequenceEqual(value2.Serial) ||
                         CurrentState != State.Started ||
                         value2.MultiInterfaceNumber != MultiInterfaceNumber)
                     {
