@@ -512,7 +512,7 @@ namespace DeviceControl.HW.Plus
                 }
 
                 // If creating any missing macro fails, the whole result is an empty list. Macros
-                // created here are not added to the returned list.
+                // created here are added to the returned list.
                 foreach (var missingName in missingMacroName)
                 {
                     var missingMacro = AddMissingMacros(missingName);
@@ -520,6 +520,7 @@ namespace DeviceControl.HW.Plus
                     {
                         return new List<EahpMacroData>();
                     }
+                    results.Add(missingMacro);
                 }
                 return results;
             }
@@ -534,8 +535,13 @@ namespace DeviceControl.HW.Plus
             var buttonCount = CalcButtonCount(inputs);
             var requiredMacroNames = GenerateMacroNameList(ReadProfileCount(), buttonCount);
             (EahpCommandResult functionIdResult, ushort[] functionIds) = _eahpApi.GetFunctionIdList(0);
-            // Only IDs at or above 0x8001 are treated as existing macros. A failed function-ID
-            // read gives null, which GetAvailableMacroIds treats as empty.
+            if (!functionIdResult.IsSuccess)
+            {
+                LogCommandError("function ID list", functionIdResult);
+                return new object();
+            }
+            // Only IDs at or above 0x8001 are treated as existing macros. A null list is treated
+            // as empty by GetAvailableMacroIds.
             var existingIds = GetAvailableMacroIds(functionIds);
             // This call can create macros on the device as a side effect of a read command.
             var existingMacroData = EnsureMacroData(requiredMacroNames, existingIds);
