@@ -286,6 +286,7 @@ namespace DeviceControl.HW.Plus
             if (result is false || deviceInfo.vendorId is 0 || deviceInfo.productId is 0)
             {
                 _logger.LogError($"[{nameof(ISTPlusDeviceControl)}] Failed to get device information. Device:{DeviceInstancePath}", nameof(Initialize));
+                _hardwareService.Destroy(TransmissionId);
                 return false;
             }
             DeviceInfo = new HwDeviceInformation(deviceInfo, ConnectType);
