@@ -186,15 +186,15 @@ namespace DeviceControl.HW.Plus.M_ER10
             // CompareExchange writes 1 only when the value was 0. A concurrent second caller
             // therefore sees 1, waits up to INITIALIZE_WAIT_TIMEOUT_MS, and reports success only
             // if the first caller left State valid.
+            _initializeCompleted.Reset();
             if (Interlocked.CompareExchange(ref _isInitializing, 1, 0) == 1)
             {
                 return WaitForInitializeCompletion(nameof(Initialize)) && State != HwState.Invalid;
             }
 
-            // The thread id is published before the event is reset. A Read made from inside this
-            // thread during initialization therefore recognises itself and does not block.
+            // The thread id is published before any initialization work runs. A Read made from
+            // inside this thread during initialization therefore recognises itself and does not block.
             Volatile.Write(ref _initializingThreadId, Environment.CurrentManagedThreadId);
-            _initializeCompleted.Reset();
 
             try
             {
@@ -252,6 +252,7 @@ namespace DeviceControl.HW.Plus.M_ER10
                     _log.LogError(
                         $"[ER10DeviceControl] Failed to get PlusFunctionService. Device:{DeviceInstancePath}",
                         nameof(Initialize));
+                    _hardwareService.Destroy(bindInformation.transmissionId);
                     return false;
                 }
                 _bridgeEDriverApi = driverApi;
