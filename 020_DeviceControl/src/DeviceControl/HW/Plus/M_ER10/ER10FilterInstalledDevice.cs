@@ -290,9 +290,9 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
 
                 // The bridge is started before the child is looked up, so an unknown child still
                 // leaves the bridge running.
-                if (CurrentState != State.Started)
+                if (CurrentState != State.Started && !Start())
                 {
-                    Start();
+                    return result;
                 }
 
                 var key = BitConverter.ToString(info.MacAddress);
@@ -695,6 +695,12 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
             return false;
         }
 
+        if (state.CurrentState != State.Started)
+        {
+            state.CurrentControlDevice = args;
+            return true;
+        }
+
         // Stores the args again and re-sends the filter; this is reached for a new assignment or
         // when a specific app is entered or left.
         return UpdateFilterFunction(state, args);
@@ -884,7 +890,7 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
             Gesture.EndGesture(state.Serial.ToString() ?? string.Empty);
             ResetCpiTemp(state);
 
-            if (!UpdateFilterFunction(state))
+            if (state.CurrentState == State.Started && !UpdateFilterFunction(state))
             { 
                 result = false; 
             }
@@ -938,9 +944,15 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
         }
 
         // Children of the same model (vendor, product and RevisionUi) but with a different serial
-        // are moved to the same mode; this loop reads the dictionary directly, while
+        // are moved to the same mode; this loop works on a snapshot taken under the lock, while
         // UpdateSettingMode takes the lock for its own lookup.
-        foreach (var deviceState in CurrentControlDeviceList.Values)
+        ER10ChildDeviceState[] otherStates;
+        lock (_currentControlDeviceListLock)
+        {
+            otherStates = CurrentControlDeviceList.Values.ToArray();
+        }
+
+        foreach (var deviceState in otherStates)
         {
             if (deviceState.VendorId == targetDeviceState.VendorId &&
                 deviceState.ProductId == targetDeviceState.ProductId &&
