@@ -93,8 +93,8 @@ internal sealed class ReadMonitoringCoordinator
     /// </summary>
     private bool ExecuteBeforeStartMonitoringActionSafely()
     {
-        if (Interlocked.CompareExchange(ref _isExecuteBeforeStartMonitoringAction, 1, 0) != 0 ||
-            _isInBeforeStartMonitoringAction.Value)
+        if (_isInBeforeStartMonitoringAction.Value ||
+            Interlocked.CompareExchange(ref _isExecuteBeforeStartMonitoringAction, 1, 0) != 0)
         {
             return false;
         }
