@@ -199,7 +199,7 @@ namespace DeviceControl.HW.Plus
         {
             // Releases the binding by the transmission ID obtained in Initialize; before
             // Initialize succeeds that ID is still 0.
-            return hardwareService.Destroy(TransmissionId);
+            return hardwareService?.Destroy(TransmissionId) ?? true;
         }
 
         public bool Control(ControlProperty property, object value = null)
