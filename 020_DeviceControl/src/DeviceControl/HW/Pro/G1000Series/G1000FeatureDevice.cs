@@ -56,7 +56,7 @@ namespace DeviceControl.HW.Pro.G1000Series
 
         public HardwareConfig HardwareConfig { get; }
         /// <summary>
-        /// Set by InitPairingTemp when a real port index is given. UpdatePortStatus only checks for
+        /// Set once a start-pairing request for a real port index succeeds. UpdatePortStatus only checks for
         /// a timeout while this is true.
         /// </summary>
         private bool IsPairingInProgress { get; set; } = false;
@@ -195,6 +195,7 @@ namespace DeviceControl.HW.Pro.G1000Series
                                 pairingInfo = hwDeviceControl.Read(ReadProperty.Hw_Information) as HwDeviceInformation;
                                 if (pairingInfo == null)
                                 {
+                                    hwDeviceControl.Destroy();
                                     continue;
                                 }
 
@@ -234,7 +235,7 @@ namespace DeviceControl.HW.Pro.G1000Series
                     }
                 }
 
-                // The timeout check runs only after InitPairingTemp has started a pairing run and
+                // The timeout check runs only after a start-pairing request has succeeded and
                 // the dongle now says it is no longer pairing. When no run is active,
                 // isRunningPairingState is forced to true and the poll ends here.
                 if (IsPairingInProgress)
@@ -285,6 +286,7 @@ namespace DeviceControl.HW.Pro.G1000Series
                 lock (_portConnectionCheckLockObj)
                 {
                     IsRunPortConnectionCheck = false;
+                    Monitor.PulseAll(_portConnectionCheckLockObj);
                 }
             }
         }
@@ -352,6 +354,10 @@ namespace DeviceControl.HW.Pro.G1000Series
             this.CurrentState = State.Initialized;
 
             HwDevice.DeviceStateUpdate += OnDeviceStateUpdate;
+            lock (_portConnectionCheckLockObj)
+            {
+                IsRunPortConnectionCheck = false;
+            }
 
             // The firmware must be at least the configured minimum and share its major version.
             // With minimum 2.1, firmware 2.3 starts polling while 1.9 and 3.0 do not. If the
@@ -374,6 +380,15 @@ namespace DeviceControl.HW.Pro.G1000Series
             // Stops the timer first so no new poll is scheduled against controls that are being
             // destroyed.
             PortConnectionCheckTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            // A poll already running is waited for, and none starts until Initialize again.
+            lock (_portConnectionCheckLockObj)
+            {
+                while (IsRunPortConnectionCheck)
+                {
+                    Monitor.Wait(_portConnectionCheckLockObj);
+                }
+                IsRunPortConnectionCheck = true;
+            }
             bool result = HwDevice.Destroy();
             foreach (ITargetG1000Device pairedDevice in PairingDeviceMap.Values)
             {
@@ -495,6 +510,8 @@ namespace DeviceControl.HW.Pro.G1000Series
             if (property == ControlProperty.Hw_StartDonglePairing && signature is byte pairingPortIndex)
             {
                 InitPairingTemp(pairingPortIndex);
+                // Tracking begins only once the request has succeeded.
+                IsPairingInProgress = false;
             }
 
             // Signature must be an (IDeviceIdentifier, ControlledDeviceArgs) tuple. This branch
@@ -526,6 +543,7 @@ namespace DeviceControl.HW.Pro.G1000Series
                             // restricted control using the child's minimum firmware version. Any
                             // other type keeps the existing control. If construction throws, the
                             // error is logged and the existing control is kept.
+                            ITargetG1000Device previousDevice = this.PairingDeviceMap[pairedLinkNo];
                             this.PairingDeviceMap[pairedLinkNo] 
                                 = hidDeviceInfomation.DeviceClassType == DeviceControlPropertyCollector.DeviceClassType.IstProFeature
                                     ? new DeviceControl.HW.Pro.ISTProSeries.ISTProRestrictedDeviceControl(
@@ -534,6 +552,11 @@ namespace DeviceControl.HW.Pro.G1000Series
                                         , new HardwareService(_dongleLockSlim, log), UsbCompositeOrBtHidInstancePath
                                         , log, ToInterfaceNumber(pairedLinkNo))
                                     :  this.PairingDeviceMap[pairedLinkNo];
+                            if (!ReferenceEquals(previousDevice, this.PairingDeviceMap[pairedLinkNo]))
+                            {
+                                previousDevice.DeviceStateUpdate -= OnDeviceStateUpdate;
+                                previousDevice.Destroy();
+                            }
                         }
                         catch (Exception e)
                         {
@@ -606,11 +629,17 @@ namespace DeviceControl.HW.Pro.G1000Series
                 switch (property)
                 {
                     case ControlProperty.Hw_FactoryReset:
-                        // A factory reset aimed at the dongle itself disposes of the timer, so no
-                        // further polls run on this instance.
+                        // A factory reset aimed at the dongle itself stops the timer, so no
+                        // further polls run until Initialize starts it again.
                         if (HwDevice == targetDevice)
                         {
-                            PortConnectionCheckTimer.Dispose();
+                            PortConnectionCheckTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                        }
+                        break;
+                    case ControlProperty.Hw_StartDonglePairing:
+                        if (signature is byte)
+                        {
+                            IsPairingInProgress = PairingPortIndex != DISABLE_DONGLE_PORT_INDEX;
                         }
                         break;
                     case ControlProperty.Hw_StopDonglePairing:
