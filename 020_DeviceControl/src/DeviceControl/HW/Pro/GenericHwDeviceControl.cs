@@ -67,6 +67,7 @@ namespace DeviceControl.HW.Pro
                 || hwDeviceInfo.vendorId == 0
                 || hwDeviceInfo.productId == 0)
             {
+                this.hardwareService.Destroy(transmissionId);
                 return false;
             }
             this.DeviceInfo = new HwDeviceInformation(hwDeviceInfo);
