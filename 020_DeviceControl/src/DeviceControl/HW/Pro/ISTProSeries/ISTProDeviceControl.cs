@@ -151,6 +151,7 @@ namespace DeviceControl.HW.Pro.ISTProSeries
                 || devInfo.vendorId == 0 || devInfo.productId == 0)
             {
                 logger.LogError($@"[ISTProDeviceControl] Fail Get DeviceInformation. Device:{DeviceInstancePath}");
+                hardwareService.Destroy(transmissionId);
                 return false;
             }
             this.DeviceInfo = new HwDeviceInformation(devInfo);
