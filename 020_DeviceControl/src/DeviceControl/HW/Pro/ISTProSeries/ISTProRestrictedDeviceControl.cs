@@ -96,6 +96,7 @@ internal class ISTProRestrictedDeviceControl(
             || dicDeviceInformation.productId == 0)
         {
             logger.LogError("[ISTProRestrictedDeviceControl] Fail Get DeviceInformation. Device:" + DeviceInstancePath);
+            hardwareService.Destroy(transmissionId);
             return false;
         }
 
@@ -105,6 +106,7 @@ internal class ISTProRestrictedDeviceControl(
         if (dicDeviceInformation.connection.method != ProSeriesHwDefinitionConverter.ToConnectionType(dicDeviceInformation.connection.userSelectedConnectionMethod))
         {
             logger.LogError("[ISTProRestrictedDeviceControl] The connection type was not selected by the user. Device:" + DeviceInstancePath);
+            hardwareService.Destroy(transmissionId);
             return false;
         }
 
@@ -122,6 +124,7 @@ internal class ISTProRestrictedDeviceControl(
         || !hardwareService.SetAllowExternalChanges(DeviceInstancePath, TransmissionId, true))
         {
             logger.LogError("[ISTProRestrictedDeviceControl] External Changes not allowed. Device:" + DeviceInstancePath);
+            hardwareService.Destroy(TransmissionId);
             return false;
         }
 
