@@ -672,6 +672,7 @@ namespace DeviceControl
                     return retFlag;
                 }
 
+                IntPtr ptr_update_path = IntPtr.Zero;
                 try
                 {
                     //対象デバイスのFWバージョンを取得
@@ -688,7 +689,7 @@ namespace DeviceControl
 
                     //アップデートファイルのパスをHGlobalに割り付け
                     var update_path_u8 = System.Text.Encoding.UTF8.GetBytes(fwFilePath + '\0');
-                    IntPtr ptr_update_path = Marshal.AllocHGlobal(update_path_u8.Length);
+                    ptr_update_path = Marshal.AllocHGlobal(update_path_u8.Length);
                     Marshal.Copy(update_path_u8, 0, ptr_update_path, update_path_u8.Length);
 
                     //OSアーキテクチャ判別
@@ -763,6 +764,10 @@ namespace DeviceControl
                 catch (Exception e)
                 {
                     log.LogError($"{e} Device:{deviceInstancePath}");
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(ptr_update_path);
                 }
 
                 return retFlag;
@@ -1148,6 +1153,7 @@ namespace DeviceControl
         {
             // Walks every button profile so that every button bound to the edited macro picks up
             // its new action.
+            bool isSynced = true;
             if (GetButtonProfile(transmissionId, out var profiles) is false)
             {
                 return false;
@@ -1172,28 +1178,28 @@ namespace DeviceControl
                             // Only buttons bound to this macroId whose stored action differs are
                             // rewritten, each in its own WriteAction call. The walk continues past
                             // every single edit.
-                            IoLock.WriteAction(false, delegate ()
+                            isSynced &= IoLock.WriteAction(false, delegate ()
                             {
                                 try
                                 {
                                     editValue.macro.macroActionId = (byte)macroFunc.action;
-                                    ApiFunction.db_edit_button_function(deviceInstancePath, transmissionId, profile.profileId, ref editValue);
+                                    return ApiFunction.db_edit_button_function(deviceInstancePath, transmissionId, profile.profileId, ref editValue);
                                 }
                                 catch (Exception e)
                                 {
                                     log.LogError($"{e} Device:{deviceInstancePath}");
                                 }
 
-                                return true;
+                                return false;
                             });
                         }
                     }
                 }
             }
 
-            // Reached whenever the button profile list was read, however many buttons were
-            // rewritten.
-            return true;
+            // Reached whenever the button profile list was read; false if any button rewrite
+            // failed.
+            return isSynced;
         }
 
         /// <summary>
