@@ -66,8 +66,8 @@ internal class ISTProDeviceControl : IControlledTargetG1000Device, IControlledHw
 
     /// <summary>
     /// Timer callback that re-announces MA mode until the filter driver reports that its state
-    /// matches. It does nothing when MA mode is off, when the driver already agrees, or while a
-    /// previous tick is still running.
+    /// matches. It does nothing when the driver already agrees, or while a previous tick is still
+    /// running.
     /// </summary>
     private void UpdateFilterDriverState(object o)
     {
@@ -75,7 +75,7 @@ internal class ISTProDeviceControl : IControlledTargetG1000Device, IControlledHw
         // raise the event.
         lock (_timerProcessLockObj)
         {
-            if (IsTimerProcessing || !IsEnableMaMode || IsStartedFilterDriver == IsEnableMaMode) return;
+            if (IsTimerProcessing || IsStartedFilterDriver == IsEnableMaMode) return;
 
             IsTimerProcessing = true;
         }
