@@ -102,7 +102,7 @@ internal sealed class ISTProFilterInstalledDevice(
         {
             return false;
         }
-        return base.Read(property);
+        return base.Read(property, value);
     }
     
     public override bool Control(ControlProperty property, object? value = null)
@@ -135,7 +135,7 @@ internal sealed class ISTProFilterInstalledDevice(
             case ControlProperty.StopFilterDriver:
                 // Serial and stopInfo.Serial are compared as references, so the stop succeeds only
                 // for the same array instance that was stored at start.
-                if (value is not IFilterDriverHwDeviceInfo stopInfo || Serial != stopInfo.Serial || CurrentState != State.Started)
+                if (value is not IFilterDriverHwDeviceInfo stopInfo || !Serial.AsSpan().SequenceEqual(stopInfo.Serial) || CurrentState != State.Started)
                 {
                     return false;
                 }
