@@ -138,6 +138,7 @@ internal class ISTProRestrictedDeviceControl : IControlledTargetG1000Device
             logger.LogError($"[{nameof(ISTProRestrictedDeviceControl)}] " +
                             $"Fail Get DeviceInformation. Device:{DeviceInstancePath}",
                 nameof(Initialize));
+            hardwareService.Destroy(transmissionId);
             return false;
         }
 
@@ -148,6 +149,7 @@ internal class ISTProRestrictedDeviceControl : IControlledTargetG1000Device
             logger.LogError($"[{nameof(ISTProRestrictedDeviceControl)}] " +
                             $"The connection type was not selected by the user. Device:{DeviceInstancePath}",
                 nameof(Initialize));
+            hardwareService.Destroy(transmissionId);
             return false;
         }
 
@@ -162,6 +164,7 @@ internal class ISTProRestrictedDeviceControl : IControlledTargetG1000Device
             logger.LogError($"[{nameof(ISTProRestrictedDeviceControl)}] " +
                             $"External Changes not allowed. Device:{DeviceInstancePath}",
                 nameof(Initialize));
+            hardwareService.Destroy(transmissionId);
             return false;
         }
 
@@ -192,6 +195,7 @@ internal class ISTProRestrictedDeviceControl : IControlledTargetG1000Device
         // The state is left as is on failure, so Destroy can be retried.
         if (ret)
         {
+            DriverStateUpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
             State = HwState.Invalid;
         }
 
