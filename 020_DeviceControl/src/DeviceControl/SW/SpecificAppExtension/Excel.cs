@@ -361,7 +361,7 @@ namespace DeviceControl.SW.SpecificAppExtension
 			}
 
 			// AttachThreadInput の第一引数だけ uint のため別変数とする
-			uint currentThreadId = (uint)Environment.CurrentManagedThreadId;
+			uint currentThreadId = NativeMethods.GetCurrentThreadId();
 
 			// ウィンドウのスレッドIDを取得
 			uint windowThreadProcessId = NativeMethods.GetWindowThreadProcessId(hTarget, out uint processId);
@@ -376,6 +376,7 @@ namespace DeviceControl.SW.SpecificAppExtension
 				// any remaining posts are not sent.
 				if (NativeMethods.PostMessage(hTarget, msg, wParam, lParam) == IntPtr.Zero)
 				{
+					NativeMethods.AttachThreadInput(currentThreadId, windowThreadProcessId, false);
 					return false; // 送信失敗時はfalse返却
 				}
 			}

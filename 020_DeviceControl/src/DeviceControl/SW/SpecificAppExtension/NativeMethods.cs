@@ -92,6 +92,9 @@ namespace DeviceControl.SW.SpecificAppExtension
 		[return: MarshalAs(UnmanagedType.Bool)]
 		internal static extern bool AttachThreadInput(uint idAttach, uint idAttachTo, [MarshalAs(UnmanagedType.Bool)] bool attach);
 
+		[DllImport("kernel32.dll")]
+		internal static extern uint GetCurrentThreadId();
+
 		/// <summary>
 		/// Zero means the message was not posted.
 		/// </summary>
