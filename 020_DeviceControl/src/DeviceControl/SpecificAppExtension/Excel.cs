@@ -225,7 +225,7 @@ namespace DeviceControl.SpecificAppExtension
                 return false;
             }
 
-            uint threadID = (uint)Environment.CurrentManagedThreadId, xlThreadID;
+            uint threadID = GetNativeCurrentThreadId(), xlThreadID;
             xlThreadID = NativeMethods.GetWindowThreadProcessId(hTarget, out uint _);
             // Input is attached while posting and detached again on both the failure and success
             // paths.
@@ -246,9 +246,12 @@ namespace DeviceControl.SpecificAppExtension
             return true;
         }
 
+        [DllImport("kernel32.dll", EntryPoint = "GetCurrentThreadId")]
+        private static extern uint GetNativeCurrentThreadId();
+
         /// <summary>
-        /// Returns zero for the EXCEL7 class so the caller falls back to the foreground window; any
-        /// other window under the cursor is returned as it is.
+        /// Returns the window under the cursor when it has the EXCEL7 class; for any other window
+        /// it returns zero so the caller falls back to the foreground window.
         /// </summary>
         private static IntPtr GetHwndExcel2013()
         {
@@ -268,7 +271,7 @@ namespace DeviceControl.SpecificAppExtension
                 return IntPtr.Zero;
             }
 
-            if (className.ToString() != Excel2013WindowClassName)
+            if (className.ToString() == Excel2013WindowClassName)
             {
                 return retHwnd;
             }
