@@ -45,8 +45,8 @@ public sealed class HardwareService : IUnknownPlusHardwareService, IHidPlusHardw
     private readonly ConcurrentDictionary<(uint TransmissionId, Type ServiceType), object> plusFunctionServices = new();
 
     /// <summary>
-    /// Replaces the factory map for the whole service, not only for this device, so later lookups
-    /// on any context use factories bound to the context passed here.
+    /// Replaces the factory map for the whole service, not only for this device. Later lookups use
+    /// it to check support and then build a driver around the context they are given.
     /// </summary>
     private void InitializeBridgeE(PlusDeviceContext context)
     {
@@ -85,7 +85,7 @@ public sealed class HardwareService : IUnknownPlusHardwareService, IHidPlusHardw
             throw new NotSupportedException($"Unsupported ProductCode: 0x{context.ProductCode:X4}");
         }
 
-        return factory();
+        return CreateBridgeEApiFactories(context)[context.ProductCode]();
     }
 
     /// <summary>
