@@ -219,7 +219,7 @@ namespace PlusSeriesHardwareService.Models.M_ER10
         public bool DongleGetPairedDeviceInfo(string deviceInstancePath, uint transmissionId, int deviceIndex, out NativeApiFunction.TelinkPairedDeviceInfo deviceInfo)
         {
             deviceInfo = default;
-            byte[] buffer = new byte[Marshal.SizeOf<NativeApiFunction.TelinkPairedDeviceInfo>()];
+            byte[] buffer = new byte[Marshal.SizeOf<NativeApiFunction.TelinkPairedDeviceInfo>() + 1];
             buffer[0] = (byte)deviceIndex;
 
             GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
