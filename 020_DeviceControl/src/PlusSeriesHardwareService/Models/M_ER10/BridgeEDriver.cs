@@ -190,6 +190,8 @@ public sealed class BridgeEDriver : IBridgeEDriverApi, IBridgeEBaseHardwareServi
         pairingController.PairingUpdate -= onPairingUpdate;
         pairingController.StatusChanged -= onStatusChanged;
         pairingController.ErrorOccurred -= onErrorOccurred;
+        // Stops native read monitoring so no further protocol events reach the callback.
+        bridgeEApiBase.StopReadMonitoring(derivedContext.HidDeviceInstancePath, derivedContext.TransmissionId);
         // Frees the unmanaged pointer block and drops the delegate reference.
         CleanupProtocolEventCallback();
         pairingController.Dispose();
