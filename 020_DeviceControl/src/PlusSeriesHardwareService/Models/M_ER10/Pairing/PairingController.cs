@@ -215,6 +215,7 @@ namespace PlusSeriesHardwareService.Models.M_ER10.Pairing
                 {
                     // Events are wired before the scan starts, so devices found by the scan
                     // already reach DevicesDetected.
+                    _pairingManager?.Cleanup();
                     _pairingManager = new BridgeEPairingState(_logger, _apiBase);
                     SetupEventHandlers();
 
@@ -817,9 +818,18 @@ namespace PlusSeriesHardwareService.Models.M_ER10.Pairing
         public void Dispose()
         {
             // Canceling makes a pending WaitForPairingBeginAsync return false, because a canceled
-            // task is not IsCompletedSuccessfully. The manager is not cleaned up here.
+            // task is not IsCompletedSuccessfully. The manager is cleaned up and dropped here.
             _pairingBeginTcs?.TrySetCanceled();
             _pairingBeginTcs = null;
+            try
+            {
+                _pairingManager?.Cleanup();
+            }
+            catch (Exception ex)
+            {
+                Log("Error cleaning up pairing manager: " + ex.Message);
+            }
+            _pairingManager = null;
             _gate?.Dispose();
         }
 
