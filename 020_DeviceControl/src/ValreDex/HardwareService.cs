@@ -524,6 +524,7 @@ namespace ValreDex
                     return result;
                 }
 
+                IntPtr fwFilePathPtr = IntPtr.Zero;
                 try
                 {
                     // ベースファイルと違うファイルが入っていたらOTAエラーになるので、後でチェックするためにバージョンを控える
@@ -538,7 +539,7 @@ namespace ValreDex
 
                     // FwフォルダのFilePathはNULL終端文字列ではないので、バイナリにしてC#特有のstring扱いを避ける
                     byte[] fwFilePathBinaryW = Encoding.UTF8.GetBytes(fwFilePath + '\0');
-                    IntPtr fwFilePathPtr = Marshal.AllocHGlobal(fwFilePathBinaryW.Length);
+                    fwFilePathPtr = Marshal.AllocHGlobal(fwFilePathBinaryW.Length);
                     Marshal.Copy(fwFilePathBinaryW, 0, fwFilePathPtr, fwFilePathBinaryW.Length);
 
 
@@ -616,6 +617,10 @@ namespace ValreDex
                 {
                     log.LogError($"{ex} Device:{deviceInstancePath}");
                     result = false;
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(fwFilePathPtr);
                 }
 
                 return result;
@@ -1515,7 +1520,7 @@ namespace ValreDex
             }
             else
             {
-                return string.Empty;
+                return tmpString;
             }
         }
 
