@@ -45,7 +45,7 @@ namespace JsonIO
             catch (Exception e)
             {
                 // I/O failures are logged with the full path and fall through to return null.
-                log.LogError($"{e} Type:{nameof(T)}, Path:{filePath}");
+                log.LogError($"{e} Type:{typeof(T).Name}, Path:{filePath}");
             }
 
             return null;
