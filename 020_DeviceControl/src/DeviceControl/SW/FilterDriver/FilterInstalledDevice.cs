@@ -194,9 +194,6 @@ namespace DeviceControl.SW.FilterDriver
                 return false;
             }
 
-            // Every update resets the speed to the profile value, dropping any speed a
-            // CursorSwitch toggle had set.
-            CurrentCursorSpeed = args.FunctionSetting.SpeedSetting.PointerSpeed;
             // A new assignment content ends any running gesture and returns to normal mode, so the
             // new config is built from the normal button set.
             if (CurrentControlDevice.AssignmentContentId != args.AssignmentContentId)
@@ -231,6 +228,9 @@ namespace DeviceControl.SW.FilterDriver
                 return false;
             }
 
+            // Every update resets the speed to the profile value, dropping any speed a
+            // CursorSwitch toggle had set.
+            CurrentCursorSpeed = args.FunctionSetting.SpeedSetting.PointerSpeed;
             return UpdateFilterFunction(args);
         }
 
