@@ -409,8 +409,8 @@ namespace DeviceControl.SW.SpecificAppExtension
 				return IntPtr.Zero;
 			}
 
-			// Excel2013以上は子ハンドルを返却
-			if (strBuf.ToString() != Excel2013WindowClassName)
+			// Excel2013以下は子ハンドルを返却
+			if (strBuf.ToString() == Excel2013WindowClassName)
 			{
 				return hWndTarget;
 			}
