@@ -1816,13 +1816,13 @@ namespace DeviceControl
         /// <summary>
         /// Decodes count bytes as UTF-16 little-endian and keeps the text before the first NUL. A
         /// 128-byte field holding "Left" followed by zeros gives "Left"; a field with no NUL at all
-        /// gives an empty string, not the full text.
+        /// gives the full text.
         /// </summary>
         private string GetUnicodeString(byte[] buffer, int index, int count)
         {
             var victim = System.Text.Encoding.Unicode.GetString(buffer, index, count);
             var i = victim.IndexOf('\0');
-            return i is >= 0 ? victim[..i] : string.Empty;
+            return i is >= 0 ? victim[..i] : victim;
         }
         /// <summary>
         /// Parses profileNum back-to-back records: a 16-bit size, a 16-bit profile id, a 16-bit
