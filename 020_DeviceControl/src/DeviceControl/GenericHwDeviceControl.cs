@@ -62,7 +62,10 @@ namespace DeviceControl
             // A zero vendor or product id is treated as a failed read even when the service
             // reports success.
             if (!ret || (info.vendorId == 0) || (info.productId == 0))
+            {
+                hardwareService.Destroy(transmissionId);
                 return false;
+            }
 
             DeviceInfo = info;
             TransmissionId = transmissionId;

@@ -65,6 +65,7 @@ internal class G1000DeviceControl(
             logger.LogError($"[{nameof(G1000DeviceControl)}] " +
                             $"Fail Get DeviceInformation. Device:{DeviceInstancePath}",
                 nameof(Initialize));
+            hardwareService.Destroy(transmissionId);
             return false;
         }
 

@@ -149,6 +149,7 @@ internal class ISTProDeviceControl : IControlledTargetG1000Device, IControlledHw
             devInfo.productId == 0)
         {
             logger.LogError($"[ISTProDeviceControl] Fail Get DeviceInformation. Device:{DeviceInstancePath}");
+            hardwareService.Destroy(transmissionId);
             return false;
         }
 

@@ -87,6 +87,7 @@ internal class G1000DeviceControl(
             || dicDeviceInformation.productId == 0)
         {
             log.LogError("[G1000DeviceControl] Fail Get DeviceInformation. Device:" + DeviceInstancePath);
+            hardwareService.Destroy(transmissionId);
             return false;
         }
 
