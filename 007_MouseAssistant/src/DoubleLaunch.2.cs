@@ -16,10 +16,19 @@ namespace MouseAssistant
 
             foreach (Process process in processes)
             {
-                // The own Id is skipped; a MainModule that cannot be read gives null, which only
-                // matches another null.
-                if (process.Id != current.Id && process.MainModule?.EntryPointAddress == current.MainModule?.EntryPointAddress)
-                    return true;
+                // The own Id is skipped; a process whose MainModule cannot be read (another user or
+                // bitness) is not counted.
+                try
+                {
+                    if (process.Id != current.Id && process.MainModule?.EntryPointAddress == current.MainModule?.EntryPointAddress)
+                        return true;
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                }
+                catch (System.InvalidOperationException)
+                {
+                }
             }
 
             return false;
