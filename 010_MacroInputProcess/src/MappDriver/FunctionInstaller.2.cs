@@ -31,7 +31,7 @@ namespace MappDriver
                 logger.LogError(
                     "[FunctionInstaller] Failed to initialize SytemexAgent.",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
             }
         }
@@ -50,7 +50,7 @@ namespace MappDriver
                         "[FunctionInstaller] " +
                         "Initialize failed. Make sure the appropriate drivers installed on your PC.",
                         MethodBase.GetCurrentMethod()!.Name,
-                        new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                        new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                     );
                     return false;
                 }
@@ -59,14 +59,14 @@ namespace MappDriver
             {
                 logger.LogError($"{e}",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
                 return false;
             }
             logger.LogInformation(
                 "[FunctionInstaller] Initialized successfully.",
                 MethodBase.GetCurrentMethod()!.Name,
-                new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
             );
             return true;
         }
@@ -88,7 +88,7 @@ namespace MappDriver
                     logger.LogError(
                         "[FunctionInstaller] failed.",
                         MethodBase.GetCurrentMethod()!.Name,
-                        new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                        new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                     );
                     return false;
                 }
@@ -105,7 +105,7 @@ namespace MappDriver
             {
                 logger.LogError($"{e}",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
                 return false;
             }
@@ -126,7 +126,7 @@ namespace MappDriver
                     logger.LogError(
                         "[FunctionInstaller] failed.",
                         MethodBase.GetCurrentMethod()!.Name,
-                        new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                        new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                     );
                     return false;
                 }
@@ -139,7 +139,7 @@ namespace MappDriver
             {
                 logger.LogError($"{e}",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
                 return false;
             }
@@ -160,7 +160,7 @@ namespace MappDriver
                     logger.LogError(
                         "[FunctionInstaller] CheckFilterHandle failed.",
                         MethodBase.GetCurrentMethod()!.Name,
-                        new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                        new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                     );
                     return false;
                 }
@@ -174,7 +174,7 @@ namespace MappDriver
             {
                 logger.LogError($"{e}",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
                 return false;
             }
@@ -195,7 +195,7 @@ namespace MappDriver
                     logger.LogError(
                         "[FunctionInstaller] failed.",
                         MethodBase.GetCurrentMethod()!.Name,
-                        new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                        new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                     );
                     return false;
                 }
@@ -211,7 +211,7 @@ namespace MappDriver
             {
                 logger.LogError($"{e}",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
                 return false;
             }
@@ -231,7 +231,7 @@ namespace MappDriver
                 logger.LogError(
                     "[FunctionInstaller] MacroReset failed.",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
                 return false;
             }
@@ -249,7 +249,7 @@ namespace MappDriver
             {
                 logger.LogError($" {e}",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
                 return false;
             }
@@ -271,7 +271,7 @@ namespace MappDriver
             {
                 logger.LogError($"{e}",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
                 return false;
             }
@@ -292,7 +292,7 @@ namespace MappDriver
             {
                 logger.LogError($"{e}",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
                 return false;
             }
@@ -315,7 +315,7 @@ namespace MappDriver
             {
                 logger.LogError($"{e}",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
             }
             return isDestroyed;
@@ -431,7 +431,7 @@ namespace MappDriver
                 // returned.
                 logger.LogError("[FunctionInstaller] Copy failed.",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
             }
             finally
@@ -453,7 +453,7 @@ namespace MappDriver
             {
                 logger.LogError("[FunctionInstaller] Failed to destroy.",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
             }
 
@@ -471,7 +471,7 @@ namespace MappDriver
             {
                 logger.LogError("[FunctionInstaller] Failed to destroy in finalizer.",
                     MethodBase.GetCurrentMethod()!.Name,
-                    new StackTrace().GetFrame(0)!.GetFileLineNumber()
+                    new StackTrace(true).GetFrame(0)!.GetFileLineNumber()
                 );
             }
         }
