@@ -171,9 +171,8 @@ namespace DeviceControlPropertyCollector
         }
 
         /// <summary>
-        /// Removes only the first entry with that path and returns true; other entries sharing the
-        /// path, such as one with another device type, stay. Returns false when nothing matches or
-        /// when the write lock cannot be taken.
+        /// Removes every entry with that path, such as entries of several device types, and returns
+        /// true. Returns false when nothing matches or when the write lock cannot be taken.
         /// </summary>
         public bool Remove(string deviceInstancePath)
         {
@@ -199,16 +198,9 @@ namespace DeviceControlPropertyCollector
             }
             try
             {
-                foreach (var prop in PropertyList)
+                if (PropertyList.RemoveAll(prop => prop.DeviceInstancePath == deviceInstancePath) > 0)
                 {
-                    if (prop.DeviceInstancePath == deviceInstancePath)
-                    {
-                        // Returning right after the removal ends the foreach before the changed
-                        // list is enumerated again, which would otherwise throw
-                        // InvalidOperationException.
-                        PropertyList.Remove(prop);
-                        return true;
-                    }
+                    return true;
                 }
             }
             finally
