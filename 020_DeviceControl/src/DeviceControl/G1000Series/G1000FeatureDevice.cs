@@ -665,7 +665,7 @@ namespace DeviceControl.G1000Series
 
         /// <summary>
         /// linkNo（論理ポート）を引数にinterfaceNumber（物理ポート）値を返す関数
-        /// linkNoとinterfaceNumberの不一致による機能不全が発生していた（Issue443）
+        /// linkNoとinterfaceNumberの不一致による機能不全が発生していた
         /// それを防ぐためデバイスの機能管理（接続許可可否、Priority）でシリアルではなく
         /// interfaceNumberを使っている箇所で本関数を使用すること。
         /// </summary>
