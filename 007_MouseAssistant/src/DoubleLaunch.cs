@@ -2,7 +2,6 @@
  * Reports whether another process with the same name and the same main-module entry point address
  * is running; App treats true as an existing copy to hand off to.
  */
-using System;
 using System.ComponentModel;
 using System.Diagnostics;
 
