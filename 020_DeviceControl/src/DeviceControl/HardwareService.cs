@@ -1820,9 +1820,9 @@ namespace DeviceControl
         /// </summary>
         private string GetUnicodeString(byte[] buffer, int index, int count)
         {
-            var victim = System.Text.Encoding.Unicode.GetString(buffer, index, count);
-            var i = victim.IndexOf('\0');
-            return i is >= 0 ? victim[..i] : victim;
+            var text = System.Text.Encoding.Unicode.GetString(buffer, index, count);
+            var i = text.IndexOf('\0');
+            return i is >= 0 ? text[..i] : text;
         }
         /// <summary>
         /// Parses profileNum back-to-back records: a 16-bit size, a 16-bit profile id, a 16-bit
