@@ -1600,10 +1600,9 @@ namespace DeviceControl
                         GCHandle handle = GCHandle.Alloc(mp_profileSelector, GCHandleType.Pinned);
                         try
                         {
-                            var victim = (SytemexProfileSelector)Marshal.PtrToStructure(
+                            result[i] = (SytemexProfileSelector)Marshal.PtrToStructure(
                                 handle.AddrOfPinnedObject(),
                                 typeof(SytemexProfileSelector));
-                            result[i] = victim;
                         }
                         finally
                         {
