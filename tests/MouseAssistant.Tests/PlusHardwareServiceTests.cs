@@ -3,7 +3,7 @@
  * devices listed in SytemexAgentService_devices.txt. Devices arrive at DeviceControlConnector as
  * ModuleRegister.RegisterArrivedDevice passes them, the connector built as DiContainerFactory builds it, and each job
  * runs as IpcConnector calls the connector. A Plus mouse: arrival with device information and available commands, HW
- * settings read and edited, the MA-mode switch reaching the mouse's filter device, factory reset, FW update with
+ * settings read and edited, the function-id list naming the macros it creates, the MA-mode switch reaching the mouse's filter device, factory reset, FW update with
  * progress, and a write under a session another program took. An ER10 receiver: arrival with its paired mouse, dongle
  * status, a pairing from scan to the paired mouse, connecting a MAC the scan did not find, removing the paired mouse,
  * the paired mouse's setting read over the receiver. Also: a link the stand-in does not serve, and the receiver's
@@ -121,6 +121,19 @@ public class PlusHardwareServiceTests : IDisposable
 
         Assert.Equal("""[{"payload":{"wired":[1000,500],"wireless":[],"bluetooth":[],"dedicated_dongle":[]}},{"payload":{"index":1,"list":[1000]}}]""",
             Read(connector, Setting("2101"), Setting("2A04", "2")));
+    }
+
+    [Fact]
+    public void FunctionIdList_NamesTheMacrosItCreates_AndFindsThemOnTheNextRead()
+    {
+        // one physical input and no custom function yet: each profile needs its "-z" macro
+        File.WriteAllText(Table, File.ReadAllText(Table).TrimEnd('\n') + "\t0202=010001000000\t1001=\n");
+        var connector = Program();
+        Arrive(connector);
+
+        const string macros = """[{"funcId":32769,"name":"0-z","data":[121,244,1,0]},{"funcId":32770,"name":"1-z","data":[121,244,1,0]}]""";
+        Assert.Equal($$$"""[{"payload":{"funcList":[],"macroData":{{{macros}}}}}]""", Read(connector, Setting("1001")));
+        Assert.Equal($$$"""[{"payload":{"funcList":[32769,32770],"macroData":{{{macros}}}}}]""", Read(connector, Setting("1001")));
     }
 
     [Fact]
