@@ -1,13 +1,13 @@
 /*
- * Plus series through the program's own classes over the SytemexAgentService stand-in (stubs/), which plays the
- * devices listed in SytemexAgentService_devices.txt. Devices arrive at DeviceControlConnector as
+ * Plus series through the program's own classes over the SytemexAgentService stand-in (stubs/), which plays the devices
+ * listed in SytemexAgentService_devices.txt. Devices arrive at DeviceControlConnector as
  * ModuleRegister.RegisterArrivedDevice passes them, the connector built as DiContainerFactory builds it, and each job
  * runs as IpcConnector calls the connector. A Plus mouse: arrival with device information and available commands, HW
- * settings read and edited, the function-id list naming the macros it creates, the MA-mode switch reaching the mouse's filter device, factory reset, FW update with
- * progress, and a write under a session another program took. An ER10 receiver: arrival with its paired mouse, dongle
- * status, a pairing from scan to the paired mouse, connecting a MAC the scan did not find, removing the paired mouse,
- * the paired mouse's setting read over the receiver. Also: a link the stand-in does not serve, and the receiver's
- * cache of paired children.
+ * settings read and edited, the function-id list naming the macros it creates, the MA-mode switch reaching the mouse's
+ * filter device, factory reset, FW update with progress, and a write under a session another program took. An ER10
+ * receiver: arrival with its paired mouse, dongle status, a pairing from scan to the paired mouse, connecting a MAC the
+ * scan did not find, removing the paired mouse, the paired mouse's setting read over the receiver. Also: a link the
+ * stand-in does not serve, and the receiver's cache of paired children.
  */
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
