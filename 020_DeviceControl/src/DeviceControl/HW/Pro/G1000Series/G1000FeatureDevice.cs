@@ -510,8 +510,6 @@ namespace DeviceControl.HW.Pro.G1000Series
             if (property == ControlProperty.Hw_StartDonglePairing && signature is byte pairingPortIndex)
             {
                 InitPairingTemp(pairingPortIndex);
-                // Tracking begins only once the request has succeeded.
-                IsPairingInProgress = false;
             }
 
             // Signature must be an (IDeviceIdentifier, ControlledDeviceArgs) tuple. This branch
@@ -716,15 +714,15 @@ namespace DeviceControl.HW.Pro.G1000Series
         }
 
         /// <summary>
-        /// Called with no argument, it clears pairing tracking: the index is set to the sentinel
-        /// and IsPairingInProgress to false. With a port index, it starts tracking that port and
-        /// saves its current paired address. If the dongle reads fail or the index is out of range,
-        /// the saved address becomes 0.
+        /// Called with no argument, it clears pairing tracking: the index is set to the sentinel.
+        /// With a port index, it selects that port and saves its current paired address. Either
+        /// way IsPairingInProgress is false until a start-pairing request succeeds. If the dongle
+        /// reads fail or the index is out of range, the saved address becomes 0.
         /// </summary>
         private void InitPairingTemp(byte portIndex = DISABLE_DONGLE_PORT_INDEX)
         {
             PairingPortIndex = portIndex;
-            IsPairingInProgress = (portIndex != DISABLE_DONGLE_PORT_INDEX);
+            IsPairingInProgress = false;
             if (!(HwDevice.Read(ReadProperty.Hw_Information) is HwDeviceInformation hwInfo)
                 || HwDevice.Read(ReadProperty.GR10_PortPairedState, (hwInfo.SerialNumber, new object()))
                     is not GR10_PortConnectState[] portInfos
