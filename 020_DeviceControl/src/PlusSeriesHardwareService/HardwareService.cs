@@ -80,7 +80,7 @@ public sealed class HardwareService : IUnknownPlusHardwareService, IHidPlusHardw
     {
         // The lookup uses the context's own ProductCode, so a device whose code is not a key in
         // the map fails with NotSupportedException even after the factories exist.
-        if (this.bridgeEApiFactories is null || !this.bridgeEApiFactories.TryGetValue(context.ProductCode, out var factory))
+        if (this.bridgeEApiFactories is null || !this.bridgeEApiFactories.ContainsKey(context.ProductCode))
         {
             throw new NotSupportedException($"Unsupported ProductCode: 0x{context.ProductCode:X4}");
         }
