@@ -374,7 +374,7 @@ namespace MappDriver
                 IntPtr pBuffer = bufferHandle.AddrOfPinnedObject();
 
                 // The return value is the only result; the buffer contents are never read back.
-                int iRet = NativeMethods.operate_cmd("", 0, 61450u, ref pBuffer, size);
+                int iRet = NativeMethods.operate_cmd("", 0, 61450u, pBuffer, size);
                 return iRet == 0 ? true : false;
             }
             finally
