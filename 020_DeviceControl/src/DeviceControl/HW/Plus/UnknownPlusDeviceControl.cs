@@ -176,13 +176,30 @@ namespace DeviceControl.HW.Plus
             PlusSeriesHardwareService.SytemexPlusDeviceInformation deviceInfo;
 
             PlusSeriesHardwareService.NativeApiFunction.ProductCode useProductCode = productCode;
+
+            // A bridge child has no hardware service and no binding of its own: its identity is
+            // read through the Bridge-E child overload of the driver it was given, and
+            // TransmissionId stays 0.
+            if (_isBridgeChildMode)
+            {
+                if (!((DriverApi)_driverApi).GetDeviceInformation(DeviceInstancePath, _bridgeAddrType, _bridgeMacAddress, out deviceInfo)
+                    || deviceInfo.vendorId == 0 || deviceInfo.productId == 0)
+                {
+                    return false;
+                }
+                this.DeviceInfo = new HwDeviceInformation(deviceInfo, ConnectType);
+                this.State = HwState.Initialized;
+                return true;
+            }
             
-            // The binding call and the identity call run in order and short-circuit, so the
-            // identity read is skipped when binding fails. A device reporting vendor or product ID
-            // 0 also counts as failure, and no property changes on any false return.
+            // The binding call, the identity call and the driver lookup run in order and
+            // short-circuit, so the identity read is skipped when binding fails. A device reporting
+            // vendor or product ID 0 also counts as failure, and no property changes on any false
+            // return except the driver, which the BLE update path uses.
             if(!(this.hardwareService as IHidPlusHardwareService).Initialize(DeviceInstancePath, ReportId, productCode, out shortBindInformation) 
                 || !(this.hardwareService as IHidPlusHardwareService).GetDeviceInformation(DeviceInstancePath, ReportId, useProductCode, out deviceInfo)
-                || deviceInfo.vendorId == 0 || deviceInfo.productId == 0)
+                || deviceInfo.vendorId == 0 || deviceInfo.productId == 0
+                || !hardwareService.TryGetPlusFunctionService(shortBindInformation.transmissionId, out _driverApi))
             {
                 return false;
             }
