@@ -5,9 +5,9 @@
  * runs as IpcConnector calls the connector. A Plus mouse: arrival with device information and available commands, HW
  * settings read and edited, the function-id list naming the macros it creates, the MA-mode switch reaching the mouse's
  * filter device, factory reset, FW update with progress, and a write under a session another program took. An ER10
- * receiver: arrival with its paired mouse, dongle status, a pairing from scan to the paired mouse, connecting a MAC the
- * scan did not find, removing the paired mouse, the paired mouse's setting read over the receiver. Also: a link the
- * stand-in does not serve, and the receiver's cache of paired children.
+ * receiver: arrival with its paired mouse, dongle status, a pairing from scan to the paired mouse, a keyboard digit
+ * pressed before its wait, connecting a MAC the scan did not find, removing the paired mouse, the paired mouse's
+ * setting read over the receiver. Also: a link the stand-in does not serve, and the receiver's cache of paired children.
  */
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
@@ -15,6 +15,7 @@ using DeviceDetection;
 using Microsoft.Extensions.DependencyInjection;
 using PlusSeriesHardwareService;
 using PlusSeriesHardwareService.Models.Generic;
+using PlusSeriesHardwareService.Models.M_ER10.Pairing;
 using ReferenceSource;
 using static PlusSeriesHardwareService.NativeApiFunction;
 using DeviceControl.HW;
@@ -293,6 +294,14 @@ public class PlusHardwareServiceTests : IDisposable
         Assert.Equal(12, events.Count(e => e.NotificationType == DeviceStateNotificationType.PinPressProgress));
         Assert.Single(events, e => e.NotificationType == DeviceStateNotificationType.PairingCompleted);
         Assert.Equal(2, connector.GetPortDeviceInfoMap(Dongle).Count);
+    }
+
+    [Fact]
+    public async Task KeyboardPairing_ADigitPressedBeforeItsWaitBegan_Counts()
+    {
+        var pairing = new BridgeEPairingState(TestFiles.Log, null!);
+        pairing.HandleProtocolEvent(0, 1, (byte)BleToHostReportKind.SMPKeypressEntered, [0]);
+        Assert.True(await pairing.WaitForKeyboardDigitAsync(0, 1));
     }
 
     [Fact]

@@ -185,7 +185,7 @@ namespace PlusSeriesHardwareService.Models.M_ER10.Pairing
 
                     case (byte)BleToHostReportKind.SMPKeypressEntered:
                         // The counter starts at 0 after StartPairing's Reset; the Wait methods
-                        // compare it against a baseline to detect new presses.
+                        // compare it against the index of the press they wait for.
                         _state.KeypressCount++;
                         Log($"SMP: Keypress entered [{_state.KeypressCount}] (Thread: {Thread.CurrentThread.ManagedThreadId})");
                         Log($"     PairingUpdate subscribers: {PairingUpdate?.GetInvocationList().Length ?? 0}");
@@ -588,16 +588,14 @@ namespace PlusSeriesHardwareService.Models.M_ER10.Pairing
         {
             var timeout = TimeSpan.FromSeconds(timeoutSeconds);
             var startTime = DateTime.Now;
-            // The baseline is the count at call time, so any later press returns true, whatever
-            // digitIndex is.
-            int previousCount = _state.KeypressCount;
             while (true)
             {
                 lock (_stateLock)
                 {
-                    // A new press is checked before the failure flags, so a press that arrived
-                    // together with a timeout or completion still counts.
-                    if (_state.KeypressCount > previousCount)
+                    // The press for this digit is checked before the failure flags, so a press that
+                    // arrived together with a timeout or completion still counts. A press that came
+                    // before this wait began counts too.
+                    if (_state.KeypressCount > digitIndex)
                     {
                         // Build string of all entered digits up to digitIndex
                         string enteredDigits = "";
@@ -691,9 +689,8 @@ namespace PlusSeriesHardwareService.Models.M_ER10.Pairing
             {
                 lock (_stateLock)
                 {
-                    // Unlike the keyboard variant, the caller supplies the baseline, so presses
-                    // that arrive between reading KeypressCount and calling here are still
-                    // detected.
+                    // The caller supplies the baseline, so presses that arrive between reading
+                    // KeypressCount and calling here are still detected.
                     if (_state.KeypressCount > previousCount)
                         return true;
 
