@@ -1,9 +1,13 @@
 /*
  * Macro input (010 MacroInputProcess): the key lines of a macro sent as held-key sets to the filter driver's macro
- * channel, and the multi-input key data packed for the driver config.
+ * channel, the multi-input key data packed for the driver config, and a finished gesture's browser function sent there.
  */
+using DeviceControl.SW.FunctionExecute;
+using DeviceControlPropertyCollector;
+using Gesture;
 using MacroInputProcess;
 using MappDriver;
+using ReferenceSource;
 using static MappDriver.FullFunctionDefinition;
 
 namespace MouseAssistant.Tests;
@@ -33,6 +37,25 @@ public class MacroTests
         var driver = new RecordingDriver();
         Assert.True(MacroExecutor.Execute(["Down KB_LCtrl", "Down KB_C", "Wait 1", "Up KB_C", "Up KB_LCtrl"], driver, null!));
         Assert.Equal(["KEY_LCONTROL:2", "KEY_LCONTROL:2,KEY_C:2", "KEY_LCONTROL:2", "reset"], driver.Sent);
+    }
+
+    /// <summary>Every gesture ends as the stroke "left" (following the cursor needs Windows).</summary>
+    class LeftStroke : IGestureEntry
+    {
+        public bool StartGesture(IReadOnlyList<RegistrationGesture> entries, bool showStroke, string deviceKey) => true;
+        public IReadOnlyList<string> EndGesture(string deviceKey) => ["left"];
+    }
+
+    [Theory]
+    [InlineData(SettingFunctionNumber.BrowserForward, "SW_BS:4")]
+    [InlineData(SettingFunctionNumber.BrowserBack, "SW_BS:3")]
+    public void GestureSendsItsBrowserDirection(SettingFunctionNumber function, string sent)
+    {
+        var driver = new RecordingDriver();
+        GestureItem[] gestures = [new() { Direction = ["left"], Function = new(function, ButtonType.None) }];
+        var option = new FunctionRunOption(MappFunc.SETUP, SettingFunctionNumber.Gesture, ButtonType.Button4, gestures, false, "dev", [], "", driver, null!);
+        Assert.True(new MouseAssistantFeature().Execute(option, new LeftStroke(), null!, null!));
+        Assert.Equal([sent], driver.Sent);
     }
 
     [Fact]

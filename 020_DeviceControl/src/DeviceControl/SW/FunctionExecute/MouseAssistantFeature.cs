@@ -88,11 +88,11 @@ namespace DeviceControl.SW.FunctionExecute
 					break;
 				case SettingFunctionNumber.BrowserForward:
 					// ブラウザ進む
-					ret = option.MacroSender.SendMacro(MacroExecutor.CreateSingleConfig(FullFunctionDefinition.MappFunc.SW_BS, FullFunctionDefinition.MappOperation.BACK));
+					ret = option.MacroSender.SendMacro(MacroExecutor.CreateSingleConfig(FullFunctionDefinition.MappFunc.SW_BS, FullFunctionDefinition.MappOperation.FOR));
 					break;
 				case SettingFunctionNumber.BrowserBack:
 					// ブラウザ戻る
-					ret = option.MacroSender.SendMacro(MacroExecutor.CreateSingleConfig(FullFunctionDefinition.MappFunc.SW_BS, FullFunctionDefinition.MappOperation.FOR));
+					ret = option.MacroSender.SendMacro(MacroExecutor.CreateSingleConfig(FullFunctionDefinition.MappFunc.SW_BS, FullFunctionDefinition.MappOperation.BACK));
 					break;
 				case SettingFunctionNumber.Macro:
 				case SettingFunctionNumber.MacroReFunction:
