@@ -58,6 +58,7 @@ namespace DeviceControl.HW.Pro.G1000Series
             // Every child-device request is checked against this number, and requests for another
             // interface return false.
             this.MultiInterfaceNumber = setting.MultiInterfaceNumber;
+            this._cpiSwitchResetVal = new ushort[setting.HardwareConfig.DeviceSettingSpecific.hw_device.hw.cpi_switch];
             this.log = logger;
         }
 
