@@ -739,8 +739,9 @@ namespace DeviceControl
                 // 引数が存在する場合は、フィルタリング条件が存在する
                 if (targetDevice == null || IsMatchingChildDevice(child, targetDevice.Value))
                 {
-                    // For a child, the builder gets RevisionUi, unlike the own-device path above.
-                    FunctionSettingSelector setting = functionSettingBuilder.Create(child.VendorId, child.ProductId, child.RevisionUi);
+                    // A child gets its raw Revision too, as a port device's arrival passes it; only
+                    // a child without one falls back to RevisionUi.
+                    FunctionSettingSelector setting = functionSettingBuilder.Create(child.VendorId, child.ProductId, (child as IFilterDriverHwDeviceInfo)?.Revision ?? child.RevisionUi);
                     ControlledDeviceArgs args = applicationPath == null ? new(setting) : new(setting, applicationPath);
                     // For G1000DongleAttached, each matching child replaces the root's args, so
                     // with several matching children the last one applied remains. For
