@@ -944,20 +944,11 @@ internal class ER10FilterInstalledDevice : IDongleSwControlledDevice, IReadOnlyC
         }
 
         // Children of the same model (vendor, product and RevisionUi) but with a different serial
-        // are moved to the same mode; this loop works on a snapshot taken under the lock, while
-        // UpdateSettingMode takes the lock for its own lookup.
-        ER10ChildDeviceState[] otherStates;
-        lock (_currentControlDeviceListLock)
+        // are moved to the same mode; GetChildDeviceState gives them as a snapshot taken under the
+        // lock, while UpdateSettingMode takes the lock for its own lookup.
+        foreach (var deviceState in GetChildDeviceState(targetDeviceState))
         {
-            otherStates = CurrentControlDeviceList.Values.ToArray();
-        }
-
-        foreach (var deviceState in otherStates)
-        {
-            if (deviceState.VendorId == targetDeviceState.VendorId &&
-                deviceState.ProductId == targetDeviceState.ProductId &&
-                deviceState.RevisionUi == targetDeviceState.RevisionUi &&
-                !deviceState.Serial.Equals(targetDeviceState.Serial))
+            if (!deviceState.Serial.Equals(targetDeviceState.Serial))
             {
                 // The state is passed as the device info, and IsMatch then picks the children it
                 // matches.
